@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ALMERO.Veri;
-using ALMERO.Arayuz;
+using CY.Veri;
+using CY.Arayuz;
 
 namespace PotaBasi;
 
@@ -134,7 +134,7 @@ public static class EIrsaliyeSayfasi
             Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("", false, "34"), new TabloSutunu("İrsaliye"), new TabloSutunu("Tarih"), new TabloSutunu("Müşteri", false, "1.5*"),
                     new TabloSutunu("kg", true), new TabloSutunu("Zorunlu alanlar", false, "1.6*"),
                     new TabloSutunu("e-İrsaliye"), new TabloSutunu("") },
-                liste.Select(SatirOlustur).ToList(), emptyText: "e-İrsaliye bekleyen sevkiyat yok."),
+                liste.Select(SatirOlustur).ToList(), bos: "e-İrsaliye bekleyen sevkiyat yok."),
                 "Sevkiyatlar", Ui.Yatay(8, Ui.Buton(hepsi ? "Yalnız bekleyenler" : "Kabul edilenler dahil", "hayalet", "filtre", () => { if (hepsi) b.Parametreler.Remove("hepsi"); else b.Parametreler["hepsi"] = "1"; b.Yenile(); }),
                     Ui.Buton("Aktarım tablosu (Excel)", "ana", "excel", Aktar))));
     }

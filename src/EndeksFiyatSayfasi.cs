@@ -74,7 +74,7 @@ public static class EndeksFiyatSayfasi
             new TabloSutunu("Endeks", false, "*"), new TabloSutunu("Son değer", true, "Auto"),
             new TabloSutunu("Tarih", false, "Auto"), new TabloSutunu(oncaEn, true, "Auto"),
             new TabloSutunu(c3En2, true, "Auto"),
-        }, ozet, emptyMessage: "Endeks değeri yok."), "Endeks ortalamaları"));
+        }, ozet, bos: "Endeks değeri yok."), "Endeks ortalamaları"));
 
         // Endeksli parçalar ve aylık kg fiyat hesabı.
         var hesaplaAksiyon = Ui.Buton("Fiyat hesapla", "ana", "hesap", () =>
@@ -89,21 +89,21 @@ public static class EndeksFiyatSayfasi
             var satirlar = endekslis.Select(o =>
             {
                 var h = Pb.EndeksliKgFiyati(app, o);
-                // A row is pre-ticked only when a price was computed and its Geliyor flag is set.
-                var cb = Ui.OnayKutusu(null, h is not null && h.Geliyor);
+                // A row is pre-ticked only when a price was computed and it is not below the threshold (EsikAlti).
+                var cb = Ui.OnayKutusu(null, h is not null && !h.EsikAlti);
                 // h may be null here when no price could be computed. OneriOlustur drops those
                 // pairs before writing.
                 kutular.Add((cb, o, h!));
                 return (IEnumerable<object?>)
                 [
-                    cb, app.GorunumAdi("parca", o.Tam("parca_id")), app.GorunumAdi("cari", o.Tam("cari_id")),
-                    o.Metin("donem"),
+                    cb, Ui.IkiSatir(app.GorunumAdi("parca", o.Id), app.GorunumAdi("cari", o.Tam("cari_id"))), app.Goster("parca", "endeks", o["endeks"]),
+                    h?.Donem ?? "—",
                     h?.OrtEndeks is null ? Ui.Rozet("endeks yok", "kirmizi") : Tr.SayiBicim(h.OrtEndeks, 2),
                     Tr.SayiBicim(h?.OrtKur, 4),
                     Tr.ParaBicim(o["kg_fiyat"], "₺"),
                     h is null ? "—" : Ui.Kalin(Tr.ParaBicim(h.YeniKgFiyat, "₺")),
                     h is null ? Ui.Rozet("eksik", "kirmizi") :
-                        Ui.Rozet("%" + Pb.Yuzde(h.DegisimYuzde, 2), h.Geliyor ? "ana" : "uyari"),
+                        Ui.Rozet("%" + Pb.Yuzde(h.DegisimYuzde, 2), !h.EsikAlti ? "ana" : "uyari"),
                 ];
             }).ToList();
             var siparise = Ui.OnayKutusu("Açık sipariş kalemlerine de uygula");
@@ -127,7 +127,7 @@ public static class EndeksFiyatSayfasi
                     new TabloSutunu("Ort. endeks", true, "Auto"), new TabloSutunu("Ort. kur", true, "Auto"),
                     new TabloSutunu("Eski kg", true, "Auto"), new TabloSutunu("Yeni kg", true, "Auto"),
                     new TabloSutunu("Değişim", false, "Auto"),
-                }, satirlar, emptyMessage: "Endeksli fiyatlı aktif parça yok."),
+                }, satirlar, bos: "Endeksli fiyatlı aktif parça yok."),
                 yaz || app.Kimlik.Izin("fiyat_oneri", "yaz") ? Ui.Yatay(10, siparise, ekle, onay) : null,
                 Ui.Ipucu($"Değişimi %{Pb.Yuzde(esik, 2)} eşiğinin altında kalanlar (gri) önerilmez. "
                     + "TL fiyatlı parça: yeni = baz + (endeks × kur − baz endeks × baz kur) / 1000 × metal payı; "
@@ -168,7 +168,7 @@ public static class EndeksFiyatSayfasi
                 new TabloSutunu("Eski", true, "Auto"), new TabloSutunu("Yeni", true, "Auto"),
                 new TabloSutunu("Değişim", true, "Auto"), new TabloSutunu("Siparişe", false, "Auto"),
                 new TabloSutunu("", false, "Auto"),
-            }, bekleyen.Select(Eylem).ToList(), emptyMessage: "Kayıt bulunamadı."), "Onay bekleyen fiyat önerileri"));
+            }, bekleyen.Select(Eylem).ToList(), bos: "Kayıt bulunamadı."), "Onay bekleyen fiyat önerileri"));
         }
 
         // Müşteri bazlı fiyat listesi çıktısı

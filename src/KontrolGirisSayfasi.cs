@@ -7,8 +7,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 
 /// <summary>Kontrol girişi: hata kodlu hurda ve rötuş sayaçları.</summary>
 public static class KontrolGirisSayfasi

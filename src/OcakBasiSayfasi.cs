@@ -247,7 +247,7 @@ namespace PotaBasi
                 // Analyses can be entered in any open state, including pouring.
                 var analizBtn = app.Kimlik.Izin("spektro_analiz", "yaz") && acik
                     ? Ui.Buton("Analiz gir", "ikincil", "ekle", () =>
-                      { if (Gezgin.YeniKayit("spektro_analiz", new { parti_id = pid }) != null) b.Yenile(); }) : null;
+                      { if (Gezgin.YeniKayit("spektro_analiz", new { ergitme_parti_id = pid }) != null) b.Yenile(); }) : null;
                 y.Children.Add(Ui.Kart(analizIcerik, "Son analiz", analizBtn));
             }
 

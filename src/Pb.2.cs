@@ -566,6 +566,9 @@ public static partial class Pb
                 o["eski_kg_fiyat"] = parca["kg_fiyat"];
             }
         }
+        // The change is taken from the old and new kg prices; without an old price it stays empty.
+        o["degisim_yuzde"] = o.Ondalik("eski_kg_fiyat") > 0 && !Cevir.Bos(o["yeni_kg_fiyat"])
+            ? (object)Yuvarla((o.Ondalik("yeni_kg_fiyat") - o.Ondalik("eski_kg_fiyat")) / o.Ondalik("eski_kg_fiyat") * 100m, 2) : null;
         return o;
     }
 

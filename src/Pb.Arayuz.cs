@@ -134,7 +134,7 @@ public static class PbArayuz
         // The id is copied into a local before the button action captures it.
         long id = k.Id;
         if (Pb.CariTuru(k, "musteri") && app.Kimlik.RolIzinli(new[] { "satis", "laborant", "uretim_sefi" }))
-            p.Children.Add(C.Buton("Dış ret raporu", "ikincil", "grafik", () => Gezgin.Rapor("dis-ret", new { cari_id = id })));
+            p.Children.Add(C.Buton("Dış ret raporu", "ikincil", "grafik", () => Gezgin.Rapor("dis-ret", new { cari = id })));
         return C.Bolum("Özet", p);
     }
 
@@ -336,7 +336,7 @@ public static class PbArayuz
             ("Dökülen / pota artığı", Pb.Kg(p["dokulen_sivi_kg"], 0) + " / " + Pb.Kg(p["pota_artigi_kg"], 0))));
         long pid = p.Id;
         var alt = C.Yatay(8);
-        if (Pb.AcikParti.Contains(p.Metin("durum"))) alt.Children.Add(C.Buton("Ocak başında aç", "ikincil", "alev", () => Gezgin.Sayfa("ocak-basi", new { ergitme_parti_id = pid })));
+        if (Pb.AcikParti.Contains(p.Metin("durum"))) alt.Children.Add(C.Buton("Ocak başında aç", "ikincil", "alev", () => Gezgin.Sayfa("ocak-basi", new { parti = pid })));
         alt.Children.Add(C.Buton("Şarj föyü", "hayalet", "yazdir", () => Gezgin.Yazdir("ergitme_parti", pid, "sarj-foyu")));
         panel.Children.Add(alt);
         return C.Bolum("Ergitme özeti", panel);
@@ -570,7 +570,7 @@ public static class PbArayuz
         {
             C.Istatistik("İlk numunede tutma", ilk > 0 ? "%" + Pb.Yuzde(oran, 0) : "—", "laboratuvar", oran >= 80 ? "yesil" : "turuncu", uygun + " / " + ilk + " parti"),
             C.Istatistik("Onaylı sapma", sapma.ToString(Pb.Inv), "kalkan", sapma > 0 ? "mor" : "gri", "son 30 gün"),
-            C.Istatistik("Düzeltme bekleyen", bekleyen.ToString(Pb.Inv), "uyari", bekleyen > 0 ? "kirmizi" : "yesil", "aralık dışı parti", () => Gezgin.Liste("ergitme_parti", new { analiz_durumu = "duzeltmede" })),
+            C.Istatistik("Düzeltme bekleyen", bekleyen.ToString(Pb.Inv), "uyari", bekleyen > 0 ? "kirmizi" : "yesil", "aralık dışı parti", () => Gezgin.Liste("ergitme_parti", new { analiz_durumu = new[] { "uygun_degil", "duzeltmede" } })),
         }, 3, 12, 160);
     }
 
@@ -582,7 +582,7 @@ public static class PbArayuz
         var satirlar = lotlar.Select(l => (IEnumerable<object>)new object[] { l.Metin("lot_no"), app.GorunumAdi("parca", l.Tam("parca_id")), CY.Veri.Tr.SayiBicim(l["dokulen_parca"], 0),
             Pb.KontrolGecikti(l, app) ? C.Rozet(CY.Veri.Tr.TarihSaatBicim(l["tarih"]), "kirmizi") : (object)CY.Veri.Tr.TarihSaatBicim(l["tarih"]) }).ToList();
         return C.Tablo(new TabloSutunu[] { new("Lot", false, "Auto"), new("Parça", false, "*"), new("Adet", true, "Auto"), new("Döküm", false, "Auto") }, satirlar,
-            null, (i) => Gezgin.Sayfa("kontrol-giris", new { dokum_kayit_id = lotlar[i].Id }));
+            null, (i) => Gezgin.Sayfa("kontrol-giris", new { lot = lotlar[i].Id }));
     }
 
     public static object PanoUyarilar(CY.Veri.Uygulama app)

@@ -74,6 +74,37 @@ public static partial class Pb
         return sonuc;
     }
 
+    /// <summary>Saatin tarife dilimi: puant saat_puant–saat_gece, gece saat_gece–saat_gunduz, kalanı gündüz.</summary>
+    public static string Dilim(Uygulama app, int saat)
+    {
+        var puant = (int)app.SektorAyarOndalik("saat_puant", 17);
+        var gece = (int)app.SektorAyarOndalik("saat_gece", 22);
+        var gunduz = (int)app.SektorAyarOndalik("saat_gunduz", 6);
+        // A window [bas, bit) may run past midnight (gece 22 → 6), so a start after the end means
+        // "from the start to midnight, or from midnight to the end".
+        bool Icinde(int bas, int bit) => bas <= bit ? saat >= bas && saat < bit : saat >= bas || saat < bit;
+        // Peak is checked first, so when the settings overlap the hour is priced as peak.
+        if (Icinde(puant, gece))
+            return "puant";
+        if (Icinde(gece, gunduz))
+            return "gece";
+        return "gunduz";
+    }
+
+    /// <summary>Dilimin kWh fiyatı: günü (boşsa bugün) ya da öncesindeki son ELEKTRIK_* endeks değeri, yoksa ayar.</summary>
+    public static double DilimFiyati(Uygulama app, string dilim, string? gun)
+    {
+        var (endeks, ayar, varsayilan) = dilim switch
+        {
+            "gunduz" => ("ELEKTRIK_GUNDUZ", "elektrik_gunduz", 3.05m),
+            "puant" => ("ELEKTRIK_PUANT", "elektrik_puant", 4.68m),
+            // Any other key is the night band, as in TarifeDagilimi's indexer.
+            _ => ("ELEKTRIK_GECE", "elektrik_gece", 1.92m),
+        };
+        // Fallback prices (TL/kWh) apply only when no index value on or before the day exists.
+        return (double)(EndeksSon(app, endeks, gun) ?? app.SektorAyarOndalik(ayar, varsayilan));
+    }
+
     // ---- parti numaralama --------------------------------------------------
     /// <summary>Fırın koduyla: T5-20260711-01, T5-20260711-02 ...</summary>
     public static string PartiNo(Uygulama app, CY.Veri.Kayit firin, string tarih)

@@ -773,11 +773,11 @@ public static class PbDemo
 			// Energy is liquid tonnes times the recipe's kWh per tonne, varied by 95–107%. For
 			// example, 1800 kg of GJS400 at 612 kWh/t is about 1101.6 kWh before the factor.
 			var kwh = Math.Round(cekilenSivi / 1000m * tanim.KwhTon * Demo.Ondalik(0.95m, 1.07m, 3), 0);
+			if (firinKod == "POT1")
+				kwh = Math.Round(cekilenSivi / 1000m * tanim.KwhTon, 0);
 			// The next batch on this furnace starts its meter reading from this value, so batches
 			// for one furnace must be created in date order, as the day loop in Uretim does.
 			v.Sayac[firinKod] = ilkSayac + kwh;
-			if (firinKod == "POT1")
-				kwh = Math.Round(cekilenSivi / 1000m * tanim.KwhTon, 0);
 			// Slag is 1.2% of the charge for the aluminium and copper alloys and 2.8% for the iron
 			// and steel alloys.
 			var curuf = (alasimAnahtar is "ALSI7" or "CUZN39" or "CUSN10" ? 0.012m : 0.028m);

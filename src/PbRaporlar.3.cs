@@ -59,10 +59,10 @@ namespace PotaBasi
 				var kum = toplam > 0 ? kumulatif * 100m / toplam : 0m;
 				liste.Add(new object[] { Pb.HataAdi(kod), Pb.HataKategori(kod), Tr.SayiBicim(adet, 0), Tr.SayiBicim(kg, 1), Yuzde(adet, toplam), kum <= 80 ? Ui.Kalin("%" + Pb.Yuzde(kum, 1)) : (object)("%" + Pb.Yuzde(kum, 1)) });
 			}
-			var kaynak = satirlar.GroupBy(v => Pb.HataKategori(v.Kod)).Select(g => (g.Key, Adet: g.Sum(x => x.Adet), Kg: g.Sum(x => x.Kg))).OrderByDescending(x => x.Adet).ToList();
+			var kaynak = satirlar.GroupBy(v => Pb.HataKategori(v.Neden)).Select(g => (g.Key, Adet: g.Sum(x => x.Adet), Kg: g.Sum(x => x.Kg))).OrderByDescending(x => x.Adet).ToList();
 			var govde = Ui.Dikey(16, Filtre(b, bas, bit));
 			if (satirlar.Count > 0)
-				govde.Children.Add(Ui.Kart(Ui.CubukGrafik(satirlar.Select(v => (v.Kod.ToUpperInvariant(), (double)v.Adet)), "sayi", 200, "ana"), "Hata kodlarına göre hurda adedi"));
+				govde.Children.Add(Ui.Kart(Ui.CubukGrafik(satirlar.Select(v => (v.Neden.ToUpperInvariant(), (double)v.Adet)), "sayi", 200, "ana"), "Hata kodlarına göre hurda adedi"));
 			govde.Children.Add(Ui.Izgara(new UIElement[] { Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Hata kodu", false, "2*"), new TabloSutunu("Kaynak", false, "*"), new TabloSutunu("Adet", true), new TabloSutunu("Kg", true), new TabloSutunu("Pay", true), new TabloSutunu("Kümülatif", true) }, liste, null, null, "Dönemde hurda kaydı yok.", true, null, false), "Pareto"), Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Kaynak", false, "*"), new TabloSutunu("Adet", true), new TabloSutunu("Kg", true), new TabloSutunu("Pay", true) }, kaynak.Select(k => (IEnumerable<object>)new object[] { k.Key, Tr.SayiBicim(k.Adet, 0), Tr.SayiBicim(k.Kg, 1), Yuzde(k.Adet, toplam) }).ToList(), null, null, "—", true, null, false), "Kaynağa göre (kalıp / maça / metal / döküm / temizleme)") }, 2, 16, 380));
 			govde.Children.Add(Ui.Ipucu("Kalın yazılan kümülatif değerler, hurdanın %80'ini oluşturan hata kodlarıdır (Pareto ilkesi). Kaynak hata kodunun ilk harfinden okunur."));
 			return govde;

@@ -291,26 +291,26 @@ namespace PotaBasi
             // back to the newest batch in pouring.
             var parti = app.Listele("ergitme_parti", new Kosul { ["durum"] = "ergitiliyor" }, "tarih DESC", 1).FirstOrDefault()
                         ?? app.Listele("ergitme_parti", new Kosul { ["durum"] = "dokumde" }, "tarih DESC", 1).FirstOrDefault();
-            if (parti != null) yield return new EkranSenaryosu("sayfa-ocak-basi-parti", "s:ocak-basi", new { id = parti.Id });
+            if (parti != null) yield return new EkranSenaryosu("sayfa-ocak-basi-parti", "s:ocak-basi", new { parti = parti.Id });
             var alasim = app.Listele("alasim", new Kosul { ["metal_grubu"] = "sfero" }, "id ASC", 1).FirstOrDefault();
             var firin = app.Listele("ekipman_takip", new Kosul { ["tur"] = "firin" }, "id ASC", 1).FirstOrDefault();
             // The charge calculation scenario needs both a ductile-iron alloy and a furnace; with
-            // either missing it is skipped. The sample target is 1800 kg for one piece.
+            // either missing it is skipped. The sample target is 1800 kg of liquid metal.
             if (alasim != null && firin != null)
                 yield return new EkranSenaryosu("sayfa-sarj-hesabi-hesap", "s:sarj-hesabi",
-                    new { alasim_id = alasim.Id, firin_id = firin.Id, hedef_kg = 1800, adet = 1 });
+                    new { alasim = alasim.Id, firin = firin.Id, sivi = 1800 });
             // The oldest lot still poured or in cleaning is chosen, so the inspection screen opens
             // on the longest-waiting lot.
             var kontrol = app.Listele("dokum_kayit", new Kosul { ["durum"] = new[] { "dokuldu", "temizlemede" } }, "tarih ASC", 1).FirstOrDefault();
-            if (kontrol != null) yield return new EkranSenaryosu("sayfa-kontrol-giris-lot", "s:kontrol-giris", new { id = kontrol.Id });
-            // This scenario is always produced and assumes an index record with id 1 exists.
-            yield return new EkranSenaryosu("sayfa-endeks-fiyat-hesap", "s:endeks-fiyat", new { endeks_id = 1 });
+            if (kontrol != null) yield return new EkranSenaryosu("sayfa-kontrol-giris-lot", "s:kontrol-giris", new { lot = kontrol.Id });
+            // This scenario is always produced and opens the page with its price calculation shown.
+            yield return new EkranSenaryosu("sayfa-endeks-fiyat-hesap", "s:endeks-fiyat", new { hesapla = 1 });
             var teklif = app.Listele("teklif", new Kosul { ["durum"] = "kabul" }, "id DESC", 1).FirstOrDefault();
-            if (teklif != null) yield return new EkranSenaryosu("sayfa-teklif-donustur", "s:teklif-donustur", new { tablo = "teklif", id = teklif.Id });
+            if (teklif != null) yield return new EkranSenaryosu("sayfa-teklif-donustur", "s:teklif-donustur", new { v = "teklif", id = teklif.Id });
             // The customer with the most shipments is picked for the external rejection report; a
             // result of 0 means no shipments, and the scenario is skipped.
             var musteri = app.Db.DegerTam("SELECT `cari_id` FROM `sevkiyat` GROUP BY `cari_id` ORDER BY COUNT(*) DESC LIMIT 1");
-            if (musteri != 0) yield return new EkranSenaryosu("rapor-dis-ret-musteri", "r:dis-ret", new { cari_id = musteri });
+            if (musteri != 0) yield return new EkranSenaryosu("rapor-dis-ret-musteri", "r:dis-ret", new { cari = musteri });
         }
     }
 }

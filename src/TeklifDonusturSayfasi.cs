@@ -27,7 +27,7 @@ public static class TeklifDonusturSayfasi
             var liste = app.Listele("teklif", new Kosul { ["durum"] = new[] { "gonderildi", "kabul", "taslak" }, ["siparis_id"] = null },
                                     "tarih DESC", 30);
             return Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Teklif"), new TabloSutunu("Tarih"), new TabloSutunu("Müşteri", false, "*"),
-                new TabloSutunu("Durum"), new TabloSutunu("Tutar", Sag: true) },
+                new TabloSutunu("Durum"), new TabloSutunu("Tutar", Sayisal: true) },
                 liste.Select(t => (IEnumerable<object>)new object[] { t.Metin("teklif_no"), Tr.TarihBicim(t["tarih"]), app.GorunumAdi("cari", t.Tam("cari_id")),
                     Ui.SecimRozeti(app, "teklif", "durum", t["durum"]), Tr.ParaBicim(t["ara_toplam"]) }),
                 bos: "Siparişe dönüştürülecek teklif yok.", satirTik: i => { b.Parametreler.Clear(); b.Parametreler["v"] = "teklif"; b.Parametreler["id"] = liste[i].Id.ToString(Pb.Inv); b.Yenile(); }), "Dönüştürülebilir teklifler");
@@ -48,7 +48,7 @@ public static class TeklifDonusturSayfasi
         {
             bool parcaVar = !Cevir.Bos(k["parca_id"]);
             int kalan = 1;
-            var adet = Ui.Sayi(null, k.Tam("siparis_adet"), adet: "adet", min: 0, varsayilan: kalan);
+            var adet = Ui.Sayi(null, k.Tam("siparis_adet"), birim: "adet", enAz: 0, varsayilan: kalan);
             adet.Width = 120;
             var termin = Ui.Tarih(varsayilan: Saat.Bugun.AddDays(30));
             termin.Width = 150;
@@ -71,7 +71,7 @@ public static class TeklifDonusturSayfasi
                 ("Durum", Ui.SecimRozeti(app, "teklif", "durum", teklif["durum"])), ("Geçerlilik", Tr.TarihBicim(teklif["gecerlilik_tarihi"])))),
             Ui.Kart(Ui.Dikey(10,
                 Ui.Tablo(new[] { new TabloSutunu("Parça", false, "2*"), new TabloSutunu("Adet"), new TabloSutunu("Termin"),
-                    new TabloSutunu("kg fiyatı"), new TabloSutunu("Adet fiyatı", Sag: true), new TabloSutunu("Model bedeli", Sag: true) },
+                    new TabloSutunu("kg fiyatı"), new TabloSutunu("Adet fiyatı", Sayisal: true), new TabloSutunu("Model bedeli", Sayisal: true) },
                     satirlar, bos: "Teklifte kalem yok.", dolgula: true),
                 Ui.Form((musteriNo, AlanGenisligi.Yarim))), "Sipariş kalemleri", eylem),
             Ui.Ipucu("Model bedeli siparişe aktarılmaz; ayrıca faturalanır. Sipariş oluşunca teklif \"Siparişe dönüştü\" durumuna geçer."));

@@ -166,7 +166,7 @@ public static class UretimPlaniSayfasi
                 // capacity). With the 2,500 kg example, 1,000 kg is passed on.
                 long alasimId = x.alasim!.Id; long firinId = firin?.Id ?? 0; decimal sivi = fKap > 0 ? Math.Min(x.sivi, fKap) : x.sivi;
                 return (IEnumerable<object?>)[x.alasim.Metin("kod"), x.parti.ToString(Pb.Inv), Pb.Kg(x.sivi, 0), firin?.Metin("ad") ?? "—", parti.ToString(Pb.Inv),
-                    app.Kimlik.RolIzinli(new[] { "uretim_sefi" }) ? Ui.Buton("Şarj hesabına aktar", "ikincil", "hesap", () => Gezgin.Sayfa("sarj-hesabi", new { alasimId, firinId, sivi = sivi.ToString("0", Pb.Inv) })) : null];
+                    app.Kimlik.RolIzinli(new[] { "uretim_sefi" }) ? Ui.Buton("Şarj hesabına aktar", "ikincil", "hesap", () => Gezgin.Sayfa("sarj-hesabi", new { alasim = alasimId, firin = firinId, sivi = sivi.ToString("0", Pb.Inv) })) : null];
             }).ToList();
         dikey.Children.Add(Ui.Kart(Ui.Tablo(
             new TabloSutunu[] { new("Alaşım", false, "*"), new("İş emri", true), new("Sıvı metal ihtiyacı", true), new("Önerilen fırın", false, "*"), new("Parti", true), new(string.Empty, false, "Auto") },
