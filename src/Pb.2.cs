@@ -7,6 +7,9 @@ namespace PotaBasi;
 
 public static partial class Pb
 {
+    /// <summary>SevkiyatOnce'nin yakaladığı, belgenin kaydedilmeden önceki lotları; SevkiyatSonra okur ve boşaltır.</summary>
+    static List<long>? _sevkEskiLotlar;
+
     /// <summary>Sevkiyat belge başı. Kalemler verilmezse eski belgenin kalemleri DB'den okunur.</summary>
     public static Kayit SevkiyatOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
@@ -261,6 +264,9 @@ public static partial class Pb
         }
     }
 
+    /// <summary>SevkiyatSilOnce'nin yakaladığı, silinen belgenin lotları ve siparişi; SevkiyatSilSonra okur ve boşaltır.</summary>
+    static (List<long> Lotlar, long SiparisId)? _sevkSilinen;
+
     public static void SevkiyatSilOnce(Kayit s, Uygulama app)
     {
         if (s.Metin("e_irsaliye_durumu") is "gonderildi" or "kabul")
@@ -358,6 +364,18 @@ public static partial class Pb
         return Yuvarla(r.Ondalik("e") / r.Ondalik("s") + siviMaliyetKg * r.Ondalik("k") / 100m, 4);
     }
 
+    /// <summary>Alaşımın kg başına sıvı metal maliyeti: son 3 ayda (90 gün) kapanan partilerin (metal + enerji
+    /// maliyeti) / sıvı metal toplamı. Parti yoksa 0 (bilinmiyor).</summary>
+    public static decimal AlasimSiviMaliyeti(Uygulama app, long alasimId)
+    {
+        // Weighted by liquid weight, so a large batch counts more than a small one. Example: 40000
+        // metal + 5000 energy over 2000 kg and 9000 + 1000 over 500 kg gives 55000 / 2500 = 22.
+        var r = app.Db.Satir(
+            "SELECT COALESCE(SUM(COALESCE(`metal_maliyeti`,0) + COALESCE(`enerji_maliyeti`,0)),0) AS `m`, COALESCE(SUM(`sivi_metal_kg`),0) AS `s` " +
+            "FROM `ergitme_parti` WHERE `alasim_id` = ? AND `durum` = 'kapandi' AND `tarih` >= ? AND `sivi_metal_kg` > 0", alasimId, GunOnce(90));
+        return r == null || r.Ondalik("s") <= 0 ? 0 : Yuvarla(r.Ondalik("m") / r.Ondalik("s"), 2);
+    }
+
     /// <summary>Tek teklif kalemi maliyet + satış fiyatı.</summary>
     public static TeklifHesabi TeklifKalemHesapla(Uygulama app, Kayit k)
     {
@@ -432,6 +450,216 @@ public static partial class Pb
             toplam += h.Tutar;
         }
         app.Db.Guncelle("teklif", new Kayit { ["ara_toplam"] = Yuvarla(toplam, 2) }, t.Id);
+    }
+
+    /// <summary>Sipariş belge başı: teklif tek siparişe dönüşür; kalemlerde net ağırlık ve fiyat (boşsa parçadan),
+    /// birim fiyat, tutar, toplam kg ve kalan; belgede toplam kg ve tutar.</summary>
+    public static Kayit SiparisOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
+    {
+        var teklif = Bul(app, "teklif", s["teklif_id"]);
+        // A quote already linked to another order is not converted again; the order itself
+        // (eski.Id) may be saved again.
+        if (teklif != null && teklif.Tam("siparis_id") > 0 && teklif.Tam("siparis_id") != (eski?.Id ?? 0))
+        {
+            throw new Hata($"{teklif.Metin("teklif_no")} teklifi zaten {app.GorunumAdi("siparis", teklif.Tam("siparis_id"))} siparişine dönüştürüldü.");
+        }
+        // Null lines keep the stored lines, and with them the stored totals.
+        if (kalemler == null)
+        {
+            return s;
+        }
+        decimal toplamKg = 0, toplamTutar = 0;
+        foreach (var k in kalemler)
+        {
+            var parca = Bul(app, "parca", k["parca_id"]);
+            if (parca != null && k.Ondalik("net_agirlik_kg") <= 0)
+            {
+                k["net_agirlik_kg"] = parca["net_agirlik_kg"];
+            }
+            // Parça fiyatı yalnız kalemde hiç fiyat yoksa alınır.
+            if (parca != null && k.Ondalik("kg_fiyat") <= 0 && k.Ondalik("birim_fiyat") <= 0)
+            {
+                k["kg_fiyat"] = parca["kg_fiyat"];
+                k["birim_fiyat"] = parca["birim_fiyat"];
+            }
+            // Fixed per-piece pricing keeps its unit price; kg pricing gives kg price × net
+            // weight, as FiyatUygula does. Example: 64.00 × 6.2 kg = 396.80, and 1200 of them
+            // come to 476,160.00 and 7,440 kg.
+            if (parca?.Metin("fiyat_tipi") != "adet_sabit" && k.Ondalik("kg_fiyat") > 0)
+            {
+                k["birim_fiyat"] = Yuvarla(k.Ondalik("kg_fiyat") * k.Ondalik("net_agirlik_kg"), 2);
+            }
+            k["tutar"] = Yuvarla(k.Tam("adet") * k.Ondalik("birim_fiyat"), 2);
+            k["toplam_kg"] = Yuvarla(k.Tam("adet") * k.Ondalik("net_agirlik_kg"), 1);
+            // SiparisSonra recounts shipped quantities from the shipments; this only keeps the line
+            // consistent until then.
+            k["kalan"] = Math.Max(0L, k.Tam("adet") - k.Tam("sevk_edilen"));
+            toplamKg += k.Ondalik("toplam_kg");
+            toplamTutar += k.Ondalik("tutar");
+        }
+        s["toplam_kg"] = Yuvarla(toplamKg, 1);
+        s["toplam_tutar"] = Yuvarla(toplamTutar, 2);
+        return s;
+    }
+
+    /// <summary>Sipariş belge sonu: tekliften gelen sipariş teklife bağlanır (teklif "Siparişe dönüştü");
+    /// sevk/üretim gerçekleşmesi, durum ve termin yenilenir.</summary>
+    public static void SiparisSonra(Kayit s, Kayit? eski, Uygulama app)
+    {
+        var teklif = Bul(app, "teklif", s["teklif_id"]);
+        // Written directly, so TeklifSonra does not reprice the quote lines.
+        if (teklif != null && teklif.Tam("siparis_id") != s.Id)
+        {
+            app.Db.Guncelle("teklif", new Kayit { ["siparis_id"] = s.Id, ["durum"] = "siparise_donustu" }, teklif.Id);
+        }
+        SiparisYenile(app, s.Id);
+    }
+
+    /// <summary>İş emri ya da sevkiyatı olan sipariş silinemez; silinen siparişin teklifi yeniden dönüştürülebilir olur.</summary>
+    public static void SiparisSilOnce(Kayit s, Uygulama app)
+    {
+        // Cancelled work orders and shipments count too, since they still point at the order.
+        if (app.Say("is_emri", new Kosul { ["siparis_id"] = s.Id }) > 0)
+        {
+            throw new Hata($"{s.Metin("siparis_no")} siparişine iş emri açılmış; sipariş silinemez, gerekirse iptal edin.");
+        }
+        if (app.Say("sevkiyat", new Kosul { ["siparis_id"] = s.Id }) > 0)
+        {
+            throw new Hata($"{s.Metin("siparis_no")} siparişinin sevkiyatı var; sipariş silinemez, gerekirse iptal edin.");
+        }
+        // The quote goes back to accepted, the state from which it can be converted again.
+        app.Db.Sorgu("UPDATE `teklif` SET `siparis_id` = NULL, `durum` = 'kabul' WHERE `siparis_id` = ?", s.Id);
+    }
+
+    /// <summary>Siparişin gerçekleşmesi: kalemlerde sevk edilen (iptal edilmemiş sevkler), üretilen sağlam
+    /// (siparişin iş emirlerindeki lotlar) ve kalan; belgenin durumu ve açık kalemlerin en erken termini.</summary>
+    public static void SiparisYenile(Uygulama app, long siparisId)
+    {
+        var siparis = Bul(app, "siparis", siparisId);
+        if (siparis == null)
+        {
+            return;
+        }
+        // Customer returns are not subtracted: as in LotSevkYenile, shipped counts dispatches, and
+        // returns are measured apart as external rejects (DisRetPpm).
+        var sevk = app.Db.Satirlar(
+            "SELECT sk.`parca_id` AS `p`, COALESCE(SUM(sk.`adet`),0) AS `n` FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` " +
+            "WHERE sv.`siparis_id` = ? AND sv.`tur` = 'sevk' AND COALESCE(sv.`durum`, '') != 'iptal' GROUP BY sk.`parca_id`", siparisId)
+            .ToDictionary(r => r.Tam("p"), r => r.Tam("n"));
+        var uretilen = app.Db.Satirlar(
+            "SELECT d.`parca_id` AS `p`, COALESCE(SUM(d.`saglam_adet`),0) AS `n` FROM `dokum_kayit` d JOIN `is_emri` ie ON ie.`id` = d.`is_emri_id` " +
+            "WHERE ie.`siparis_id` = ? GROUP BY d.`parca_id`", siparisId)
+            .ToDictionary(r => r.Tam("p"), r => r.Tam("n"));
+        var kalemler = app.Kalemler("siparis", siparisId);
+        long sevkToplam = 0, uretilenToplam = 0, kalanToplam = 0;
+        string? acikTermin = null, ilkTermin = null;
+        foreach (var grup in kalemler.GroupBy(k => k.Tam("parca_id")))
+        {
+            var sevkKalan = sevk.GetValueOrDefault(grup.Key);
+            var uretKalan = uretilen.GetValueOrDefault(grup.Key);
+            // Lines of the same part share its quantities earliest termin first, the order
+            // SevkiyatFiyatla takes prices in; the last line takes any excess. Example: lines of
+            // 100 and 50 with 120 shipped get 100 and 20.
+            var sirali = grup.OrderBy(k => k.Metin("termin"), StringComparer.Ordinal).ThenBy(k => k.Id).ToList();
+            for (var i = 0; i < sirali.Count; i++)
+            {
+                var k = sirali[i];
+                var sonKalem = i == sirali.Count - 1;
+                var adet = k.Tam("adet");
+                var sevkEdilen = sonKalem ? sevkKalan : Math.Min(adet, sevkKalan);
+                var uretilenSaglam = sonKalem ? uretKalan : Math.Min(adet, uretKalan);
+                sevkKalan -= sevkEdilen;
+                uretKalan -= uretilenSaglam;
+                // The remaining count is floored at 0, so over-shipping never stores a negative
+                // value.
+                var kalan = Math.Max(0L, adet - sevkEdilen);
+                app.Db.Guncelle("siparis_kalem", new Kayit { ["sevk_edilen"] = sevkEdilen, ["uretilen_saglam"] = uretilenSaglam, ["kalan"] = kalan }, k.Id);
+                sevkToplam += sevkEdilen;
+                uretilenToplam += uretilenSaglam;
+                kalanToplam += kalan;
+                var termin = k.MetinVeyaNull("termin");
+                if (termin != null && (ilkTermin == null || string.CompareOrdinal(termin, ilkTermin) < 0))
+                {
+                    ilkTermin = termin;
+                }
+                if (termin != null && kalan > 0 && (acikTermin == null || string.CompareOrdinal(termin, acikTermin) < 0))
+                {
+                    acikTermin = termin;
+                }
+            }
+        }
+        var degisim = new Kayit { ["termin"] = acikTermin ?? ilkTermin };
+        // A cancelled order stays cancelled. Otherwise: everything shipped is complete, something
+        // shipped is partly shipped, and a live work order or sound output means in production.
+        if (siparis.Metin("durum") != "iptal")
+        {
+            var emir = app.Db.DegerTam("SELECT COUNT(*) FROM `is_emri` WHERE `siparis_id` = ? AND COALESCE(`durum`, '') != 'iptal'", siparisId);
+            degisim["durum"] = kalemler.Count > 0 && kalanToplam == 0 ? "tamamlandi"
+                : sevkToplam > 0 ? "kismi_sevk"
+                : emir > 0 || uretilenToplam > 0 ? "uretimde" : "acik";
+        }
+        app.Db.Guncelle("siparis", degisim, siparisId);
+    }
+
+    /// <summary>Gerekli kalıp = tavan(adet / (1 − hedef fire) / göz sayısı).</summary>
+    public static long GerekliKalip(long adet, decimal hedefFireYuzde, long gozSayisi)
+    {
+        if (adet <= 0)
+        {
+            return 0;
+        }
+        // Scrap is clamped to 0–90% as in TeklifKalemHesapla, and at least one cavity is assumed.
+        // Example: 1200 parts at 5% with 4 cavities is ceil(315.79) = 316 moulds.
+        var fire = Math.Min(90m, Math.Max(0m, hedefFireYuzde));
+        return (long)Math.Ceiling(adet / (1m - fire / 100m) / Math.Max(1L, gozSayisi));
+    }
+
+    /// <summary>İş emri başı: alaşım parçadan; gerekli kalıp ve sıvı metal; kalıplamaya yalnız kullanıma hazır
+    /// modelle geçilir; parça bağlı siparişte olmalı; dökülen kalıp lotlardan.</summary>
+    public static Kayit IsEmriOnce(Kayit ie, Kayit? eski, Uygulama app)
+    {
+        var parca = Bul(app, "parca", ie["parca_id"]);
+        if (parca != null)
+        {
+            // The alloy always follows the part, overriding whatever the form sends.
+            ie["alasim_id"] = parca["alasim_id"];
+            ie["gerekli_kalip"] = GerekliKalip(ie.Tam("planlanan_adet"), parca.Ondalik("hedef_fire_yuzde"), parca.Tam("goz_sayisi"));
+            ie["gerekli_sivi_kg"] = Yuvarla(ie.Tam("gerekli_kalip") * parca.Ondalik("kalip_dokum_agirligi_kg"), 1);
+            // A work order may be planned while its pattern is away or under repair, but moulding
+            // starts only with a pattern ready for use. Re-saving an order already in moulding is
+            // not blocked.
+            if (ie.Metin("durum") == "kaliplamada" && eski?.Metin("durum") != "kaliplamada" && parca.Metin("model_durum") != "kullanima_hazir")
+            {
+                throw new Hata($"{parca.Metin("parca_no")} modeli kullanıma hazır değil ({app.Goster("parca", "model_durum", parca["model_durum"])}); kalıplamaya geçilemez.");
+            }
+        }
+        var siparis = Bul(app, "siparis", ie["siparis_id"]);
+        if (siparis != null && parca != null
+            && app.Db.DegerTam("SELECT COUNT(*) FROM `siparis_kalem` WHERE `siparis_id` = ? AND `parca_id` = ?", siparis.Id, parca.Id) == 0)
+        {
+            throw new Hata($"{parca.Metin("parca_no")} parçası {siparis.Metin("siparis_no")} siparişinde yok.");
+        }
+        // Dökülen kalıp döküm kayıtlarından izlenir; formdan gelen değer alınmaz.
+        ie["dokulen_kalip"] = eski == null ? 0L
+            : app.Db.DegerTam("SELECT COALESCE(SUM(`kalip_adedi`),0) FROM `dokum_kayit` WHERE `is_emri_id` = ?", eski.Id);
+        return ie;
+    }
+
+    /// <summary>İş emri sonu: siparişi (sipariş değiştiyse eskisini de) yeniler; ilk iş emriyle sipariş üretime geçer.</summary>
+    public static void IsEmriSonra(Kayit ie, Kayit? eski, Uygulama app)
+    {
+        foreach (var sipId in new[] { ie.Tam("siparis_id"), eski?.Tam("siparis_id") ?? 0 }.Where(x => x > 0).Distinct())
+        {
+            SiparisYenile(app, sipId);
+        }
+    }
+
+    public static void IsEmriSilOnce(Kayit ie, Uygulama app)
+    {
+        if (app.Db.DegerTam("SELECT COUNT(*) FROM `dokum_kayit` WHERE `is_emri_id` = ?", ie.Id) > 0)
+        {
+            throw new Hata($"{ie.Metin("is_emri_no")} iş emrinin döküm kaydı var; iş emri silinemez, gerekirse iptal edin.");
+        }
     }
 
     /// <summary>Endeks birimi varsayılanı — USD/EUR kurları TRY, elektrik endeksleri TRY/kWh, diğerleri USD/ton.</summary>
@@ -534,6 +762,13 @@ public static partial class Pb
         // The last flag is true when the absolute change is below the sector threshold (default
         // 2%).
         return new FiyatHesabi(guncelEndeks, kurGuncel, yeniKg, donemEtiket, null, farkYuzde, farkYuzde is not null && Math.Abs(farkYuzde.Value) < esik);
+    }
+
+    /// <summary>YeniKgFiyat; endeks ya da kur eksik olduğu için yeni fiyat hesaplanamadıysa null.</summary>
+    public static FiyatHesabi? EndeksliKgFiyati(Uygulama app, Kayit parca)
+    {
+        var h = YeniKgFiyat(app, parca);
+        return h.YeniKgFiyat is null ? null : h;
     }
 
     /// <summary>Fiyat önerisi belge başı: eski fiyatı parçadan al; onay/ret yalnız yetkiyle,

@@ -167,6 +167,9 @@ namespace PotaBasi
 		public static bool FiyatGorur(CY.Veri.Uygulama app)
 			{ return Pb.Rol(app, "uretim_sefi", "muhasebe", "satis"); }
 
+		/// <summary>Depth of internal writes (IcIcinde).</summary>
+		static int _ic;
+
 		public static bool Ic { get { return _ic > 0; } }
 
 		/// <summary>
@@ -390,6 +393,109 @@ namespace PotaBasi
 			// yeni bireysel hurda satıcısında KDV uygulaması boş ya da normalse gider pusulası varsayılır
 			if (eski == null && Pb.CariTuru(c, "hurda_saticisi") && c.Metin("kisi_turu") == "bireysel" && (Pb.Metin(c["kdv_uygulamasi"]) == "" || Pb.Metin(c["kdv_uygulamasi"]) == "normal")) { c["kdv_uygulamasi"] = "gider_pusulasi"; }
 			return c;
+		}
+
+		/// <summary>
+		/// Lines of an alloy template, in the order of Pb.AlasimSablonlari: element, min, target,
+		/// max, yield and the balance flag. Addition materials are left empty.
+		/// </summary>
+		static List<CY.Veri.Kayit> SablonKalemleri(string sablon)
+		{
+			return Pb.AlasimSablonlari[sablon].Select(s => new CY.Veri.Kayit { ["element"] = s.el, ["min_yuzde"] = s.min, ["hedef_yuzde"] = s.hd, ["max_yuzde"] = s.max, ["verim_yuzde"] = s.vm, ["kalan_mi"] = s.zr ? 1 : 0 }).ToList();
+		}
+
+		public static CY.Veri.Kayit AlasimOnce(CY.Veri.Kayit a, CY.Veri.Kayit eski, CY.Veri.Uygulama app, List<CY.Veri.Kayit> kalemler)
+		{
+			// şablonlu alaşım boş kalem listesiyle kaydedilirse kalemler şablondan gelir; kalem hiç verilmediyse (null) AlasimSonra doldurur
+			string sablon = Pb.Metin(a["sablon"]);
+			if (kalemler != null && kalemler.Count == 0 && Pb.AlasimSablonlari.ContainsKey(sablon)) { kalemler.AddRange(Pb.SablonKalemleri(sablon)); }
+			return a;
+		}
+
+		public static void AlasimSonra(CY.Veri.Kayit a, CY.Veri.Uygulama app)
+		{
+			string sablon = Pb.Metin(a["sablon"]);
+			// A templated alloy left with no stored lines gets them through a nested save of the
+			// lines; its AlasimOnce then sees lines and its AlasimSonra finds them stored, so it
+			// stops there.
+			if (!Pb.AlasimSablonlari.ContainsKey(sablon) || app.Kalemler("alasim", a.Id).Count > 0) { return; }
+			app.Kaydet("alasim", new CY.Veri.Kayit(), a.Id, Pb.SablonKalemleri(sablon), new CY.Veri.KaydetSecenek { Sessiz = true, Denetim = false });
+		}
+
+		public static CY.Veri.Kayit ParcaOnce(CY.Veri.Kayit p, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+		{
+			string tip = p.Metin("fiyat_tipi");
+			if (tip == "kg_endeksli" && (Pb.Metin(p["endeks"]).Length == 0 || p.Metin("endeks") == "yok")) { throw new CY.Veri.Hata("Endeksli kg fiyatında parçanın bağlı olduğu endeks seçilmelidir."); }
+			// adet fiyatlı parçada kg fiyatı tutulmaz; kg fiyatlıda birim fiyat = kg fiyatı × net ağırlık (FiyatUygula gibi)
+			if (tip == "adet_sabit") { p["kg_fiyat"] = null; }
+			else if (p.Ondalik("kg_fiyat") > 0M) { p["birim_fiyat"] = Pb.Yuvarla(p.Ondalik("kg_fiyat") * p.Ondalik("net_agirlik_kg"), 2); }
+			// Expected yield is net weight × cavities over the mould pour weight, with at least one
+			// cavity, as in TeklifKalemHesapla. Example: 6.2 kg × 4 over 33 kg gives 75.2 %. Without
+			// a pour weight it stays empty.
+			decimal kalip = p.Ondalik("kalip_dokum_agirligi_kg");
+			p["beklenen_randiman_yuzde"] = kalip > 0M ? (object)Pb.Yuvarla(p.Ondalik("net_agirlik_kg") * Math.Max(1L, p.Tam("goz_sayisi")) / kalip * 100M, 1) : null;
+			// model sayacı: devir kalıp + parçanın dökümleri; formdan gelen değer alınmaz
+			p["toplam_kalip"] = p.Tam("devir_kalip") + (eski == null ? 0L : app.Db.DegerTam("SELECT COALESCE(SUM(`kalip_adedi`),0) FROM `dokum_kayit` WHERE `parca_id` = ?", eski.Id));
+			return p;
+		}
+
+		public static CY.Veri.Kayit ModelHareketOnce(CY.Veri.Kayit h, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+		{
+			CY.Veri.Kayit p = Pb.Bul(app, "parca", h["parca_id"]);
+			if (p == null) { return h; }
+			// model sahibi girilmemişse parçanın müşterisidir (emanet tutanağında basılır)
+			if (CY.Veri.Cevir.Bos(h["cari_id"])) { h["cari_id"] = p["cari_id"]; }
+			string tur = h.Metin("tur");
+			// A customer-owned pattern leaves custody, by return or destruction, only with the
+			// owner's written approval ticked on the movement.
+			if ((tur == "musteriye_iade" || tur == "imha") && p.Metin("model_sahiplik") == "musteri_mali" && !h.Bool("imha_onayi")) { throw new CY.Veri.Hata("Müşteri malı model, sahibinin yazılı onayı olmadan " + (tur == "imha" ? "imha edilemez" : "iade edilemez") + "; \"İmha / iade onayı\" işaretlenmelidir."); }
+			return h;
+		}
+
+		public static void ModelHareketSonra(CY.Veri.Kayit h, CY.Veri.Uygulama app)
+		{
+			long parcaId = h.Tam("parca_id");
+			// Only the part's latest movement, by date and then id, sets the pattern state, so a
+			// movement entered late with an older date does not undo a newer one.
+			if (app.Db.DegerTam("SELECT `id` FROM `model_hareket` WHERE `parca_id` = ? ORDER BY `tarih` DESC, `id` DESC LIMIT 1", parcaId) != h.Id) { return; }
+			string durum = h.Metin("tur") switch { "teslim_alma" or "tamirden_donus" => "kullanima_hazir", "tamire_gonderim" => "tamirde", "musteriye_iade" => "musteriye_iade", "imha" => "hurda", _ => null };
+			CY.Veri.Kayit degisim = new CY.Veri.Kayit();
+			if (durum != null) { degisim["model_durum"] = durum; }
+			// yeni raf konumu girildiyse parçaya yazılır
+			if (Pb.Metin(h["raf_konumu"]).Length > 0) { degisim["raf_konumu"] = h.Metin("raf_konumu"); }
+			if (degisim.Alanlar.Any()) { app.Db.Guncelle("parca", degisim, parcaId); }
+		}
+
+		public static CY.Veri.Kayit EkipmanOnce(CY.Veri.Kayit e, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+		{
+			// sonraki tarih = son işlem tarihi + periyot (ay); biri eksikse girilen sonraki tarih olduğu gibi kalır
+			DateTime? son = CY.Veri.Cevir.Tarih(e["son_islem_tarihi"]);
+			long periyot = e.Tam("periyot_ay");
+			if (son.HasValue && periyot > 0) { e["sonraki_tarih"] = son.Value.AddMonths((int)periyot).ToString("yyyy-MM-dd", Pb.Inv); }
+			return e;
+		}
+
+		public static string EkipmanRengi(CY.Veri.Kayit e, CY.Veri.Uygulama app)
+		{
+			if (!e.Bool("aktif")) { return "gri"; }
+			string renk = null;
+			// Days left run from today to the next date: overdue is red, 30 days or fewer yellow.
+			if (!CY.Veri.Cevir.Bos(e["sonraki_tarih"]))
+			{
+				int kalan = CY.Veri.Tr.GunFarki(CY.Veri.Tr.Bugun(), e["sonraki_tarih"]);
+				if (kalan < 0) { return "kirmizi"; }
+				if (kalan <= 30) { renk = "sari"; }
+			}
+			// Furnace lining uses the thresholds of PartiSonra and PanoUyarilar: red at the batch
+			// limit, yellow from 90 % of it. A red lining outranks a yellow date.
+			long limit = e.Tam("astar_parti_limiti");
+			if (e.Metin("tur") == "firin" && limit > 0)
+			{
+				int sayac = Pb.AstarSayaci(app, e);
+				if (sayac >= limit) { return "kirmizi"; }
+				if (sayac >= limit * 0.9M) { renk = "sari"; }
+			}
+			return renk;
 		}
 	}
 }

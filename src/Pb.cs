@@ -355,6 +355,214 @@ public static partial class Pb
         app.Db.Sorgu("DELETE FROM `spektro_analiz` WHERE `ergitme_parti_id` = ?", p.Id);
     }
 
+    // ---- döküm kaydı (lot) --------------------------------------------------
+    /// <summary>Parti numarasıyla: T5-260711-01/L1, T5-260711-01/L2 ...</summary>
+    static string LotNo(Uygulama app, CY.Veri.Kayit parti)
+    {
+        var onEk = (parti?.MetinVeyaNull("parti_no") ?? "LOT") + "/L";
+        // As in PartiNo, the count is only a starting guess and the loop steps over numbers
+        // already taken, so a gap left by a deleted lot is not reused for a clash.
+        long i = app.Db.DegerTam("SELECT COUNT(*) FROM `dokum_kayit` WHERE `lot_no` LIKE ?", onEk + "%");
+        string no;
+        do
+        {
+            i++;
+            no = onEk + i.ToString(Inv);
+        } while (app.Db.DegerTam("SELECT COUNT(*) FROM `dokum_kayit` WHERE `lot_no` = ?", no) > 0);
+        return no;
+    }
+
+    /// <summary>Döküm kaydı başı: lot no, dökülen parça, birim ağırlık ve kullanılan sıvı metal; partide kalan sıvı ve analiz sapma onayı denetlenir.</summary>
+    public static CY.Veri.Kayit DokumOnce(CY.Veri.Kayit d, CY.Veri.Kayit eski, Uygulama app)
+    {
+        var isEmri = Bul(app, "is_emri", d["is_emri_id"]);
+        // A lot given only its work order takes the part from it.
+        if (isEmri != null && CY.Veri.Cevir.Bos(d["parca_id"]))
+            d["parca_id"] = isEmri["parca_id"];
+        if (isEmri != null && isEmri.Tam("parca_id") != d.Tam("parca_id"))
+            throw new CY.Veri.Hata(isEmri.Metin("is_emri_no") + " iş emri " + app.GorunumAdi("parca", d.Tam("parca_id")) + " parçası için açılmamış.");
+        var parti = Bul(app, "ergitme_parti", d["ergitme_parti_id"]);
+        var parca = Bul(app, "parca", d["parca_id"]);
+        // Pour figures and pour checks run on a new lot, or when the batch, part or mould count
+        // changes; an inspection or cleaning save of an old lot leaves them as poured.
+        var dokumDegisti = eski == null || eski.Tam("ergitme_parti_id") != d.Tam("ergitme_parti_id")
+            || eski.Tam("parca_id") != d.Tam("parca_id") || eski.Tam("kalip_adedi") != d.Tam("kalip_adedi");
+        if (dokumDegisti && parti != null)
+        {
+            if (parti.Metin("durum") == "iptal")
+                throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisi iptal edilmiş; döküm kaydı girilemez.");
+            if (parca != null && parca.Tam("alasim_id") > 0 && parca.Tam("alasim_id") != parti.Tam("alasim_id"))
+                throw new CY.Veri.Hata(parca.Metin("parca_no") + " parçası " + app.GorunumAdi("alasim", parca.Tam("alasim_id")) + " alaşımından dökülür; "
+                    + parti.Metin("parti_no") + " partisi " + app.GorunumAdi("alasim", parti.Tam("alasim_id")) + ".");
+            // Son analiz aralık dışındaysa döküm yalnız sapma onayıyla yapılır.
+            if (parti.Metin("analiz_durumu") is "uygun_degil" or "duzeltmede" && !d.Bool("sapma_onay"))
+                throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisinin son analizi alaşım aralığı dışında; döküm için sapma onayı gerekir.");
+        }
+        if (dokumDegisti && parca != null)
+        {
+            var kalip = d.Tam("kalip_adedi");
+            // At least one cavity is assumed, as in TeklifKalemHesapla. Example: 30 moulds of 4
+            // cavities at 33 kg give 120 parts and 990 kg of liquid.
+            d["dokulen_parca"] = kalip * Math.Max(1L, parca.Tam("goz_sayisi"));
+            d["birim_kg"] = parca["net_agirlik_kg"];
+            d["kullanilan_sivi_kg"] = Yuvarla(kalip * parca.Ondalik("kalip_dokum_agirligi_kg"), 1);
+        }
+        if (dokumDegisti && parti != null)
+        {
+            var diger = app.Db.DegerOndalik("SELECT COALESCE(SUM(`kullanilan_sivi_kg`),0) FROM `dokum_kayit` WHERE `ergitme_parti_id` = ? AND `id` != ?", parti.Id, eski?.Id ?? 0);
+            var sivi = (decimal)PartiSiviKg(app, parti);
+            // The same 2% margin as PartiOnce: 1000 kg of liquid with 900 kg already poured
+            // takes up to 120 kg more. An unknown liquid weight (0) skips the check.
+            if (sivi > 0 && diger + d.Ondalik("kullanilan_sivi_kg") > sivi * 1.02m)
+                throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisinde kalan sıvı metal " + CY.Veri.Tr.SayiBicim(Math.Max(0m, sivi - diger), 0) + " kg; "
+                    + CY.Veri.Tr.SayiBicim(d.Ondalik("kullanilan_sivi_kg"), 0) + " kg döküm yapılamaz.");
+        }
+        if (d.Tam("kontrol_edilen_adet") > d.Tam("dokulen_parca"))
+            throw new CY.Veri.Hata("Kontrol edilen adet (" + d.Tam("kontrol_edilen_adet") + ") dökülen parça adedini (" + d.Tam("dokulen_parca") + ") aşamaz.");
+        // Lot numarası bir kez verilir; güncellemede korunur.
+        if (CY.Veri.Cevir.Bos(d["lot_no"]))
+            d["lot_no"] = LotNo(app, parti);
+        return d;
+    }
+
+    /// <summary>Döküm kaydı sonu: kontrol sonuçları (hata kalemleri yazıldıktan sonra), dönüş stoğu, sapma onayı, parti, iş emri, parça ve sipariş.</summary>
+    public static void DokumSonra(CY.Veri.Kayit d, CY.Veri.Kayit eski, Uygulama app)
+    {
+        var lotId = d.Id;
+        // The defect lines are on disk only now, so scrap and everything derived from it are
+        // worked out here rather than in DokumOnce.
+        var hurda = app.Db.DegerTam("SELECT COALESCE(SUM(`adet`),0) FROM `dokum_kayit_kalem` WHERE `dokum_kayit_id` = ?", lotId);
+        var kontrol = d.Tam("kontrol_edilen_adet");
+        var sivi = d.Ondalik("kullanilan_sivi_kg");
+        var birim = d.Ondalik("birim_kg");
+        var sonuc = new CY.Veri.Kayit { ["hurda_adet"] = hurda, ["saglam_adet"] = 0L, ["ic_fire_yuzde"] = null, ["dokum_randimani_yuzde"] = null, ["donus_kg"] = 0m };
+        if (kontrol > 0)
+        {
+            // Sound is floored at zero, as the inspection screen shows it. Example: 120 inspected
+            // with 6 scrap gives 114 sound and 5% internal scrap; 114 × 6.2 kg over 990 kg poured
+            // is a 71.4% casting yield.
+            var saglam = Math.Max(0L, kontrol - hurda);
+            sonuc["saglam_adet"] = saglam;
+            sonuc["ic_fire_yuzde"] = Yuvarla(hurda * 100m / kontrol, 2);
+            sonuc["dokum_randimani_yuzde"] = sivi > 0 ? Yuvarla(saglam * birim / sivi * 100m, 2) : null;
+            // Runners, risers and scrapped parts go back to the melt: the poured liquid less the
+            // parts not scrapped (990 − 114 × 6.2 = 283.2 kg in the example).
+            sonuc["donus_kg"] = Yuvarla(Math.Max(0m, sivi - Math.Max(0L, d.Tam("dokulen_parca") - hurda) * birim), 1);
+        }
+        app.Db.Guncelle("dokum_kayit", sonuc, lotId);
+        LotSevkYenile(app, lotId);
+
+        // Dönüş stoğu: eski hareket silinir, kontrol edilmiş lotun dönüşü alaşımın dönüş malzemesine yazılır.
+        HareketSil(app, "dokum_kayit", lotId);
+        var parti = Bul(app, "ergitme_parti", d["ergitme_parti_id"]);
+        var alasim = parti == null ? null : Bul(app, "alasim", parti["alasim_id"]);
+        if (CY.Veri.Cevir.Ondalik(sonuc["donus_kg"]) > 0 && alasim != null && !CY.Veri.Cevir.Bos(alasim["donus_malzeme_id"]))
+        {
+            HareketYaz(app, new CY.Veri.Kayit
+            {
+                ["tarih"] = Gun(CY.Veri.Cevir.Bos(d["kontrol_tarihi"]) ? d["tarih"] : d["kontrol_tarihi"]),
+                ["malzeme_id"] = alasim["donus_malzeme_id"],
+                ["hareket_turu"] = "giris_donus",
+                ["miktar_kg"] = sonuc["donus_kg"],
+                ["birim_maliyet"] = parti["sivi_maliyet_kg"],
+                ["kaynak_turu"] = "dokum_kayit",
+                ["kaynak_id"] = lotId,
+                ["kaynak_no"] = d.Metin("lot_no"),
+                ["aciklama"] = "Döküm dönüşü (yolluk, besleyici, hurda parça)"
+            });
+        }
+
+        // An approved pour from a batch whose analysis is out of range records the deviation on
+        // the batch, which PartiAnalizYenile then keeps.
+        if (parti != null && d.Bool("sapma_onay") && parti.Metin("analiz_durumu") is "uygun_degil" or "duzeltmede")
+            app.Db.Guncelle("ergitme_parti", new CY.Veri.Kayit { ["analiz_durumu"] = "onayli_sapma" }, parti.Id);
+        PartiDokumYenile(app, d.Tam("ergitme_parti_id"));
+        if (eski != null && eski.Tam("ergitme_parti_id") != d.Tam("ergitme_parti_id"))
+            PartiDokumYenile(app, eski.Tam("ergitme_parti_id"));
+        DokumBagliYenile(app, d, eski);
+    }
+
+    public static void DokumSilOnce(CY.Veri.Kayit d, Uygulama app)
+    {
+        // Any shipment line pointing at the lot blocks, cancelled ones and returns included, so no
+        // shipment is left without its lot.
+        if (app.Db.DegerTam("SELECT COUNT(*) FROM `sevkiyat_kalem` WHERE `dokum_kayit_id` = ?", d.Id) > 0)
+            throw new CY.Veri.Hata(d.Metin("lot_no") + " lotundan sevkiyat yapılmış; lot silinemez.");
+        // Lotun dönüş stok hareketi de silinir.
+        HareketSil(app, "dokum_kayit", d.Id);
+    }
+
+    /// <summary>Döküm kaydı silme sonu: lot artık yok; parti, iş emri, parça ve sipariş yeniden hesaplanır.</summary>
+    public static void DokumSilSonra(CY.Veri.Kayit d, Uygulama app)
+    {
+        PartiDokumYenile(app, d.Tam("ergitme_parti_id"));
+        DokumBagliYenile(app, d, null);
+    }
+
+    /// <summary>Lotun iş emri, parça ve siparişi; kayıt başka iş emrine/parçaya taşındıysa eskileri de.</summary>
+    static void DokumBagliYenile(Uygulama app, CY.Veri.Kayit d, CY.Veri.Kayit eski)
+    {
+        foreach (var ieId in new[] { d.Tam("is_emri_id"), eski?.Tam("is_emri_id") ?? 0 }.Where(x => x > 0).Distinct())
+            IsEmriDokumYenile(app, ieId);
+        foreach (var parcaId in new[] { d.Tam("parca_id"), eski?.Tam("parca_id") ?? 0 }.Where(x => x > 0).Distinct())
+        {
+            var p = Bul(app, "parca", parcaId);
+            if (p == null)
+                continue;
+            // Model sayacı: devir kalıp + bu parçanın tüm dökümleri; son kullanım en son döküm günü.
+            var kalip = app.Db.DegerTam("SELECT COALESCE(SUM(`kalip_adedi`),0) FROM `dokum_kayit` WHERE `parca_id` = ?", parcaId);
+            var degisim = new CY.Veri.Kayit { ["toplam_kalip"] = p.Tam("devir_kalip") + kalip };
+            var son = app.Db.DegerMetin("SELECT MAX(`tarih`) FROM `dokum_kayit` WHERE `parca_id` = ?", parcaId);
+            // The last-use date only moves forward, so deleting a lot never clears a date entered
+            // by hand.
+            if (son != null && string.CompareOrdinal(Gun(son), p.Metin("son_kullanim_tarihi")) > 0)
+                degisim["son_kullanim_tarihi"] = Gun(son);
+            app.Db.Guncelle("parca", degisim, parcaId);
+        }
+    }
+
+    /// <summary>İş emrinin dökülen kalıbı ve durumu lotlarından: kısmen dökülen kalıplamada, tamamı dökülen döküldü, kontrolü başlayan kontrolde, tüm lotları kontrol edilen tamamlandı.</summary>
+    static void IsEmriDokumYenile(Uygulama app, long isEmriId)
+    {
+        var ie = Bul(app, "is_emri", isEmriId);
+        if (ie == null)
+            return;
+        var lot = app.Db.Satir("SELECT COALESCE(SUM(`kalip_adedi`),0) AS `kalip`, COUNT(*) AS `n`, COALESCE(SUM(CASE WHEN `kontrol_edilen_adet` > 0 THEN 1 ELSE 0 END),0) AS `kontrol` FROM `dokum_kayit` WHERE `is_emri_id` = ?", isEmriId);
+        var dokulen = lot.Tam("kalip");
+        var durum = ie.Metin("durum");
+        // A cancelled work order stays cancelled. Example: 316 moulds required, 200 poured is
+        // "kaliplamada"; 316 poured with 3 of 8 lots inspected is "kontrolde". When every lot is
+        // gone a poured state falls back to "kaliplamada".
+        if (durum != "iptal")
+        {
+            if (dokulen > 0 && dokulen >= ie.Tam("gerekli_kalip"))
+                durum = lot.Tam("kontrol") == lot.Tam("n") ? "tamamlandi" : lot.Tam("kontrol") > 0 ? "kontrolde" : "dokuldu";
+            else if (dokulen > 0 || durum is "dokuldu" or "kontrolde" or "tamamlandi")
+                durum = "kaliplamada";
+        }
+        app.Db.Guncelle("is_emri", new CY.Veri.Kayit { ["dokulen_kalip"] = dokulen, ["durum"] = durum }, isEmriId);
+        // Sound parts and the order status follow the lots.
+        if (ie.Tam("siparis_id") > 0)
+            SiparisYenile(app, ie.Tam("siparis_id"));
+    }
+
+    /// <summary>Kontrol bekleyen (döküldü / temizlemede) lot, döküm zamanından bu yana sektör ayarı kontrol_saat (24) saati geçtiyse.</summary>
+    public static bool KontrolGecikti(CY.Veri.Kayit d, Uygulama app)
+    {
+        if (d.Metin("durum") is not ("dokuldu" or "temizlemede"))
+            return false;
+        // An unreadable pour time is never late.
+        var tarih = CY.Veri.Cevir.Tarih(d["tarih"]);
+        return tarih != null && (CY.Veri.Saat.Simdi - tarih.Value).TotalHours > (double)app.SektorAyarOndalik("kontrol_saat", 24m);
+    }
+
+    /// <summary>Lotun iç firesi parçanın hedef fire yüzdesini aşıyor mu (LotZinciri'ndeki karşılaştırmanın aynısı).</summary>
+    public static bool FireAsimi(Uygulama app, CY.Veri.Kayit d)
+    {
+        var parca = Bul(app, "parca", d["parca_id"]);
+        return parca != null && d.Ondalik("ic_fire_yuzde") > parca.Ondalik("hedef_fire_yuzde");
+    }
+
     // ---- element analizi ----------------------------------------------------
     public static AnalizDegerlendirmesi AnalizDegerlendir(Uygulama app, CY.Veri.Kayit a)
     {
@@ -417,6 +625,27 @@ public static partial class Pb
         if (degerlendirilen > 0)
             d.Sonuc = d.Sapan.Count > 0 ? "uygun_degil" : "uygun";
         return d;
+    }
+
+    /// <summary>Alaşım element kaleminin hedefi: girilmişse hedef, yoksa min–maks ortası; ikisi de yoksa null.</summary>
+    public static double? Hedef(CY.Veri.Kayit alasimKalem)
+    {
+        if (Sayi(alasimKalem["hedef_yuzde"]) is { } hedef)
+            return hedef;
+        var min = Sayi(alasimKalem["min_yuzde"]);
+        var max = Sayi(alasimKalem["max_yuzde"]);
+        // Only a line with both limits has a midpoint; a line with one limit or none has no
+        // target. For min 3.1 and max 3.5 it is 3.3.
+        return min != null && max != null ? (min + max) / 2 : null;
+    }
+
+    /// <summary>Değer element kaleminin min/maks aralığı dışında mı; AnalizDegerlendir ile aynı 1e-9 payıyla.</summary>
+    public static bool AralikDisi(double deger, CY.Veri.Kayit alasimKalem)
+    {
+        var min = Sayi(alasimKalem["min_yuzde"]);
+        var max = Sayi(alasimKalem["max_yuzde"]);
+        // An empty limit never fails, so a line with no limits is never out of range.
+        return (min != null && deger < min - 1e-9) || (max != null && deger > max + 1e-9);
     }
 
     /// <summary>Analiz kaydından (insert/update) sonuc, ce ve sapan_elementler türetir.</summary>
@@ -538,5 +767,244 @@ public static partial class Pb
                 return element;
         }
         return null;
+    }
+
+    /// <summary>Analiz kaydının ölçülen elementleri: element kodu → %. Boş (ölçülmemiş) alanlar alınmaz.</summary>
+    public static Dictionary<string, double> AnalizDegerleri(CY.Veri.Kayit analiz)
+    {
+        var degerler = new Dictionary<string, double>(StringComparer.Ordinal);
+        foreach (var (element, _) in Elementler)
+        {
+            // A typed 0 is a measurement and is kept; only an empty column is skipped.
+            if (Sayi(analiz[element]) is { } olcum)
+                degerler[element] = olcum;
+        }
+        return degerler;
+    }
+
+    // ---- şarj hesabı ve düzeltme --------------------------------------------
+    /// <summary>A missing, zero or negative yield counts as 100%, as in TahminiSivi; returns a fraction.</summary>
+    static double VerimOrani(object yuzde) => Sayi(yuzde) is { } v && v > 0 ? v / 100 : 1;
+
+    /// <summary>Ana şarj oranlarından hedef sıvı metal için şarj: şarj kg = hedef sıvı / ortalama metal verimi.</summary>
+    public static SarjSonucu SarjHesapla(Uygulama app, long alasimId, Dictionary<long, double> oranYuzde, double hedefSiviKg)
+    {
+        var toplamOran = oranYuzde.Values.Sum();
+        // The average metal yield is weighted by the ratios. For 60% at 98 and 40% at 95 it is
+        // 96.8%, so 280 kg liquid needs 289.3 kg of charge.
+        double verimli = 0;
+        foreach (var (malzemeId, oran) in oranYuzde)
+            verimli += oran * VerimOrani(Bul(app, "malzeme", malzemeId)?["metal_verimi_yuzde"]);
+        var ortalamaVerim = toplamOran > 0 ? verimli / toplamOran * 100 : 0;
+        var sarjKg = ortalamaVerim > 0 && hedefSiviKg > 0 ? hedefSiviKg / (ortalamaVerim / 100) : 0;
+        var kalemler = new Dictionary<long, double>();
+        // Lines are shares of the ratio total, so they add up to the charge even before the
+        // caller's 100% check; each is rounded to 0.1 kg. Zero ratios give no line.
+        if (sarjKg > 0)
+        {
+            foreach (var (malzemeId, oran) in oranYuzde)
+            {
+                if (oran > 0)
+                    kalemler[malzemeId] = Yuvarla(sarjKg * oran / toplamOran, 1);
+            }
+        }
+        return new SarjSonucu(toplamOran, Yuvarla(ortalamaVerim, 2), Yuvarla(sarjKg, 1), kalemler, TahminiAnaliz(app, alasimId, kalemler));
+    }
+
+    /// <summary>Şarjın tahmini analizi: element % = Σ(kg × element % × element verimi) / Σ(kg × metal verimi); kalan element 100 − diğerleri.</summary>
+    public static TahminiAnalizSonucu TahminiAnaliz(Uygulama app, long alasimId, Dictionary<long, double> malzemeKg)
+    {
+        var tanim = AlasimTanim(app, alasimId);
+        var kalan = KalanElement(tanim);
+        double sarj = 0, sivi = 0, maliyet = 0;
+        var kutle = tanim.Keys.ToDictionary(e => e, _ => 0.0, StringComparer.Ordinal);
+        foreach (var (malzemeId, kg) in malzemeKg)
+        {
+            var m = Bul(app, "malzeme", malzemeId);
+            if (m == null || kg <= 0)
+                continue;
+            sarj += kg;
+            sivi += kg * VerimOrani(m["metal_verimi_yuzde"]);
+            maliyet += kg * (double)m.Ondalik("ortalama_maliyet_kg");
+            // The element's own yield (alasim_kalem.verim_yuzde) applies in the numerator, e.g.
+            // Mg at 45% in ductile iron.
+            foreach (var (element, satir) in tanim)
+                kutle[element] += kg * (double)m.Ondalik(element) / 100 * VerimOrani(satir["verim_yuzde"]);
+        }
+        // Only the alloy's elements are estimated; with no liquid the analysis stays empty.
+        var analiz = new Dictionary<string, double>(StringComparer.Ordinal);
+        if (sivi > 0)
+        {
+            var digerleri = kutle.Where(x => x.Key != kalan).Sum(x => x.Value) / sivi * 100;
+            foreach (var (element, k) in kutle)
+                analiz[element] = Yuvarla(element == kalan ? Math.Max(0, 100 - digerleri) : k / sivi * 100, 4);
+        }
+        return new TahminiAnalizSonucu(Yuvarla(sarj, 1), Yuvarla(sivi, 1), analiz, Yuvarla(maliyet, 2));
+    }
+
+    /// <summary>
+    /// Analizi alaşım aralığına getiren öneri: alt sınırın altındaki element alaşım kalemindeki ilave
+    /// malzemesiyle hedefe çekilir, üst sınırı aşan element alaşımın seyreltici malzemesiyle (fırın
+    /// kapasitesi içinde) seyreltilir. İlavenin diğer elementleri ve seyrelme hesaba katılarak en
+    /// fazla 5 tur yinelenir.
+    /// </summary>
+    public static DuzeltmeSonucu Duzeltme(Uygulama app, long alasimId, IReadOnlyDictionary<string, double> analiz, double siviKg, double? kapasiteKg)
+    {
+        var sonuc = new DuzeltmeSonucu { SiviKg = siviKg };
+        foreach (var (element, deger) in analiz)
+            sonuc.Analiz[element] = deger;
+        var tanim = AlasimTanim(app, alasimId);
+        var kalan = KalanElement(tanim);
+        void Uyar(string mesaj)
+        {
+            if (!sonuc.Uyarilar.Contains(mesaj))
+                sonuc.Uyarilar.Add(mesaj);
+        }
+        // Same 1e-9 tolerance as AnalizDegerlendir; unmeasured elements do not count.
+        bool AralikIcinde() => tanim.All(kv => !sonuc.Analiz.TryGetValue(kv.Key, out var v)
+            || (!(Sayi(kv.Value["min_yuzde"]) is { } min && v < min - 1e-9) && !(Sayi(kv.Value["max_yuzde"]) is { } max && v > max + 1e-9)));
+        if (tanim.Count == 0)
+        {
+            Uyar("Alaşım kartında element aralıkları tanımlı değil; düzeltme hesaplanamadı.");
+            return sonuc;
+        }
+        if (siviKg <= 0)
+        {
+            Uyar("Sıvı metal miktarı bilinmediği için düzeltme miktarı hesaplanamadı.");
+            sonuc.Uygun = AralikIcinde();
+            return sonuc;
+        }
+        var alasim = Bul(app, "alasim", alasimId);
+        var seyreltici = alasim != null ? Bul(app, "malzeme", alasim["seyreltici_malzeme_id"]) : null;
+        // The melt is followed as kg of each measured element plus kg of liquid; the balance
+        // element is always 100 − the others.
+        var sivi = siviKg;
+        var kutle = analiz.Where(x => x.Key != kalan).ToDictionary(x => x.Key, x => x.Value / 100 * siviKg, StringComparer.Ordinal);
+        double ElementVerimi(string element) => tanim.TryGetValue(element, out var satir) ? VerimOrani(satir["verim_yuzde"]) : 1;
+        void Ekle(CY.Veri.Kayit m, double kg)
+        {
+            // Every element the material carries is added at its yield, and the liquid grows by
+            // the material's metal yield, which dilutes all the others.
+            foreach (var element in kutle.Keys.ToList())
+                kutle[element] += kg * (double)m.Ondalik(element) / 100 * ElementVerimi(element);
+            sivi += kg * VerimOrani(m["metal_verimi_yuzde"]);
+            foreach (var (element, k) in kutle)
+                sonuc.Analiz[element] = k / sivi * 100;
+            if (kalan != null && sonuc.Analiz.ContainsKey(kalan))
+                sonuc.Analiz[kalan] = Math.Max(0, 100 - kutle.Values.Sum() / sivi * 100);
+        }
+        // Suggestions of the same material and type are merged over the rounds; the reason is
+        // kept per element from the round that first asked for it.
+        var birikim = new List<(CY.Veri.Kayit Malzeme, string Tur, double Kg, Dictionary<string, string> Neden)>();
+        double eklenen = 0;
+        void Oner(CY.Veri.Kayit m, string tur, double kg, IEnumerable<(string Element, string Metin)> nedenler)
+        {
+            var i = birikim.FindIndex(o => o.Malzeme.Id == m.Id && o.Tur == tur);
+            if (i < 0)
+            {
+                birikim.Add((m, tur, 0, new Dictionary<string, string>(StringComparer.Ordinal)));
+                i = birikim.Count - 1;
+            }
+            var o = birikim[i];
+            foreach (var (element, metin) in nedenler)
+                o.Neden.TryAdd(element, metin);
+            birikim[i] = (o.Malzeme, o.Tur, o.Kg + kg, o.Neden);
+            eklenen += kg;
+            Ekle(m, kg);
+        }
+        for (var tur = 1; tur <= 5 && !AralikIcinde(); tur++)
+        {
+            var degisti = false;
+            // 1) Alt sınırın altındaki elementler ilave malzemesiyle hedefe çekilir.
+            foreach (var (element, satir) in tanim)
+            {
+                if (element == kalan || !sonuc.Analiz.TryGetValue(element, out var deger))
+                    continue;
+                var min = Sayi(satir["min_yuzde"]);
+                if (min == null || deger >= min - 1e-9)
+                    continue;
+                var max = Sayi(satir["max_yuzde"]);
+                // The aim is the target, else the middle of the range, kept inside the limits.
+                var hedef = Math.Max(min.Value, Sayi(satir["hedef_yuzde"]) ?? (max != null ? (min.Value + max.Value) / 2 : min.Value));
+                if (max != null)
+                    hedef = Math.Min(max.Value, hedef);
+                var ilave = Bul(app, "malzeme", satir["ilave_malzeme_id"]);
+                if (ilave == null)
+                {
+                    Uyar(Sembol[element] + " alt sınırın altında; alaşım kartında " + Sembol[element] + " için ilave malzemesi tanımlı değil.");
+                    continue;
+                }
+                // (kg_el + x·a) / (sıvı + x·b) = hedef  →  x = (hedef·sıvı − kg_el) / (a − hedef·b),
+                // where a is the element reaching the melt per kg added and b the liquid per kg.
+                var a = (double)ilave.Ondalik(element) / 100 * ElementVerimi(element);
+                var payda = a - hedef / 100 * VerimOrani(ilave["metal_verimi_yuzde"]);
+                if (payda <= 0)
+                {
+                    Uyar(ilave.Metin("ad") + " " + Sembol[element] + " hedefinden zengin değil; " + Sembol[element] + " bu malzemeyle yükseltilemez.");
+                    continue;
+                }
+                // Rounded up to 0.1 kg so the suggestion reaches the target rather than falling
+                // just short of it.
+                var kg = Math.Ceiling((hedef / 100 * sivi - kutle[element]) / payda * 10) / 10;
+                if (kg <= 0)
+                    continue;
+                Oner(ilave, "duzeltme", kg, new[] { (element, Sembol[element] + " %" + Yuzde(deger, 3) + " < %" + Yuzde(min, 3) + " → hedef %" + Yuzde(hedef, 3)) });
+                degisti = true;
+            }
+            // 2) Üst sınırı aşan elementler seyreltilir; tek seyreltme en çok gerekeni karşılar.
+            double gerekli = 0;
+            var nedenler = new List<(string Element, string Metin)>();
+            foreach (var (element, satir) in tanim)
+            {
+                if (element == kalan || !sonuc.Analiz.TryGetValue(element, out var deger))
+                    continue;
+                var max = Sayi(satir["max_yuzde"]);
+                if (max == null || deger <= max + 1e-9)
+                    continue;
+                if (seyreltici == null)
+                {
+                    Uyar(Sembol[element] + " üst sınırın üzerinde; alaşım kartında seyreltici malzeme tanımlı değil.");
+                    continue;
+                }
+                // Dilution costs furnace room and metal, so it aims only at the upper limit:
+                // x = (kg_el − max·sıvı) / (max·b − a).
+                var payda = max.Value / 100 * VerimOrani(seyreltici["metal_verimi_yuzde"]) - (double)seyreltici.Ondalik(element) / 100 * ElementVerimi(element);
+                if (payda <= 0)
+                {
+                    Uyar(seyreltici.Metin("ad") + " " + Sembol[element] + " bakımından zengin; seyreltme " + Sembol[element] + " değerini düşürmez.");
+                    continue;
+                }
+                gerekli = Math.Max(gerekli, (kutle[element] - max.Value / 100 * sivi) / payda);
+                nedenler.Add((element, Sembol[element] + " %" + Yuzde(deger, 3) + " > %" + Yuzde(max, 3)));
+            }
+            if (gerekli > 0)
+            {
+                gerekli = Math.Ceiling(gerekli * 10) / 10;
+                // The melt plus everything suggested so far and the diluent must fit the furnace;
+                // what does not fit is cut off and the element may stay above its limit.
+                var bos = kapasiteKg is { } kapasite ? Math.Floor((kapasite - siviKg - eklenen) * 10) / 10 : double.MaxValue;
+                if (gerekli > bos)
+                {
+                    Uyar("Fırın kapasitesi (" + Kg(kapasiteKg, 0) + ") seyreltmeye yetmiyor; seyreltme kapasiteyle sınırlandı.");
+                    gerekli = Math.Max(0, bos);
+                }
+                if (gerekli > 0)
+                {
+                    Oner(seyreltici, "seyreltme", gerekli, nedenler);
+                    degisti = true;
+                }
+            }
+            if (!degisti)
+                break;
+            sonuc.Iterasyon = tur;
+        }
+        sonuc.Uygun = AralikIcinde();
+        // SiviKg is the liquid after the suggested additions.
+        sonuc.SiviKg = Yuvarla(sivi, 1);
+        foreach (var element in sonuc.Analiz.Keys.ToList())
+            sonuc.Analiz[element] = Yuvarla(sonuc.Analiz[element], 4);
+        foreach (var (m, tur, kg, neden) in birikim)
+            sonuc.Oneriler.Add(new DuzeltmeOnerisi(m.Id, m.Metin("ad"), Yuvarla(kg, 1), tur, m.Ondalik("ortalama_maliyet_kg"), string.Join("; ", neden.Values)));
+        return sonuc;
     }
 }

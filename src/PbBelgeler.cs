@@ -311,7 +311,7 @@ namespace PotaBasi
         {
             var satici = app.Bul("cari", f.Tam("satici_id"));
             b.Kutular(
-                new KutuIcerigi("Satıcı", new[] { "**" + K(satici?.Metin("unvan")) + "**", satici == null ? "" : "VKN/TCKN: " + Pb.KimlikMaskeli(satici), K(satici?.Metin("adres")) }.Where(x => x.Length > 0).ToArray()),
+                new KutuIcerigi("Satıcı", new[] { "**" + K(satici?.Metin("unvan")) + "**", satici == null ? "" : "VKN/TCKN: " + K(Pb.KimlikMaskeli(satici)), K(satici?.Metin("adres")) }.Where(x => x.Length > 0).ToArray()),
                 new KutuIcerigi("Kantar", new[] { "Fiş: **" + K(f.Metin("fis_no")) + "** · " + Tr.TarihSaatBicim(f["tarih"]),
                     "Plaka: " + Bos(f.Metin("arac_plaka"), "—") + " · Şoför: " + Bos(f.Metin("sofor"), "—"),
                     "Brüt " + Pb.Kg(f["kantar_brut_kg"], 0) + " − dara " + Pb.Kg(f["kantar_dara_kg"], 0) + " = **net " + Pb.Kg(f["kantar_net_kg"], 0) + "**" }));

@@ -61,8 +61,8 @@ public class Uygulama : IDisposable
 
     public List<Kayit> Kalemler(string tablo, long id)
     {
-        var kalem = Varlik(tablo).KalemTablosu ?? tablo + "_kalem";
-        return Db.Satirlar("SELECT * FROM `" + kalem + "` WHERE `" + tablo + "_id` = ? ORDER BY `id`", id);
+        var kalem = Varlik(tablo).KalemTablosu;
+        return kalem == null ? new List<Kayit>() : Db.Satirlar("SELECT * FROM `" + kalem + "` WHERE `" + tablo + "_id` = ? ORDER BY `id`", id);
     }
 
     public List<Kayit> Listele(string tablo, Kosul k, string sira = null, int limit = 0, int atla = 0)
