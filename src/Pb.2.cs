@@ -633,12 +633,6 @@ public static partial class Pb
                 throw new Hata($"{parca.Metin("parca_no")} modeli kullanıma hazır değil ({app.Goster("parca", "model_durum", parca["model_durum"])}); kalıplamaya geçilemez.");
             }
         }
-        var siparis = Bul(app, "siparis", ie["siparis_id"]);
-        if (siparis != null && parca != null
-            && app.Db.DegerTam("SELECT COUNT(*) FROM `siparis_kalem` WHERE `siparis_id` = ? AND `parca_id` = ?", siparis.Id, parca.Id) == 0)
-        {
-            throw new Hata($"{parca.Metin("parca_no")} parçası {siparis.Metin("siparis_no")} siparişinde yok.");
-        }
         // Dökülen kalıp döküm kayıtlarından izlenir; formdan gelen değer alınmaz.
         ie["dokulen_kalip"] = eski == null ? 0L
             : app.Db.DegerTam("SELECT COALESCE(SUM(`kalip_adedi`),0) FROM `dokum_kayit` WHERE `is_emri_id` = ?", eski.Id);

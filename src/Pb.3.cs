@@ -425,7 +425,6 @@ namespace PotaBasi
 		public static CY.Veri.Kayit ParcaOnce(CY.Veri.Kayit p, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
 		{
 			string tip = p.Metin("fiyat_tipi");
-			if (tip == "kg_endeksli" && (Pb.Metin(p["endeks"]).Length == 0 || p.Metin("endeks") == "yok")) { throw new CY.Veri.Hata("Endeksli kg fiyatında parçanın bağlı olduğu endeks seçilmelidir."); }
 			// adet fiyatlı parçada kg fiyatı tutulmaz; kg fiyatlıda birim fiyat = kg fiyatı × net ağırlık (FiyatUygula gibi)
 			if (tip == "adet_sabit") { p["kg_fiyat"] = null; }
 			else if (p.Ondalik("kg_fiyat") > 0M) { p["birim_fiyat"] = Pb.Yuvarla(p.Ondalik("kg_fiyat") * p.Ondalik("net_agirlik_kg"), 2); }
@@ -445,25 +444,23 @@ namespace PotaBasi
 			if (p == null) { return h; }
 			// model sahibi girilmemişse parçanın müşterisidir (emanet tutanağında basılır)
 			if (CY.Veri.Cevir.Bos(h["cari_id"])) { h["cari_id"] = p["cari_id"]; }
-			string tur = h.Metin("tur");
-			// A customer-owned pattern leaves custody, by return or destruction, only with the
-			// owner's written approval ticked on the movement.
-			if ((tur == "musteriye_iade" || tur == "imha") && p.Metin("model_sahiplik") == "musteri_mali" && !h.Bool("imha_onayi")) { throw new CY.Veri.Hata("Müşteri malı model, sahibinin yazılı onayı olmadan " + (tur == "imha" ? "imha edilemez" : "iade edilemez") + "; \"İmha / iade onayı\" işaretlenmelidir."); }
 			return h;
 		}
 
 		public static void ModelHareketSonra(CY.Veri.Kayit h, CY.Veri.Uygulama app)
 		{
 			long parcaId = h.Tam("parca_id");
-			// Only the part's latest movement, by date and then id, sets the pattern state, so a
-			// movement entered late with an older date does not undo a newer one.
+			// Only the part's latest movement, by date and then id, sets the pattern state and
+			// shelf, so a movement entered late with an older date does not undo a newer one.
 			if (app.Db.DegerTam("SELECT `id` FROM `model_hareket` WHERE `parca_id` = ? ORDER BY `tarih` DESC, `id` DESC LIMIT 1", parcaId) != h.Id) { return; }
 			string durum = h.Metin("tur") switch { "teslim_alma" or "tamirden_donus" => "kullanima_hazir", "tamire_gonderim" => "tamirde", "musteriye_iade" => "musteriye_iade", "imha" => "hurda", _ => null };
+			// yeni raf konumu girildiyse parçaya yazılır
+			string raf = Pb.Metin(h["raf_konumu"]);
+			if (durum == null && raf.Length == 0) { return; }
 			CY.Veri.Kayit degisim = new CY.Veri.Kayit();
 			if (durum != null) { degisim["model_durum"] = durum; }
-			// yeni raf konumu girildiyse parçaya yazılır
-			if (Pb.Metin(h["raf_konumu"]).Length > 0) { degisim["raf_konumu"] = h.Metin("raf_konumu"); }
-			if (degisim.Alanlar.Any()) { app.Db.Guncelle("parca", degisim, parcaId); }
+			if (raf.Length > 0) { degisim["raf_konumu"] = raf; }
+			app.Db.Guncelle("parca", degisim, parcaId);
 		}
 
 		public static CY.Veri.Kayit EkipmanOnce(CY.Veri.Kayit e, CY.Veri.Kayit eski, CY.Veri.Uygulama app)

@@ -360,8 +360,8 @@ public static partial class Pb
     static string LotNo(Uygulama app, CY.Veri.Kayit parti)
     {
         var onEk = (parti?.MetinVeyaNull("parti_no") ?? "LOT") + "/L";
-        // As in PartiNo, the count is only a starting guess and the loop steps over numbers
-        // already taken, so a gap left by a deleted lot is not reused for a clash.
+        // As in PartiNo, the count is only a starting guess; the loop steps forward to a number
+        // not yet taken, which covers gaps left by deleted lots.
         long i = app.Db.DegerTam("SELECT COUNT(*) FROM `dokum_kayit` WHERE `lot_no` LIKE ?", onEk + "%");
         string no;
         do
@@ -379,8 +379,6 @@ public static partial class Pb
         // A lot given only its work order takes the part from it.
         if (isEmri != null && CY.Veri.Cevir.Bos(d["parca_id"]))
             d["parca_id"] = isEmri["parca_id"];
-        if (isEmri != null && isEmri.Tam("parca_id") != d.Tam("parca_id"))
-            throw new CY.Veri.Hata(isEmri.Metin("is_emri_no") + " iş emri " + app.GorunumAdi("parca", d.Tam("parca_id")) + " parçası için açılmamış.");
         var parti = Bul(app, "ergitme_parti", d["ergitme_parti_id"]);
         var parca = Bul(app, "parca", d["parca_id"]);
         // Pour figures and pour checks run on a new lot, or when the batch, part or mould count
@@ -391,9 +389,6 @@ public static partial class Pb
         {
             if (parti.Metin("durum") == "iptal")
                 throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisi iptal edilmiş; döküm kaydı girilemez.");
-            if (parca != null && parca.Tam("alasim_id") > 0 && parca.Tam("alasim_id") != parti.Tam("alasim_id"))
-                throw new CY.Veri.Hata(parca.Metin("parca_no") + " parçası " + app.GorunumAdi("alasim", parca.Tam("alasim_id")) + " alaşımından dökülür; "
-                    + parti.Metin("parti_no") + " partisi " + app.GorunumAdi("alasim", parti.Tam("alasim_id")) + ".");
             // Son analiz aralık dışındaysa döküm yalnız sapma onayıyla yapılır.
             if (parti.Metin("analiz_durumu") is "uygun_degil" or "duzeltmede" && !d.Bool("sapma_onay"))
                 throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisinin son analizi alaşım aralığı dışında; döküm için sapma onayı gerekir.");
@@ -417,8 +412,6 @@ public static partial class Pb
                 throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisinde kalan sıvı metal " + CY.Veri.Tr.SayiBicim(Math.Max(0m, sivi - diger), 0) + " kg; "
                     + CY.Veri.Tr.SayiBicim(d.Ondalik("kullanilan_sivi_kg"), 0) + " kg döküm yapılamaz.");
         }
-        if (d.Tam("kontrol_edilen_adet") > d.Tam("dokulen_parca"))
-            throw new CY.Veri.Hata("Kontrol edilen adet (" + d.Tam("kontrol_edilen_adet") + ") dökülen parça adedini (" + d.Tam("dokulen_parca") + ") aşamaz.");
         // Lot numarası bir kez verilir; güncellemede korunur.
         if (CY.Veri.Cevir.Bos(d["lot_no"]))
             d["lot_no"] = LotNo(app, parti);

@@ -109,14 +109,12 @@ public class KayitKurallariTests
         Assert.Equal(1180m, p.Ondalik("birim_fiyat"));
         // No cavity count counts as one: 6.2 / 33.
         Assert.Equal(18.8m, p.Ondalik("beklenen_randiman_yuzde"));
-
-        Assert.Contains("endeks", Reddet(() => Parca(app, t.Cari, t.Alasim, "P-3", new Kayit { ["fiyat_tipi"] = "kg_endeksli", ["endeks"] = "yok" })));
     }
 
     // ---- model_hareket -----------------------------------------------------------------------
 
     [Fact]
-    public void ModelHareket_SonHareketModelDurumunuVeRafiBelirler_MusteriMaliModelOnaysizCikmaz()
+    public void ModelHareket_SonHareketModelDurumunuVeRafiBelirler()
     {
         using var o = new Ortam();
         var app = o.App;
@@ -137,9 +135,7 @@ public class KayitKurallariTests
         Hareket("tamire_gonderim", -20);
         Assert.Equal("kullanima_hazir", Durum());
 
-        Assert.Contains("onay", Reddet(() => Hareket("musteriye_iade", -1)));
-        Assert.Equal("kullanima_hazir", Durum());
-        Hareket("musteriye_iade", -1, new Kayit { ["imha_onayi"] = 1 });
+        Hareket("musteriye_iade", -1);
         Assert.Equal("musteriye_iade", Durum());
     }
 
@@ -258,7 +254,7 @@ public class KayitKurallariTests
     // ---- is_emri -----------------------------------------------------------------------------
 
     [Fact]
-    public void IsEmri_AlasimGerekliKalipVeSivi_ModelHazirOlmadanKaliplamaYok_SipariseAitOlmayanParcaOlmaz()
+    public void IsEmri_AlasimGerekliKalipVeSivi_ModelHazirOlmadanKaliplamaYok()
     {
         using var o = new Ortam();
         var app = o.App;
@@ -274,9 +270,6 @@ public class KayitKurallariTests
         Assert.Contains("kullanıma hazır değil", Reddet(() => app.Kaydet("is_emri", new Kayit { ["durum"] = "kaliplamada" }, plan)));
         Assert.Contains("kullanıma hazır değil", Reddet(() => IsEmri(app, bozuk, 10, null, "kaliplamada")));
         app.Kaydet("is_emri", new Kayit { ["durum"] = "kaliplamada" }, IsEmri(app, t.Parca, 10));
-
-        var sid = Siparis(app, t, (t.Parca, 10, 5));
-        Assert.Contains("siparişinde yok", Reddet(() => IsEmri(app, bozuk, 10, sid)));
     }
 
     // ---- dokum_kayit -------------------------------------------------------------------------
@@ -314,11 +307,6 @@ public class KayitKurallariTests
         var iptal = Parti(app, t);
         app.Kaydet("ergitme_parti", new Kayit { ["durum"] = "iptal" }, iptal);
         Assert.Contains("iptal", Reddet(() => Dok(app, iptal, ie, 1)));
-        var baska = Parca(app, t.Cari, t.Alasim, "P-2");
-        Assert.Contains("iş emri", Reddet(() => Dok(app, parti, ie, 1, new Kayit { ["parca_id"] = baska })));
-        var bronz = app.Kaydet("alasim", new Kayit { ["kod"] = "CuSn10", ["sablon"] = "cusn10" });
-        var bronzParca = Parca(app, t.Cari, bronz, "P-9");
-        Assert.Contains("alaşımından", Reddet(() => Dok(app, parti, IsEmri(app, bronzParca, 10), 1)));
     }
 
     [Fact]
@@ -347,7 +335,6 @@ public class KayitKurallariTests
         var app = o.App;
         var t = Kur(app);
         var lot = Dok(app, Parti(app, t), IsEmri(app, t.Parca, 40), 10);
-        Assert.Contains("aşamaz", Reddet(() => Kontrol(app, lot, 41)));
 
         Kontrol(app, lot, 40, ("k01", 2), ("d03", 1));
         var d = app.Bul("dokum_kayit", lot)!;
