@@ -20,8 +20,6 @@ public class Kayit
 
     public long Id { get => Cevir.Tam(this["id"]); set => this["id"] = value; }
     public IEnumerable<string> Alanlar => _d.Keys;
-    public bool Var(string alan) => _d.ContainsKey(alan);
-    public void Cikar(string alan) => _d.Remove(alan);
 
     public string Metin(string alan) => Cevir.Metin(this[alan]);
     public string MetinVeyaNull(string alan) => Cevir.Bos(this[alan]) ? null : Cevir.Metin(this[alan]);
