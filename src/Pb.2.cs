@@ -122,8 +122,9 @@ public static partial class Pb
                 var iade = app.Db.DegerTam(
                     "SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` " +
                     "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'musteri_iadesi' AND sv.`id` != ? AND COALESCE(sv.`durum`, '') != 'iptal'", lid, eski?.Id ?? 0);
-                // Example: 20 shipped and 5 already returned allows at most 15 on this line.
-                if (k.Tam("adet") > sevk - iade)
+                // Example: 20 shipped and 5 already returned allows at most 15 over this document's
+                // lines of the lot, so splitting a return over several lines cannot pass the check.
+                if (kls.Where(x => x.Tam("dokum_kayit_id") == lid).Sum(x => x.Tam("adet")) > sevk - iade)
                 {
                     throw new Hata($"İade adedi, bu müşteriye lottan sevk edilen adedi ({sevk - iade}) aşamaz.");
                 }

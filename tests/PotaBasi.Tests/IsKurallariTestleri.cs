@@ -322,6 +322,8 @@ public class IsKurallariTestleri
         Assert.Contains("hata kodu", Hatali(() => Sevk(app, cari, "musteri_iadesi", null, (lot, parca, 5, null))).Message);
         var iade = Sevk(app, cari, "musteri_iadesi", null, (lot, parca, 5, "d03"));
         Assert.Contains("(15) aşamaz", Hatali(() => Sevk(app, cari, "musteri_iadesi", null, (lot, parca, 16, "d03"))).Message);
+        // The lines of one lot are added up: 8 + 8 is over 15 too.
+        Assert.Contains("(15) aşamaz", Hatali(() => Sevk(app, cari, "musteri_iadesi", null, (lot, parca, 8, "d03"), (lot, parca, 8, "d03"))).Message);
         // Editing the return leaves its own 5 out.
         Sevk(app, cari, "musteri_iadesi", iade, (lot, parca, 20, "d03"));
     }
