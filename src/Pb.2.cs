@@ -616,7 +616,7 @@ public static partial class Pb
     }
 
     /// <summary>İş emri başı: alaşım parçadan; gerekli kalıp ve sıvı metal; kalıplamaya yalnız kullanıma hazır
-    /// modelle geçilir; parça bağlı siparişte olmalı; dökülen kalıp lotlardan.</summary>
+    /// modelle geçilir; dökülen kalıp lotlardan.</summary>
     public static Kayit IsEmriOnce(Kayit ie, Kayit? eski, Uygulama app)
     {
         var parca = Bul(app, "parca", ie["parca_id"]);

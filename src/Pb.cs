@@ -853,9 +853,8 @@ public static partial class Pb
             if (!sonuc.Uyarilar.Contains(mesaj))
                 sonuc.Uyarilar.Add(mesaj);
         }
-        // Same 1e-9 tolerance as AnalizDegerlendir; unmeasured elements do not count.
-        bool AralikIcinde() => tanim.All(kv => !sonuc.Analiz.TryGetValue(kv.Key, out var v)
-            || (!(Sayi(kv.Value["min_yuzde"]) is { } min && v < min - 1e-9) && !(Sayi(kv.Value["max_yuzde"]) is { } max && v > max + 1e-9)));
+        // Unmeasured elements do not count.
+        bool AralikIcinde() => tanim.All(kv => !sonuc.Analiz.TryGetValue(kv.Key, out var v) || !AralikDisi(v, kv.Value));
         if (tanim.Count == 0)
         {
             Uyar("Alaşım kartında element aralıkları tanımlı değil; düzeltme hesaplanamadı.");
@@ -918,7 +917,7 @@ public static partial class Pb
                     continue;
                 var max = Sayi(satir["max_yuzde"]);
                 // The aim is the target, else the middle of the range, kept inside the limits.
-                var hedef = Math.Max(min.Value, Sayi(satir["hedef_yuzde"]) ?? (max != null ? (min.Value + max.Value) / 2 : min.Value));
+                var hedef = Math.Max(min.Value, Hedef(satir) ?? min.Value);
                 if (max != null)
                     hedef = Math.Min(max.Value, hedef);
                 var ilave = Bul(app, "malzeme", satir["ilave_malzeme_id"]);

@@ -154,11 +154,13 @@ public class Uygulama : IDisposable
                 if (satirlar != null)
                     foreach (var s in satirlar)
                         Varsayilanlar(tanim.KalemTablosu, s);
-                Hesapla(tanim, k, satirlar ?? (eski != null ? Kalemler(tablo, eski.Id) : new List<Kayit>()), satirlar != null);
+                // Without new lines the sums run over the stored ones, read once.
+                var hesapSatirlari = satirlar ?? (eski != null ? Kalemler(tablo, eski.Id) : new List<Kayit>());
+                Hesapla(tanim, k, hesapSatirlari, satirlar != null);
                 if (Davranis.OnceKancalari.TryGetValue(tablo, out var onceler))
                     foreach (var f in onceler)
                         k = f(k, eski, this, satirlar) ?? k;
-                Hesapla(tanim, k, satirlar ?? (eski != null ? Kalemler(tablo, eski.Id) : new List<Kayit>()), satirlar != null);
+                Hesapla(tanim, k, hesapSatirlari, satirlar != null);
                 if (secenek.Denetim)
                     Denetle(tanim, k);
                 if (eski == null && tanim.BelgeNo is { } no && Cevir.Bos(k[no.Alan]))
