@@ -326,14 +326,15 @@ public static partial class Pb
         }, lotId);
     }
 
-    /// <summary>DPPM dış ret ölçütü: ppm = iade/sevk × 1.000.000; cari, başlangıç tarihi ve parça ile süzülebilir.</summary>
-    public static DisRet DisRetPpm(Uygulama app, long? cariId = null, string? bas = null, long? parcaId = null)
+    /// <summary>DPPM dış ret ölçütü: ppm = iade/sevk × 1.000.000; cari, başlangıç tarihi, parça ve bitiş tarihi (o gün dahil) ile süzülebilir.</summary>
+    public static DisRet DisRetPpm(Uygulama app, long? cariId = null, string? bas = null, long? parcaId = null, string? bit = null)
     {
         var @params = new List<object?>();
         var where = "COALESCE(sv.`durum`, '') != 'iptal'";
         if (cariId is > 0) { where += " AND sv.`cari_id` = ?"; @params.Add(cariId); }
         if (!string.IsNullOrEmpty(bas)) { where += " AND sv.`tarih` >= ?"; @params.Add(bas); }
         if (parcaId is > 0) { where += " AND sk.`parca_id` = ?"; @params.Add(parcaId); }
+        if (!string.IsNullOrEmpty(bit)) { where += " AND sv.`tarih` <= ?"; @params.Add(bit + " 23:59:59"); }
         var sevk = app.Db.DegerTam("SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` WHERE sv.`tur` = 'sevk' AND " + where, @params.ToArray());
         var iade = app.Db.DegerTam("SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` WHERE sv.`tur` = 'musteri_iadesi' AND " + where, @params.ToArray());
         // Example: 3 returned out of 2000 shipped gives 1500 ppm. With nothing shipped the result

@@ -194,7 +194,7 @@ namespace PotaBasi
 				return (IEnumerable<object>)new object[] { i.Metin("irsaliye_no"), Tr.TarihBicim(i["tarih"]), app.GorunumAdi("cari", i.Tam("cari_id")), Pb.HataAdi(i.Metin("hata_kodu")), Tr.SayiBicim(i["adet"], 0), dokum?.Metin("lot_no") ?? "—", parti == null ? "—" : parti.Metin("parti_no") + " · " + app.Goster("ergitme_parti", "analiz_durumu", parti["analiz_durumu"]) };
 			}).ToList();
 
-			var genel = Pb.DisRetPpm(app, cari > 0 ? cari : null, bas);
+			var genel = Pb.DisRetPpm(app, cari > 0 ? cari : null, bas, bit: bit);
 			var musteriSecim = Ui.Secim(null, app.Listele("cari", new Kosul { ["cari_turu ara"] = "musteri" }, "unvan ASC").Select(c => new SecimOgesi(c.Id.ToString(Pb.Inv), c.Metin("unvan"))), cari > 0 ? cari.ToString(Pb.Inv) : null, "Tüm müşteriler");
 			musteriSecim.Width = 240;
 			musteriSecim.Degisti += (_, _) => { b.Parametreler["cari"] = musteriSecim.SeciliDeger; b.Yenile(); };

@@ -44,6 +44,7 @@ public class AnaPencere : Window, IGezgin
         var sol = new Border { Width = 240, Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = Gezinti() } };
         try { sol.Background = (Brush)new BrushConverter().ConvertFromString(sektor.Marka.Renk); }
         catch (Exception) { sol.Background = Brushes.DimGray; }
+        (Resources["CardAltBrush"], Resources["LineBrush"]) = (Ui.Firca("acik"), Ui.Cizgi);
         DockPanel.SetDock(sol, Dock.Left);
         kok.Children.Add(sol);
         var alt = new Border { Child = _mesajlar, BorderBrush = Ui.Cizgi, BorderThickness = new Thickness(0, 1, 0, 0), Background = Brushes.White };
@@ -115,6 +116,7 @@ public class AnaPencere : Window, IGezgin
         Oge("Örnek veri yükle", DemoYukle);
         Oge("Öz denetimler", () => Goster(new Gorunum(Denetimler, null, true)));
         Oge("Ekran senaryoları", () => Goster(new Gorunum(Senaryolar, null, true)));
+        Oge("Ayarlar", () => Goster(new Gorunum(Ayarlar, null, true)));
         Oge("Giriş", () => Goster(new Gorunum(GirisEkrani, null, true)));
         p.Children.Add(_kullanici);
         return p;
@@ -603,6 +605,33 @@ public class AnaPencere : Window, IGezgin
         }
         return Ui.Dikey(0, Baslik("Ekran senaryoları", "Sektörün örnek ekranları, parametreleriyle", null),
             p.Children.Count == 0 ? Ui.Bos("Senaryo yok (örnek veri yüklü mü?).") : Ui.Kart(p));
+    }
+
+    /// <summary>The mail settings that Posta reads and the company details printed on every document's header.</summary>
+    private UIElement Ayarlar()
+    {
+        var kutular = new Dictionary<string, TextBox>();
+        UIElement Kisim(string baslik, params (string Anahtar, string Etiket)[] alanlar)
+        {
+            var p = Ui.Dikey(4);
+            foreach (var (anahtar, etiket) in alanlar)
+            {
+                kutular[anahtar] = new TextBox { Text = _app.Ayar(anahtar, ""), Padding = new Thickness(4, 3, 4, 3), Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
+                p.Children.Add(Ui.Etiketli(etiket, kutular[anahtar]));
+            }
+            return Ui.Kart(p, baslik);
+        }
+        var eposta = Kisim("E-posta", ("smtp_sunucu", "SMTP sunucusu"), ("smtp_port", "Port"), ("smtp_kullanici", "Kullanıcı adı"),
+            ("smtp_sifre", "Şifre"), ("smtp_gonderen", "Gönderen adresi"), ("smtp_ssl", "SSL (1 / 0)"));
+        var firma = Kisim("Firma", ("firma_adi", "Firma adı"), ("firma_adres", "Adres"), ("firma_telefon", "Telefon"),
+            ("firma_eposta", "E-posta"), ("firma_vergi_dairesi", "Vergi dairesi"), ("firma_vergi_no", "Vergi no"));
+        var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            foreach (var (anahtar, kutu) in kutular)
+                _app.AyarYaz(anahtar, kutu.Text.Trim());
+            _app.Bildir("basari", "Ayarlar kaydedildi.");
+        });
+        return Ui.Dikey(0, Baslik("Ayarlar", "E-posta ve firma bilgileri", new[] { kaydet }), Ui.Dikey(16, eposta, firma));
     }
 
     private UIElement GirisEkrani()

@@ -352,11 +352,11 @@ public static class Ui
 
     /// <summary>
     /// A number input: <paramref name="basamak"/> decimals, a unit after the box, a placeholder hint, bounds,
-    /// and <paramref name="varsayilan"/> when <paramref name="deger"/> is empty.
+    /// and <paramref name="varsayilan"/> when <paramref name="deger"/> is empty (read from a record as 0).
     /// </summary>
     public static SayiAlani Sayi(string? etiket, decimal? deger, int basamak = 0, string? birim = null, bool zorunlu = false,
         string? ipucu = null, decimal? enAz = null, decimal? varsayilan = null, decimal? enCok = null) =>
-        new(etiket, deger ?? varsayilan, basamak, birim, zorunlu, ipucu, enAz, enCok);
+        new(etiket, deger is null or 0 ? varsayilan ?? deger : deger, basamak, birim, zorunlu, ipucu, enAz, enCok);
 
     public static MetinAlani Metin(string? etiket, string? deger, string? ipucu = null) => new(etiket, deger, ipucu);
 

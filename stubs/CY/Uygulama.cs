@@ -352,7 +352,7 @@ public class Kimlik
     public object Kullanici => _kullanici;
     public long? KullaniciId => _kullanici?.Id;
     public string Rol => _kullanici?.MetinVeyaNull("rol");
-    public bool Yonetici => Rol == "yonetici";
+    public bool Yonetici => _kullanici == null || Rol == "yonetici";
     public string KullaniciAdSoyad => _kullanici?.MetinVeyaNull("ad_soyad");
 
     public bool GirisYap(string eposta, string sifre)

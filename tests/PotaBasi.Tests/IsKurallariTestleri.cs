@@ -328,6 +328,24 @@ public class IsKurallariTestleri
         Sevk(app, cari, "musteri_iadesi", iade, (lot, parca, 20, "d03"));
     }
 
+    [Fact]
+    public void DisRetPpm_BitisTarihiOGunuKapsar_SonrakiSevkVeIadeSayilmaz()
+    {
+        using var o = new Ortam();
+        var app = o.App;
+        var cari = Cari(app, "Konya Tarım", "musteri");
+        var parca = Parca(app, cari);
+        var lot = Lot(app, parca, "L1", 100);
+        void Tarih(long sevk, string tarih) => app.Db.Guncelle("sevkiyat", new Kayit { ["tarih"] = tarih }, sevk);
+        Tarih(Sevk(app, cari, "sevk", null, (lot, parca, 40, null)), "2026-12-04 16:30:00");
+        Tarih(Sevk(app, cari, "sevk", null, (lot, parca, 50, null)), "2026-12-05 08:00:00");
+        Tarih(Sevk(app, cari, "musteri_iadesi", null, (lot, parca, 2, "d03")), "2026-12-05 09:00:00");
+
+        Assert.Equal(new Pb.DisRet(40, 0, 0), Pb.DisRetPpm(app, cari, "2026-12-01", bit: "2026-12-04"));
+        // Without an end date: 2 of 90 = 22,222 ppm.
+        Assert.Equal(new Pb.DisRet(90, 2, 22222), Pb.DisRetPpm(app, cari, "2026-12-01"));
+    }
+
     // ---- stok --------------------------------------------------------------------------------
 
     static long Hareket(Uygulama app, long malzeme, string tur, decimal kg, decimal? maliyet = null, Kayit? ek = null, string tarih = "2025-03-10")

@@ -251,6 +251,33 @@ public class KayitKurallariTests
         Assert.Equal(20L, Kalemler()[1].Kalan);
     }
 
+    [Fact]
+    public void Sevkiyat_KalemTutariAdetCarpiBirimFiyat_ToplamKalemlerden_HerKaydetmede()
+    {
+        using var o = new Ortam();
+        var app = o.App;
+        var t = Kur(app);
+        var sid = Siparis(app, t, (t.Parca, 30, 5));
+        var lot = Dok(app, Parti(app, t), IsEmri(app, t.Parca, 30, sid), 10);
+        Kontrol(app, lot, 40);
+        Kayit Satir(long adet, decimal? birimFiyat = null) =>
+            new() { ["dokum_kayit_id"] = lot, ["parca_id"] = t.Parca, ["adet"] = adet, ["birim_kg"] = 6.2m, ["birim_fiyat"] = birimFiyat };
+        // The lines' amounts, then the shipment total.
+        decimal[] Tutarlar(long id) => [.. app.Kalemler("sevkiyat", id).Select(k => k.Ondalik("tutar")), app.Bul("sevkiyat", id)!.Ondalik("toplam_tutar")];
+
+        // 64 per kg from the order × 6.2 kg = 396.80 a piece.
+        var sevk = app.Kaydet("sevkiyat", new Kayit { ["tur"] = "sevk", ["cari_id"] = t.Cari, ["siparis_id"] = sid }, null, [Satir(10), Satir(5)]);
+        Assert.Equal(new[] { 3968m, 1984m, 5952m }, Tutarlar(sevk));
+        // The stored first line comes back with a new count; the second line is removed.
+        var ilk = app.Kalemler("sevkiyat", sevk)[0];
+        ilk["adet"] = 5;
+        app.Kaydet("sevkiyat", new Kayit(), sevk, [ilk]);
+        Assert.Equal(new[] { 1984m, 1984m }, Tutarlar(sevk));
+        // A typed unit price: 2 × 400.
+        app.Kaydet("sevkiyat", new Kayit(), sevk, [ilk, Satir(2, 400m)]);
+        Assert.Equal(new[] { 1984m, 800m, 2784m }, Tutarlar(sevk));
+    }
+
     // ---- is_emri -----------------------------------------------------------------------------
 
     [Fact]
