@@ -493,9 +493,6 @@ public static partial class Pb
             }
             k["tutar"] = Yuvarla(k.Tam("adet") * k.Ondalik("birim_fiyat"), 2);
             k["toplam_kg"] = Yuvarla(k.Tam("adet") * k.Ondalik("net_agirlik_kg"), 1);
-            // SiparisSonra recounts shipped quantities from the shipments; this only keeps the line
-            // consistent until then.
-            k["kalan"] = Math.Max(0L, k.Tam("adet") - k.Tam("sevk_edilen"));
             toplamKg += k.Ondalik("toplam_kg");
             toplamTutar += k.Ondalik("tutar");
         }

@@ -776,7 +776,7 @@ public static partial class Pb
     }
 
     // ---- şarj hesabı ve düzeltme --------------------------------------------
-    /// <summary>A missing, zero or negative yield counts as 100%, as in TahminiSivi; returns a fraction.</summary>
+    /// <summary>Eksik, sıfır ya da negatif verim TahminiSivi'deki gibi %100 sayılır; oran (0–1) döner.</summary>
     static double VerimOrani(object yuzde) => Sayi(yuzde) is { } v && v > 0 ? v / 100 : 1;
 
     /// <summary>Ana şarj oranlarından hedef sıvı metal için şarj: şarj kg = hedef sıvı / ortalama metal verimi.</summary>

@@ -16,7 +16,7 @@ public class Marka
     public string Renk { get; set; } = "#1f2937";
     public string Ikon { get; set; } = "";
     public string Surum { get; set; } = "";
-    /// <summary>"ikon|metin" lines shown on the start screen.</summary>
+    /// <summary>The sector's main points as "ikon|metin" lines: an icon and a short text each.</summary>
     public string[] GirisMaddeleri { get; set; } = Array.Empty<string>();
 }
 

@@ -181,11 +181,6 @@ internal sealed class Formul
             _i++; // ')'
             return v;
         }
-        if (c == '-')
-        {
-            _i++;
-            return -Oge();
-        }
         var bas = _i;
         if (char.IsDigit(c) || c == '.')
         {

@@ -102,7 +102,7 @@ public class Uygulama : IDisposable
             else if (deger is System.Collections.IEnumerable liste and not string)
             {
                 var ogeler = liste.Cast<object>().ToList();
-                var degil = op is "not in" or "!=";
+                var degil = op == "not in";
                 if (ogeler.Count == 0)
                     parcalar.Add(degil ? "1 = 1" : "1 = 0");
                 else
@@ -112,7 +112,7 @@ public class Uygulama : IDisposable
                 }
             }
             else if (deger == null)
-                parcalar.Add(alan + (op is "!=" or "not in" ? " IS NOT NULL" : " IS NULL"));
+                parcalar.Add(alan + (op == "!=" ? " IS NOT NULL" : " IS NULL"));
             else
             {
                 parcalar.Add(op == "!=" ? "(" + alan + " IS NULL OR " + alan + " != ?)" : alan + " " + op + " ?");
@@ -328,8 +328,6 @@ public class Uygulama : IDisposable
     // ------------------------------------------------------------------ users and files
     public long KullaniciOlustur(string adSoyad, string eposta, string sifre, string rol)
     {
-        if (Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `eposta` = ?", eposta) > 0)
-            throw new Hata(eposta + " adresiyle bir kullanıcı zaten var.");
         return Db.Ekle("kullanici", new Kayit { ["ad_soyad"] = adSoyad, ["eposta"] = eposta, ["sifre_ozeti"] = Kimlik.Ozet(sifre), ["rol"] = rol, ["aktif"] = 1 });
     }
 

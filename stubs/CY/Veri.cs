@@ -193,16 +193,10 @@ public static class Tr
     public static string AyBasi() => new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1).ToString("yyyy-MM-dd", Inv);
     public static string AyAdi(int ay) => Aylar[((ay - 1) % 12 + 12) % 12];
 
+    /// <summary>Adds <paramref name="n"/> days; "day" is the only unit the program uses.</summary>
     public static string TarihEkle(object tarih, int n, string birim = "day")
     {
-        var t = Cevir.Tarih(tarih) ?? Saat.Bugun;
-        var sonuc = birim switch
-        {
-            "month" or "ay" => t.AddMonths(n),
-            "year" or "yil" => t.AddYears(n),
-            "hour" or "saat" => t.AddHours(n),
-            _ => t.AddDays(n),
-        };
+        var sonuc = (Cevir.Tarih(tarih) ?? Saat.Bugun).AddDays(n);
         return Cevir.Metin(tarih).Length > 10 || sonuc.TimeOfDay != TimeSpan.Zero
             ? sonuc.ToString("yyyy-MM-dd HH:mm:ss", Inv)
             : sonuc.ToString("yyyy-MM-dd", Inv);

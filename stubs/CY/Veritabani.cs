@@ -14,7 +14,6 @@ public class Veritabani : IDisposable
     {
         _bag = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = yol, Pooling = false }.ToString());
         _bag.Open();
-        Sorgu("PRAGMA foreign_keys = OFF");
     }
 
     public void Dispose() => _bag.Dispose();

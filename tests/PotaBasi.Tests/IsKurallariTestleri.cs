@@ -13,12 +13,9 @@ namespace PotaBasi.Tests;
 public class IsKurallariTestleri
 {
     // ---- record builders -------------------------------------------------------------------
-    // ekipman_takip, alasim, parca and dokum_kayit rows are inserted directly (app.Db.Ekle):
-    // their save hooks (EkipmanOnce, AlasimOnce, ParcaOnce, DokumOnce) belong to issue 4, and
-    // these tests must not depend on them.
 
     static long Firin(Uygulama app, string kod = "T-5", decimal kapasite = 1000, string tur = "firin") =>
-        app.Db.Ekle("ekipman_takip", new Kayit { ["kod"] = kod, ["ad"] = "Fırın " + kod, ["tur"] = tur, ["kapasite_kg"] = kapasite, ["aktif"] = 1 });
+        app.Kaydet("ekipman_takip", new Kayit { ["kod"] = kod, ["ad"] = "Fırın " + kod, ["tur"] = tur, ["kapasite_kg"] = kapasite, ["aktif"] = 1 });
 
     static long Malzeme(Uygulama app, string kod, decimal verim = 100, decimal maliyet = 0, string bilesim = "",
         string sinif = "sarj", string tip = "saf_metal", Kayit? ek = null)
@@ -34,17 +31,13 @@ public class IsKurallariTestleri
         return app.Kaydet("malzeme", k);
     }
 
-    static long Alasim(Uygulama app, long? seyreltici, params (string El, double? Min, double? Hedef, double? Max, double Verim, bool Kalan, long? Ilave)[] elementler)
-    {
-        var id = app.Db.Ekle("alasim", new Kayit { ["kod"] = "AL-" + Guid.NewGuid().ToString("N")[..6], ["metal_grubu"] = "bronz", ["seyreltici_malzeme_id"] = seyreltici, ["aktif"] = 1 });
-        foreach (var e in elementler)
-            app.Db.Ekle("alasim_kalem", new Kayit
+    static long Alasim(Uygulama app, long? seyreltici, params (string El, double? Min, double? Hedef, double? Max, double Verim, bool Kalan, long? Ilave)[] elementler) =>
+        app.Kaydet("alasim", new Kayit { ["kod"] = "AL-" + Guid.NewGuid().ToString("N")[..6], ["metal_grubu"] = "bronz", ["seyreltici_malzeme_id"] = seyreltici, ["aktif"] = 1 },
+            null, elementler.Select(e => new Kayit
             {
-                ["alasim_id"] = id, ["element"] = e.El, ["min_yuzde"] = e.Min, ["hedef_yuzde"] = e.Hedef, ["max_yuzde"] = e.Max,
+                ["element"] = e.El, ["min_yuzde"] = e.Min, ["hedef_yuzde"] = e.Hedef, ["max_yuzde"] = e.Max,
                 ["verim_yuzde"] = e.Verim, ["kalan_mi"] = e.Kalan ? 1 : 0, ["ilave_malzeme_id"] = e.Ilave,
-            });
-        return id;
-    }
+            }).ToList());
 
     /// <summary>A tin bronze: Sn 9–11 (target 10, yield 98, added with SNZ), Zn ≤ 0.5 (yield 90), Cu balance, diluted with CU.</summary>
     static (long Alasim, long Don, long Cu, long Snz) Bronz(Uygulama app)
@@ -124,8 +117,9 @@ public class IsKurallariTestleri
         // The analysis status is the hook's, never the form's.
         var p = app.Kaydet("ergitme_parti", Parti(new Kayit { ["durum"] = "ergitiliyor", ["analiz_durumu"] = "uygun" }), null, [satir]);
         Assert.Equal("bekliyor", app.Bul("ergitme_parti", p)!.Metin("analiz_durumu"));
-        // A pour of 300 kg (direct insert: DokumOnce is issue 4's).
-        app.Db.Ekle("dokum_kayit", new Kayit { ["ergitme_parti_id"] = p, ["kullanilan_sivi_kg"] = 300m });
+        // A pour of 10 moulds at 30 kg: 300 kg.
+        var parca = app.Kaydet("parca", new Kayit { ["parca_no"] = "P-1", ["kalip_dokum_agirligi_kg"] = 30m });
+        app.Kaydet("dokum_kayit", new Kayit { ["ergitme_parti_id"] = p, ["parca_id"] = parca, ["kalip_adedi"] = 10 });
         Assert.Contains("iptal edilemez", Hatali(() => app.Kaydet("ergitme_parti", new Kayit { ["durum"] = "iptal" }, p)).Message);
         // 300 kg poured allows a liquid of 300 / 1.02 at least; 290 is too little.
         Assert.Contains("300 kg döküm", Hatali(() => app.Kaydet("ergitme_parti", new Kayit { ["sivi_metal_kg"] = 290m }, p)).Message);
@@ -248,13 +242,14 @@ public class IsKurallariTestleri
     // ---- sevkiyat ----------------------------------------------------------------------------
 
     static long Parca(Uygulama app, long cari, string no = "P-1") =>
-        app.Db.Ekle("parca", new Kayit { ["parca_no"] = no, ["cari_id"] = cari, ["net_agirlik_kg"] = 2m, ["aktif"] = 1 });
+        app.Kaydet("parca", new Kayit { ["parca_no"] = no, ["cari_id"] = cari, ["net_agirlik_kg"] = 2m, ["aktif"] = 1 });
 
-    static long Lot(Uygulama app, long parca, string no, long saglam, long kontrol = -1) =>
-        app.Db.Ekle("dokum_kayit", new Kayit
+    /// <summary>A lot with no defects, poured from a batch of its own: all it inspected is sound.</summary>
+    static long Lot(Uygulama app, long parca, string no, long kontrol) =>
+        app.Kaydet("dokum_kayit", new Kayit
         {
-            ["lot_no"] = no, ["ergitme_parti_id"] = 1, ["parca_id"] = parca, ["saglam_adet"] = saglam,
-            ["kontrol_edilen_adet"] = kontrol < 0 ? saglam : kontrol, ["durum"] = "kontrol_edildi",
+            ["lot_no"] = no, ["parca_id"] = parca, ["kontrol_edilen_adet"] = kontrol,
+            ["ergitme_parti_id"] = app.Kaydet("ergitme_parti", new Kayit { ["tarih"] = GunOnce(0), ["firin_id"] = Firin(app, "F-" + no), ["alasim_id"] = Alasim(app, null) }),
         });
 
     static long Sevk(Uygulama app, long cari, string tur, long? id, params (long Lot, long Parca, long Adet, string? HataKodu)[] kalemler) =>
@@ -299,7 +294,7 @@ public class IsKurallariTestleri
         var parca = Parca(app, cari);
         var baskaParca = Parca(app, baska, "P-2");
 
-        Assert.Contains("henüz kontrol edilmedi", Hatali(() => Sevk(app, cari, "sevk", null, (Lot(app, parca, "L0", 10, 0), parca, 1, null))).Message);
+        Assert.Contains("henüz kontrol edilmedi", Hatali(() => Sevk(app, cari, "sevk", null, (Lot(app, parca, "L0", 0), parca, 1, null))).Message);
         var baskaLot = Lot(app, baskaParca, "L2", 10);
         Assert.Contains("parçasına ait değil", Hatali(() => Sevk(app, cari, "sevk", null, (baskaLot, parca, 1, null))).Message);
         Assert.Contains("bu müşteriye ait değil", Hatali(() => Sevk(app, cari, "sevk", null, (baskaLot, baskaParca, 1, null))).Message);

@@ -10,7 +10,7 @@ namespace PotaBasi.Tests;
 /// lots, through app.Kaydet / app.Sil with the sector's own registrations and the registry's row
 /// colours, on records built here.
 /// </summary>
-public class KayitKurallariTests
+public class KayitKurallariTestleri
 {
     // ---- record builders -------------------------------------------------------------------
     sealed record Temel(long Cari, long Alasim, long Donus, long Firin, long Parca);

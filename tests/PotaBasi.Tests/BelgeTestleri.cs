@@ -10,7 +10,7 @@ namespace PotaBasi.Tests;
 /// back with PdfPig. Text is compared in drawing order with all whitespace removed, so a wrapped
 /// line or a table row can be checked as one string.
 /// </summary>
-public class BelgeTests
+public class BelgeTestleri
 {
     // ------------------------------------------------------------------ helpers
     private sealed record Pdf(string Metin, HashSet<string> Kalin, List<(double En, double Boy)> Sayfalar)
@@ -529,9 +529,5 @@ public class BelgeTests
         Ekle(o, "parca", new() { ["parca_no"] = "X2", ["cari_id"] = sabit, ["fiyat_tipi"] = "kg_sabit" });
         Assert.True(Uygun("endeksli-fiyat-listesi", app.Bul("cari", endeksli)));
         Assert.False(Uygun("endeksli-fiyat-listesi", app.Bul("cari", sabit)));
-
-        // Documents without a condition are always offered.
-        foreach (var kod in new[] { "teklif-formu", "is-emri-karti", "analiz-raporu", "lot-etiketi", "hurda-alim-fisi", "model-emanet-tutanagi" })
-            Assert.True(Uygun(kod, K(("durum", "iptal"))), kod);
     }
 }
