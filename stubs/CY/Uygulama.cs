@@ -364,12 +364,12 @@ public class Kimlik
 
     public void Cikis() => _kullanici = null;
 
-    public bool RolIzinli(IEnumerable<string> roller) => _kullanici == null || Yonetici || roller.Contains(Rol);
+    public bool RolIzinli(IEnumerable<string> roller) => Yonetici || roller.Contains(Rol);
 
     /// <summary>"oku" is open to every role; "yaz" follows the schema's role rights (line tables follow their header).</summary>
     public bool Izin(string tablo, string islem)
     {
-        if (_kullanici == null || Yonetici || islem == "oku")
+        if (Yonetici || islem == "oku")
             return true;
         if (_app.Sema.Tablolar.TryGetValue(tablo, out var t) && t.Ust != null)
             tablo = t.Ust;
