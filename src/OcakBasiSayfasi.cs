@@ -29,9 +29,13 @@ namespace PotaBasi
             long pid = b.Varlik == "ergitme_parti" && b.Id is long x ? x
                 : Cevir.SayisalMi(Pb.Metin(b.Al("parti"))) ? Cevir.Tam(b.Al("parti")) : 0;
             // When opened from an equipment record, that furnace becomes the list filter, so the
-            // list only shows its open batches.
+            // list only shows its open batches. The record link is then dropped, so a later
+            // "Tüm fırınlar" choice is not overwritten on the next render.
             if (b.Varlik == "ekipman_takip" && b.Id is long f)
+            {
                 b.Parametreler["firin"] = f.ToString(Pb.Inv);
+                b.Parametreler.Remove("v");
+            }
             var p = pid > 0 ? app.Bul("ergitme_parti", pid) : null;
             // An id that no longer resolves to a record also falls back to the selection list
             // instead of failing.

@@ -117,11 +117,11 @@ public static partial class Pb
                 var sevk = app.Db.DegerTam(
                     "SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` " +
                     "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'sevk' AND sv.`cari_id` = ? AND COALESCE(sv.`durum`, '') != 'iptal'", lid, cariId);
-                // Counts returns already recorded on this lot, leaving out this document itself so
-                // it can be edited.
+                // Counts returns this customer already recorded on this lot, leaving out this
+                // document itself so it can be edited.
                 var iade = app.Db.DegerTam(
                     "SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` " +
-                    "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'musteri_iadesi' AND sv.`id` != ? AND COALESCE(sv.`durum`, '') != 'iptal'", lid, eski?.Id ?? 0);
+                    "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'musteri_iadesi' AND sv.`cari_id` = ? AND sv.`id` != ? AND COALESCE(sv.`durum`, '') != 'iptal'", lid, cariId, eski?.Id ?? 0);
                 // Example: 20 shipped and 5 already returned allows at most 15 over this document's
                 // lines of the lot, so splitting a return over several lines cannot pass the check.
                 if (kls.Where(x => x.Tam("dokum_kayit_id") == lid).Sum(x => x.Tam("adet")) > sevk - iade)

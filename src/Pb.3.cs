@@ -273,6 +273,16 @@ namespace PotaBasi
 		{
 			List<long> mIdler = app.Db.KolonTam("SELECT DISTINCT `malzeme_id` FROM `stok_hareket` WHERE `kaynak_turu` = ? AND `kaynak_id` = ?", kaynakTuru, kaynakId);
 			if (mIdler.Count == 0) { return; }
+			// Entries that moved the average cost (the rule in HareketSonra) are first taken back
+			// out of it, so posting the document again does not blend its price in twice. Example:
+			// 100 kg at 20 plus 100 kg at 10 averages 15; taking out the second gives
+			// (200 × 15 − 100 × 10) / 100 = 20.
+			foreach (CY.Veri.Kayit g in app.Db.Satirlar("SELECT `malzeme_id`, SUM(`miktar_kg`) AS `kg`, SUM(`miktar_kg` * `birim_maliyet`) AS `deger` FROM `stok_hareket` WHERE `kaynak_turu` = ? AND `kaynak_id` = ? AND `yon` = 'giris' AND `birim_maliyet` > 0 AND COALESCE(`sahip_cari_id`, 0) = 0 AND `hareket_turu` NOT IN ('sayim_artis', 'giris_atik', 'giris_fason') GROUP BY `malzeme_id`", kaynakTuru, kaynakId))
+			{
+				CY.Veri.Kayit m = Pb.Bul(app, "malzeme", g["malzeme_id"]);
+				decimal stok = Math.Max(0M, m?.Ondalik("stok_kg") ?? 0M), kalan = stok - g.Ondalik("kg");
+				if (m != null && kalan > 0M) { app.Db.Guncelle("malzeme", new CY.Veri.Kayit { ["ortalama_maliyet_kg"] = Pb.Yuvarla((stok * m.Ondalik("ortalama_maliyet_kg") - g.Ondalik("deger")) / kalan, 2) }, m.Id); }
+			}
 			// Material ids are read before the delete so that each affected material's stock can
 			// be recalculated afterwards.
 			app.Db.Sorgu("DELETE FROM `stok_hareket` WHERE `kaynak_turu` = ? AND `kaynak_id` = ?", kaynakTuru, kaynakId);

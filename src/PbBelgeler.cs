@@ -17,7 +17,7 @@ namespace PotaBasi
         /// a line to write on by hand. Callers pass "—" where a blank is final rather than to be
         /// filled in.
         /// </summary>
-        private static string Bos(string? metin, string yer = "………") { return string.IsNullOrWhiteSpace(metin) ? yer : metin; }
+        private static string Bos(string? metin, string yer = "………") { return string.IsNullOrWhiteSpace(metin) ? yer : K(metin); }
 
         // ================== Teklif formu (PDF) ==================
         public static void TeklifFormu(BelgeYazici b, Kayit t, Uygulama app)
@@ -52,7 +52,7 @@ namespace PotaBasi
             // The tax id line appears only when the account exists and has a value; the null check
             // comes first, so c is not dereferenced when it is null.
             b.Kutular(
-                new KutuIcerigi("Müşteri", new[] { "**" + K(c?.Metin("unvan")) + "**", K(c?.Metin("adres")), c == null || Cevir.Bos(c["vkn_tckn"]) ? "" : "VKN/TCKN: " + c.Metin("vkn_tckn") }.Where(x => x.Length > 0).ToArray()),
+                new KutuIcerigi("Müşteri", new[] { "**" + K(c?.Metin("unvan")) + "**", K(c?.Metin("adres")), c == null || Cevir.Bos(c["vkn_tckn"]) ? "" : "VKN/TCKN: " + K(c.Metin("vkn_tckn")) }.Where(x => x.Length > 0).ToArray()),
                 new KutuIcerigi("Sipariş", new[] { "No: **" + K(s.Metin("siparis_no")) + "**", "Müşteri sipariş no: " + Bos(s.Metin("musteri_siparis_no"), "—"),
                     "Tarih: " + Tr.TarihBicim(s["tarih"]), "Sertifika: " + app.Goster("siparis", "sertifika_tipi", s["sertifika_tipi"]) + (s.Bool("fason_mi") ? " · Fason (müşteri metali)" : "") }));
             int sira = 1;
@@ -237,7 +237,7 @@ namespace PotaBasi
             b.SayfaBoyutu = SayfaBoyutu.A6;
             var parca = Pb.Bul(app, "parca", d["parca_id"]);
             var parti = Pb.Bul(app, "ergitme_parti", d["ergitme_parti_id"]);
-            b.Paragraf(d.Metin("lot_no"), align: Hiza.Orta, punto: 16);
+            b.Paragraf(K(d.Metin("lot_no")), align: Hiza.Orta, punto: 16);
             b.TanimTablosu(new[] { ("Parça", K(parca?.Metin("parca_no"))), ("Ad", K(parca?.Metin("ad"))), ("Müşteri", K(app.GorunumAdi("cari", parca?.Tam("cari_id") ?? 0))),
                 ("Alaşım", K(app.GorunumAdi("alasim", parca?.Tam("alasim_id") ?? 0))), ("Parti", K(parti?.Metin("parti_no"))),
                 ("Döküm", Tr.TarihSaatBicim(d["tarih"])),
@@ -251,7 +251,7 @@ namespace PotaBasi
             var cari = app.Bul("cari", s.Tam("cari_id"));
             var siparis = Pb.Bul(app, "siparis", s["siparis_id"]);
             b.Kutular(
-                new KutuIcerigi("Alıcı", new[] { "**" + K(cari?.Metin("unvan")) + "**", cari == null || Cevir.Bos(cari["vkn_tckn"]) ? "" : "VKN/TCKN: " + cari.Metin("vkn_tckn") + (Cevir.Bos(cari["vergi_dairesi"]) ? "" : " · " + K(cari.Metin("vergi_dairesi")) + " V.D."), "Teslim: " + K(Pb.Metin(s["teslim_adresi"]).Length > 0 ? s.Metin("teslim_adresi") : cari?.Metin("adres")) }
+                new KutuIcerigi("Alıcı", new[] { "**" + K(cari?.Metin("unvan")) + "**", cari == null || Cevir.Bos(cari["vkn_tckn"]) ? "" : "VKN/TCKN: " + K(cari.Metin("vkn_tckn")) + (Cevir.Bos(cari["vergi_dairesi"]) ? "" : " · " + K(cari.Metin("vergi_dairesi")) + " V.D."), "Teslim: " + K(Pb.Metin(s["teslim_adresi"]).Length > 0 ? s.Metin("teslim_adresi") : cari?.Metin("adres")) }
                     .Where(x => x.Length > 0).ToArray()),
                 new KutuIcerigi("İrsaliye", new[] { "No: **" + K(s.Metin("irsaliye_no")) + "**", "Düzenleme / sevk: " + Tr.TarihSaatBicim(s["tarih"]),
                     "Sipariş: " + K(siparis?.MetinVeyaNull("musteri_siparis_no") ?? siparis?.Metin("siparis_no") ?? "—"),

@@ -586,6 +586,9 @@ public static class PbDemo
 			// IND1 melts every day, alternating GJL250 on even days and GJS400 on odd days.
 			// Because day numbers are negative, the remainders here are zero or negative. Days
 			// divisible by 5 start at 17.4 h instead of 6.6 h.
+			// On a day divisible by both 5 and 3 the 14.2 h batch comes first, so IND1's meter
+			// readings follow the clock.
+			if (gun % 15 == 0) PartiYap(app, v, "GJL250", "IND1", gun, 14.2, kapat: true);
 			PartiYap(app, v, gun % 2 == 0 ? "GJL250" : "GJS400", "IND1", gun, gun % 5 == 0 ? 17.4 : 6.6, kapat: true);
 			if (gun % 2 == 0) PartiYap(app, v, gun % 4 == 0 ? "GSC25" : "GJS400", "IND2", gun, 13.0, kapat: true);
 			// A remainder of -1 picks days -1, -5, -9, …, and a remainder of -2 picks -2, -6, -10,
@@ -593,7 +596,7 @@ public static class PbDemo
 			// chooses CuSn10.
 			if (gun % 4 == -1) PartiYap(app, v, "ALSI7", "POT1", gun, 8.0, kapat: true);
 			if (gun % 4 == -2) PartiYap(app, v, gun % 8 == -2 ? "CUSN10" : "CUZN39", "POT2", gun, 9.5, kapat: true);
-			if (gun % 3 == 0) PartiYap(app, v, "GJL250", "IND1", gun, 14.2, kapat: true);
+			if (gun % 3 == 0 && gun % 15 != 0) PartiYap(app, v, "GJL250", "IND1", gun, 14.2, kapat: true);
 		}
 		// bugün devam eden partiler
 		PartiYap(app, v, "GJS400", "IND1", 0, Math.Max(0.5, Saat.Simdi.Hour - 2.5), kapat: false, sonDurum: "ergitiliyor");
@@ -853,10 +856,12 @@ public static class PbDemo
 		var sayac = 0;
 		foreach (var siparisId in v.Siparis)
 		{
+			if (sayac >= 16) break;
 			var sip = app.Bul("siparis", siparisId)!;
 			var cari = app.Bul("cari", sip.Tam("cari_id"))!;
 			foreach (var k in app.Kalemler("siparis", siparisId))
 			{
+				if (sayac >= 16) break;
 				var dokumler = app.Listele("dokum_kayit", new Kosul { ["parca_id"] = k.Tam("parca_id"), ["durum"] = "kontrol_edildi", ["kalan_saglam >"] = 0 }, "tarih ASC");
 				// her sevkiyat en fazla iki döküm kaydından kalem alır
 				var kalanAdet = k.Tam("adet");

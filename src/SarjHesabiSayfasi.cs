@@ -222,7 +222,13 @@ public static class SarjHesabiSayfasi
                ? " (alaşım CE aralığı dışında)" : " (aralıkta)")
             : null;
 
-        var partiBtn = Ui.Buton(partiSayisi > 1 ? partiSayisi + " parti oluştur" : "Parti oluştur", "ana", "onay", () => PartiOlustur(app, alasim, firin, sivi, sonuc, duzeltme, partiSayisi));
+        var partiBtn = Ui.Buton(partiSayisi > 1 ? partiSayisi + " parti oluştur" : "Parti oluştur", "ana", "onay", () =>
+        {
+            // The results belong to the furnace and liquid amount they were calculated with, so a
+            // changed form is calculated again before any batch is saved.
+            if (firinSecim.SeciliDeger != firin?.Id.ToString(Pb.Inv) || siviGirdi.Deger != sivi) { app.Bildir("uyari", "Fırın ya da sıvı metal değişti; önce yeniden hesaplayın."); return; }
+            PartiOlustur(app, alasim, firin, sivi, sonuc, duzeltme, partiSayisi);
+        });
         govde.Children.Add(Ui.Kart(Ui.Dikey(10,
             Ui.Tablo([new TabloSutunu("Malzeme", Genislik: "2*"), new TabloSutunu("Oran", Sayisal: true, Genislik: "Auto"), new TabloSutunu("Şarj", Sayisal: true, Genislik: "Auto"), new TabloSutunu("Maliyet", Sayisal: true, Genislik: "Auto")], kalemSatirlar),
             uyariMetni is null ? null : Ui.Ipucu(uyariMetni)),

@@ -394,7 +394,17 @@ public class IsKurallariTestleri
 
         // An approved scrap slip posts a sourced movement, which cannot be edited or deleted by hand.
         var satici = Cari(app, "Bursa Metal", "hurda_saticisi", new Kayit { ["kdv_uygulamasi"] = "normal" });
-        Fis(app, satici, m, 100, 10, new Kayit { ["durum"] = "onaylandi" });
+        Hareket(app, m, "giris_alim", 100, 20);
+        var fis = Fis(app, satici, m, 100, 10, new Kayit { ["durum"] = "onaylandi" });
+        (decimal, decimal) Durum() { var k = app.Bul("malzeme", m)!; return (k.Ondalik("stok_kg"), k.Ondalik("ortalama_maliyet_kg")); }
+        Assert.Equal((200m, 15m), Durum());
+        // Re-saving the slip takes its entry out of the average before posting it again, and
+        // un-approving it gives back the average from before the slip.
+        app.Kaydet("hurda_alim", new Kayit { ["notlar"] = "tekrar" }, fis);
+        Assert.Equal((200m, 15m), Durum());
+        app.Kaydet("hurda_alim", new Kayit { ["durum"] = "taslak" }, fis);
+        Assert.Equal((100m, 20m), Durum());
+        app.Kaydet("hurda_alim", new Kayit { ["durum"] = "onaylandi" }, fis);
         var kaynakli = app.Listele("stok_hareket", new Kosul { ["kaynak_turu"] = "hurda_alim" }).Single();
         Assert.Contains("düzenlemek için", Hatali(() => app.Kaydet("stok_hareket", new Kayit { ["miktar_kg"] = 1m }, kaynakli.Id)).Message);
         Assert.Contains("silmek için", Hatali(() => app.Sil("stok_hareket", kaynakli.Id)).Message);
