@@ -224,8 +224,8 @@ public static class SarjHesabiSayfasi
 
         var partiBtn = Ui.Buton(partiSayisi > 1 ? partiSayisi + " parti oluştur" : "Parti oluştur", "ana", "onay", () =>
         {
-            // The results belong to the furnace and liquid amount they were calculated with, so a
-            // changed form is calculated again before any batch is saved.
+            // The results belong to the furnace and liquid amount they were calculated with, so
+            // after a change on the form nothing is saved until it is calculated again.
             if (firinSecim.SeciliDeger != firin?.Id.ToString(Pb.Inv) || siviGirdi.Deger != sivi) { app.Bildir("uyari", "Fırın ya da sıvı metal değişti; önce yeniden hesaplayın."); return; }
             PartiOlustur(app, alasim, firin, sivi, sonuc, duzeltme, partiSayisi);
         });

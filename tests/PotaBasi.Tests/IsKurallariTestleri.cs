@@ -351,6 +351,12 @@ public class IsKurallariTestleri
         return app.Kaydet("stok_hareket", k);
     }
 
+    static (decimal Stok, decimal Ort) StokDurumu(Uygulama app, long malzeme)
+    {
+        var k = app.Bul("malzeme", malzeme)!;
+        return (k.Ondalik("stok_kg"), k.Ondalik("ortalama_maliyet_kg"));
+    }
+
     [Fact]
     public void StokHareketi_StokVeAgirlikliOrtalamaMaliyet()
     {
@@ -358,28 +364,27 @@ public class IsKurallariTestleri
         var app = o.App;
         var m = Malzeme(app, "CHUR", tip: "celik_hurda");
         var fason = Cari(app, "Ege Armatür", "fason_musteri");
-        (decimal Stok, decimal Ort) Durum() { var k = app.Bul("malzeme", m)!; return (k.Ondalik("stok_kg"), k.Ondalik("ortalama_maliyet_kg")); }
 
         // A new movement saved by hand is always manual, whatever source the form gives.
         var h1 = Hareket(app, m, "giris_alim", 100, 10, new Kayit { ["kaynak_turu"] = "hurda_alim", ["kaynak_no"] = "HF-1" });
         Assert.Equal(("elle", "giris"), (app.Bul("stok_hareket", h1)!.Metin("kaynak_turu"), app.Bul("stok_hareket", h1)!.Metin("yon")));
         Hareket(app, m, "giris_alim", 50, 16);
-        Assert.Equal((150m, 12m), Durum());
+        Assert.Equal((150m, 12m), StokDurumu(app, m));
         Assert.Equal(16m, app.Bul("malzeme", m)!.Ondalik("son_alis_fiyati_kg"));
         // A count surplus adds stock but not cost; toll metal (with an owner) adds neither.
         Hareket(app, m, "sayim_artis", 10, 30);
         Hareket(app, m, "giris_fason", 500, 50, new Kayit { ["sahip_cari_id"] = fason });
-        Assert.Equal((160m, 12m), Durum());
+        Assert.Equal((160m, 12m), StokDurumu(app, m));
         // An issue with no cost is costed at the average; deleting it gives the stock back.
         var cikis = Hareket(app, m, "cikis_sarf", 60);
         Assert.Equal(("cikis", 12m), (app.Bul("stok_hareket", cikis)!.Metin("yon"), app.Bul("stok_hareket", cikis)!.Ondalik("birim_maliyet")));
-        Assert.Equal(100m, Durum().Stok);
+        Assert.Equal(100m, StokDurumu(app, m).Stok);
         app.Sil("stok_hareket", cikis);
-        Assert.Equal(160m, Durum().Stok);
+        Assert.Equal(160m, StokDurumu(app, m).Stok);
         // Negative stock counts as zero in the average: -40 kg then 10 kg at 20 gives 20.
         Hareket(app, m, "cikis_sarf", 200);
         Hareket(app, m, "giris_alim", 10, 20);
-        Assert.Equal((-30m, 20m), Durum());
+        Assert.Equal((-30m, 20m), StokDurumu(app, m));
     }
 
     [Fact]
@@ -396,14 +401,13 @@ public class IsKurallariTestleri
         var satici = Cari(app, "Bursa Metal", "hurda_saticisi", new Kayit { ["kdv_uygulamasi"] = "normal" });
         Hareket(app, m, "giris_alim", 100, 20);
         var fis = Fis(app, satici, m, 100, 10, new Kayit { ["durum"] = "onaylandi" });
-        (decimal, decimal) Durum() { var k = app.Bul("malzeme", m)!; return (k.Ondalik("stok_kg"), k.Ondalik("ortalama_maliyet_kg")); }
-        Assert.Equal((200m, 15m), Durum());
+        Assert.Equal((200m, 15m), StokDurumu(app, m));
         // Re-saving the slip takes its entry out of the average before posting it again, and
         // un-approving it gives back the average from before the slip.
         app.Kaydet("hurda_alim", new Kayit { ["notlar"] = "tekrar" }, fis);
-        Assert.Equal((200m, 15m), Durum());
+        Assert.Equal((200m, 15m), StokDurumu(app, m));
         app.Kaydet("hurda_alim", new Kayit { ["durum"] = "taslak" }, fis);
-        Assert.Equal((100m, 20m), Durum());
+        Assert.Equal((100m, 20m), StokDurumu(app, m));
         app.Kaydet("hurda_alim", new Kayit { ["durum"] = "onaylandi" }, fis);
         var kaynakli = app.Listele("stok_hareket", new Kosul { ["kaynak_turu"] = "hurda_alim" }).Single();
         Assert.Contains("düzenlemek için", Hatali(() => app.Kaydet("stok_hareket", new Kayit { ["miktar_kg"] = 1m }, kaynakli.Id)).Message);
