@@ -21,7 +21,7 @@ public class SayfaBaglami
     public string Kod { get; }
     public Dictionary<string, string> Parametreler { get; } = new(StringComparer.Ordinal);
     public string Varlik => Al("v");
-    public long? Id => CY.Veri.Cevir.SayisalMi(Al("id")) ? CY.Veri.Cevir.Tam(Al("id")) : null;
+    public long? Id => Cevir.SayisalMi(Al("id")) ? Cevir.Tam(Al("id")) : null;
 
     public string Al(string anahtar) => Parametreler.TryGetValue(anahtar, out var v) ? v : null;
 
@@ -45,9 +45,9 @@ public class SayfaBaglami
             foreach (var o in p.GetType().GetProperties())
                 d[o.Name] = o.GetValue(p) switch
                 {
-                    var v when CY.Veri.Cevir.Bos(v) => null,
-                    System.Collections.IEnumerable liste and not string => string.Join(",", liste.Cast<object>().Select(CY.Veri.Cevir.Metin)),
-                    var v => CY.Veri.Cevir.Metin(v),
+                    var v when Cevir.Bos(v) => null,
+                    System.Collections.IEnumerable liste and not string => string.Join(",", liste.Cast<object>().Select(Cevir.Metin)),
+                    var v => Cevir.Metin(v),
                 };
         return d;
     }
