@@ -17,7 +17,7 @@ public static class PbArayuz
     // Analiz ve alaşım tabloları
     // ------------------------------------------------------------------
 
-    public static UIElement AnalizTablosu(Uygulama app, long alasimId, IReadOnlyDictionary<string, double> analiz,
+    public static UIElement AnalizTablosu(CY.Veri.Uygulama app, long alasimId, IReadOnlyDictionary<string, double> analiz,
         IReadOnlyDictionary<string, double>? ikinci = null, string ikinciBaslik = "Düzeltme sonrası", string degerBaslik = "Değer")
     {
         var tanim = Pb.AlasimTanim(app, alasimId);
@@ -47,7 +47,7 @@ public static class PbArayuz
     /// <summary>
     /// A value outside the element's range is red, otherwise green. A null value is a plain dash.
     /// </summary>
-    internal static object DegerRozeti(double? v, Kayit k) =>
+    internal static object DegerRozeti(double? v, CY.Veri.Kayit k) =>
         v is null ? "—" : C.Rozet(Pb.Yuzde(v.Value, 3), Pb.AralikDisi(v.Value, k) ? "kirmizi" : "yesil", false);
 
     /// <summary>Düzeltme önerisi gösterimi. <paramref name="ekle"/> verilirse parti için kalem olarak eklenebilir.</summary>
@@ -56,11 +56,11 @@ public static class PbArayuz
         var p = C.Dikey(8);
         if (d.Oneriler.Count > 0)
         {
-            p.Children.Add(C.UstBaslik($"Düzeltme önerisi ({d.Iterasyon} tur, sıvı {Tr.SayiBicim((decimal)d.SiviKg, 0)} kg)"));
+            p.Children.Add(C.UstBaslik($"Düzeltme önerisi ({d.Iterasyon} tur, sıvı {CY.Veri.Tr.SayiBicim((decimal)d.SiviKg, 0)} kg)"));
             var satirlar = d.Oneriler.Select(o => (IEnumerable<object>)new object[]
             {
                 o.Ad, C.Rozet(o.Tur == "duzeltme" ? "İlave" : "Seyreltme", o.Tur == "duzeltme" ? "mavi" : "mor"),
-                o.Aciklama, C.Kalin(Tr.SayiBicim((decimal)o.Kg, 1) + " kg"),
+                o.Aciklama, C.Kalin(CY.Veri.Tr.SayiBicim((decimal)o.Kg, 1) + " kg"),
             }).ToList();
             p.Children.Add(C.Tablo(new TabloSutunu[] { new("Malzeme", false, "2*"), new("Tür", false, "Auto"), new("Neden", false, "2*"), new("Miktar", true, "Auto") }, satirlar));
             p.Children.Add(d.Uygun ? C.Uyari("Öneri uygulanınca tüm elementler aralığa giriyor (tahmini).", "basari")
@@ -75,7 +75,7 @@ public static class PbArayuz
     }
 
     /// <summary>Düzeltme önerisini açık (planlandı / ergitiliyor) partinin kalemlerine ekler.</summary>
-    public static bool OneriyiEkle(Uygulama app, long partiId, Pb.DuzeltmeSonucu d)
+    public static bool OneriyiEkle(CY.Veri.Uygulama app, long partiId, Pb.DuzeltmeSonucu d)
     {
         // Reading the current lines and saving the extended list run inside one database
         // transaction, wrapped by KayitIslemleri.Dene. Its result decides whether the change is
@@ -85,10 +85,10 @@ public static class PbArayuz
             // The save receives the whole item list: the party's current lines reduced to these
             // six fields, followed by the new suggestion lines. Fields not in this list are not
             // carried over. Each suggestion's kg is written as both planned and actual weight.
-            var mevcut = app.Kalemler("ergitme_parti", partiId).Select(k => k.Sec(new[] { "malzeme_id", "ilave_turu", "planlanan_kg", "gercek_kg", "birim_maliyet", "sahip_cari_id" })).ToList<Kayit>();
+            var mevcut = app.Kalemler("ergitme_parti", partiId).Select(k => k.Sec(new[] { "malzeme_id", "ilave_turu", "planlanan_kg", "gercek_kg", "birim_maliyet", "sahip_cari_id" })).ToList<CY.Veri.Kayit>();
             foreach (var o in d.Oneriler)
                 mevcut.Add(new() { ["malzeme_id"] = o.MalzemeId, ["ilave_turu"] = o.Tur, ["planlanan_kg"] = (decimal)o.Kg, ["gercek_kg"] = (decimal)o.Kg, ["birim_maliyet"] = o.BirimMaliyet });
-            app.Kaydet("ergitme_parti", new Kayit(), partiId, mevcut);
+            app.Kaydet("ergitme_parti", new CY.Veri.Kayit(), partiId, mevcut);
         }));
         // The change notice and the user message go out only when the save succeeded. On failure
         // nothing is announced and false is returned.
@@ -100,9 +100,9 @@ public static class PbArayuz
     // Genel kayıt sekmeleri
     // ------------------------------------------------------------------
 
-    static string? Rol(Uygulama app) => app.Kimlik.Kullanici is not null ? app.Kimlik.Rol : null;
+    static string? Rol(CY.Veri.Uygulama app) => app.Kimlik.Kullanici is not null ? app.Kimlik.Rol : null;
 
-    public static UIElement? CariOzeti(Kayit k, Uygulama app)
+    public static UIElement? CariOzeti(CY.Veri.Kayit k, CY.Veri.Uygulama app)
     {
         var parcalar = new List<UIElement>();
         if (Pb.CariTuru(k, "musteri"))
@@ -110,10 +110,10 @@ public static class PbArayuz
             var sip = app.Db.Satir("SELECT COUNT(DISTINCT s.`id`) AS `n`, COALESCE(SUM(k.`kalan` * k.`net_agirlik_kg`),0) AS `kg` FROM `siparis` s JOIN `siparis_kalem` k ON k.`siparis_id` = s.`id` WHERE s.`cari_id` = ? AND s.`durum` IN ('acik','uretimde','kismi_sevk')", k.Id);
             // Remaining kg is shown in tonnes; only orders that are open, in production or partly
             // shipped count.
-            parcalar.Add(C.Istatistik("Açık sipariş", sip.Tam("n").ToString(Pb.Inv), "sepet", "mavi", Tr.SayiBicim(sip.Ondalik("kg") / 1000, 2) + " ton kalan"));
+            parcalar.Add(C.Istatistik("Açık sipariş", sip.Tam("n").ToString(Pb.Inv), "sepet", "mavi", CY.Veri.Tr.SayiBicim(sip.Ondalik("kg") / 1000, 2) + " ton kalan"));
             var ppm = Pb.DisRetPpm(app, k.Id, Pb.GunOnce(365));
             // External rejects above 5 000 ppm over the last 365 days are shown red.
-            parcalar.Add(C.Istatistik("Dış ret (12 ay)", Tr.SayiBicim(ppm.Ppm, 0) + " ppm", "uyari", ppm.Ppm > 5000 ? "kirmizi" : "yesil", ppm.Iade + " iade / " + Tr.SayiBicim(ppm.Sevk, 0) + " sevk"));
+            parcalar.Add(C.Istatistik("Dış ret (12 ay)", CY.Veri.Tr.SayiBicim(ppm.Ppm, 0) + " ppm", "uyari", ppm.Ppm > 5000 ? "kirmizi" : "yesil", ppm.Iade + " iade / " + CY.Veri.Tr.SayiBicim(ppm.Sevk, 0) + " sevk"));
         }
         if (Pb.CariTuru(k, "fason_musteri"))
         {
@@ -138,20 +138,20 @@ public static class PbArayuz
         return C.Bolum("Özet", p);
     }
 
-    public static UIElement? AlasimOzeti(Kayit k, Uygulama app)
+    public static UIElement? AlasimOzeti(CY.Veri.Kayit k, CY.Veri.Uygulama app)
     {
         // Only closed parties from the last 90 days count. The average kWh per tonne is null when
         // there are none, and then shows a dash.
         var son = app.Db.Satir("SELECT COUNT(*) AS `n`, COALESCE(SUM(`sivi_metal_kg`),0) AS `s`, AVG(`kwh_ton`) AS `kt` FROM `ergitme_parti` WHERE `alasim_id` = ? AND `durum` = 'kapandi' AND `tarih` >= ?", k.Id, Pb.GunOnce(90));
         var parcalar = new List<UIElement>
         {
-            C.Istatistik("Son 3 ay parti", son.Tam("n").ToString(Pb.Inv), "alev", "turuncu", Tr.SayiBicim(son.Ondalik("s") / 1000, 1) + " ton sıvı metal"),
-            C.Istatistik("Ortalama kWh / ton", son["kt"] is null ? "—" : Tr.SayiBicim(son.Ondalik("kt"), 0), "simsek", "mavi"),
+            C.Istatistik("Son 3 ay parti", son.Tam("n").ToString(Pb.Inv), "alev", "turuncu", CY.Veri.Tr.SayiBicim(son.Ondalik("s") / 1000, 1) + " ton sıvı metal"),
+            C.Istatistik("Ortalama kWh / ton", son["kt"] is null ? "—" : CY.Veri.Tr.SayiBicim(son.Ondalik("kt"), 0), "simsek", "mavi"),
         };
         if (Pb.MaliyetGorur(app))
         {
             decimal AlasimSiviMaliyeti = Pb.AlasimSiviMaliyeti(app, k.Id);
-            parcalar.Add(C.Istatistik("Sıvı metal kg maliyeti", AlasimSiviMaliyeti > 0 ? Tr.ParaBicim(AlasimSiviMaliyeti, "₺") : "—", "para", "yesil", "Son 3 ay kapanan partiler"));
+            parcalar.Add(C.Istatistik("Sıvı metal kg maliyeti", AlasimSiviMaliyeti > 0 ? CY.Veri.Tr.ParaBicim(AlasimSiviMaliyeti, "₺") : "—", "para", "yesil", "Son 3 ay kapanan partiler"));
         }
         var satir = Pb.AlasimTanim(app, k.Id).Select(kv => (IEnumerable<object>)new object[]
         {
@@ -162,7 +162,7 @@ public static class PbArayuz
             C.Tablo(new TabloSutunu[] { new("Element", false, "*"), new("Min", true, "Auto"), new("Hedef", true, "Auto"), new("Maks", true, "Auto"), new("Verim", true, "Auto") }, satir, null, null, "Element aralığı tanımlı değil.")));
     }
 
-    public static UIElement MalzemeOzeti(Kayit k, Uygulama app)
+    public static UIElement MalzemeOzeti(CY.Veri.Kayit k, CY.Veri.Uygulama app)
     {
         var parcalar = new List<UIElement>
         {
@@ -171,19 +171,19 @@ public static class PbArayuz
         };
         // Cost figures are shown to users allowed to see costs and also to the weighbridge role.
         if (Pb.MaliyetGorur(app) || app.Kimlik.Rol == "kantar")
-            parcalar.Add(C.Istatistik("Ortalama maliyet", Tr.ParaBicim(k["ortalama_maliyet_kg"], "₺") + " / kg", "para", "yesil", "Son alış: " + Tr.ParaBicim(k["son_alis_fiyati_kg"], "₺")));
+            parcalar.Add(C.Istatistik("Ortalama maliyet", CY.Veri.Tr.ParaBicim(k["ortalama_maliyet_kg"], "₺") + " / kg", "para", "yesil", "Son alış: " + CY.Veri.Tr.ParaBicim(k["son_alis_fiyati_kg"], "₺")));
         if (k.Metin("sinif") == "atik")
         {
             var (eski, atik) = Pb.AtikBekleyen(app, k.Id);
-            parcalar.Add(C.Istatistik("Tesiste bekleyen", Pb.Kg(atik, 0), "arsiv", "turuncu", eski is null ? null : "En eski: " + Tr.TarihBicim(eski)));
-            if (!Cevir.Bos(k["depolama_son_tarih"])) parcalar.Add(C.Istatistik("Depolama süresi sonu", Tr.TarihBicim(k["depolama_son_tarih"]), "takvim",
-                Tr.GunFarki(Tr.Bugun(), k["depolama_son_tarih"]) < 30 ? "kirmizi" : "sari"));
+            parcalar.Add(C.Istatistik("Tesiste bekleyen", Pb.Kg(atik, 0), "arsiv", "turuncu", eski is null ? null : "En eski: " + CY.Veri.Tr.TarihBicim(eski)));
+            if (!CY.Veri.Cevir.Bos(k["depolama_son_tarih"])) parcalar.Add(C.Istatistik("Depolama süresi sonu", CY.Veri.Tr.TarihBicim(k["depolama_son_tarih"]), "takvim",
+                CY.Veri.Tr.GunFarki(CY.Veri.Tr.Bugun(), k["depolama_son_tarih"]) < 30 ? "kirmizi" : "sari"));
         }
         var son = app.Listele("stok_hareket", new() { ["malzeme_id"] = k.Id }, "tarih DESC, id DESC", 8);
         var satir = son.Select(h => (IEnumerable<object>)new object[]
         {
-            Tr.TarihBicim(h["tarih"]), C.SecimRozeti(app, "stok_hareket", "hareket_turu", h["hareket_turu"]),
-            (h.Metin("yon") == "cikis" ? "−" : "+") + Tr.SayiBicim(h["miktar_kg"], 1), h.Metin("kaynak_no"),
+            CY.Veri.Tr.TarihBicim(h["tarih"]), C.SecimRozeti(app, "stok_hareket", "hareket_turu", h["hareket_turu"]),
+            (h.Metin("yon") == "cikis" ? "−" : "+") + CY.Veri.Tr.SayiBicim(h["miktar_kg"], 1), h.Metin("kaynak_no"),
         }).ToList();
         var tablo = C.Tablo(new TabloSutunu[] { new("Tarih", false, "Auto"), new("Hareket", false, "*"), new("kg", true, "Auto"), new("Kaynak", false, "Auto") }, satir,
             null, (i) => Gezgin.Ac("stok_hareket", son[i].Id), "Hareket yok.");
@@ -192,7 +192,7 @@ public static class PbArayuz
         return C.Bolum("Stok", C.Dikey(10, C.Izgara(parcalar, 2), tablo, git));
     }
 
-    public static UIElement HurdaOzeti(Kayit f, Uygulama app)
+    public static UIElement HurdaOzeti(CY.Veri.Kayit f, CY.Veri.Uygulama app)
     {
         var satici = Pb.Bul(app, "cari", f["satici_id"]);
         // fark is weighed item total minus weighbridge net, and it is zero when no net weight is
@@ -209,14 +209,14 @@ public static class PbArayuz
         if (net > 0 && Math.Abs(fark) > net * tol / 100) p.Children.Add(C.Uyari($"Kantar neti ile kalem toplamı arasındaki fark %{Pb.Yuzde(tol, 2)} toleransı aşıyor; fiş bu hâliyle onaylanamaz.", "hata"));
         // The shown limit reads the same setting, with 30000 as the default. The decision itself
         // comes from Pb.NakitSinirAsimi.
-        if (Pb.NakitSinirAsimi(app, f)) p.Children.Add(C.Uyari($"Nakit ödeme sınırı ({Tr.ParaBicim(app.SektorAyarOndalik("nakit_siniri", 30000), "₺")}) aşılıyor: banka / PTT ile ödeyin ya da yönetici onaylasın.", "uyari"));
+        if (Pb.NakitSinirAsimi(app, f)) p.Children.Add(C.Uyari($"Nakit ödeme sınırı ({CY.Veri.Tr.ParaBicim(app.SektorAyarOndalik("nakit_siniri", 30000), "₺")}) aşılıyor: banka / PTT ile ödeyin ya da yönetici onaylasın.", "uyari"));
         if (f.Metin("kdv_uygulamasi") == "istisna_17_4g") p.Children.Add(C.Ipucu("KDV Kanunu 17/4-g kapsamında hurda ve atık teslimi KDV'den istisnadır; satıcı faturasında istisna gerekçesi yer almalıdır."));
         if (f.Metin("kdv_uygulamasi") == "tevkifatli") p.Children.Add(C.Ipucu("Satıcı istisnadan vazgeçmiş: KDV'nin %" + Pb.Yuzde(f["tevkifat_orani"], 0) + "'i alıcı tarafından tevkif edilip beyan edilir."));
         if (f.Metin("kdv_uygulamasi") == "gider_pusulasi") p.Children.Add(C.Ipucu("Esnaf muaflığındaki toplayıcıdan alım: gider pusulası düzenlenir, %" + Pb.Yuzde(f["stopaj_orani"], 1) + " stopaj kesilir; TCKN ve kimlik görseli zorunludur."));
         return C.Bolum("Vergi ve kantar", p);
     }
 
-    public static UIElement ParcaOzeti(Kayit p, Uygulama app)
+    public static UIElement ParcaOzeti(CY.Veri.Kayit p, CY.Veri.Uygulama app)
     {
         var son = app.Db.Satir("SELECT COUNT(*) AS `lot`, COALESCE(SUM(`kontrol_edilen_adet`),0) AS `kontrol`, COALESCE(SUM(`hurda_adet`),0) AS `hurda`, COALESCE(SUM(`kullanilan_sivi_kg`),0) AS `sivi`, COALESCE(SUM(`saglam_adet` * `birim_kg`),0) AS `skg` FROM `dokum_kayit` WHERE `parca_id` = ? AND `kontrol_edilen_adet` > 0 AND `tarih` >= ?", p.Id, Pb.GunOnce(90));
         // Internal scrap rate is scrapped over inspected pieces in the last 90 days. Example: 12
@@ -240,16 +240,16 @@ public static class PbArayuz
             // of 10 000 moulds gives 0.95, which is orange; from 1 it is red. Parts with no
             // pattern life skip the bar.
             double oran = Math.Min(1, (double)p.Tam("toplam_kalip") / kalip);
-            u.Children.Add(C.Yazi($"Model kalıp sayacı: {Tr.SayiBicim(p["toplam_kalip"], 0)} / {Tr.SayiBicim(kalip, 0)} kalıp"));
+            u.Children.Add(C.Yazi($"Model kalıp sayacı: {CY.Veri.Tr.SayiBicim(p["toplam_kalip"], 0)} / {CY.Veri.Tr.SayiBicim(kalip, 0)} kalıp"));
             u.Children.Add(C.IlerlemeCubugu(oran, oran >= 1 ? "kirmizi" : oran >= 0.9 ? "turuncu" : "yesil", 8));
         }
         if (p.Metin("fiyat_tipi") == "kg_endeksli" && Pb.FiyatGorur(app))
         {
             var f = Pb.YeniKgFiyat(app, p);
             u.Children.Add(C.TanimListesi(
-                ("Formül", $"baz {Tr.ParaBicim(p["baz_kg_fiyat"], "₺")} + (endeks{(p.Metin("doviz") == "TRY" ? " × kur" : "")} − baz) / 1000 × {Pb.Yuzde(p["metal_payi"], 3)}"),
-                ("Dönem", f.Donem), ("Güncel kg fiyatı", Tr.ParaBicim(p["kg_fiyat"], "₺")),
-                ("Hesaplanan", f.YeniKgFiyat is null ? f.Eksik ?? "—" : Tr.ParaBicim(f.YeniKgFiyat, "₺") + (f.DegisimYuzde is null ? "" : $" (%{Pb.Yuzde(f.DegisimYuzde, 2)})"))));
+                ("Formül", $"baz {CY.Veri.Tr.ParaBicim(p["baz_kg_fiyat"], "₺")} + (endeks{(p.Metin("doviz") == "TRY" ? " × kur" : "")} − baz) / 1000 × {Pb.Yuzde(p["metal_payi"], 3)}"),
+                ("Dönem", f.Donem), ("Güncel kg fiyatı", CY.Veri.Tr.ParaBicim(p["kg_fiyat"], "₺")),
+                ("Hesaplanan", f.YeniKgFiyat is null ? f.Eksik ?? "—" : CY.Veri.Tr.ParaBicim(f.YeniKgFiyat, "₺") + (f.DegisimYuzde is null ? "" : $" (%{Pb.Yuzde(f.DegisimYuzde, 2)})"))));
         }
         long parcaId = p.Id;
         u.Children.Add(C.Yatay(8, C.Buton("Model hareketleri", "hayalet", "arsiv", () => Gezgin.Liste("model_hareket", new { parca_id = parcaId })),
@@ -257,7 +257,7 @@ public static class PbArayuz
         return C.Bolum("Üretim ve model", u);
     }
 
-    public static UIElement? TeklifOzeti(Kayit t, Uygulama app)
+    public static UIElement? TeklifOzeti(CY.Veri.Kayit t, CY.Veri.Uygulama app)
     {
         // The cost breakdown is hidden entirely from users without price permission.
         if (!Pb.FiyatGorur(app)) return null;
@@ -265,29 +265,29 @@ public static class PbArayuz
         // With no quote lines there is no section.
         if (kalem.Count == 0) return null;
         var p = C.Dikey(10);
-        foreach (Kayit k in kalem)
+        foreach (CY.Veri.Kayit k in kalem)
         {
             var h = Pb.TeklifKalemHesapla(app, k);
             p.Children.Add(C.UstBaslik(k.Metin("parca_adi")));
             p.Children.Add(C.TanimListesi(
-                ("Sıvı metal (kg)", Tr.ParaBicim(h.SiviMaliyetKg, "₺")), ("Beklenen randıman", "%" + Pb.Yuzde(h.Randiman, 1)),
-                ("Yeniden ergitme (kg)", Tr.ParaBicim(h.YenidenErgitmeKg, "₺")), ("Metal (kg)", Tr.ParaBicim(h.MetalKg, "₺")),
-                ("Kalıplama + maça (kg)", Tr.ParaBicim(h.KaliplamaKg + h.MacaKg, "₺")), ("Temizleme, ısıl, genel (kg)", Tr.ParaBicim(h.DigerKg, "₺")),
-                ("Maliyet (kg, fire dahil)", Tr.ParaBicim(h.MaliyetKg, "₺")), ("Teklif kg / adet", Tr.ParaBicim(h.KgFiyat, "₺") + " / " + Tr.ParaBicim(h.BirimFiyat, "₺"))));
+                ("Sıvı metal (kg)", CY.Veri.Tr.ParaBicim(h.SiviMaliyetKg, "₺")), ("Beklenen randıman", "%" + Pb.Yuzde(h.Randiman, 1)),
+                ("Yeniden ergitme (kg)", CY.Veri.Tr.ParaBicim(h.YenidenErgitmeKg, "₺")), ("Metal (kg)", CY.Veri.Tr.ParaBicim(h.MetalKg, "₺")),
+                ("Kalıplama + maça (kg)", CY.Veri.Tr.ParaBicim(h.KaliplamaKg + h.MacaKg, "₺")), ("Temizleme, ısıl, genel (kg)", CY.Veri.Tr.ParaBicim(h.DigerKg, "₺")),
+                ("Maliyet (kg, fire dahil)", CY.Veri.Tr.ParaBicim(h.MaliyetKg, "₺")), ("Teklif kg / adet", CY.Veri.Tr.ParaBicim(h.KgFiyat, "₺") + " / " + CY.Veri.Tr.ParaBicim(h.BirimFiyat, "₺"))));
         }
         p.Children.Add(C.Ipucu("Metal = sıvı metal + (1 / randıman − 1) × yeniden ergitme; maliyet = (metal + kalıplama + maça + temizleme + ısıl işlem + genel gider) / (1 − fire)."));
         return C.Bolum("Maliyet dökümü", p);
     }
 
-    public static UIElement? SiparisOzeti(Kayit s, Uygulama app)
+    public static UIElement? SiparisOzeti(CY.Veri.Kayit s, CY.Veri.Uygulama app)
     {
         var kalemler = app.Kalemler("siparis", s.Id);
         if (kalemler.Count == 0) return null;
-        string bugun = Tr.Bugun();
+        string bugun = CY.Veri.Tr.Bugun();
         var satir = kalemler.Select(k => (IEnumerable<object>)new object[]
         {
-            app.GorunumAdi("parca", k.Tam("parca_id")), Tr.SayiBicim(k["adet"], 0), Tr.SayiBicim(k["uretilen_saglam"], 0), Tr.SayiBicim(k["sevk_edilen"], 0),
-            !Cevir.Bos(k["termin"]) && string.CompareOrdinal(k.Metin("termin"), bugun) < 0 && k.Tam("kalan") > 0 ? C.Rozet(Tr.TarihBicim(k["termin"]), "kirmizi") : (object)Tr.TarihBicim(k["termin"]),
+            app.GorunumAdi("parca", k.Tam("parca_id")), CY.Veri.Tr.SayiBicim(k["adet"], 0), CY.Veri.Tr.SayiBicim(k["uretilen_saglam"], 0), CY.Veri.Tr.SayiBicim(k["sevk_edilen"], 0),
+            !CY.Veri.Cevir.Bos(k["termin"]) && string.CompareOrdinal(k.Metin("termin"), bugun) < 0 && k.Tam("kalan") > 0 ? C.Rozet(CY.Veri.Tr.TarihBicim(k["termin"]), "kirmizi") : (object)CY.Veri.Tr.TarihBicim(k["termin"]),
         }).ToList();
         int iemri = app.Say("is_emri", new() { ["siparis_id"] = s.Id, ["durum !="] = "iptal" });
         long sid = s.Id;
@@ -296,26 +296,26 @@ public static class PbArayuz
                     C.Buton("Sevkiyatlar", "hayalet", "kamyon", () => Gezgin.Liste("sevkiyat", new { siparis_id = sid })))));
     }
 
-    public static UIElement PartiOzeti(Kayit p, Uygulama app)
+    public static UIElement PartiOzeti(CY.Veri.Kayit p, CY.Veri.Uygulama app)
     {
-        double kwh = Cevir.Double(p["enerji_kwh"]);
+        double kwh = CY.Veri.Cevir.Double(p["enerji_kwh"]);
         // The party's energy is split into day, peak and night portions using its start and end
         // times. These portions feed both the tile and the peak-share warning.
         var dil = Pb.TarifeDagit(app, p["baslangic_saati"], p["bitis_saati"], kwh);
         decimal hedef = app.SektorAyarOndalik("hedef_kwh_ton", 620);
         var parcalar = new List<UIElement>
         {
-            C.Istatistik("Enerji", Tr.SayiBicim(p["enerji_kwh"], 0) + " kWh", "simsek", "turuncu", $"Gündüz {Tr.SayiBicim((decimal)dil.Gunduz, 0)} · Puant {Tr.SayiBicim((decimal)dil.Puant, 0)} · Gece {Tr.SayiBicim((decimal)dil.Gece, 0)}"),
-            C.Istatistik("kWh / ton sıvı", p.Ondalik("kwh_ton") > 0 ? Tr.SayiBicim(p["kwh_ton"], 0) : "—", "nabiz", p.Ondalik("kwh_ton") > hedef ? "kirmizi" : "yesil", "Hedef: " + Tr.SayiBicim(hedef, 0)),
+            C.Istatistik("Enerji", CY.Veri.Tr.SayiBicim(p["enerji_kwh"], 0) + " kWh", "simsek", "turuncu", $"Gündüz {CY.Veri.Tr.SayiBicim((decimal)dil.Gunduz, 0)} · Puant {CY.Veri.Tr.SayiBicim((decimal)dil.Puant, 0)} · Gece {CY.Veri.Tr.SayiBicim((decimal)dil.Gece, 0)}"),
+            C.Istatistik("kWh / ton sıvı", p.Ondalik("kwh_ton") > 0 ? CY.Veri.Tr.SayiBicim(p["kwh_ton"], 0) : "—", "nabiz", p.Ondalik("kwh_ton") > hedef ? "kirmizi" : "yesil", "Hedef: " + CY.Veri.Tr.SayiBicim(hedef, 0)),
             C.Istatistik("Ergitme kaybı", "%" + Pb.Yuzde(p["ergitme_kaybi_yuzde"], 1), "alev", "sari", "Cüruf " + Pb.Kg(p["curuf_kg"], 0)),
-            C.Istatistik("Karbon göstergesi", Tr.SayiBicim(p["karbon_kg"], 0) + " kg CO₂", "yaprak", "gri", "Elektrikten; gösterge niteliğinde"),
+            C.Istatistik("Karbon göstergesi", CY.Veri.Tr.SayiBicim(p["karbon_kg"], 0) + " kg CO₂", "yaprak", "gri", "Elektrikten; gösterge niteliğinde"),
         };
         var g = C.Izgara(parcalar, 2);
         var panel = C.Dikey(10, g);
         var istler = new List<string>();
         // A warning is raised when the melt's start hour falls in the peak tariff period. A start
         // time that cannot be read as a date skips this check.
-        if (Cevir.Tarih(p["baslangic_saati"]) is DateTime bz && Pb.Dilim(app, bz.Hour) == "puant") istler.Add("Ergitme puant diliminde başlamış; enerji maliyeti yüksek.");
+        if (CY.Veri.Cevir.Tarih(p["baslangic_saati"]) is DateTime bz && Pb.Dilim(app, bz.Hour) == "puant") istler.Add("Ergitme puant diliminde başlamış; enerji maliyeti yüksek.");
         // This warns when more than a quarter of the energy was used at peak. Example: 300 of 1
         // 000 kWh is 30 %, so it warns. Parties with zero energy are skipped.
         if (kwh > 0 && dil.Puant / Math.Max(1, kwh) > 0.25) istler.Add("Enerjinin %" + Pb.Yuzde(dil.Puant / kwh * 100, 0) + "'i puant diliminde harcandı.");
@@ -331,8 +331,8 @@ public static class PbArayuz
         }
         foreach (var u in istler) panel.Children.Add(C.Uyari(u));
         if (Pb.MaliyetGorur(app)) panel.Children.Add(C.TanimListesi(
-            ("Metal maliyeti", Tr.ParaBicim(p["metal_maliyeti"], "₺")), ("Enerji maliyeti", Tr.ParaBicim(p["enerji_maliyeti"], "₺")),
-            ("Sıvı metal kg maliyeti", C.Kalin(Tr.ParaBicim(p["sivi_maliyet_kg"], "₺"))),
+            ("Metal maliyeti", CY.Veri.Tr.ParaBicim(p["metal_maliyeti"], "₺")), ("Enerji maliyeti", CY.Veri.Tr.ParaBicim(p["enerji_maliyeti"], "₺")),
+            ("Sıvı metal kg maliyeti", C.Kalin(CY.Veri.Tr.ParaBicim(p["sivi_maliyet_kg"], "₺"))),
             ("Dökülen / pota artığı", Pb.Kg(p["dokulen_sivi_kg"], 0) + " / " + Pb.Kg(p["pota_artigi_kg"], 0))));
         long pid = p.Id;
         var alt = C.Yatay(8);
@@ -342,13 +342,13 @@ public static class PbArayuz
         return C.Bolum("Ergitme özeti", panel);
     }
 
-    public static UIElement? AnalizOzeti(Kayit a, Uygulama app)
+    public static UIElement? AnalizOzeti(CY.Veri.Kayit a, CY.Veri.Uygulama app)
     {
         // An analysis not tied to an alloy has no ranges to compare, so no section is shown.
-        if (Cevir.Bos(a["alasim_id"])) return null;
+        if (CY.Veri.Cevir.Bos(a["alasim_id"])) return null;
         var deger = Pb.AnalizDegerleri(a);
         var panel = C.Dikey(10, AnalizTablosu(app, a.Tam("alasim_id"), deger));
-        if (!Cevir.Bos(a["ce"])) panel.Children.Add(C.Yazi("Karbon eşdeğeri (CE): " + Pb.Yuzde(a["ce"], 3)));
+        if (!CY.Veri.Cevir.Bos(a["ce"])) panel.Children.Add(C.Yazi("Karbon eşdeğeri (CE): " + Pb.Yuzde(a["ce"], 3)));
         var d = Pb.AnalizDuzeltmesi(app, a);
         if (d != null)
         {
@@ -364,14 +364,14 @@ public static class PbArayuz
         return C.Bolum("Alaşım aralıklarıyla karşılaştırma", panel);
     }
 
-    public static UIElement LotZinciri(Kayit d, Uygulama app)
+    public static UIElement LotZinciri(CY.Veri.Kayit d, CY.Veri.Uygulama app)
     {
         var parti = Pb.Bul(app, "ergitme_parti", d["ergitme_parti_id"]);
         var parca = Pb.Bul(app, "parca", d["parca_id"]);
         var parcalar = new List<UIElement>
         {
-            C.Istatistik("Dökülen parça", Tr.SayiBicim(d["dokulen_parca"], 0), "kutu", "mavi", d.Tam("kalip_adedi") + " kalıp"),
-            C.Istatistik("Sağlam", Tr.SayiBicim(d["saglam_adet"], 0), "onay", "yesil", "Rötuş: " + d.Tam("rotus_adet")),
+            C.Istatistik("Dökülen parça", CY.Veri.Tr.SayiBicim(d["dokulen_parca"], 0), "kutu", "mavi", d.Tam("kalip_adedi") + " kalıp"),
+            C.Istatistik("Sağlam", CY.Veri.Tr.SayiBicim(d["saglam_adet"], 0), "onay", "yesil", "Rötuş: " + d.Tam("rotus_adet")),
             C.Istatistik("İç fire", "%" + Pb.Yuzde(d["ic_fire_yuzde"], 1), "uyari", parca is not null && d.Ondalik("ic_fire_yuzde") > parca.Ondalik("hedef_fire_yuzde") ? "kirmizi" : "sari"),
             C.Istatistik("Döküm randımanı", "%" + Pb.Yuzde(d["dokum_randimani_yuzde"], 1), "hedef", "mor", "Dönüş: " + Pb.Kg(d["donus_kg"], 0)),
         };
@@ -382,7 +382,7 @@ public static class PbArayuz
             p.Children.Add(C.UstBaslik("Ergitme partisi"));
             p.Children.Add(C.TanimListesi(
                 ("Parti", C.Baglanti(parti.Metin("parti_no"), () => Gezgin.Ac("ergitme_parti", pid))),
-                ("Fırın / tarih", app.GorunumAdi("ekipman_takip", parti.Tam("firin_id")) + " · " + Tr.TarihBicim(parti["tarih"])),
+                ("Fırın / tarih", app.GorunumAdi("ekipman_takip", parti.Tam("firin_id")) + " · " + CY.Veri.Tr.TarihBicim(parti["tarih"])),
                 ("Alaşım", app.GorunumAdi("alasim", parti.Tam("alasim_id"))),
                 ("Analiz durumu", C.SecimRozeti(app, "ergitme_parti", "analiz_durumu", parti["analiz_durumu"]))));
             var analizler = app.Listele("spektro_analiz", new() { ["ergitme_parti_id"] = parti.Id }, "saat ASC");
@@ -394,12 +394,12 @@ public static class PbArayuz
         var sevk = app.Db.Satirlar("SELECT s.`id`, s.`irsaliye_no`, s.`tur`, s.`tarih`, s.`cari_id`, sk.`adet` FROM `sevkiyat_kalem` sk JOIN `sevkiyat` s ON s.`id` = sk.`sevkiyat_id` WHERE sk.`dokum_kayit_id` = ? ORDER BY s.`tarih` ASC", d.Id);
         p.Children.Add(C.UstBaslik("Sevkiyatlar"));
         p.Children.Add(C.Tablo(new TabloSutunu[] { new("İrsaliye", false, "Auto"), new("Tür", false, "Auto"), new("Müşteri", false, "*"), new("Adet", true, "Auto") },
-            sevk.Select(s => (IEnumerable<object>)new object[] { s.Metin("irsaliye_no"), app.Goster("sevkiyat", "tur", s["tur"]), app.GorunumAdi("cari", s.Tam("cari_id")), Tr.SayiBicim(s["adet"], 0) }).ToList(),
+            sevk.Select(s => (IEnumerable<object>)new object[] { s.Metin("irsaliye_no"), app.Goster("sevkiyat", "tur", s["tur"]), app.GorunumAdi("cari", s.Tam("cari_id")), CY.Veri.Tr.SayiBicim(s["adet"], 0) }).ToList(),
             null, app.Kimlik.Izin("sevkiyat", "oku") ? (i) => Gezgin.Ac("sevkiyat", sevk[i].Tam("id")) : null, "Bu lottan sevkiyat yok."));
         return C.Bolum("İzlenebilirlik: parti → lot → sevkiyat", p);
     }
 
-    public static UIElement SevkiyatOzeti(Kayit s, Uygulama app)
+    public static UIElement SevkiyatOzeti(CY.Veri.Kayit s, CY.Veri.Uygulama app)
     {
         var p = C.Dikey(10);
         if (s.Metin("tur") == "sevk")
@@ -413,18 +413,18 @@ public static class PbArayuz
         else
         {
             var ppm = Pb.DisRetPpm(app, s.Tam("cari_id"), Pb.GunOnce(365));
-            p.Children.Add(C.Uyari($"Müşteri iadesi: son 12 ayda dış ret {Tr.SayiBicim(ppm.Ppm, 0)} ppm ({ppm.Iade} / {Tr.SayiBicim(ppm.Sevk, 0)}).", "uyari"));
+            p.Children.Add(C.Uyari($"Müşteri iadesi: son 12 ayda dış ret {CY.Veri.Tr.SayiBicim(ppm.Ppm, 0)} ppm ({ppm.Iade} / {CY.Veri.Tr.SayiBicim(ppm.Sevk, 0)}).", "uyari"));
         }
         var kalemler = app.Kalemler("sevkiyat", s.Id);
         var satir = kalemler.Select(k =>
         {
             var dokum = Pb.Bul(app, "dokum_kayit", k["dokum_kayit_id"]);
             var parti = dokum is null ? null : Pb.Bul(app, "ergitme_parti", dokum["ergitme_parti_id"]);
-            return (IEnumerable<object>)new object[] { dokum?.Metin("lot_no") ?? "—", parti?.Metin("parti_no") ?? "—", parti is null ? "—" : C.SecimRozeti(app, "ergitme_parti", "analiz_durumu", parti["analiz_durumu"]), Tr.SayiBicim(k["adet"], 0) };
+            return (IEnumerable<object>)new object[] { dokum?.Metin("lot_no") ?? "—", parti?.Metin("parti_no") ?? "—", parti is null ? "—" : C.SecimRozeti(app, "ergitme_parti", "analiz_durumu", parti["analiz_durumu"]), CY.Veri.Tr.SayiBicim(k["adet"], 0) };
         }).ToList();
         // A row opens its casting lot only when the line refers to one.
         p.Children.Add(C.Tablo(new TabloSutunu[] { new("Lot", false, "*"), new("Parti", false, "*"), new("Analiz", false, "Auto"), new("Adet", true, "Auto") }, satir,
-            null, (i) => { if (!Cevir.Bos(kalemler[i]["dokum_kayit_id"])) Gezgin.Ac("dokum_kayit", kalemler[i].Tam("dokum_kayit_id")); }, "Kalem yok."));
+            null, (i) => { if (!CY.Veri.Cevir.Bos(kalemler[i]["dokum_kayit_id"])) Gezgin.Ac("dokum_kayit", kalemler[i].Tam("dokum_kayit_id")); }, "Kalem yok."));
         long sid = s.Id;
         // The certificate button is offered only for dispatches with one of the two inspection
         // certificate types.
@@ -437,9 +437,9 @@ public static class PbArayuz
     // İzleme panoları
     // ------------------------------------------------------------------
 
-    public static object? PanoEnerji(Uygulama app)
+    public static object? PanoEnerji(CY.Veri.Uygulama app)
     {
-        var ay = Tr.AyBasi();
+        var ay = CY.Veri.Tr.AyBasi();
         var e = app.Db.Satir("SELECT COALESCE(SUM(`enerji_kwh`),0) AS `kwh`, COALESCE(SUM(`puant_kwh`),0) AS `puant`, COALESCE(SUM(`sivi_metal_kg`),0) AS `sivi`, COALESCE(SUM(`karbon_kg`),0) AS `co2`, COUNT(*) AS `n` FROM `ergitme_parti` WHERE `durum` = 'kapandi' AND `tarih` >= ?", ay);
         var fire = app.Db.Satir("SELECT COALESCE(SUM(`kontrol_edilen_adet`),0) AS `kontrol`, COALESCE(SUM(`hurda_adet`),0) AS `hurda`, COALESCE(SUM(`kullanilan_sivi_kg`),0) AS `sivi`, COALESCE(SUM(`saglam_adet` * `birim_kg`),0) AS `skg` FROM `dokum_kayit` WHERE `kontrol_edilen_adet` > 0 AND `tarih` >= ?", ay);
         // Energy per tonne is total kWh over liquid kg / 1000. Example: 62 000 kWh over 100 000 kg
@@ -449,15 +449,15 @@ public static class PbArayuz
         decimal skg = fire.Ondalik("skg");
         return C.Izgara(new[]
         {
-            C.Istatistik("kWh / ton (bu ay)", kwhTon > 0 ? Tr.SayiBicim(kwhTon, 0) : "—", "simsek", kwhTon > hedef ? "kirmizi" : "yesil", "Hedef " + Tr.SayiBicim(hedef, 0)),
+            C.Istatistik("kWh / ton (bu ay)", kwhTon > 0 ? CY.Veri.Tr.SayiBicim(kwhTon, 0) : "—", "simsek", kwhTon > hedef ? "kirmizi" : "yesil", "Hedef " + CY.Veri.Tr.SayiBicim(hedef, 0)),
             C.Istatistik("Puant payı", e.Ondalik("kwh") > 0 ? "%" + Pb.Yuzde(e.Ondalik("puant") / e.Ondalik("kwh") * 100, 1) : "—", "saat", "turuncu", e.Tam("n") + " parti"),
             C.Istatistik("Döküm randımanı", fire.Ondalik("sivi") > 0 ? "%" + Pb.Yuzde(skg / fire.Ondalik("sivi") * 100, 1) : "—", "hedef", "mor", "Sağlam / sıvı"),
-            C.Istatistik("İç fire", fire.Tam("kontrol") > 0 ? "%" + Pb.Yuzde(fire.Ondalik("hurda") / fire.Ondalik("kontrol") * 100, 1) : "—", "uyari", "sari", Tr.SayiBicim(fire["hurda"], 0) + " / " + Tr.SayiBicim(fire["kontrol"], 0) + " parça"),
+            C.Istatistik("İç fire", fire.Tam("kontrol") > 0 ? "%" + Pb.Yuzde(fire.Ondalik("hurda") / fire.Ondalik("kontrol") * 100, 1) : "—", "uyari", "sari", CY.Veri.Tr.SayiBicim(fire["hurda"], 0) + " / " + CY.Veri.Tr.SayiBicim(fire["kontrol"], 0) + " parça"),
             C.Istatistik("kg CO₂ / kg döküm", skg > 0 ? Pb.Yuzde(e.Ondalik("co2") / skg, 2) : "—", "yaprak", "gri", "Gösterge"),
         }, 5, 12, 170);
     }
 
-    public static List<(string Neden, long Adet, decimal Kg)> ParetoVeri(Uygulama app, string bas, string bit)
+    public static List<(string Neden, long Adet, decimal Kg)> ParetoVeri(CY.Veri.Uygulama app, string bas, string bit)
     {
         // The end date is extended to the last second of its day, so records timed on that day
         // still fall inside the range. Rows come back ordered by piece count, largest first.
@@ -465,9 +465,9 @@ public static class PbArayuz
         return satirlar.Select(s => (s.Metin("kod"), s.Tam("adet"), s.Ondalik("kg"))).ToList();
     }
 
-    public static object? PanoPareto(Uygulama app)
+    public static object? PanoPareto(CY.Veri.Uygulama app)
     {
-        var ham = ParetoVeri(app, Pb.GunOnce(30), Tr.Bugun());
+        var ham = ParetoVeri(app, Pb.GunOnce(30), CY.Veri.Tr.Bugun());
         if (ham.Count == 0) return C.Bos("Son 30 günde hurda kaydı yok.", "onay");
         // The summary line groups defect codes into categories. The chart below still shows raw
         // codes, only the eight largest.
@@ -480,11 +480,11 @@ public static class PbArayuz
             C.Ipucu(ozet));
     }
 
-    public static object PanoGunlukSivi(Uygulama app)
+    public static object PanoGunlukSivi(CY.Veri.Uygulama app)
     {
         // The window starts 29 days back, so with today it covers 30 days, matching the 30-step
         // series below.
-        var bas = Saat.Bugun.AddDays(-29);
+        var bas = CY.Veri.Saat.Bugun.AddDays(-29);
         var satirlar = app.Db.Satirlar("SELECT `tarih`, COALESCE(SUM(`sivi_metal_kg`),0) AS `kg` FROM `ergitme_parti` WHERE `durum` != 'iptal' AND `tarih` >= ? GROUP BY `tarih`", bas.ToString("yyyy-MM-dd", Pb.Inv))
             .ToDictionary(s => s.Metin("tarih"), s => s.Ondalik("kg"), StringComparer.Ordinal);
         if (satirlar.Count == 0) return C.Bos("Son 30 günde ergitme yok.", "alev");
@@ -498,15 +498,15 @@ public static class PbArayuz
         });
         decimal toplam = satirlar.Values.Sum();
         // The daily average always divides by 30, including days with no melting.
-        return C.Dikey(6, C.AlanGrafik(seri, "sayi", 170), C.Ipucu($"30 günde {Tr.SayiBicim(toplam / 1000, 1)} ton sıvı metal · günlük ortalama {Tr.SayiBicim(toplam / 30 / 1000, 2)} ton"));
+        return C.Dikey(6, C.AlanGrafik(seri, "sayi", 170), C.Ipucu($"30 günde {CY.Veri.Tr.SayiBicim(toplam / 1000, 1)} ton sıvı metal · günlük ortalama {CY.Veri.Tr.SayiBicim(toplam / 30 / 1000, 2)} ton"));
     }
 
-    public static object PanoSiparis(Uygulama app)
+    public static object PanoSiparis(CY.Veri.Uygulama app)
     {
-        string bugun = Tr.Bugun();
+        string bugun = CY.Veri.Tr.Bugun();
         // "Near" means a due date from today through three days later, inclusive. "Late" means
         // strictly before today, with pieces remaining.
-        var bu3 = Tr.TarihEkle(bugun, 3);
+        var bu3 = CY.Veri.Tr.TarihEkle(bugun, 3);
         var s = app.Db.Satir(
             "SELECT COALESCE(SUM(k.`kalan` * k.`net_agirlik_kg`),0) AS `kg`, "
             + "COALESCE(SUM(CASE WHEN k.`termin` < ? AND k.`kalan` > 0 THEN 1 ELSE 0 END),0) AS `gec`, "
@@ -514,13 +514,13 @@ public static class PbArayuz
             + "FROM `siparis_kalem` k JOIN `siparis` s ON s.`id` = k.`siparis_id` WHERE s.`durum` IN ('acik','uretimde','kismi_sevk')", bugun, bugun, bu3);
         return C.Izgara(new[]
         {
-            C.Istatistik("Açık sipariş", Tr.SayiBicim(s.Ondalik("kg") / 1000, 1) + " ton", "sepet", "mavi", null, () => Gezgin.Rapor("siparis-termin")),
+            C.Istatistik("Açık sipariş", CY.Veri.Tr.SayiBicim(s.Ondalik("kg") / 1000, 1) + " ton", "sepet", "mavi", null, () => Gezgin.Rapor("siparis-termin")),
             C.Istatistik("Termini 3 gün içinde", s.Tam("yakin").ToString(Pb.Inv), "takvim", "sari", "sipariş kalemi"),
             C.Istatistik("Geciken", s.Tam("gec").ToString(Pb.Inv), "saat", s.Tam("gec") > 0 ? "kirmizi" : "yesil", "sipariş kalemi"),
         }, 3, 12, 160);
     }
 
-    public static object PanoEndeks(Uygulama app)
+    public static object PanoEndeks(CY.Veri.Uygulama app)
     {
         var satirlar = new List<IEnumerable<object>>();
         foreach (string e in new[] { "LME_AL", "LME_CU", "LME_ZN", "HURDA_HMS", "PIK_DEMIR", "USD_TRY", "EUR_TRY" })
@@ -529,7 +529,7 @@ public static class PbArayuz
             // at all are left out of the table.
             var son = app.Db.Satir("SELECT `deger`, `tarih` FROM `endeks_deger` WHERE `endeks` = ? ORDER BY `tarih` DESC, `id` DESC LIMIT 1", e);
             // Currency pairs ending in TRY show four decimals; other indices show none.
-            if (son is not null) satirlar.Add(new object[] { app.Goster("endeks_deger", "endeks", e), Tr.SayiBicim(son.Ondalik("deger"), e.EndsWith("TRY", StringComparison.Ordinal) ? 4 : 0), Tr.TarihBicim(son["tarih"]) });
+            if (son is not null) satirlar.Add(new object[] { app.Goster("endeks_deger", "endeks", e), CY.Veri.Tr.SayiBicim(son.Ondalik("deger"), e.EndsWith("TRY", StringComparison.Ordinal) ? 4 : 0), CY.Veri.Tr.TarihBicim(son["tarih"]) });
         }
         int bekleyen = app.Say("fiyat_oneri", new() { ["durum"] = "bekliyor" });
         var p = C.Dikey(8);
@@ -540,7 +540,7 @@ public static class PbArayuz
         // always included. An index is reported missing when it has no value in the previous
         // month's range.
         var eksik = app.Db.Kolon("SELECT DISTINCT `endeks` FROM `parca` WHERE `fiyat_tipi` = 'kg_endeksli' AND `aktif` = 1")
-            .Select(o => Cevir.Metin(o)).Append("USD_TRY").Distinct()
+            .Select(o => CY.Veri.Cevir.Metin(o)).Append("USD_TRY").Distinct()
             .Where(e => app.Db.DegerTam("SELECT COUNT(*) FROM `endeks_deger` WHERE `endeks` = ? AND `tarih` >= ? AND `tarih` <= ?", e, bas, bit) == 0).ToList();
         if (eksik.Count > 0) p.Children.Add(C.Uyari($"Önceki ayın endeks değerleri eksik: {string.Join(", ", eksik.Select(e => app.Goster("endeks_deger", "endeks", e)))}. Aylık ortalama hesaplanamaz."));
         p.Children.Add(C.Yatay(8, C.Buton(bekleyen > 0 ? $"{bekleyen} fiyat önerisi onay bekliyor" : "Fiyat güncelleme",
@@ -548,7 +548,7 @@ public static class PbArayuz
         return p;
     }
 
-    public static object PanoAnaliz(Uygulama app)
+    public static object PanoAnaliz(CY.Veri.Uygulama app)
     {
         var idler = app.Db.KolonTam("SELECT `id` FROM `ergitme_parti` WHERE `durum` != 'iptal' AND `tarih` >= ?", Pb.GunOnce(30));
         if (idler.Count == 0) return C.Bos("Son 30 günde parti yok.", "laboratuvar");
@@ -574,21 +574,21 @@ public static class PbArayuz
         }, 3, 12, 160);
     }
 
-    public static object PanoKontrolBekleyen(Uygulama app)
+    public static object PanoKontrolBekleyen(CY.Veri.Uygulama app)
     {
         // The oldest eight lots waiting for inspection come first.
         var lotlar = app.Listele("dokum_kayit", new() { ["durum"] = new[] { "dokuldu", "temizlemede" } }, "tarih ASC", 8);
         if (lotlar.Count == 0) return C.Bos("Kontrol bekleyen lot yok.", "onay");
-        var satirlar = lotlar.Select(l => (IEnumerable<object>)new object[] { l.Metin("lot_no"), app.GorunumAdi("parca", l.Tam("parca_id")), Tr.SayiBicim(l["dokulen_parca"], 0),
-            Pb.KontrolGecikti(l, app) ? C.Rozet(Tr.TarihSaatBicim(l["tarih"]), "kirmizi") : (object)Tr.TarihSaatBicim(l["tarih"]) }).ToList();
+        var satirlar = lotlar.Select(l => (IEnumerable<object>)new object[] { l.Metin("lot_no"), app.GorunumAdi("parca", l.Tam("parca_id")), CY.Veri.Tr.SayiBicim(l["dokulen_parca"], 0),
+            Pb.KontrolGecikti(l, app) ? C.Rozet(CY.Veri.Tr.TarihSaatBicim(l["tarih"]), "kirmizi") : (object)CY.Veri.Tr.TarihSaatBicim(l["tarih"]) }).ToList();
         return C.Tablo(new TabloSutunu[] { new("Lot", false, "Auto"), new("Parça", false, "*"), new("Adet", true, "Auto"), new("Döküm", false, "Auto") }, satirlar,
             null, (i) => Gezgin.Sayfa("kontrol-giris", new { lot = lotlar[i].Id }));
     }
 
-    public static object PanoUyarilar(Uygulama app)
+    public static object PanoUyarilar(CY.Veri.Uygulama app)
     {
         var satirlar = new List<IEnumerable<object>>();
-        foreach (Kayit f in app.Listele("ekipman_takip", new() { ["tur"] = "firin", ["aktif"] = 1 }))
+        foreach (CY.Veri.Kayit f in app.Listele("ekipman_takip", new() { ["tur"] = "firin", ["aktif"] = 1 }))
         {
             long limit = f.Tam("astar_parti_limiti");
             // Furnaces without a lining limit are skipped.
@@ -601,24 +601,24 @@ public static class PbArayuz
         // Customer-owned patterns count as long unused when their last use is over 730 days ago.
         // Dates are compared as text, the same way as termin above.
         string bas = Pb.GunOnce(730);
-        foreach (Kayit p in app.Listele("parca", new() { ["aktif"] = 1 }))
+        foreach (CY.Veri.Kayit p in app.Listele("parca", new() { ["aktif"] = 1 }))
         {
             string u = p.Metin("parca_no") + " · " + (p.MetinVeyaNull("model_no") ?? "model");
             long omur = p.Tam("kalip_omru");
-            if (omur > 0 && p.Tam("toplam_kalip") >= omur * 0.9m) satirlar.Add(new object[] { C.Rozet("Model ömrü", "turuncu"), u, Tr.SayiBicim(p["toplam_kalip"], 0) + " / " + Tr.SayiBicim(omur, 0) + " kalıp" });
+            if (omur > 0 && p.Tam("toplam_kalip") >= omur * 0.9m) satirlar.Add(new object[] { C.Rozet("Model ömrü", "turuncu"), u, CY.Veri.Tr.SayiBicim(p["toplam_kalip"], 0) + " / " + CY.Veri.Tr.SayiBicim(omur, 0) + " kalıp" });
             if (p.Metin("model_durum") is "tamir_gerekli" or "tamirde") satirlar.Add(new object[] { C.Rozet("Model", "kirmizi"), u, app.Goster("parca", "model_durum", p["model_durum"]) });
             // Patterns already returned to the customer or scrapped are not flagged again.
-            if (p.Metin("model_sahiplik") == "musteri_mali" && !Cevir.Bos(p["son_kullanim_tarihi"]) && string.CompareOrdinal(p.Metin("son_kullanim_tarihi"), bas) < 0
+            if (p.Metin("model_sahiplik") == "musteri_mali" && !CY.Veri.Cevir.Bos(p["son_kullanim_tarihi"]) && string.CompareOrdinal(p.Metin("son_kullanim_tarihi"), bas) < 0
                 && p.Metin("model_durum") is not ("musteriye_iade" or "hurda"))
-                satirlar.Add(new object[] { C.Rozet("Müşteriye sor", "mor"), u, "Son kullanım " + Tr.TarihBicim(p["son_kullanim_tarihi"]) + " · raf " + p.Metin("raf_konumu") });
+                satirlar.Add(new object[] { C.Rozet("Müşteriye sor", "mor"), u, "Son kullanım " + CY.Veri.Tr.TarihBicim(p["son_kullanim_tarihi"]) + " · raf " + p.Metin("raf_konumu") });
         }
         return C.Tablo(new TabloSutunu[] { new("Uyarı", false, "Auto"), new("Kayıt", false, "*"), new("Durum", false, "*") }, satirlar, null, null,
             "Astar, model ömrü ya da model arşivi uyarısı yok.");
     }
 
-    public static object PanoHurda(Uygulama app)
+    public static object PanoHurda(CY.Veri.Uygulama app)
     {
-        var bugun = Tr.AyBasi();
+        var bugun = CY.Veri.Tr.AyBasi();
         var bu = app.Db.Satir("SELECT COUNT(*) AS `n`, COALESCE(SUM(`odenecek_toplam_kg`),0) AS `kg`, COALESCE(SUM(`ara_toplam`),0) AS `tutar` FROM `hurda_alim` WHERE `durum` = 'onaylandi' AND `tarih` >= ?", bugun);
         int bekleyen = app.Say("hurda_alim", new() { ["durum"] = "taslak" });
         // The average price per kg is the approved subtotal over the approved payable kg,
@@ -626,13 +626,13 @@ public static class PbArayuz
         decimal kgBirim = bu.Ondalik("kg") > 0 ? bu.Ondalik("tutar") / bu.Ondalik("kg") : 0;
         var parcalar = new List<UIElement>
         {
-            C.Istatistik("Bu ay alınan", Tr.SayiBicim(bu.Ondalik("kg") / 1000, 1) + " ton", "terazi", "turuncu", bu.Tam("n") + " onaylı fiş"),
+            C.Istatistik("Bu ay alınan", CY.Veri.Tr.SayiBicim(bu.Ondalik("kg") / 1000, 1) + " ton", "terazi", "turuncu", bu.Tam("n") + " onaylı fiş"),
             C.Istatistik("Onay bekleyen fiş", bekleyen.ToString(Pb.Inv), "saat", bekleyen > 0 ? "sari" : "yesil", null,
                 () => Gezgin.Liste("hurda_alim", new { durum = "taslak" })),
         };
         // The price tile is inserted between the two others and is shown only to the listed roles.
         if (Pb.Rol(app, new[] { "muhasebe", "kantar" }))
-            parcalar.Insert(1, C.Istatistik("Ortalama kg fiyatı", kgBirim > 0 ? Tr.ParaBicim(kgBirim, "₺") : "—", "para", "yesil", "KDV hariç"));
+            parcalar.Insert(1, C.Istatistik("Ortalama kg fiyatı", kgBirim > 0 ? CY.Veri.Tr.ParaBicim(kgBirim, "₺") : "—", "para", "yesil", "KDV hariç"));
         // The column count follows the tile count, so the grid has a single row with or without
         // the price tile.
         return C.Izgara(parcalar, parcalar.Count, 12, 150);

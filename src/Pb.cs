@@ -16,8 +16,8 @@ public static partial class Pb
         var sonuc = new TarifeDagilimi();
         if (kwh <= 0)
             return sonuc;
-        var a = Cevir.NullVeyaBos(bas) ? null : Cevir.Tarih(bas);
-        var b = Cevir.NullVeyaBos(bit) ? null : Cevir.Tarih(bit);
+        var a = CY.Veri.Cevir.NullVeyaBos(bas) ? null : CY.Veri.Cevir.Tarih(bas);
+        var b = CY.Veri.Cevir.NullVeyaBos(bit) ? null : CY.Veri.Cevir.Tarih(bit);
         // The price date comes from the start only; it is null when the start is missing, and
         // DilimFiyati is then called with a null day.
         var gun = a?.ToString("yyyy-MM-dd", Inv);
@@ -107,14 +107,14 @@ public static partial class Pb
 
     // ---- parti numaralama --------------------------------------------------
     /// <summary>Fırın koduyla: T5-20260711-01, T5-20260711-02 ...</summary>
-    public static string PartiNo(Uygulama app, Kayit firin, string tarih)
+    public static string PartiNo(Uygulama app, CY.Veri.Kayit firin, string tarih)
     {
         // The prefix keeps only ASCII letters and digits of the furnace code, in upper case; "F"
         // is used when nothing is left.
         var kod = Regex.Replace(firin?.Metin("kod") ?? string.Empty, "[^A-Za-z0-9]", string.Empty).ToUpperInvariant();
         if (kod.Length == 0)
             kod = "F";
-        var gun = Cevir.Tarih(tarih) ?? Saat.Simdi;
+        var gun = CY.Veri.Cevir.Tarih(tarih) ?? CY.Veri.Saat.Simdi;
         var onEk = kod + "-" + gun.ToString("yyMMdd", Inv) + "-";
         // The count of numbers already on this prefix only gives a starting guess. The loop below
         // then steps forward until it finds a number not in the table, which covers gaps left by
@@ -132,7 +132,7 @@ public static partial class Pb
     }
 
     // ---- parti formu hookları ---------------------------------------------
-    public static decimal TahminiSivi(Uygulama app, IEnumerable<Kayit> kalemler)
+    public static decimal TahminiSivi(Uygulama app, IEnumerable<CY.Veri.Kayit> kalemler)
     {
         decimal sivi = 0;
         foreach (var k in kalemler)
@@ -146,23 +146,23 @@ public static partial class Pb
         return sivi;
     }
 
-    public static int AstarSayaci(Uygulama app, Kayit firin)
+    public static int AstarSayaci(Uygulama app, CY.Veri.Kayit firin)
     {
         // Cancelled batches do not use up lining life. When a relining date is set, only batches
         // on or after that date count, compared as text.
-        Kosul k = new Kosul { ["firin_id"] = firin.Id, ["durum !="] = "iptal" };
-        if (!Cevir.Bos(firin["astar_tarihi"]))
+        CY.Veri.Kosul k = new CY.Veri.Kosul { ["firin_id"] = firin.Id, ["durum !="] = "iptal" };
+        if (!CY.Veri.Cevir.Bos(firin["astar_tarihi"]))
             k["tarih >="] = firin.Metin("astar_tarihi");
         return app.Say("ergitme_parti", k);
     }
 
-    public static Kayit PartiOnce(Kayit p, Kayit eski, Uygulama app, List<Kayit> kalemler)
+    public static CY.Veri.Kayit PartiOnce(CY.Veri.Kayit p, CY.Veri.Kayit eski, Uygulama app, List<CY.Veri.Kayit> kalemler)
     {
         var firin = Bul(app, "ekipman_takip", p["firin_id"]);
         if (firin != null && firin.Metin("tur") != "firin")
-            throw new Hata("Seçilen ekipman bir fırın değil; ergitme partisi için fırın seçin.");
+            throw new CY.Veri.Hata("Seçilen ekipman bir fırın değil; ergitme partisi için fırın seçin.");
         // Parti numarası yenilemelerde değişmez; boşsa yeniden üretilir.
-        var tarih = Cevir.Bos(p["tarih"]) ? Tr.Bugun() : p.Metin("tarih");
+        var tarih = CY.Veri.Cevir.Bos(p["tarih"]) ? CY.Veri.Tr.Bugun() : p.Metin("tarih");
         if (eski != null)
         {
             // On update, an existing batch number is kept, and the analysis status is carried over
@@ -180,15 +180,15 @@ public static partial class Pb
         var ilk = Sayi(p["kwh_sayac_ilk"]);
         var son = Sayi(p["kwh_sayac_son"]);
         if (ilk.HasValue && son.HasValue && son < ilk)
-            throw new Hata("kWh sayacının son değeri ilk değerden küçük olamaz.");
+            throw new CY.Veri.Hata("kWh sayacının son değeri ilk değerden küçük olamaz.");
         // Puant kWh ve maliyet enerji üzerinden, süre dilimlerine göre tekrar hesaplanır.
         var bas = p["baslangic_saati"];
         var bit = p["bitis_saati"];
         // Only start and end are checked here; TarifeDagit then recomputes peak kWh and cost from
         // enerji_kwh on every save.
-        if (!Cevir.Bos(bas) && !Cevir.Bos(bit) && Cevir.Tarih(bit) < Cevir.Tarih(bas))
-            throw new Hata("Ergitme bitiş saati başlangıç saatinden önce olamaz.");
-        var enerji = Cevir.Double(p["enerji_kwh"]);
+        if (!CY.Veri.Cevir.Bos(bas) && !CY.Veri.Cevir.Bos(bit) && CY.Veri.Cevir.Tarih(bit) < CY.Veri.Cevir.Tarih(bas))
+            throw new CY.Veri.Hata("Ergitme bitiş saati başlangıç saatinden önce olamaz.");
+        var enerji = CY.Veri.Cevir.Double(p["enerji_kwh"]);
         var dilim = Pb.TarifeDagit(app, bas, bit, enerji);
         p["puant_kwh"] = Yuvarla(dilim.Puant, 1);
         p["enerji_maliyeti"] = Yuvarla((decimal)dilim.Maliyet, 2);
@@ -197,33 +197,33 @@ public static partial class Pb
         p["karbon_kg"] = Yuvarla((decimal)enerji * app.SektorAyarOndalik("emisyon_faktoru", 0.44m), 1);
         // The callers may pass null lines; on update they are loaded from the stored batch, and
         // for a new batch an empty list means the estimated liquid is 0.
-        kalemler ??= eski != null ? app.Kalemler("ergitme_parti", eski.Id) : new List<Kayit>();
+        kalemler ??= eski != null ? app.Kalemler("ergitme_parti", eski.Id) : new List<CY.Veri.Kayit>();
         var durum = p.MetinVeyaNull("durum") ?? "planlandi";
         var sarj = p.Ondalik("sarj_toplam_kg");
         if (durum == "kapandi")
         {
             if (sarj <= 0)
-                throw new Hata("Gerçek şarj miktarları girilmeden parti kapatılamaz.");
+                throw new CY.Veri.Hata("Gerçek şarj miktarları girilmeden parti kapatılamaz.");
             // On closing, an empty liquid weight is filled from the yield-based estimate of the
             // actual charge.
             if (p.Ondalik("sivi_metal_kg") <= 0)
                 p["sivi_metal_kg"] = Yuvarla(Pb.TahminiSivi(app, kalemler), 1);
-            if (Cevir.Bos(p["bitis_saati"]))
-                p["bitis_saati"] = Tr.Simdi();
+            if (CY.Veri.Cevir.Bos(p["bitis_saati"]))
+                p["bitis_saati"] = CY.Veri.Tr.Simdi();
         }
-        if ((durum == "ergitiliyor" || durum == "dokumde" || durum == "kapandi") && Cevir.Bos(p["baslangic_saati"]))
-            p["baslangic_saati"] = Tr.Simdi();
+        if ((durum == "ergitiliyor" || durum == "dokumde" || durum == "kapandi") && CY.Veri.Cevir.Bos(p["baslangic_saati"]))
+            p["baslangic_saati"] = CY.Veri.Tr.Simdi();
         if (sarj > 0 && p.Ondalik("sivi_metal_kg") > sarj)
-            throw new Hata("Sıvı metal miktarı şarj toplamından büyük olamaz.");
+            throw new CY.Veri.Hata("Sıvı metal miktarı şarj toplamından büyük olamaz.");
         if (eski != null)
         {
             var dokulen = app.Db.DegerOndalik("SELECT COALESCE(SUM(`kullanilan_sivi_kg`),0) FROM `dokum_kayit` WHERE `ergitme_parti_id` = ?", eski.Id);
             if (durum == "iptal" && dokulen > 0)
-                throw new Hata("Döküm kaydı olan parti iptal edilemez.");
+                throw new CY.Veri.Hata("Döküm kaydı olan parti iptal edilemez.");
             // A 2% margin lets the liquid weight sit slightly below what was poured. With 1000 kg
             // liquid, up to 1020 kg poured is accepted.
             if (p.Ondalik("sivi_metal_kg") > 0 && dokulen > p.Ondalik("sivi_metal_kg") * 1.02m)
-                throw new Hata("Bu partiden " + Tr.SayiBicim(dokulen, 0) + " kg döküm yapılmış; sıvı metal bundan az girilemez.");
+                throw new CY.Veri.Hata("Bu partiden " + CY.Veri.Tr.SayiBicim(dokulen, 0) + " kg döküm yapılmış; sıvı metal bundan az girilemez.");
             p["dokulen_sivi_kg"] = Yuvarla(dokulen, 1);
             var sivi = p.Ondalik("sivi_metal_kg");
             // Ladle remainder exists only on closed batches, and only when liquid exceeds what was
@@ -238,7 +238,7 @@ public static partial class Pb
         return p;
     }
 
-    public static void PartiSonra(Kayit p, Kayit eski, Uygulama app)
+    public static void PartiSonra(CY.Veri.Kayit p, CY.Veri.Kayit eski, Uygulama app)
     {
         // Stock movements are rebuilt before the Ic check, so they are posted even when the
         // notifications below are skipped.
@@ -247,8 +247,8 @@ public static partial class Pb
             return;
         var firin = Bul(app, "ekipman_takip", p["firin_id"]);
         // Puant diliminde başlayan ergitme maliyet açısından kötü.
-        if ((eski == null || Cevir.Bos(eski["baslangic_saati"])) && !Cevir.Bos(p["baslangic_saati"])
-            && Cevir.Tarih(p["baslangic_saati"]) is { } bs && Dilim(app, bs.Hour) == "puant")
+        if ((eski == null || CY.Veri.Cevir.Bos(eski["baslangic_saati"])) && !CY.Veri.Cevir.Bos(p["baslangic_saati"])
+            && CY.Veri.Cevir.Tarih(p["baslangic_saati"]) is { } bs && Dilim(app, bs.Hour) == "puant")
             app.Bildir("uyari", p.Metin("parti_no") + ": ergitme puant diliminde başladı; enerji birim fiyatı en yüksek dilimde.");
         if (eski == null && firin != null)
         {
@@ -268,7 +268,7 @@ public static partial class Pb
         }
     }
 
-    public static void PartiHareketleri(Uygulama app, Kayit p)
+    public static void PartiHareketleri(Uygulama app, CY.Veri.Kayit p)
     {
         var partiId = p.Id;
         // Old movements for this batch are always removed first, so repeated calls never
@@ -276,8 +276,8 @@ public static partial class Pb
         HareketSil(app, "ergitme_parti", partiId);
         if (p.Metin("durum") != "kapandi")
             return;
-        var tarih = Gun(Cevir.Bos(p["bitis_saati"]) ? p["tarih"] : p["bitis_saati"]);
-        Kayit Ortak() => new Kayit
+        var tarih = Gun(CY.Veri.Cevir.Bos(p["bitis_saati"]) ? p["tarih"] : p["bitis_saati"]);
+        CY.Veri.Kayit Ortak() => new CY.Veri.Kayit
         {
             ["tarih"] = tarih,
             ["kaynak_turu"] = "ergitme_parti",
@@ -293,8 +293,8 @@ public static partial class Pb
             h["miktar_kg"] = k["gercek_kg"];
             // Consigned material, which has an owner account, is posted at zero cost and carries
             // its owner; own stock carries the line's unit cost.
-            h["birim_maliyet"] = Cevir.Bos(k["sahip_cari_id"]) ? k["birim_maliyet"] : 0;
-            h["sahip_cari_id"] = Cevir.Bos(k["sahip_cari_id"]) ? null : k["sahip_cari_id"];
+            h["birim_maliyet"] = CY.Veri.Cevir.Bos(k["sahip_cari_id"]) ? k["birim_maliyet"] : 0;
+            h["sahip_cari_id"] = CY.Veri.Cevir.Bos(k["sahip_cari_id"]) ? null : k["sahip_cari_id"];
             h["aciklama"] = "Şarj tüketimi";
             HareketYaz(app, h);
         }
@@ -302,7 +302,7 @@ public static partial class Pb
         var alasim = Bul(app, "alasim", p["alasim_id"]);
         // The return is posted only when the alloy names a return material; otherwise the
         // remainder is not posted to stock.
-        if (p.Ondalik("pota_artigi_kg") > 0 && alasim != null && !Cevir.Bos(alasim["donus_malzeme_id"]))
+        if (p.Ondalik("pota_artigi_kg") > 0 && alasim != null && !CY.Veri.Cevir.Bos(alasim["donus_malzeme_id"]))
         {
             var h = Ortak();
             h["malzeme_id"] = alasim["donus_malzeme_id"];
@@ -334,7 +334,7 @@ public static partial class Pb
             return;
         var dokulen = Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`kullanilan_sivi_kg`),0) FROM `dokum_kayit` WHERE `ergitme_parti_id` = ?", partiId), 1);
         var artik = p.Metin("durum") == "kapandi" && p.Ondalik("sivi_metal_kg") > dokulen ? Yuvarla(p.Ondalik("sivi_metal_kg") - dokulen, 1) : 0m;
-        var degisim = new Kayit { ["dokulen_sivi_kg"] = dokulen, ["pota_artigi_kg"] = artik };
+        var degisim = new CY.Veri.Kayit { ["dokulen_sivi_kg"] = dokulen, ["pota_artigi_kg"] = artik };
         // The first pour moves a melting batch to "dokumde" automatically.
         if (p.Metin("durum") == "ergitiliyor" && dokulen > 0)
             degisim["durum"] = "dokumde";
@@ -343,21 +343,21 @@ public static partial class Pb
             PartiHareketleri(app, app.Bul("ergitme_parti", partiId));
     }
 
-    public static void PartiSilOnce(Kayit p, Uygulama app)
+    public static void PartiSilOnce(CY.Veri.Kayit p, Uygulama app)
     {
         // The pour check comes before the closed check, so a closed batch with pours gets the
         // message about pours.
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `dokum_kayit` WHERE `ergitme_parti_id` = ?", p.Id) > 0)
-            throw new Hata("Döküm kaydı olan parti silinemez; gerekirse iptal edin.");
+            throw new CY.Veri.Hata("Döküm kaydı olan parti silinemez; gerekirse iptal edin.");
         if (p.Metin("durum") == "kapandi")
-            throw new Hata("Kapanmış parti silinemez; stok hareketleri yazılmıştır.");
+            throw new CY.Veri.Hata("Kapanmış parti silinemez; stok hareketleri yazılmıştır.");
         // Partinin analiz kayıtları da silinir.
         app.Db.Sorgu("DELETE FROM `spektro_analiz` WHERE `ergitme_parti_id` = ?", p.Id);
     }
 
     // ---- döküm kaydı (lot) --------------------------------------------------
     /// <summary>Parti numarasıyla: T5-260711-01/L1, T5-260711-01/L2 ...</summary>
-    static string LotNo(Uygulama app, Kayit parti)
+    static string LotNo(Uygulama app, CY.Veri.Kayit parti)
     {
         var onEk = (parti?.MetinVeyaNull("parti_no") ?? "LOT") + "/L";
         // As in PartiNo, the count is only a starting guess; the loop steps forward to a number
@@ -373,11 +373,11 @@ public static partial class Pb
     }
 
     /// <summary>Döküm kaydı başı: lot no, dökülen parça, birim ağırlık ve kullanılan sıvı metal; partide kalan sıvı ve analiz sapma onayı denetlenir.</summary>
-    public static Kayit DokumOnce(Kayit d, Kayit eski, Uygulama app)
+    public static CY.Veri.Kayit DokumOnce(CY.Veri.Kayit d, CY.Veri.Kayit eski, Uygulama app)
     {
         var isEmri = Bul(app, "is_emri", d["is_emri_id"]);
         // A lot given only its work order takes the part from it.
-        if (isEmri != null && Cevir.Bos(d["parca_id"]))
+        if (isEmri != null && CY.Veri.Cevir.Bos(d["parca_id"]))
             d["parca_id"] = isEmri["parca_id"];
         var parti = Bul(app, "ergitme_parti", d["ergitme_parti_id"]);
         var parca = Bul(app, "parca", d["parca_id"]);
@@ -388,10 +388,10 @@ public static partial class Pb
         if (dokumDegisti && parti != null)
         {
             if (parti.Metin("durum") == "iptal")
-                throw new Hata(parti.Metin("parti_no") + " partisi iptal edilmiş; döküm kaydı girilemez.");
+                throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisi iptal edilmiş; döküm kaydı girilemez.");
             // Son analiz aralık dışındaysa döküm yalnız sapma onayıyla yapılır.
             if (parti.Metin("analiz_durumu") is "uygun_degil" or "duzeltmede" && !d.Bool("sapma_onay"))
-                throw new Hata(parti.Metin("parti_no") + " partisinin son analizi alaşım aralığı dışında; döküm için sapma onayı gerekir.");
+                throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisinin son analizi alaşım aralığı dışında; döküm için sapma onayı gerekir.");
         }
         if (dokumDegisti && parca != null)
         {
@@ -409,17 +409,17 @@ public static partial class Pb
             // The same 2% margin as PartiOnce: 1000 kg of liquid with 900 kg already poured
             // takes up to 120 kg more. An unknown liquid weight (0) skips the check.
             if (sivi > 0 && diger + d.Ondalik("kullanilan_sivi_kg") > sivi * 1.02m)
-                throw new Hata(parti.Metin("parti_no") + " partisinde kalan sıvı metal " + Tr.SayiBicim(Math.Max(0m, sivi - diger), 0) + " kg; "
-                    + Tr.SayiBicim(d.Ondalik("kullanilan_sivi_kg"), 0) + " kg döküm yapılamaz.");
+                throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisinde kalan sıvı metal " + CY.Veri.Tr.SayiBicim(Math.Max(0m, sivi - diger), 0) + " kg; "
+                    + CY.Veri.Tr.SayiBicim(d.Ondalik("kullanilan_sivi_kg"), 0) + " kg döküm yapılamaz.");
         }
         // Lot numarası bir kez verilir; güncellemede korunur.
-        if (Cevir.Bos(d["lot_no"]))
+        if (CY.Veri.Cevir.Bos(d["lot_no"]))
             d["lot_no"] = LotNo(app, parti);
         return d;
     }
 
     /// <summary>Döküm kaydı sonu: kontrol sonuçları (hata kalemleri yazıldıktan sonra), dönüş stoğu, sapma onayı, parti, iş emri, parça ve sipariş.</summary>
-    public static void DokumSonra(Kayit d, Kayit eski, Uygulama app)
+    public static void DokumSonra(CY.Veri.Kayit d, CY.Veri.Kayit eski, Uygulama app)
     {
         var lotId = d.Id;
         // The defect lines are on disk only now, so scrap and everything derived from it are
@@ -428,7 +428,7 @@ public static partial class Pb
         var kontrol = d.Tam("kontrol_edilen_adet");
         var sivi = d.Ondalik("kullanilan_sivi_kg");
         var birim = d.Ondalik("birim_kg");
-        var sonuc = new Kayit { ["hurda_adet"] = hurda, ["saglam_adet"] = 0L, ["ic_fire_yuzde"] = null, ["dokum_randimani_yuzde"] = null, ["donus_kg"] = 0m };
+        var sonuc = new CY.Veri.Kayit { ["hurda_adet"] = hurda, ["saglam_adet"] = 0L, ["ic_fire_yuzde"] = null, ["dokum_randimani_yuzde"] = null, ["donus_kg"] = 0m };
         if (kontrol > 0)
         {
             // Sound is floored at zero, as the inspection screen shows it. Example: 120 inspected
@@ -449,11 +449,11 @@ public static partial class Pb
         HareketSil(app, "dokum_kayit", lotId);
         var parti = Bul(app, "ergitme_parti", d["ergitme_parti_id"]);
         var alasim = parti == null ? null : Bul(app, "alasim", parti["alasim_id"]);
-        if (Cevir.Ondalik(sonuc["donus_kg"]) > 0 && alasim != null && !Cevir.Bos(alasim["donus_malzeme_id"]))
+        if (CY.Veri.Cevir.Ondalik(sonuc["donus_kg"]) > 0 && alasim != null && !CY.Veri.Cevir.Bos(alasim["donus_malzeme_id"]))
         {
-            HareketYaz(app, new Kayit
+            HareketYaz(app, new CY.Veri.Kayit
             {
-                ["tarih"] = Gun(Cevir.Bos(d["kontrol_tarihi"]) ? d["tarih"] : d["kontrol_tarihi"]),
+                ["tarih"] = Gun(CY.Veri.Cevir.Bos(d["kontrol_tarihi"]) ? d["tarih"] : d["kontrol_tarihi"]),
                 ["malzeme_id"] = alasim["donus_malzeme_id"],
                 ["hareket_turu"] = "giris_donus",
                 ["miktar_kg"] = sonuc["donus_kg"],
@@ -468,32 +468,32 @@ public static partial class Pb
         // An approved pour from a batch whose analysis is out of range records the deviation on
         // the batch, which PartiAnalizYenile then keeps.
         if (parti != null && d.Bool("sapma_onay") && parti.Metin("analiz_durumu") is "uygun_degil" or "duzeltmede")
-            app.Db.Guncelle("ergitme_parti", new Kayit { ["analiz_durumu"] = "onayli_sapma" }, parti.Id);
+            app.Db.Guncelle("ergitme_parti", new CY.Veri.Kayit { ["analiz_durumu"] = "onayli_sapma" }, parti.Id);
         PartiDokumYenile(app, d.Tam("ergitme_parti_id"));
         if (eski != null && eski.Tam("ergitme_parti_id") != d.Tam("ergitme_parti_id"))
             PartiDokumYenile(app, eski.Tam("ergitme_parti_id"));
         DokumBagliYenile(app, d, eski);
     }
 
-    public static void DokumSilOnce(Kayit d, Uygulama app)
+    public static void DokumSilOnce(CY.Veri.Kayit d, Uygulama app)
     {
         // Any shipment line pointing at the lot blocks, cancelled ones and returns included, so no
         // shipment is left without its lot.
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `sevkiyat_kalem` WHERE `dokum_kayit_id` = ?", d.Id) > 0)
-            throw new Hata(d.Metin("lot_no") + " lotundan sevkiyat yapılmış; lot silinemez.");
+            throw new CY.Veri.Hata(d.Metin("lot_no") + " lotundan sevkiyat yapılmış; lot silinemez.");
         // Lotun dönüş stok hareketi de silinir.
         HareketSil(app, "dokum_kayit", d.Id);
     }
 
     /// <summary>Döküm kaydı silme sonu: lot artık yok; parti, iş emri, parça ve sipariş yeniden hesaplanır.</summary>
-    public static void DokumSilSonra(Kayit d, Uygulama app)
+    public static void DokumSilSonra(CY.Veri.Kayit d, Uygulama app)
     {
         PartiDokumYenile(app, d.Tam("ergitme_parti_id"));
         DokumBagliYenile(app, d, null);
     }
 
     /// <summary>Lotun iş emri, parça ve siparişi; kayıt başka iş emrine/parçaya taşındıysa eskileri de.</summary>
-    static void DokumBagliYenile(Uygulama app, Kayit d, Kayit eski)
+    static void DokumBagliYenile(Uygulama app, CY.Veri.Kayit d, CY.Veri.Kayit eski)
     {
         foreach (var ieId in new[] { d.Tam("is_emri_id"), eski?.Tam("is_emri_id") ?? 0 }.Where(x => x > 0).Distinct())
             IsEmriDokumYenile(app, ieId);
@@ -504,7 +504,7 @@ public static partial class Pb
                 continue;
             // Model sayacı: devir kalıp + bu parçanın tüm dökümleri; son kullanım en son döküm günü.
             var kalip = app.Db.DegerTam("SELECT COALESCE(SUM(`kalip_adedi`),0) FROM `dokum_kayit` WHERE `parca_id` = ?", parcaId);
-            var degisim = new Kayit { ["toplam_kalip"] = p.Tam("devir_kalip") + kalip };
+            var degisim = new CY.Veri.Kayit { ["toplam_kalip"] = p.Tam("devir_kalip") + kalip };
             var son = app.Db.DegerMetin("SELECT MAX(`tarih`) FROM `dokum_kayit` WHERE `parca_id` = ?", parcaId);
             // The last-use date only moves forward, so deleting a lot never clears a date entered
             // by hand.
@@ -533,31 +533,31 @@ public static partial class Pb
             else if (dokulen > 0 || durum is "dokuldu" or "kontrolde" or "tamamlandi")
                 durum = "kaliplamada";
         }
-        app.Db.Guncelle("is_emri", new Kayit { ["dokulen_kalip"] = dokulen, ["durum"] = durum }, isEmriId);
+        app.Db.Guncelle("is_emri", new CY.Veri.Kayit { ["dokulen_kalip"] = dokulen, ["durum"] = durum }, isEmriId);
         // Sound parts and the order status follow the lots.
         if (ie.Tam("siparis_id") > 0)
             SiparisYenile(app, ie.Tam("siparis_id"));
     }
 
     /// <summary>Kontrol bekleyen (döküldü / temizlemede) lot, döküm zamanından bu yana sektör ayarı kontrol_saat (24) saati geçtiyse.</summary>
-    public static bool KontrolGecikti(Kayit d, Uygulama app)
+    public static bool KontrolGecikti(CY.Veri.Kayit d, Uygulama app)
     {
         if (d.Metin("durum") is not ("dokuldu" or "temizlemede"))
             return false;
         // An unreadable pour time is never late.
-        var tarih = Cevir.Tarih(d["tarih"]);
-        return tarih != null && (Saat.Simdi - tarih.Value).TotalHours > (double)app.SektorAyarOndalik("kontrol_saat", 24m);
+        var tarih = CY.Veri.Cevir.Tarih(d["tarih"]);
+        return tarih != null && (CY.Veri.Saat.Simdi - tarih.Value).TotalHours > (double)app.SektorAyarOndalik("kontrol_saat", 24m);
     }
 
     /// <summary>Lotun iç firesi parçanın hedef fire yüzdesini aşıyor mu (LotZinciri'ndeki karşılaştırmanın aynısı).</summary>
-    public static bool FireAsimi(Uygulama app, Kayit d)
+    public static bool FireAsimi(Uygulama app, CY.Veri.Kayit d)
     {
         var parca = Bul(app, "parca", d["parca_id"]);
         return parca != null && d.Ondalik("ic_fire_yuzde") > parca.Ondalik("hedef_fire_yuzde");
     }
 
     // ---- element analizi ----------------------------------------------------
-    public static AnalizDegerlendirmesi AnalizDegerlendir(Uygulama app, Kayit a)
+    public static AnalizDegerlendirmesi AnalizDegerlendir(Uygulama app, CY.Veri.Kayit a)
     {
         var d = new AnalizDegerlendirmesi();
         var alasim = Bul(app, "alasim", a["alasim_id"]);
@@ -621,7 +621,7 @@ public static partial class Pb
     }
 
     /// <summary>Alaşım element kaleminin hedefi: girilmişse hedef, yoksa min–maks ortası; ikisi de yoksa null.</summary>
-    public static double? Hedef(Kayit alasimKalem)
+    public static double? Hedef(CY.Veri.Kayit alasimKalem)
     {
         if (Sayi(alasimKalem["hedef_yuzde"]) is { } hedef)
             return hedef;
@@ -633,7 +633,7 @@ public static partial class Pb
     }
 
     /// <summary>Değer element kaleminin min/maks aralığı dışında mı; AnalizDegerlendir ile aynı 1e-9 payıyla.</summary>
-    public static bool AralikDisi(double deger, Kayit alasimKalem)
+    public static bool AralikDisi(double deger, CY.Veri.Kayit alasimKalem)
     {
         var min = Sayi(alasimKalem["min_yuzde"]);
         var max = Sayi(alasimKalem["max_yuzde"]);
@@ -642,13 +642,13 @@ public static partial class Pb
     }
 
     /// <summary>Analiz kaydından (insert/update) sonuc, ce ve sapan_elementler türetir.</summary>
-    public static Kayit AnalizOnce(Kayit a, Kayit eski, Uygulama app)
+    public static CY.Veri.Kayit AnalizOnce(CY.Veri.Kayit a, CY.Veri.Kayit eski, Uygulama app)
     {
         var parti = Bul(app, "ergitme_parti", a["ergitme_parti_id"]);
         if (parti != null)
         {
             if (parti.Metin("durum") == "iptal")
-                throw new Hata(parti.Metin("parti_no") + " partisi iptal edilmiş; analiz girilemez.");
+                throw new CY.Veri.Hata(parti.Metin("parti_no") + " partisi iptal edilmiş; analiz girilemez.");
             // The alloy always follows the batch, overriding whatever the form sends.
             a["alasim_id"] = parti["alasim_id"];
         }
@@ -657,13 +657,13 @@ public static partial class Pb
         a["sonuc"] = degerlendirme.Sonuc;
         var satir = degerlendirme.Sapan.Concat(degerlendirme.Uyari.Select(u => u + " (uyarı)")).ToList();
         // Text is cut to 250 characters with Kisalt.
-        a["sapan_elementler"] = satir.Count > 0 ? Tr.Kisalt(string.Join("; ", satir), 250) : null;
+        a["sapan_elementler"] = satir.Count > 0 ? CY.Veri.Tr.Kisalt(string.Join("; ", satir), 250) : null;
         // Numune no girilmemişse parti numarasından sırayla üretilir.
         if (eski == null && Metin(a["numune_no"]).Length == 0 && parti != null)
         {
             // The sample count includes mechanical-test rows, so a number can repeat after rows
             // are deleted.
-            var sayac = app.Say("spektro_analiz", new Kosul { ["ergitme_parti_id"] = parti.Id });
+            var sayac = app.Say("spektro_analiz", new CY.Veri.Kosul { ["ergitme_parti_id"] = parti.Id });
             a["numune_no"] = parti.Metin("parti_no") + "/N" + (sayac + 1).ToString(Inv);
         }
         return a;
@@ -687,11 +687,11 @@ public static partial class Pb
                 : parti.Metin("analiz_durumu") == "onayli_sapma"
                     ? "onayli_sapma"
                     : parti.Metin("durum") is "planlandi" or "ergitiliyor" ? "duzeltmede" : "uygun_degil";
-        app.Db.Guncelle("ergitme_parti", new Kayit { ["analiz_durumu"] = durum }, partiId);
+        app.Db.Guncelle("ergitme_parti", new CY.Veri.Kayit { ["analiz_durumu"] = durum }, partiId);
     }
 
     /// <summary>Partinin en son analizi; yalnızca-uygun isteniyorsa sapmalı numune alınmaz.</summary>
-    public static Kayit SonAnaliz(Uygulama app, long partiId, bool yalnizUygun = false)
+    public static CY.Veri.Kayit SonAnaliz(Uygulama app, long partiId, bool yalnizUygun = false)
     {
         var sql = "SELECT `id` FROM `spektro_analiz` WHERE `ergitme_parti_id` = ? AND COALESCE(`numune_turu`, '') != 'mekanik_test'" + (yalnizUygun ? " AND `sonuc` = 'uygun'" : string.Empty) + " ORDER BY `saat` DESC, `id` DESC LIMIT 1";
         var id = app.Db.DegerTam(sql, partiId);
@@ -699,14 +699,14 @@ public static partial class Pb
     }
 
     /// <summary>Partide girilmiş en son mekanik test sonucu (çekme veya sertlik dolu).</summary>
-    public static Kayit MekanikAnaliz(Uygulama app, long partiId)
+    public static CY.Veri.Kayit MekanikAnaliz(Uygulama app, long partiId)
     {
         const string Sql = "SELECT `id` FROM `spektro_analiz` WHERE `ergitme_parti_id` = ? AND (`cekme_mpa` IS NOT NULL OR `sertlik_hb` IS NOT NULL) ORDER BY `saat` DESC, `id` DESC LIMIT 1";
         var id = app.Db.DegerTam(Sql, partiId);
         return id <= 0 ? null : app.Bul("spektro_analiz", id);
     }
 
-    public static double PartiSiviKg(Uygulama app, Kayit parti)
+    public static double PartiSiviKg(Uygulama app, CY.Veri.Kayit parti)
     {
         if (parti.Ondalik("sivi_metal_kg") > 0)
             return (double)parti.Ondalik("sivi_metal_kg");
@@ -715,7 +715,7 @@ public static partial class Pb
         if (sivi > 0)
             return sivi;
         // As a last fallback, planned weights stand in for actual ones; this can still be 0.
-        return (double)TahminiSivi(app, kalemler.Select(k => new Kayit
+        return (double)TahminiSivi(app, kalemler.Select(k => new CY.Veri.Kayit
         {
             ["malzeme_id"] = k["malzeme_id"],
             ["gercek_kg"] = k["planlanan_kg"]
@@ -723,7 +723,7 @@ public static partial class Pb
     }
 
     /// <summary>Analiz uygun değilse parti için düzeltme hesaplar.</summary>
-    public static DuzeltmeSonucu AnalizDuzeltmesi(Uygulama app, Kayit a)
+    public static DuzeltmeSonucu AnalizDuzeltmesi(Uygulama app, CY.Veri.Kayit a)
     {
         if (a.Metin("sonuc") != "uygun_degil")
             return null;
@@ -735,9 +735,9 @@ public static partial class Pb
         return Duzeltme(app, a.Tam("alasim_id"), olcumler, PartiSiviKg(app, parti), firin != null ? Sayi(firin["kapasite_kg"]) : null);
     }
 
-    public static Dictionary<string, Kayit> AlasimTanim(Uygulama app, long alasimId)
+    public static Dictionary<string, CY.Veri.Kayit> AlasimTanim(Uygulama app, long alasimId)
     {
-        var tanim = new Dictionary<string, Kayit>(StringComparer.Ordinal);
+        var tanim = new Dictionary<string, CY.Veri.Kayit>(StringComparer.Ordinal);
         if (alasimId <= 0)
             return tanim;
         foreach (var satir in app.Kalemler("alasim", alasimId))
@@ -751,7 +751,7 @@ public static partial class Pb
         return tanim;
     }
 
-    public static string KalanElement(Dictionary<string, Kayit> tanim)
+    public static string KalanElement(Dictionary<string, CY.Veri.Kayit> tanim)
     {
         foreach (var (element, limit) in tanim)
         {
@@ -763,7 +763,7 @@ public static partial class Pb
     }
 
     /// <summary>Analiz kaydının ölçülen elementleri: element kodu → %. Boş (ölçülmemiş) alanlar alınmaz.</summary>
-    public static Dictionary<string, double> AnalizDegerleri(Kayit analiz)
+    public static Dictionary<string, double> AnalizDegerleri(CY.Veri.Kayit analiz)
     {
         var degerler = new Dictionary<string, double>(StringComparer.Ordinal);
         foreach (var (element, _) in Elementler)
@@ -873,7 +873,7 @@ public static partial class Pb
         var sivi = siviKg;
         var kutle = analiz.Where(x => x.Key != kalan).ToDictionary(x => x.Key, x => x.Value / 100 * siviKg, StringComparer.Ordinal);
         double ElementVerimi(string element) => tanim.TryGetValue(element, out var satir) ? VerimOrani(satir["verim_yuzde"]) : 1;
-        void Ekle(Kayit m, double kg)
+        void Ekle(CY.Veri.Kayit m, double kg)
         {
             // Every element the material carries is added at its yield, and the liquid grows by
             // the material's metal yield, which dilutes all the others.
@@ -887,9 +887,9 @@ public static partial class Pb
         }
         // Suggestions of the same material and type are merged over the rounds; the reason is
         // kept per element from the round that first asked for it.
-        var birikim = new List<(Kayit Malzeme, string Tur, double Kg, Dictionary<string, string> Neden)>();
+        var birikim = new List<(CY.Veri.Kayit Malzeme, string Tur, double Kg, Dictionary<string, string> Neden)>();
         double eklenen = 0;
-        void Oner(Kayit m, string tur, double kg, IEnumerable<(string Element, string Metin)> nedenler)
+        void Oner(CY.Veri.Kayit m, string tur, double kg, IEnumerable<(string Element, string Metin)> nedenler)
         {
             var i = birikim.FindIndex(o => o.Malzeme.Id == m.Id && o.Tur == tur);
             if (i < 0)
