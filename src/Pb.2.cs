@@ -13,7 +13,7 @@ public static partial class Pb
     /// <summary>Sevkiyat belge başı. Kalemler verilmezse eski belgenin kalemleri DB'den okunur.</summary>
     public static Kayit SevkiyatOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
-        var kls = kalemler ?? (eski == null ? new List<Kayit>() : app.Kalemler("sevkiyat", eski.Id));
+        var belgeKalemleri = kalemler ?? (eski == null ? new List<Kayit>() : app.Kalemler("sevkiyat", eski.Id));
         var cariId = s.Tam("cari_id");
         var cari = Bul(app, "cari", cariId);
         var siparis = Bul(app, "siparis", s["siparis_id"]);
@@ -30,7 +30,7 @@ public static partial class Pb
                 ?? cari?.MetinVeyaNull("varsayilan_sertifika") ?? "yok";
         }
         var tur = s.MetinVeyaNull("tur") ?? "sevk";
-        foreach (var k in kls)
+        foreach (var k in belgeKalemleri)
         {
             var lot = Bul(app, "dokum_kayit", k["dokum_kayit_id"]);
             if (lot != null && !Cevir.Bos(k["parca_id"]) && lot.Tam("parca_id") != k.Tam("parca_id"))
@@ -54,48 +54,48 @@ public static partial class Pb
         // Lot bakiye denetimi: lottan sevk edilebilir sağlam adet (sağlam − diğer sevklerin toplamı) aşılamaz.
         if (tur == "sevk" && s.Metin("durum") != "iptal")
         {
-            var adetByLot = new Dictionary<long, long>();
-            foreach (var k in kls)
+            var lotAdetleri = new Dictionary<long, long>();
+            foreach (var k in belgeKalemleri)
             {
-                var lid = k.Tam("dokum_kayit_id");
-                if (lid != 0)
+                var lotId = k.Tam("dokum_kayit_id");
+                if (lotId != 0)
                 {
                     // Adds up lines that point to the same lot, so splitting a lot over several
                     // lines cannot get past the balance check.
-                    adetByLot[lid] = adetByLot.TryGetValue(lid, out var toplam) ? toplam + k.Tam("adet") : k.Tam("adet");
+                    lotAdetleri[lotId] = lotAdetleri.TryGetValue(lotId, out var toplam) ? toplam + k.Tam("adet") : k.Tam("adet");
                 }
             }
-            foreach (var (lid, gonderilen) in adetByLot)
+            foreach (var (lotId, gonderilen) in lotAdetleri)
             {
-                var lot = Bul(app, "dokum_kayit", lid);
+                var lot = Bul(app, "dokum_kayit", lotId);
                 if (lot == null)
                 {
                     continue;
                 }
-                var lotCari = Bul(app, "parca", lot["parca_id"]);
-                if (lotCari != null && cariId != 0 && !Cevir.Bos(lotCari["cari_id"]) && lotCari.Tam("cari_id") != cariId)
+                var lotParca = Bul(app, "parca", lot["parca_id"]);
+                if (lotParca != null && cariId != 0 && !Cevir.Bos(lotParca["cari_id"]) && lotParca.Tam("cari_id") != cariId)
                 {
-                    throw new Hata($"{lot.Metin("lot_no")} lotundaki {lotCari.Metin("parca_no")} parçası bu müşteriye ait değil.");
+                    throw new Hata($"{lot.Metin("lot_no")} lotundaki {lotParca.Metin("parca_no")} parçası bu müşteriye ait değil.");
                 }
                 if (lot.Tam("kontrol_edilen_adet") <= 0)
                 {
                     throw new Hata($"{lot.Metin("lot_no")} lotu henüz kontrol edilmedi; kontrol edilmemiş lot sevk edilemez.");
                 }
                 // Lot yalnız siparişteki parçalardan sevk edilebilir — başka işin lotu karışmasın.
-                if (siparis != null && lotCari != null
-                    && app.Db.DegerTam("SELECT COUNT(*) FROM `siparis_kalem` WHERE `siparis_id` = ? AND `parca_id` = ?", siparis.Id, lotCari.Id) == 0)
+                if (siparis != null && lotParca != null
+                    && app.Db.DegerTam("SELECT COUNT(*) FROM `siparis_kalem` WHERE `siparis_id` = ? AND `parca_id` = ?", siparis.Id, lotParca.Id) == 0)
                 {
-                    throw new Hata($"{lotCari.Metin("parca_no")} parçası {siparis.Metin("siparis_no")} siparişinde yok.");
+                    throw new Hata($"{lotParca.Metin("parca_no")} parçası {siparis.Metin("siparis_no")} siparişinde yok.");
                 }
                 // Excludes this document's own lines via eski.Id, so editing a shipment does not
                 // count its old quantities against itself. A new document passes 0.
-                var otherSevk = app.Db.DegerTam(
+                var digerSevk = app.Db.DegerTam(
                     "SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` " +
                     "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'sevk' AND COALESCE(sv.`durum`, '') != 'iptal' AND sv.`id` != ?",
-                    lid, eski?.Id ?? 0);
+                    lotId, eski?.Id ?? 0);
                 // Example: 100 sound pieces and 70 already on other active shipments leaves 30, so
                 // sending 40 is rejected and sending 30 is allowed.
-                var kalan = lot.Tam("saglam_adet") - otherSevk;
+                var kalan = lot.Tam("saglam_adet") - digerSevk;
                 if (gonderilen > kalan)
                 {
                     throw new Hata($"{lot.Metin("lot_no")} lotunda sevk edilebilir sağlam adet {kalan}; {gonderilen} adet sevk edilemez.");
@@ -106,25 +106,25 @@ public static partial class Pb
         // hata kodu zorunlu kılınır.
         else if (tur == "musteri_iadesi")
         {
-            foreach (var k in kls)
+            foreach (var k in belgeKalemleri)
             {
-                var lid = k.Tam("dokum_kayit_id");
-                if (lid == 0)
+                var lotId = k.Tam("dokum_kayit_id");
+                if (lotId == 0)
                 {
                     continue;
                 }
                 // Counts only non-cancelled shipments of this lot to this customer.
                 var sevk = app.Db.DegerTam(
                     "SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` " +
-                    "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'sevk' AND sv.`cari_id` = ? AND COALESCE(sv.`durum`, '') != 'iptal'", lid, cariId);
+                    "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'sevk' AND sv.`cari_id` = ? AND COALESCE(sv.`durum`, '') != 'iptal'", lotId, cariId);
                 // Counts returns this customer already recorded on this lot, leaving out this
                 // document itself so it can be edited.
                 var iade = app.Db.DegerTam(
                     "SELECT COALESCE(SUM(sk.`adet`),0) FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` " +
-                    "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'musteri_iadesi' AND sv.`cari_id` = ? AND sv.`id` != ? AND COALESCE(sv.`durum`, '') != 'iptal'", lid, cariId, eski?.Id ?? 0);
+                    "WHERE sk.`dokum_kayit_id` = ? AND sv.`tur` = 'musteri_iadesi' AND sv.`cari_id` = ? AND sv.`id` != ? AND COALESCE(sv.`durum`, '') != 'iptal'", lotId, cariId, eski?.Id ?? 0);
                 // Example: 20 shipped and 5 already returned allows at most 15 over this document's
                 // lines of the lot, so splitting a return over several lines cannot pass the check.
-                if (kls.Where(x => x.Tam("dokum_kayit_id") == lid).Sum(x => x.Tam("adet")) > sevk - iade)
+                if (belgeKalemleri.Where(x => x.Tam("dokum_kayit_id") == lotId).Sum(x => x.Tam("adet")) > sevk - iade)
                 {
                     throw new Hata($"İade adedi, bu müşteriye lottan sevk edilen adedi ({sevk - iade}) aşamaz.");
                 }
@@ -184,11 +184,11 @@ public static partial class Pb
         // Merges the lots now on the document with those captured before the save, so a lot
         // dropped from the document gets its shipped total lowered too. The field is cleared
         // afterwards so a later save does not reuse stale ids.
-        var loteler = app.Db.KolonTam("SELECT `dokum_kayit_id` FROM `sevkiyat_kalem` WHERE `sevkiyat_id` = ? AND `dokum_kayit_id` IS NOT NULL", s.Id)
+        var lotIdleri = app.Db.KolonTam("SELECT `dokum_kayit_id` FROM `sevkiyat_kalem` WHERE `sevkiyat_id` = ? AND `dokum_kayit_id` IS NOT NULL", s.Id)
             .Concat(_sevkEskiLotlar ?? new List<long>())
             .Where(x => x > 0).Distinct().ToList();
         _sevkEskiLotlar = null;
-        foreach (var lotId in loteler)
+        foreach (var lotId in lotIdleri)
         {
             LotSevkYenile(app, lotId);
         }
@@ -226,33 +226,33 @@ public static partial class Pb
             }
             // When several order lines match the part, the one with the earliest termin supplies
             // the price.
-            var spl = Cevir.Bos(belge["siparis_id"]) ? null
+            var siparisKalem = Cevir.Bos(belge["siparis_id"]) ? null
                 : app.Db.Satir("SELECT `kg_fiyat`, `birim_fiyat` FROM `siparis_kalem` WHERE `siparis_id` = ? AND `parca_id` = ? ORDER BY `termin` ASC LIMIT 1",
                     belge.Tam("siparis_id"), parca.Id);
-            var kg = spl?.Ondalik("kg_fiyat") ?? parca.Ondalik("kg_fiyat");
-            var bf = spl?.Ondalik("birim_fiyat") ?? parca.Ondalik("birim_fiyat");
-            if (kg <= 0 && bf <= 0)
+            var kgFiyat = siparisKalem?.Ondalik("kg_fiyat") ?? parca.Ondalik("kg_fiyat");
+            var birimFiyat = siparisKalem?.Ondalik("birim_fiyat") ?? parca.Ondalik("birim_fiyat");
+            if (kgFiyat <= 0 && birimFiyat <= 0)
             {
                 continue;
             }
             // Fixed per-piece pricing stores a kg price of 0 and computes the amount from the
             // piece count alone.
             var adetSabit = parca.Metin("fiyat_tipi") == "adet_sabit";
-            var set = new Kayit();
+            var degisim = new Kayit();
             if (adetSabit)
             {
-                set["kg_fiyat"] = 0;
-                set["birim_fiyat"] = bf;
-                set["tutar"] = Yuvarla(k.Tam("adet") * bf, 2);
+                degisim["kg_fiyat"] = 0;
+                degisim["birim_fiyat"] = birimFiyat;
+                degisim["tutar"] = Yuvarla(k.Tam("adet") * birimFiyat, 2);
             }
             else
             {
-                set["kg_fiyat"] = kg;
+                degisim["kg_fiyat"] = kgFiyat;
                 // Example: 30 per kg × 2.5 kg gives a unit price of 75.00.
-                set["birim_fiyat"] = Yuvarla(kg * k.Ondalik("birim_kg"), 2);
-                set["tutar"] = Yuvarla(k.Tam("adet") * k.Ondalik("birim_kg") * kg, 2);
+                degisim["birim_fiyat"] = Yuvarla(kgFiyat * k.Ondalik("birim_kg"), 2);
+                degisim["tutar"] = Yuvarla(k.Tam("adet") * k.Ondalik("birim_kg") * kgFiyat, 2);
             }
-            app.Db.Guncelle("sevkiyat_kalem", set, k.Id);
+            app.Db.Guncelle("sevkiyat_kalem", degisim, k.Id);
             degisti = true;
         }
         // The header total is recomputed only when at least one line was priced here.
@@ -288,9 +288,9 @@ public static partial class Pb
     {
         // Without a captured tuple, no lots are refreshed and only the order from the document
         // itself is refreshed.
-        var (eski, siparisId) = _sevkSilinen ?? (new List<long>(), s.Tam("siparis_id"));
+        var (lotlar, siparisId) = _sevkSilinen ?? (new List<long>(), s.Tam("siparis_id"));
         _sevkSilinen = null;
-        foreach (var lotId in eski.Distinct())
+        foreach (var lotId in lotlar.Distinct())
         {
             LotSevkYenile(app, lotId);
         }
@@ -383,7 +383,7 @@ public static partial class Pb
     {
         var netKg = k.Ondalik("net_agirlik_kg");
         // At least one cavity is assumed, so a zero count does not zero out the yield.
-        var sipAdet = Math.Max(1L, k.Tam("goz_sayisi"));
+        var gozSayisi = Math.Max(1L, k.Tam("goz_sayisi"));
         var kalipAgirlik = k.Ondalik("kalip_dokum_agirligi_kg");
         var siviMaliyet = k.Ondalik("sivi_metal_maliyet_kg");
         if (siviMaliyet <= 0)
@@ -392,29 +392,29 @@ public static partial class Pb
         }
         var yenidenErgitme = YenidenErgitmeKg(app, k.Tam("alasim_id"), siviMaliyet);
         // Yield ratio. Example: 2 kg net × 4 cavities over a 10 kg mould pour is 0.8.
-        var akisGorece = kalipAgirlik > 0 ? netKg * sipAdet / kalipAgirlik : 0m;
+        var randiman = kalipAgirlik > 0 ? netKg * gozSayisi / kalipAgirlik : 0m;
         // The part of the pour that is not product gets remelted. With yield 0.8, (1/0.8 − 1) =
         // 0.25 of the remelt cost is added per kg.
-        var maliyetKg = akisGorece > 0 ? siviMaliyet + (1m / akisGorece - 1m) * yenidenErgitme : siviMaliyet;
-        var kalipNetAdet = netKg * sipAdet;
-        var maliyetAdet = kalipNetAdet > 0 ? k.Ondalik("kaliplama_maliyet_kalip") / kalipNetAdet : 0m;
+        var metalKg = randiman > 0 ? siviMaliyet + (1m / randiman - 1m) * yenidenErgitme : siviMaliyet;
+        var kalipNetKg = netKg * gozSayisi;
+        var kaliplamaKg = kalipNetKg > 0 ? k.Ondalik("kaliplama_maliyet_kalip") / kalipNetKg : 0m;
         // Parça başına maça maliyeti kg başına çevrilir.
-        var macaMaliyet = netKg > 0 ? k.Ondalik("maca_maliyet_parca") / netKg : 0m;
-        var enerjiPlus = k.Ondalik("temizleme_maliyet_kg") + k.Ondalik("isil_islem_kg") + k.Ondalik("genel_gider_kg");
+        var macaKg = netKg > 0 ? k.Ondalik("maca_maliyet_parca") / netKg : 0m;
+        var digerKg = k.Ondalik("temizleme_maliyet_kg") + k.Ondalik("isil_islem_kg") + k.Ondalik("genel_gider_kg");
         // Scrap is clamped to 0–90%, so the divisor below stays at least 0.1 and never reaches
         // zero or goes negative.
         var fire = Math.Min(90m, Math.Max(0m, k.Ondalik("hedef_fire_yuzde")));
         // Example: a cost of 50 per kg with 10% scrap gives 50 / 0.9 = 55.56.
-        var satisKg = Yuvarla((maliyetKg + maliyetAdet + macaMaliyet + enerjiPlus) / (1 - fire / 100m), 2);
+        var maliyetKg = Yuvarla((metalKg + kaliplamaKg + macaKg + digerKg) / (1 - fire / 100m), 2);
         // A manually entered kg price is used only when it is flagged and positive; otherwise the
         // margin is applied to the computed sales price.
         var kgFiyat = k.Bool("kg_fiyat_elle") && k.Ondalik("kg_fiyat") > 0
-            ? k.Ondalik("kg_fiyat") : Yuvarla(satisKg * (1 + k.Ondalik("kar_marji_yuzde") / 100m), 2);
+            ? k.Ondalik("kg_fiyat") : Yuvarla(maliyetKg * (1 + k.Ondalik("kar_marji_yuzde") / 100m), 2);
         var birimFiyat = Yuvarla(kgFiyat * netKg, 2);
         var tutar = Yuvarla(k.Tam("siparis_adet") * birimFiyat + k.Ondalik("model_bedeli"), 2);
-        return new TeklifHesabi(siviMaliyet, yenidenErgitme, Yuvarla(akisGorece * 100, 1),
-            Yuvarla(maliyetKg, 2), Yuvarla(maliyetAdet, 2), Yuvarla(macaMaliyet, 2), enerjiPlus,
-            satisKg, kgFiyat, birimFiyat, tutar);
+        return new TeklifHesabi(siviMaliyet, yenidenErgitme, Yuvarla(randiman * 100, 1),
+            Yuvarla(metalKg, 2), Yuvarla(kaliplamaKg, 2), Yuvarla(macaKg, 2), digerKg,
+            maliyetKg, kgFiyat, birimFiyat, tutar);
     }
 
     /// <summary>Teklif belge başı: geçerlilik varsayılanı (tarih + 15 gün).</summary>
@@ -442,13 +442,13 @@ public static partial class Pb
         {
             var h = TeklifKalemHesapla(app, k);
             // Sıvı metal maliyeti yalnız boşsa doldurulur — elle girilen değer ezilmez.
-            var set = new Kayit { ["maliyet_kg"] = h.MaliyetKg, ["kg_fiyat"] = h.KgFiyat,
+            var degisim = new Kayit { ["maliyet_kg"] = h.MaliyetKg, ["kg_fiyat"] = h.KgFiyat,
                 ["birim_fiyat"] = h.BirimFiyat, ["tutar"] = h.Tutar };
             if (k.Ondalik("sivi_metal_maliyet_kg") <= 0 && h.SiviMaliyetKg > 0)
             {
-                set["sivi_metal_maliyet_kg"] = h.SiviMaliyetKg;
+                degisim["sivi_metal_maliyet_kg"] = h.SiviMaliyetKg;
             }
-            app.Db.Guncelle("teklif_kalem", set, k.Id);
+            app.Db.Guncelle("teklif_kalem", degisim, k.Id);
             toplam += h.Tutar;
         }
         app.Db.Guncelle("teklif", new Kayit { ["ara_toplam"] = Yuvarla(toplam, 2) }, t.Id);
@@ -701,15 +701,15 @@ public static partial class Pb
     public static (string Bas, string Bit, string Etiket) EndeksDonemi(string donem)
     {
         // First day of the current month; every period below is measured from it.
-        var bugun = Saat.Bugun.AddDays(1 - Saat.Bugun.Day);
-        var ayBas = bugun.AddMonths(-1);
-        var aySon = bugun.AddDays(-1);
+        var buAyBasi = Saat.Bugun.AddDays(1 - Saat.Bugun.Day);
+        var gecenAyBasi = buAyBasi.AddMonths(-1);
+        var gecenAySonu = buAyBasi.AddDays(-1);
         return donem switch
         {
-            "son_3_ay_ort" => (bugun.AddMonths(-3).ToString("yyyy-MM-dd", Inv), aySon.ToString("yyyy-MM-dd", Inv),
-                Tr.AyAdi(bugun.AddMonths(-3).Month) + " – " + Tr.AyAdi(aySon.Month) + " " + aySon.Year.ToString(Inv) + " ortalaması"),
+            "son_3_ay_ort" => (buAyBasi.AddMonths(-3).ToString("yyyy-MM-dd", Inv), gecenAySonu.ToString("yyyy-MM-dd", Inv),
+                Tr.AyAdi(buAyBasi.AddMonths(-3).Month) + " – " + Tr.AyAdi(gecenAySonu.Month) + " " + gecenAySonu.Year.ToString(Inv) + " ortalaması"),
             "son_deger" => (Tr.Bugun(), Tr.Bugun(), "Son değer"),
-            _ => (ayBas.ToString("yyyy-MM-dd", Inv), aySon.ToString("yyyy-MM-dd", Inv), Tr.AyAdi(ayBas.Month) + " " + ayBas.Year.ToString(Inv) + " ortalaması"),
+            _ => (gecenAyBasi.ToString("yyyy-MM-dd", Inv), gecenAySonu.ToString("yyyy-MM-dd", Inv), Tr.AyAdi(gecenAyBasi.Month) + " " + gecenAyBasi.Year.ToString(Inv) + " ortalaması"),
         };
     }
 
@@ -796,7 +796,7 @@ public static partial class Pb
         }
         // The change is taken from the old and new kg prices; without an old price it stays empty.
         o["degisim_yuzde"] = o.Ondalik("eski_kg_fiyat") > 0 && !Cevir.Bos(o["yeni_kg_fiyat"])
-            ? (object)Yuvarla((o.Ondalik("yeni_kg_fiyat") - o.Ondalik("eski_kg_fiyat")) / o.Ondalik("eski_kg_fiyat") * 100m, 2) : null;
+            ? Yuvarla((o.Ondalik("yeni_kg_fiyat") - o.Ondalik("eski_kg_fiyat")) / o.Ondalik("eski_kg_fiyat") * 100m, 2) : null;
         return o;
     }
 

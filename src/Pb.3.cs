@@ -407,7 +407,7 @@ namespace PotaBasi
 		/// </summary>
 		static List<Kayit> SablonKalemleri(string sablon)
 		{
-			return AlasimSablonlari[sablon].Select(s => new Kayit { ["element"] = s.el, ["min_yuzde"] = s.min, ["hedef_yuzde"] = s.hd, ["max_yuzde"] = s.max, ["verim_yuzde"] = s.vm, ["kalan_mi"] = s.zr ? 1 : 0 }).ToList();
+			return AlasimSablonlari[sablon].Select(s => new Kayit { ["element"] = s.element, ["min_yuzde"] = s.min, ["hedef_yuzde"] = s.hedef, ["max_yuzde"] = s.max, ["verim_yuzde"] = s.verim, ["kalan_mi"] = s.kalan ? 1 : 0 }).ToList();
 		}
 
 		public static Kayit AlasimOnce(Kayit a, Kayit eski, Uygulama app, List<Kayit> kalemler)

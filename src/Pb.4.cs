@@ -12,9 +12,9 @@ namespace PotaBasi;
 public static partial class Pb
 {
     /// <summary>
-    /// Alaşım şablonları:   element, min, hedef, max, verim, zorunlu
+    /// Alaşım şablonları:   element, min, hedef, max, verim, kalan
     /// </summary>
-    public static readonly Dictionary<string, (string el, double? min, double? hd, double? max, double vm, bool zr)[]> AlasimSablonlari
+    public static readonly Dictionary<string, (string element, double? min, double? hedef, double? max, double verim, bool kalan)[]> AlasimSablonlari
         = new(StringComparer.Ordinal)
         {
             ["gri_250"] = new[] {
@@ -61,7 +61,7 @@ public static partial class Pb
     /// built from it and a missing code has no symbol. Duplicate codes would make ToDictionary
     /// throw at type load.
     /// </summary>
-    public static readonly (string kk, string el)[] Elementler = new[]
+    public static readonly (string kk, string sembol)[] Elementler = new[]
     {
         ("c", "C"), ("si", "Si"), ("mn", "Mn"), ("p", "P"), ("s", "S"),
         ("cr", "Cr"), ("ni", "Ni"), ("mo", "Mo"), ("cu", "Cu"), ("mg", "Mg"),
@@ -71,7 +71,7 @@ public static partial class Pb
     /// <summary>
     /// kk (kimyasal kod) → sembol.
     /// </summary>
-    public static readonly Dictionary<string, string> Sembol = Elementler.ToDictionary(e => e.kk, e => e.el, StringComparer.Ordinal);
+    public static readonly Dictionary<string, string> Sembol = Elementler.ToDictionary(e => e.kk, e => e.sembol, StringComparer.Ordinal);
 
     /// <summary>
     /// "Açık parti" = ergimede olanlar.

@@ -189,9 +189,9 @@ public static partial class Pb
         if (!CY.Veri.Cevir.Bos(bas) && !CY.Veri.Cevir.Bos(bit) && CY.Veri.Cevir.Tarih(bit) < CY.Veri.Cevir.Tarih(bas))
             throw new CY.Veri.Hata("Ergitme bitiş saati başlangıç saatinden önce olamaz.");
         var enerji = CY.Veri.Cevir.Double(p["enerji_kwh"]);
-        var dilim = Pb.TarifeDagit(app, bas, bit, enerji);
-        p["puant_kwh"] = Yuvarla(dilim.Puant, 1);
-        p["enerji_maliyeti"] = Yuvarla((decimal)dilim.Maliyet, 2);
+        var dagilim = TarifeDagit(app, bas, bit, enerji);
+        p["puant_kwh"] = Yuvarla(dagilim.Puant, 1);
+        p["enerji_maliyeti"] = Yuvarla((decimal)dagilim.Maliyet, 2);
         // The emission factor falls back to 0.44 kg/kWh when no setting exists, so 1000 kWh gives
         // 440 kg.
         p["karbon_kg"] = Yuvarla((decimal)enerji * app.SektorAyarOndalik("emisyon_faktoru", 0.44m), 1);
@@ -207,7 +207,7 @@ public static partial class Pb
             // On closing, an empty liquid weight is filled from the yield-based estimate of the
             // actual charge.
             if (p.Ondalik("sivi_metal_kg") <= 0)
-                p["sivi_metal_kg"] = Yuvarla(Pb.TahminiSivi(app, kalemler), 1);
+                p["sivi_metal_kg"] = Yuvarla(TahminiSivi(app, kalemler), 1);
             if (CY.Veri.Cevir.Bos(p["bitis_saati"]))
                 p["bitis_saati"] = CY.Veri.Tr.Simdi();
         }
@@ -242,7 +242,7 @@ public static partial class Pb
     {
         // Stock movements are rebuilt before the Ic check, so they are posted even when the
         // notifications below are skipped.
-        Pb.PartiHareketleri(app, p);
+        PartiHareketleri(app, p);
         if (Ic)
             return;
         var firin = Bul(app, "ekipman_takip", p["firin_id"]);
@@ -520,8 +520,8 @@ public static partial class Pb
         var ie = Bul(app, "is_emri", isEmriId);
         if (ie == null)
             return;
-        var lot = app.Db.Satir("SELECT COALESCE(SUM(`kalip_adedi`),0) AS `kalip`, COUNT(*) AS `n`, COALESCE(SUM(CASE WHEN `kontrol_edilen_adet` > 0 THEN 1 ELSE 0 END),0) AS `kontrol` FROM `dokum_kayit` WHERE `is_emri_id` = ?", isEmriId);
-        var dokulen = lot.Tam("kalip");
+        var lotOzeti = app.Db.Satir("SELECT COALESCE(SUM(`kalip_adedi`),0) AS `kalip`, COUNT(*) AS `n`, COALESCE(SUM(CASE WHEN `kontrol_edilen_adet` > 0 THEN 1 ELSE 0 END),0) AS `kontrol` FROM `dokum_kayit` WHERE `is_emri_id` = ?", isEmriId);
+        var dokulen = lotOzeti.Tam("kalip");
         var durum = ie.Metin("durum");
         // A cancelled work order stays cancelled. Example: 316 moulds required, 200 poured is
         // "kaliplamada"; 316 poured with 3 of 8 lots inspected is "kontrolde". When every lot is
@@ -529,7 +529,7 @@ public static partial class Pb
         if (durum != "iptal")
         {
             if (dokulen > 0 && dokulen >= ie.Tam("gerekli_kalip"))
-                durum = lot.Tam("kontrol") == lot.Tam("n") ? "tamamlandi" : lot.Tam("kontrol") > 0 ? "kontrolde" : "dokuldu";
+                durum = lotOzeti.Tam("kontrol") == lotOzeti.Tam("n") ? "tamamlandi" : lotOzeti.Tam("kontrol") > 0 ? "kontrolde" : "dokuldu";
             else if (dokulen > 0 || durum is "dokuldu" or "kontrolde" or "tamamlandi")
                 durum = "kaliplamada";
         }
@@ -584,8 +584,8 @@ public static partial class Pb
         var grup = alasim.Metin("metal_grubu");
         if (grup == "gri" || grup == "sfero")
         {
-            var cs = Sayi(a["c"]);
-            if (cs != null)
+            var karbon = Sayi(a["c"]);
+            if (karbon != null)
             {
                 // Missing Si or P count as zero. For C 3.4, Si 2.1 and P 0.06, CE is 4.12.
                 var ce = a.Ondalik("c") + (a.Ondalik("si") + a.Ondalik("p")) / 3m;
@@ -655,9 +655,9 @@ public static partial class Pb
         var degerlendirme = AnalizDegerlendir(app, a);
         a["ce"] = degerlendirme.Ce;
         a["sonuc"] = degerlendirme.Sonuc;
-        var satir = degerlendirme.Sapan.Concat(degerlendirme.Uyari.Select(u => u + " (uyarı)")).ToList();
+        var sapmalar = degerlendirme.Sapan.Concat(degerlendirme.Uyari.Select(u => u + " (uyarı)")).ToList();
         // Text is cut to 250 characters with Kisalt.
-        a["sapan_elementler"] = satir.Count > 0 ? CY.Veri.Tr.Kisalt(string.Join("; ", satir), 250) : null;
+        a["sapan_elementler"] = sapmalar.Count > 0 ? CY.Veri.Tr.Kisalt(string.Join("; ", sapmalar), 250) : null;
         // Numune no girilmemişse parti numarasından sırayla üretilir.
         if (eski == null && Metin(a["numune_no"]).Length == 0 && parti != null)
         {

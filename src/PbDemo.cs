@@ -255,9 +255,9 @@ public static class PbDemo
 		// element kalemleri şablondan; ilave malzemeler element → malzeme kodu eşlemesiyle bağlanır
 		List<Kayit> SablonKalemleri(string sablon, Dictionary<string, string> ilave) =>
 			Pb.AlasimSablonlari[sablon].Select(s => new Kayit {
-				["element"] = s.Item1, ["min_yuzde"] = s.Item2, ["hedef_yuzde"] = s.Item3, ["max_yuzde"] = s.Item4,
-				["verim_yuzde"] = s.Item5, ["kalan_mi"] = s.Item6 ? 1 : 0,
-				["ilave_malzeme_id"] = ilave.TryGetValue(s.Item1, out var kod) ? v.Malzeme[kod] : null,
+				["element"] = s.element, ["min_yuzde"] = s.min, ["hedef_yuzde"] = s.hedef, ["max_yuzde"] = s.max,
+				["verim_yuzde"] = s.verim, ["kalan_mi"] = s.kalan ? 1 : 0,
+				["ilave_malzeme_id"] = ilave.TryGetValue(s.element, out var kod) ? v.Malzeme[kod] : null,
 			}).ToList();
 
 		v.Alasim["GJL250"] = app.Kaydet("alasim", new Kayit {
