@@ -32,12 +32,12 @@ public static class EIrsaliyeSayfasi
 
         // Toplu aktarım: kutucuğu seçili hazır irsaliyeler bir Excel tablosu olur; tablo
         // entegratör portalına yüklenir, dönen ETTN buraya girilir.
-        var kutular = new List<(System.Windows.Controls.CheckBox Seg, Kayit Satir)>();
+        var kutular = new List<(System.Windows.Controls.CheckBox Kutu, Kayit Satir)>();
         // Reads the checkboxes at click time, so it uses whatever the user ticked since the page
         // was drawn.
         void Aktar()
         {
-            var secili = kutular.Where(x => x.Seg.IsChecked == true).Select(x => x.Satir).ToList();
+            var secili = kutular.Where(x => x.Kutu.IsChecked == true).Select(x => x.Satir).ToList();
             if (secili.Count == 0) { app.Bildir("uyari", "Aktarım için \"Aktarıma hazır\" durumundaki irsaliyeleri seçin."); return; }
             var basliklar = new[] { "İrsaliye no", "Düzenleme tarihi", "Saat", "Gönderici VKN", "Alıcı unvan", "Alıcı VKN/TCKN", "Alıcı vergi dairesi",
                 "Teslim adresi", "İl", "İlçe", "Ülke", "Araç plakası", "Şoför adı", "Şoför TCKN", "Taşıyıcı", "Sıra", "Mal kodu", "Mal adı", "GTİP", "Miktar", "Birim", "Ağırlık (kg)", "Lot no", "Sipariş no" };
@@ -46,7 +46,7 @@ public static class EIrsaliyeSayfasi
             {
                 // The customer record may be missing; its fields then export as null, while the
                 // country still falls back to "TR".
-                var m = app.Bul("cari", s.Tam("cari_id"));
+                var musteri = app.Bul("cari", s.Tam("cari_id"));
                 var sip = Pb.Bul(app, "siparis", s["siparis_id"]);
                 // One spreadsheet row per line item. The header fields repeat on each row, and the
                 // sequence number restarts at 1 for every waybill.
@@ -60,9 +60,9 @@ public static class EIrsaliyeSayfasi
                     satirlar.Add(new object?[] { s.Metin("irsaliye_no"), Tr.TarihBicim(s["tarih"]),
                         Cevir.Tarih(s["tarih"])?.ToString("HH:mm", Pb.Inv),
                         app.Ayar("firma_vergi_no", ""),
-                        m?.Metin("unvan"), m?.Metin("vkn_tckn"), m?.Metin("vergi_dairesi"),
-                        Pb.Metin(s["teslim_adresi"]).Length > 0 ? s.Metin("teslim_adresi") : m?.Metin("adres"),
-                        m?.Metin("il"), m?.Metin("ilce"), m?.MetinVeyaNull("ulke") ?? "TR",
+                        musteri?.Metin("unvan"), musteri?.Metin("vkn_tckn"), musteri?.Metin("vergi_dairesi"),
+                        Pb.Metin(s["teslim_adresi"]).Length > 0 ? s.Metin("teslim_adresi") : musteri?.Metin("adres"),
+                        musteri?.Metin("il"), musteri?.Metin("ilce"), musteri?.MetinVeyaNull("ulke") ?? "TR",
                         s.Metin("arac_plaka"), s.Metin("sofor_adi"), s.Metin("sofor_tckn"),
                         app.GorunumAdi("cari", s.Tam("nakliyeci_id")),
                         sira++, par?.Metin("parca_no"), par?.Metin("ad"), par?.Metin("gtip"),
@@ -93,19 +93,19 @@ public static class EIrsaliyeSayfasi
             var eksik = Pb.IrsaliyeEksikleri(app, s);
             // Only "aktarima_hazir" rows get a checked, enabled box, so by default the export
             // takes every ready note and nothing else can be selected.
-            var seg = new System.Windows.Controls.CheckBox { IsChecked = d == "aktarima_hazir", IsEnabled = d == "aktarima_hazir", VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            kutular.Add((seg, s));
-            object? x = null;
+            var kutu = new System.Windows.Controls.CheckBox { IsChecked = d == "aktarima_hazir", IsEnabled = d == "aktarima_hazir", VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            kutular.Add((kutu, s));
+            object? eylem = null;
             // Rejected notes can be marked ready again, but only once no required field is
             // missing; otherwise the button opens the editor instead.
             if (yaz && (d == "hazirlanmadi" || d == "red"))
-                x = eksik.Count == 0 ? Ui.Buton("Hazır işaretle", "ikincil", "onay", () => Durum(sid, new Kayit { ["e_irsaliye_durumu"] = "aktarima_hazir" }))
+                eylem = eksik.Count == 0 ? Ui.Buton("Hazır işaretle", "ikincil", "onay", () => Durum(sid, new Kayit { ["e_irsaliye_durumu"] = "aktarima_hazir" }))
                     : Ui.Buton("Eksikleri tamamla", "hayalet", "duzenle", () => { if (Gezgin.Duzenle("sevkiyat", sid)) b.Yenile(); });
             else if (yaz && d == "aktarima_hazir")
             {
                 var ettn = Ui.Metin(null, s.MetinVeyaNull("e_irsaliye_ettn"), "ETTN");
                 ettn.Width = 200;
-                x = Ui.Yatay(6, ettn, Ui.Buton("Gönderildi", "ana", "gonder", () =>
+                eylem = Ui.Yatay(6, ettn, Ui.Buton("Gönderildi", "ana", "gonder", () =>
                 {
                     // Rejects an ETTN shorter than 10 characters, so the status cannot move to
                     // sent without an ID the user actually entered.
@@ -114,14 +114,14 @@ public static class EIrsaliyeSayfasi
                 }));
             }
             else if (yaz && d == "gonderildi")
-                x = Ui.Yatay(6, Ui.Buton("Kabul", "basari", "onay", () => Durum(sid, new Kayit { ["e_irsaliye_durumu"] = "kabul" })),
+                eylem = Ui.Yatay(6, Ui.Buton("Kabul", "basari", "onay", () => Durum(sid, new Kayit { ["e_irsaliye_durumu"] = "kabul" })),
                     Ui.Buton("Red", "hayalet", "kapat", () => Durum(sid, new Kayit { ["e_irsaliye_durumu"] = "red" })));
             // Cell order must match the column definitions of the table below, starting with the
             // checkbox column.
-            return new object?[] { seg, sid == vurgu ? Ui.Kalin(s.Metin("irsaliye_no")) : s.Metin("irsaliye_no"),
+            return new object?[] { kutu, sid == vurgu ? Ui.Kalin(s.Metin("irsaliye_no")) : s.Metin("irsaliye_no"),
                 Tr.TarihSaatBicim(s["tarih"]), app.GorunumAdi("cari", s.Tam("cari_id")), Tr.SayiBicim(s["toplam_kg"], 1),
                 eksik.Count > 0 ? Ui.IkiSatir("Eksik", string.Join(", ", eksik), false, "DangerBrush") : Ui.Rozet("Tam", "yesil", true),
-                Ui.SecimRozeti(app, "sevkiyat", "e_irsaliye_durumu", s["e_irsaliye_durumu"]), x };
+                Ui.SecimRozeti(app, "sevkiyat", "e_irsaliye_durumu", s["e_irsaliye_durumu"]), eylem };
         }
 
         return Ui.Dikey(16,

@@ -25,7 +25,7 @@ public static class EndeksFiyatSayfasi
         if (yaz)
         {
             // The selector starts on the "LME_AL" option.
-            var endeks = Ui.Secim("Endeks", endeksSecenek.Select(k => new KeyValuePair<string, string>(k.Key, k.Value)), "LME_AL");
+            var endeks = Ui.Secim("Endeks", endeksSecenek, "LME_AL");
             var tarih = Ui.Tarih("Tarih", Saat.Bugun);
             var deger = Ui.Sayi("Değer", null, 4);
             deger.SabitBasamak = false;
@@ -48,8 +48,8 @@ public static class EndeksFiyatSayfasi
                 "Endeks girişi"));
         }
 
-        var (ackEx, ackBs, oncaEn) = Pb.EndeksDonemi("onceki_ay_ort");
-        var (c3En, c3Ex, c3En2) = Pb.EndeksDonemi("son_3_ay_ort");
+        var (oncekiBas, oncekiBit, oncekiEtiket) = Pb.EndeksDonemi("onceki_ay_ort");
+        var (son3Bas, son3Bit, son3Etiket) = Pb.EndeksDonemi("son_3_ay_ort");
         var ozet = new List<IEnumerable<object?>>();
         foreach (var (endeks, ad) in endeksSecenek)
         {
@@ -59,34 +59,34 @@ public static class EndeksFiyatSayfasi
             if (son is null) continue;
             // Exchange-rate indices (…TRY) and electricity indices are shown with 4 decimals.
             // Everything else uses 2.
-            int od = endeks.EndsWith("TRY", StringComparison.Ordinal) || endeks.StartsWith("ELEKTRIK", StringComparison.Ordinal) ? 4 : 2;
+            int basamak = endeks.EndsWith("TRY", StringComparison.Ordinal) || endeks.StartsWith("ELEKTRIK", StringComparison.Ordinal) ? 4 : 2;
             // A null average for the previous period is flagged as missing in red. A missing
             // three-month average shows only a dash.
-            var oncaO = Pb.EndeksOrtalama(app, endeks, ackEx, ackBs);
-            var c3O = Pb.EndeksOrtalama(app, endeks, c3En, c3Ex);
+            var oncekiOrt = Pb.EndeksOrtalama(app, endeks, oncekiBas, oncekiBit);
+            var son3Ort = Pb.EndeksOrtalama(app, endeks, son3Bas, son3Bit);
             ozet.Add(new object?[]
-            { ad, Tr.SayiBicim(son.Ondalik("deger"), od), Tr.TarihBicim(son["tarih"]),
-              oncaO is null ? Ui.Rozet("eksik", "kirmizi") : Tr.SayiBicim(oncaO, od),
-              c3O is null ? "—" : Tr.SayiBicim(c3O, od) });
+            { ad, Tr.SayiBicim(son.Ondalik("deger"), basamak), Tr.TarihBicim(son["tarih"]),
+              oncekiOrt is null ? Ui.Rozet("eksik", "kirmizi") : Tr.SayiBicim(oncekiOrt, basamak),
+              son3Ort is null ? "—" : Tr.SayiBicim(son3Ort, basamak) });
         }
         gov.Children.Add(Ui.Kart(Ui.Tablo(new[]
         {
             new TabloSutunu("Endeks", false, "*"), new TabloSutunu("Son değer", true, "Auto"),
-            new TabloSutunu("Tarih", false, "Auto"), new TabloSutunu(oncaEn, true, "Auto"),
-            new TabloSutunu(c3En2, true, "Auto"),
+            new TabloSutunu("Tarih", false, "Auto"), new TabloSutunu(oncekiEtiket, true, "Auto"),
+            new TabloSutunu(son3Etiket, true, "Auto"),
         }, ozet, bos: "Endeks değeri yok."), "Endeks ortalamaları"));
 
         // Endeksli parçalar ve aylık kg fiyat hesabı.
         var hesaplaAksiyon = Ui.Buton("Fiyat hesapla", "ana", "hesap", () =>
             b.Parametre("hesapla", "1").Yenile());
-        var endekslis = app.Listele("parca", new Kosul { ["fiyat_tipi"] = "kg_endeksli", ["aktif"] = 1 },
+        var endeksliParcalar = app.Listele("parca", new Kosul { ["fiyat_tipi"] = "kg_endeksli", ["aktif"] = 1 },
             "cari_id ASC, parca_no ASC");
         // The calculation runs only after the "hesapla" parameter is set to "1" by one of the
         // calculate buttons. Otherwise only a count of index-priced parts is shown.
         if (b.Al("hesapla") == "1")
         {
-            var kutular = new List<(System.Windows.Controls.CheckBox C, Kayit O, Pb.FiyatHesabi H)>();
-            var satirlar = endekslis.Select(o =>
+            var kutular = new List<(System.Windows.Controls.CheckBox Kutu, Kayit Parca, Pb.FiyatHesabi Hesap)>();
+            var satirlar = endeksliParcalar.Select(o =>
             {
                 var h = Pb.EndeksliKgFiyati(app, o);
                 // A row is pre-ticked only when a price was computed and it is not below the threshold (EsikAlti).
@@ -111,14 +111,14 @@ public static class EndeksFiyatSayfasi
             // table is built.
             var ekle = Ui.Buton("Seçilenler için öneri oluştur", app.Kimlik.Yonetici ? "ikincil" : "ana",
                 "ekle", () => OneriOlustur(app, b,
-                    kutular.Where(x => x.C.IsChecked == true).Select(x => (x.O, x.H)).ToList(), siparise.Deger, false));
+                    kutular.Where(x => x.Kutu.IsChecked == true).Select(x => (x.Parca, x.Hesap)).ToList(), siparise.Deger, false));
             var onay = app.Kimlik.Yonetici
                 ? Ui.Buton("Seçilenleri onayla ve uygula", "ana", "onay", () => OneriOlustur(app, b,
-                    kutular.Where(x => x.C.IsChecked == true).Select(x => (x.O, x.H)).ToList(), siparise.Deger, true))
+                    kutular.Where(x => x.Kutu.IsChecked == true).Select(x => (x.Parca, x.Hesap)).ToList(), siparise.Deger, true))
                 : null;
             // The threshold defaults to 2 when the sector setting is absent. It is used here only
             // in the hint text.
-            var esik = app.SektorAyarOndalik("fiyat_esik_yuzde", new decimal(2));
+            var esik = app.SektorAyarOndalik("fiyat_esik_yuzde", 2m);
             gov.Children.Add(Ui.Kart(Ui.Dikey(10,
                 Ui.Tablo(new[]
                 {
@@ -136,7 +136,7 @@ public static class EndeksFiyatSayfasi
         }
         else
         {
-            gov.Children.Add(Ui.Kart(Ui.Bos($"{endekslis.Count} endeksli fiyatlı parça var. "
+            gov.Children.Add(Ui.Kart(Ui.Bos($"{endeksliParcalar.Count} endeksli fiyatlı parça var. "
                     + "Dönem ortalamasıyla yeni kg fiyatını hesaplayın.", icon: "yuzde", content: hesaplaAksiyon),
                 null));
         }
@@ -172,14 +172,14 @@ public static class EndeksFiyatSayfasi
         }
 
         // Müşteri bazlı fiyat listesi çıktısı
-        var endekslisMusteriler = app.Db.KolonTam(
+        var endeksliMusteriler = app.Db.KolonTam(
             "SELECT DISTINCT `cari_id` FROM `parca` WHERE `fiyat_tipi` = 'kg_endeksli' AND `cari_id` IS NOT NULL");
         // The customer selector appears only when at least one customer has an index-priced part.
         // The first such customer is preselected.
-        if (endekslisMusteriler.Count > 0)
+        if (endeksliMusteriler.Count > 0)
         {
-            var secim = Ui.Secim(null, endekslisMusteriler.Select(id =>
-                new SecimOgesi(id.ToString(Pb.Inv), app.GorunumAdi("cari", id))), endekslisMusteriler[0].ToString(Pb.Inv));
+            var secim = Ui.Secim(null, endeksliMusteriler.Select(id =>
+                new SecimOgesi(id.ToString(Pb.Inv), app.GorunumAdi("cari", id))), endeksliMusteriler[0].ToString(Pb.Inv));
             secim.Width = 280;
             var pdf = Ui.Buton("PDF fiyat listesi", "ikincil", "pdf", () =>
             {
@@ -203,11 +203,11 @@ public static class EndeksFiyatSayfasi
         return icerik;
     }
 
-    private static void OneriOlustur(Uygulama app, SayfaBaglami b, List<(Kayit O, Pb.FiyatHesabi H)> secili,
+    private static void OneriOlustur(Uygulama app, SayfaBaglami b, List<(Kayit Parca, Pb.FiyatHesabi Hesap)> secili,
         bool siparise, bool onayla)
     {
         // Parts without a computed price are dropped silently. Only an empty result is reported.
-        secili = secili.Where(x => x.H is not null).ToList();
+        secili = secili.Where(x => x.Hesap is not null).ToList();
         if (secili.Count == 0)
             { app.Bildir("uyari", "Öneri için hesaplanmış fiyatı olan en az bir parça seçin."); return; }
         // All proposals are written inside a single Db.Islem call. Success messages and refreshes

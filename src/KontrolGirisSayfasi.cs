@@ -72,7 +72,7 @@ public static class KontrolGirisSayfasi
         var rotus = Ui.Sayi("Rötuş", lot.Tam("rotus_adet"), 0, "adet");
         var eden = Ui.Metin("Kontrol eden", lot.MetinVeyaNull("kontrol_eden") ?? app.Kimlik.KullaniciAdSoyad);
         var toplamYazi = Ui.Yazi(string.Empty, false, 14, true, true);
-        void ym()
+        void ToplamGuncelle()
         {
             // Sound count is an estimate, clamped at zero: 100 inspected with 7 scrap shows 93,
             // while 5 inspected with 7 scrap shows 0 rather than -2.
@@ -80,10 +80,10 @@ public static class KontrolGirisSayfasi
                               Math.Max(0L, (long)(kontrol.Deger ?? 0) - sayac.Values.Sum());
         }
 
-        kontrol.Degisti += (_, _) => ym();
-        ym();
+        kontrol.Degisti += (_, _) => ToplamGuncelle();
+        ToplamGuncelle();
         var izgara = new WrapPanel();
-        UIElement sayac1(string kod, string ad)
+        UIElement SayacKarti(string kod, string ad)
         {
             var sayi = Ui.Yazi(sayac[kod].ToString(Pb.Inv), false, 18, true, false);
             sayi.MinWidth = 34;
@@ -97,7 +97,7 @@ public static class KontrolGirisSayfasi
                     // 0.
                     sayac[kod] = Math.Max(0L, sayac[kod] + n);
                     sayi.Text = sayac[kod].ToString(Pb.Inv);
-                    ym();
+                    ToplamGuncelle();
                 });
                 dugme.MinHeight = 38;
                 dugme.MinWidth = 46;
@@ -121,7 +121,7 @@ public static class KontrolGirisSayfasi
 
         foreach (var (kod, ad) in Pb.HataKodlari)
         {
-            izgara.Children.Add(sayac1(kod, ad));
+            izgara.Children.Add(SayacKarti(kod, ad));
         }
 
         var kaydet = Ui.Buton("Kontrolü kaydet", "ana", "kaydet", () =>
@@ -142,10 +142,10 @@ public static class KontrolGirisSayfasi
                 KayitIslemleri.Duyur("dokum_kayit", lid);
                 // The record is read again after saving because the message shows sound count,
                 // internal scrap, yield and return weight, which this screen never sets itself.
-                var g = app.Bul("dokum_kayit", lid);
-                app.Bildir("basari", g.Metin("lot_no") + ": " + Tr.SayiBicim(g["saglam_adet"]) + " sağlam, iç fire %" +
-                                     Pb.Yuzde(g["ic_fire_yuzde"]) + ", randıman %" + Pb.Yuzde(g["dokum_randimani_yuzde"]) + ", dönüş " +
-                                     Pb.Kg(g["donus_kg"]) + " stoka yazıldı.");
+                var guncel = app.Bul("dokum_kayit", lid);
+                app.Bildir("basari", guncel.Metin("lot_no") + ": " + Tr.SayiBicim(guncel["saglam_adet"]) + " sağlam, iç fire %" +
+                                     Pb.Yuzde(guncel["ic_fire_yuzde"]) + ", randıman %" + Pb.Yuzde(guncel["dokum_randimani_yuzde"]) + ", dönüş " +
+                                     Pb.Kg(guncel["donus_kg"]) + " stoka yazıldı.");
                 // The lot, v and id parameters are cleared so the refresh does not reopen the lot
                 // just saved and instead falls back to the oldest waiting lot.
                 b.Parametreler.Remove("lot");
@@ -210,17 +210,16 @@ public static class KontrolGirisSayfasi
             // OnLoad reads the file fully during EndInit, so the image file is not held open after
             // loading.
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.UriSource = new System.Uri(yol);
+            bitmap.UriSource = new Uri(yol);
             // Decoding at 160 pixels wide keeps memory low for a thumbnail drawn at 96×72.
             bitmap.DecodePixelWidth = 160;
             bitmap.EndInit();
-            var gorsel = new System.Windows.Controls.Image
+            return new Image
             {
                 Source = bitmap, Width = 96, Height = 72, Stretch = System.Windows.Media.Stretch.UniformToFill
             };
-            return gorsel;
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return null;
         }
@@ -233,7 +232,7 @@ public static class KontrolGirisSayfasi
         // The chart shows at most the ten entries ParetoVeri returns first, with defect codes in
         // upper case.
         var grafik = pareto.Count == 0 ? (FrameworkElement)Ui.Bos("Son 7 günde hurda kaydı yok.", "onay")
-            : Ui.CubukGrafik(pareto.Take(10).Select(v => (v.Item1.ToUpperInvariant(), (double)v.Item2)), "sayi", 150, "ana");
+            : Ui.CubukGrafik(pareto.Take(10).Select(v => (v.Neden.ToUpperInvariant(), (double)v.Adet)), "sayi", 150, "ana");
         var hedefAsan = app.Db.Satirlar(
             "SELECT d.`parca_id`, SUM(d.`kontrol_edilen_adet`) AS `k`, SUM(d.`hurda_adet`) AS `h`, p.`hedef_fire_yuzde` AS `hedef` FROM `dokum_kayit` d " +
             "JOIN `parca` p ON p.`id` = d.`parca_id` WHERE d.`kontrol_edilen_adet` > 0 AND d.`tarih` >= ? GROUP BY d.`parca_id`",

@@ -152,12 +152,12 @@ namespace PotaBasi
                     (app.Kimlik.Rol == "ocakci" ? app.Kimlik.KullaniciAdSoyad : null));
                 // The tariff slot is read once, when the page is drawn, so the warning and the
                 // confirmation reflect that moment, not the moment of the click.
-                bool pnt = Pb.Dilim(app, Saat.Simdi.Hour) == "puant";
+                bool puantta = Pb.Dilim(app, Saat.Simdi.Hour) == "puant";
                 var baslat = Buyuk(Ui.Buton("Ergitmeyi başlat", "ana", "alev", () =>
                 {
                     // Confirmation is asked only in the peak slot. Declining leaves the batch
                     // untouched.
-                    if (pnt && !Ileti.Sor("Şu an puant tarife dilimindesiniz; enerji birim fiyatı en yüksek dilimde. Yine de başlatılsın mı?", "Puant dilimi", "Başlat", "Vazgeç")) return;
+                    if (puantta && !Ileti.Sor("Şu an puant tarife dilimindesiniz; enerji birim fiyatı en yüksek dilimde. Yine de başlatılsın mı?", "Puant dilimi", "Başlat", "Vazgeç")) return;
                     // Notification and refresh happen only when the save succeeds.
                     if (KayitIslemleri.Dene(app, () => app.Kaydet("ergitme_parti", new Kayit
                         { ["durum"] = "ergitiliyor", ["baslangic_saati"] = Tr.Simdi(), ["kwh_sayac_ilk"] = kwh.Deger, ["ocakci"] = ocakci.Deger }, pid)))
@@ -166,7 +166,7 @@ namespace PotaBasi
                 // The peak warning is inserted at index 0 below, so it sits above the form.
                 var form = Ui.Dikey(10.0, Ui.Form((kwh, AlanGenisligi.Yarim), (ocakci, AlanGenisligi.Yarim)), baslat);
                 // Puantta önceden uyar.
-                if (pnt)
+                if (puantta)
                     form.Children.Insert(0, Ui.Uyari("Puant dilimindesiniz (" + app.SektorAyarOndalik("saat_puant", 17).ToString("0", Pb.Inv) + ":00–" + app.SektorAyarOndalik("saat_gece", 22).ToString("0", Pb.Inv) +
                         ":00): mümkünse ergitmeyi gece / gündüz dilimine kaydırın.", "uyari"));
                 y.Children.Add(Ui.Kart(form, "Ergitmeyi başlat"));
@@ -174,7 +174,7 @@ namespace PotaBasi
 
             // --- 2) Şarj ve ilaveler ---
             var kalemler = app.Kalemler("ergitme_parti", pid);
-            bool acik = durum == "planlandi" || durum == "ergitiliyor" || durum == "dokumde";
+            bool acik = Pb.AcikParti.Contains(durum);
             var gercekGirdi = new Dictionary<long, SayiAlani>();
             var sarjSatirlar = kalemler.Select(k =>
             {
@@ -224,7 +224,7 @@ namespace PotaBasi
                 "Şarj ve ilaveler", gercekBtn));
 
             // --- 3) Numune analizi ---
-            var analiz = Pb.SonAnaliz(app, pid, false);
+            var analiz = Pb.SonAnaliz(app, pid);
             // The analysis card needs the alloy id for its limits table, so it is skipped when the
             // alloy is not found.
             if (alasim != null)
@@ -303,7 +303,7 @@ namespace PotaBasi
                 var kwhSon = Ui.Sayi("kWh sayaç son değeri", p.OndalikVeyaNull("kwh_sayac_son"), 1);
                 var siviKg = Ui.Sayi("Sıvı metal", p.OndalikVeyaNull("sivi_metal_kg"), 0, "kg", false, "Boşsa metal verimiyle hesaplanır.");
                 var curuf = Ui.Sayi("Cüruf", p.OndalikVeyaNull("curuf_kg"), 0, "kg");
-                var kv = Buyuk(Ui.Buton("Partiyi kapat", "basari", "onay", () =>
+                var kapatBtn = Buyuk(Ui.Buton("Partiyi kapat", "basari", "onay", () =>
                 {
                     // Closing has stock effects, so it is confirmed first. Declining saves
                     // nothing.
@@ -314,12 +314,12 @@ namespace PotaBasi
                     KayitIslemleri.Duyur("ergitme_parti", pid);
                     // The record is read again because energy, kWh/t and loss are not set here;
                     // they are shown from the stored record after the save.
-                    var st = app.Bul("ergitme_parti", pid);
-                    app.Bildir("basari", st.Metin("parti_no") + " kapandı: " + Tr.SayiBicim(st["enerji_kwh"], 0) + " kWh, " + Tr.SayiBicim(st["kwh_ton"], 0) + " kWh/t, kayıp %" + Pb.Yuzde(st["ergitme_kaybi_yuzde"], 1) + ".");
+                    var kapanan = app.Bul("ergitme_parti", pid);
+                    app.Bildir("basari", kapanan.Metin("parti_no") + " kapandı: " + Tr.SayiBicim(kapanan["enerji_kwh"], 0) + " kWh, " + Tr.SayiBicim(kapanan["kwh_ton"], 0) + " kWh/t, kayıp %" + Pb.Yuzde(kapanan["ergitme_kaybi_yuzde"], 1) + ".");
                     b.Yenile();
                 }));
                 y.Children.Add(Ui.Kart(Ui.Dikey(10,
-                    Ui.Form((kwhSon, AlanGenisligi.Ucte), (siviKg, AlanGenisligi.Ucte), (curuf, AlanGenisligi.Ucte)), kv), "Partiyi kapat"));
+                    Ui.Form((kwhSon, AlanGenisligi.Ucte), (siviKg, AlanGenisligi.Ucte), (curuf, AlanGenisligi.Ucte)), kapatBtn), "Partiyi kapat"));
             }
 
             // --- 7) Kapandıktan sonra özet ---
@@ -342,8 +342,6 @@ namespace PotaBasi
         // --------------------------------------------------
         static UIElement DokumKarti(Uygulama app, SayfaBaglami b, Kayit p, decimal kalanSivi)
         {
-            // The mold count field starts at one.
-            int kalipDef = 1;
             var pid = p.Id;
             // Only work orders of the batch's alloy that are not completed or cancelled are
             // offered, earliest plan date first. The first one is preselected.
@@ -352,7 +350,7 @@ namespace PotaBasi
             var ieSecim = Ui.Secim("İş emri", isEmirleri.Select(ie =>
                 new SecimOgesi(ie.Id.ToString(Pb.Inv), ie.Metin("is_emri_no") + " · " + app.GorunumAdi("parca", ie.Tam("parca_id")) + " (kalan " + Math.Max(0, ie.Tam("gerekli_kalip") - ie.Tam("dokulen_kalip")) + " kalıp)")),
                 isEmirleri.FirstOrDefault()?.Id.ToString(Pb.Inv), "İş emri seçin");
-            var kalip = Ui.Sayi("Kalıp adedi", null, 0, "kalıp", false, null, null, kalipDef);
+            var kalip = Ui.Sayi("Kalıp adedi", null, 0, "kalıp", false, null, null, 1);
             // The deviation checkbox is shown only when the analysis is out of range or under
             // correction. Otherwise it stays unchecked and 0 is written.
             bool sapmaAdayi = p.Metin("analiz_durumu") == "uygun_degil" || p.Metin("analiz_durumu") == "duzeltmede";

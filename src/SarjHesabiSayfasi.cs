@@ -38,8 +38,8 @@ public static class SarjHesabiSayfasi
 
         var secIe = Pb.Metin(b.Al("ie")).Split(',', StringSplitOptions.RemoveEmptyEntries).Where(Cevir.SayisalMi).Select(Cevir.Tam).ToHashSet();
         var acik = app.Listele("is_emri", new() { ["alasim_id"] = alasim.Id, ["durum"] = new[] { "planlandi", "kaliplamada" } }, "plan_tarihi ASC");
-        var ieKutulari = new List<(CheckBox Kutu, Kayit Olay)>();
-        decimal pota = alasim.Ondalik("pota_kaybi_yuzde");
+        var ieKutulari = new List<(CheckBox Kutu, Kayit IsEmri)>();
+        decimal potaKaybi = alasim.Ondalik("pota_kaybi_yuzde");
 
         decimal SiviIhtiyaci(Kayit ie)
         {
@@ -54,7 +54,7 @@ public static class SarjHesabiSayfasi
 
         // Pot loss is applied once, to the sum of all selected orders. Example: 1,000 kg needed
         // with 3% pot loss suggests 1,030 kg.
-        decimal onerilenSivi = acik.Where(ie => secIe.Contains(ie.Id)).Sum(ie => SiviIhtiyaci(ie)) * (1 + pota / 100);
+        decimal onerilenSivi = acik.Where(ie => secIe.Contains(ie.Id)).Sum(ie => SiviIhtiyaci(ie)) * (1 + potaKaybi / 100);
         // A value typed by the user always wins. The suggestion is used only when the input is
         // empty, and it is rounded to whole kilograms.
         decimal sivi = siviGirdi.Deger ?? (onerilenSivi > 0 ? Pb.Yuvarla(onerilenSivi, 0) : 0);
@@ -81,7 +81,7 @@ public static class SarjHesabiSayfasi
                 // Selected orders are stored as comma-separated ids. Clearing "sivi" and all
                 // ratios forces the next render to derive the liquid amount from these orders
                 // again and to reload the ratio template.
-                b.Parametreler["ie"] = string.Join(",", ieKutulari.Where(x => x.Kutu.IsChecked ?? false).Select(x => x.Olay.Id.ToString(Pb.Inv)));
+                b.Parametreler["ie"] = string.Join(",", ieKutulari.Where(x => x.Kutu.IsChecked ?? false).Select(x => x.IsEmri.Id.ToString(Pb.Inv)));
                 b.Parametreler.Remove("sivi");
                 OranlariYaz(b, null);
                 b.Yenile();
@@ -89,7 +89,7 @@ public static class SarjHesabiSayfasi
             govde.Children.Add(Ui.Kart(Ui.Tablo(
                 [new TabloSutunu("", Genislik: "34"), new TabloSutunu("İş emri", Genislik: "Auto"), new TabloSutunu("Parça", Genislik: "2*"), new TabloSutunu("Plan", Genislik: "Auto"),
                  new TabloSutunu("Kalan kalıp", true, Genislik: "Auto"), new TabloSutunu("Sıvı metal", true, Genislik: "Auto")],
-                satirlar), "Açık iş emirleri (" + alasim.Metin("kod") + ")", onerBtn, $"Seçilenlerin kalan kalıp × döküm ağırlığı + %{Pb.Yuzde(pota, 1)} pota kaybı"));
+                satirlar), "Açık iş emirleri (" + alasim.Metin("kod") + ")", onerBtn, $"Seçilenlerin kalan kalıp × döküm ağırlığı + %{Pb.Yuzde(potaKaybi, 1)} pota kaybı"));
         }
 
         // Malzeme oranları
@@ -131,7 +131,7 @@ public static class SarjHesabiSayfasi
         }
 
         var oranGirdileri = new Dictionary<long, SayiAlani>();
-        var satirlar2 = malzemeler.Select(m =>
+        var oranSatirlari = malzemeler.Select(m =>
         {
             var girdi = Ui.Sayi(null, oranlar.TryGetValue(m.Id, out var o) ? (decimal)o : null, 1, "%", enAz: 0, enCok: 100);
             girdi.SabitBasamak = false;
@@ -159,7 +159,7 @@ public static class SarjHesabiSayfasi
 
         var oranTablo = Ui.Dikey(10, Ui.Tablo(
             [new TabloSutunu("Malzeme", Genislik: "2*"), new TabloSutunu("Oran", Genislik: "Auto"), new TabloSutunu("Metal verimi", true, Genislik: "Auto"), new TabloSutunu("Stok", true, Genislik: "Auto"), new TabloSutunu("₺/kg", true, Genislik: "Auto")],
-            satirlar2, null, null, "Bu metal grubuna uygun aktif şarj malzemesi yok."));
+            oranSatirlari, null, null, "Bu metal grubuna uygun aktif şarj malzemesi yok."));
         if (sablonKaynagi is not null) oranTablo.Children.Insert(0, Ui.Ipucu(sablonKaynagi));
         govde.Children.Add(Ui.Kart(oranTablo, "Ana şarj oranları (toplam %100)", hesapBtn));
 
@@ -210,15 +210,15 @@ public static class SarjHesabiSayfasi
             var k = malzemeler.FirstOrDefault(x => x.Id == kv.Key) ?? app.Bul("malzeme", kv.Key);
             // This assumes every material key in the result has an entry in the ratio dictionary.
             // A missing key would throw here.
-            return (IEnumerable<object?>)new object?[] { k.Metin("ad"), "%" + Pb.Yuzde(oranlar[kv.Key], 1), Pb.Kg(kv.Value, 1), Pb.MaliyetGorur(app) ? Tr.ParaBicim((decimal)(k.Ondalik("ortalama_maliyet_kg") * (decimal)kv.Value)) : "—" };
+            return (IEnumerable<object?>)new object?[] { k.Metin("ad"), "%" + Pb.Yuzde(oranlar[kv.Key], 1), Pb.Kg(kv.Value, 1), Pb.MaliyetGorur(app) ? Tr.ParaBicim(k.Ondalik("ortalama_maliyet_kg") * (decimal)kv.Value) : "—" };
         }).ToList();
         // Carbon equivalent applies only to grey and ductile iron groups with a carbon estimate:
         // CE = C + (Si + P) / 3. Example: C 3.5, Si 2.4, P 0.3 gives 4.40. A missing Si or P
         // counts as zero, and each bound is checked only when the alloy defines it.
         string? uyariMetni = grup is "gri" or "sfero" && tahmin.Analiz.ContainsKey("c")
-            ? $"Tahmini karbon eşdeğeri CE = {Pb.Yuzde(tahmin.Analiz["c"] + ((tahmin.Analiz.TryGetValue("si", out var si) ? si : 0) + (tahmin.Analiz.TryGetValue("p", out var fo) ? fo : 0)) / 3, 2)}" +
-              ((Pb.Sayi(alasim["ce_min"]) is { } min && (double)(tahmin.Analiz["c"] + ((tahmin.Analiz.TryGetValue("si", out var s) ? s : 0) + (tahmin.Analiz.TryGetValue("p", out var p) ? p : 0)) / 3) < min) ||
-               (Pb.Sayi(alasim["ce_max"]) is { } max && (double)(tahmin.Analiz["c"] + ((tahmin.Analiz.TryGetValue("si", out var s2) ? s2 : 0) + (tahmin.Analiz.TryGetValue("p", out var p2) ? p2 : 0)) / 3) > max)
+            ? $"Tahmini karbon eşdeğeri CE = {Pb.Yuzde(tahmin.Analiz["c"] + ((tahmin.Analiz.TryGetValue("si", out var si) ? si : 0) + (tahmin.Analiz.TryGetValue("p", out var p) ? p : 0)) / 3, 2)}" +
+              ((Pb.Sayi(alasim["ce_min"]) is { } min && tahmin.Analiz["c"] + ((tahmin.Analiz.TryGetValue("si", out var siMin) ? siMin : 0) + (tahmin.Analiz.TryGetValue("p", out var pMin) ? pMin : 0)) / 3 < min) ||
+               (Pb.Sayi(alasim["ce_max"]) is { } max && tahmin.Analiz["c"] + ((tahmin.Analiz.TryGetValue("si", out var siMax) ? siMax : 0) + (tahmin.Analiz.TryGetValue("p", out var pMax) ? pMax : 0)) / 3 > max)
                ? " (alaşım CE aralığı dışında)" : " (aralıkta)")
             : null;
 
