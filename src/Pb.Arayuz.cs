@@ -28,14 +28,14 @@ public static class PbArayuz
         {
             var (el, k) = kv;
             // A balance (remainder) element is labelled as such in a two-line cell.
-            var e = new List<object> { k.Bool("kalan_mi") ? (object)C.IkiSatir(Pb.Sembol[el], "kalan", true) : C.Kalin(Pb.Sembol[el]) };
-            e.Add(Pb.Yuzde(k["min_yuzde"], 3));
-            e.Add(Pb.Yuzde(Pb.Hedef(k), 3));
-            e.Add(Pb.Yuzde(k["max_yuzde"], 3));
+            var hucreler = new List<object> { k.Bool("kalan_mi") ? (object)C.IkiSatir(Pb.Sembol[el], "kalan", true) : C.Kalin(Pb.Sembol[el]) };
+            hucreler.Add(Pb.Yuzde(k["min_yuzde"], 3));
+            hucreler.Add(Pb.Yuzde(Pb.Hedef(k), 3));
+            hucreler.Add(Pb.Yuzde(k["max_yuzde"], 3));
             // An element missing from the analysis shows a dash instead of a badge.
-            e.Add(DegerRozeti(analiz.TryGetValue(el, out var v) ? v : (double?)null, k));
-            if (ikinci != null) e.Add(DegerRozeti(ikinci.TryGetValue(el, out var v2) ? v2 : (double?)null, k));
-            return (IEnumerable<object>)e;
+            hucreler.Add(DegerRozeti(analiz.TryGetValue(el, out var v) ? v : (double?)null, k));
+            if (ikinci != null) hucreler.Add(DegerRozeti(ikinci.TryGetValue(el, out var v2) ? v2 : (double?)null, k));
+            return (IEnumerable<object>)hucreler;
         }).ToList();
         var sut = new List<TabloSutunu> { new("Element", false, "*"), new("Min %", true, "Auto"), new("Hedef %", true, "Auto"), new("Maks %", true, "Auto"), new(degerBaslik + " %", true, "Auto") };
         // The second value column exists only when a second analysis is given, matching the extra
@@ -85,7 +85,7 @@ public static class PbArayuz
             // The save receives the whole item list: the party's current lines reduced to these
             // six fields, followed by the new suggestion lines. Fields not in this list are not
             // carried over. Each suggestion's kg is written as both planned and actual weight.
-            var mevcut = app.Kalemler("ergitme_parti", partiId).Select(k => k.Sec(new[] { "malzeme_id", "ilave_turu", "planlanan_kg", "gercek_kg", "birim_maliyet", "sahip_cari_id" })).ToList<CY.Veri.Kayit>();
+            var mevcut = app.Kalemler("ergitme_parti", partiId).Select(k => k.Sec(new[] { "malzeme_id", "ilave_turu", "planlanan_kg", "gercek_kg", "birim_maliyet", "sahip_cari_id" })).ToList();
             foreach (var o in d.Oneriler)
                 mevcut.Add(new() { ["malzeme_id"] = o.MalzemeId, ["ilave_turu"] = o.Tur, ["planlanan_kg"] = (decimal)o.Kg, ["gercek_kg"] = (decimal)o.Kg, ["birim_maliyet"] = o.BirimMaliyet });
             app.Kaydet("ergitme_parti", new CY.Veri.Kayit(), partiId, mevcut);
@@ -118,10 +118,10 @@ public static class PbArayuz
         if (Pb.CariTuru(k, "fason_musteri"))
         {
             var payi = k.Ondalik("fason_fire_payi_yuzde");
-            decimal FasonBakiye = Pb.FasonBakiye(app, k.Id, payi);
+            decimal bakiye = Pb.FasonBakiye(app, k.Id, payi);
             // A negative toll metal balance means the customer owes metal and is shown red.
-            parcalar.Add(C.Istatistik("Fason metal bakiyesi", Pb.Kg(FasonBakiye, 0), "terazi", FasonBakiye < 0 ? "kirmizi" : "yesil",
-                FasonBakiye < 0 ? "Müşteriden metal ya da bedel isteyin" : $"Fire payı %{Pb.Yuzde(k["fason_fire_payi_yuzde"], 1)}"));
+            parcalar.Add(C.Istatistik("Fason metal bakiyesi", Pb.Kg(bakiye, 0), "terazi", bakiye < 0 ? "kirmizi" : "yesil",
+                bakiye < 0 ? "Müşteriden metal ya da bedel isteyin" : $"Fire payı %{Pb.Yuzde(k["fason_fire_payi_yuzde"], 1)}"));
         }
         if (Pb.CariTuru(k, "hurda_saticisi"))
         {
@@ -150,8 +150,8 @@ public static class PbArayuz
         };
         if (Pb.MaliyetGorur(app))
         {
-            decimal AlasimSiviMaliyeti = Pb.AlasimSiviMaliyeti(app, k.Id);
-            parcalar.Add(C.Istatistik("Sıvı metal kg maliyeti", AlasimSiviMaliyeti > 0 ? CY.Veri.Tr.ParaBicim(AlasimSiviMaliyeti, "₺") : "—", "para", "yesil", "Son 3 ay kapanan partiler"));
+            decimal siviMaliyet = Pb.AlasimSiviMaliyeti(app, k.Id);
+            parcalar.Add(C.Istatistik("Sıvı metal kg maliyeti", siviMaliyet > 0 ? CY.Veri.Tr.ParaBicim(siviMaliyet, "₺") : "—", "para", "yesil", "Son 3 ay kapanan partiler"));
         }
         var satir = Pb.AlasimTanim(app, k.Id).Select(kv => (IEnumerable<object>)new object[]
         {
@@ -174,8 +174,8 @@ public static class PbArayuz
             parcalar.Add(C.Istatistik("Ortalama maliyet", CY.Veri.Tr.ParaBicim(k["ortalama_maliyet_kg"], "₺") + " / kg", "para", "yesil", "Son alış: " + CY.Veri.Tr.ParaBicim(k["son_alis_fiyati_kg"], "₺")));
         if (k.Metin("sinif") == "atik")
         {
-            var (eski, atik) = Pb.AtikBekleyen(app, k.Id);
-            parcalar.Add(C.Istatistik("Tesiste bekleyen", Pb.Kg(atik, 0), "arsiv", "turuncu", eski is null ? null : "En eski: " + CY.Veri.Tr.TarihBicim(eski)));
+            var (enEski, bekleyenKg) = Pb.AtikBekleyen(app, k.Id);
+            parcalar.Add(C.Istatistik("Tesiste bekleyen", Pb.Kg(bekleyenKg, 0), "arsiv", "turuncu", enEski is null ? null : "En eski: " + CY.Veri.Tr.TarihBicim(enEski)));
             if (!CY.Veri.Cevir.Bos(k["depolama_son_tarih"])) parcalar.Add(C.Istatistik("Depolama süresi sonu", CY.Veri.Tr.TarihBicim(k["depolama_son_tarih"]), "takvim",
                 CY.Veri.Tr.GunFarki(CY.Veri.Tr.Bugun(), k["depolama_son_tarih"]) < 30 ? "kirmizi" : "sari"));
         }
@@ -232,40 +232,40 @@ public static class PbArayuz
             C.Istatistik("Döküm randımanı", son.Ondalik("sivi") > 0 ? "%" + Pb.Yuzde(randiman, 1) : "—", "hedef", "mor", "Beklenen %" + Pb.Yuzde(p["beklenen_randiman_yuzde"], 1)),
         };
         var g = C.Izgara(parcalar, 2);
-        var u = C.Dikey(10, g);
-        long kalip = p.Tam("kalip_omru");
-        if (kalip > 0)
+        var panel = C.Dikey(10, g);
+        long kalipOmru = p.Tam("kalip_omru");
+        if (kalipOmru > 0)
         {
             // The pattern counter ratio is capped at 1 so the bar never overflows. Example: 9 500
             // of 10 000 moulds gives 0.95, which is orange; from 1 it is red. Parts with no
             // pattern life skip the bar.
-            double oran = Math.Min(1, (double)p.Tam("toplam_kalip") / kalip);
-            u.Children.Add(C.Yazi($"Model kalıp sayacı: {CY.Veri.Tr.SayiBicim(p["toplam_kalip"], 0)} / {CY.Veri.Tr.SayiBicim(kalip, 0)} kalıp"));
-            u.Children.Add(C.IlerlemeCubugu(oran, oran >= 1 ? "kirmizi" : oran >= 0.9 ? "turuncu" : "yesil", 8));
+            double oran = Math.Min(1, (double)p.Tam("toplam_kalip") / kalipOmru);
+            panel.Children.Add(C.Yazi($"Model kalıp sayacı: {CY.Veri.Tr.SayiBicim(p["toplam_kalip"], 0)} / {CY.Veri.Tr.SayiBicim(kalipOmru, 0)} kalıp"));
+            panel.Children.Add(C.IlerlemeCubugu(oran, oran >= 1 ? "kirmizi" : oran >= 0.9 ? "turuncu" : "yesil", 8));
         }
         if (p.Metin("fiyat_tipi") == "kg_endeksli" && Pb.FiyatGorur(app))
         {
             var f = Pb.YeniKgFiyat(app, p);
-            u.Children.Add(C.TanimListesi(
+            panel.Children.Add(C.TanimListesi(
                 ("Formül", $"baz {CY.Veri.Tr.ParaBicim(p["baz_kg_fiyat"], "₺")} + (endeks{(p.Metin("doviz") == "TRY" ? " × kur" : "")} − baz) / 1000 × {Pb.Yuzde(p["metal_payi"], 3)}"),
                 ("Dönem", f.Donem), ("Güncel kg fiyatı", CY.Veri.Tr.ParaBicim(p["kg_fiyat"], "₺")),
                 ("Hesaplanan", f.YeniKgFiyat is null ? f.Eksik ?? "—" : CY.Veri.Tr.ParaBicim(f.YeniKgFiyat, "₺") + (f.DegisimYuzde is null ? "" : $" (%{Pb.Yuzde(f.DegisimYuzde, 2)})"))));
         }
         long parcaId = p.Id;
-        u.Children.Add(C.Yatay(8, C.Buton("Model hareketleri", "hayalet", "arsiv", () => Gezgin.Liste("model_hareket", new { parca_id = parcaId })),
+        panel.Children.Add(C.Yatay(8, C.Buton("Model hareketleri", "hayalet", "arsiv", () => Gezgin.Liste("model_hareket", new { parca_id = parcaId })),
             C.Buton("Döküm lotları", "hayalet", "etiket", () => Gezgin.Liste("dokum_kayit", new { parca_id = parcaId }))));
-        return C.Bolum("Üretim ve model", u);
+        return C.Bolum("Üretim ve model", panel);
     }
 
     public static UIElement? TeklifOzeti(CY.Veri.Kayit t, CY.Veri.Uygulama app)
     {
         // The cost breakdown is hidden entirely from users without price permission.
         if (!Pb.FiyatGorur(app)) return null;
-        var kalem = app.Kalemler("teklif", t.Id);
+        var kalemler = app.Kalemler("teklif", t.Id);
         // With no quote lines there is no section.
-        if (kalem.Count == 0) return null;
+        if (kalemler.Count == 0) return null;
         var p = C.Dikey(10);
-        foreach (CY.Veri.Kayit k in kalem)
+        foreach (CY.Veri.Kayit k in kalemler)
         {
             var h = Pb.TeklifKalemHesapla(app, k);
             p.Children.Add(C.UstBaslik(k.Metin("parca_adi")));
@@ -289,10 +289,10 @@ public static class PbArayuz
             app.GorunumAdi("parca", k.Tam("parca_id")), CY.Veri.Tr.SayiBicim(k["adet"], 0), CY.Veri.Tr.SayiBicim(k["uretilen_saglam"], 0), CY.Veri.Tr.SayiBicim(k["sevk_edilen"], 0),
             !CY.Veri.Cevir.Bos(k["termin"]) && string.CompareOrdinal(k.Metin("termin"), bugun) < 0 && k.Tam("kalan") > 0 ? C.Rozet(CY.Veri.Tr.TarihBicim(k["termin"]), "kirmizi") : (object)CY.Veri.Tr.TarihBicim(k["termin"]),
         }).ToList();
-        int iemri = app.Say("is_emri", new() { ["siparis_id"] = s.Id, ["durum !="] = "iptal" });
+        int isEmriSayisi = app.Say("is_emri", new() { ["siparis_id"] = s.Id, ["durum !="] = "iptal" });
         long sid = s.Id;
         return C.Bolum("İlerleme", C.Dikey(10, C.Tablo(new TabloSutunu[] { new("Parça", false, "*"), new("Adet", true, "Auto"), new("Sağlam", true, "Auto"), new("Sevk", true, "Auto"), new("Termin", false, "Auto") }, satir),
-            C.Yatay(8, C.Buton($"{iemri} iş emri", "hayalet", "liste", () => Gezgin.Liste("is_emri", new { siparis_id = sid })),
+            C.Yatay(8, C.Buton($"{isEmriSayisi} iş emri", "hayalet", "liste", () => Gezgin.Liste("is_emri", new { siparis_id = sid })),
                     C.Buton("Sevkiyatlar", "hayalet", "kamyon", () => Gezgin.Liste("sevkiyat", new { siparis_id = sid })))));
     }
 
@@ -301,35 +301,35 @@ public static class PbArayuz
         double kwh = CY.Veri.Cevir.Double(p["enerji_kwh"]);
         // The party's energy is split into day, peak and night portions using its start and end
         // times. These portions feed both the tile and the peak-share warning.
-        var dil = Pb.TarifeDagit(app, p["baslangic_saati"], p["bitis_saati"], kwh);
+        var dagilim = Pb.TarifeDagit(app, p["baslangic_saati"], p["bitis_saati"], kwh);
         decimal hedef = app.SektorAyarOndalik("hedef_kwh_ton", 620);
         var parcalar = new List<UIElement>
         {
-            C.Istatistik("Enerji", CY.Veri.Tr.SayiBicim(p["enerji_kwh"], 0) + " kWh", "simsek", "turuncu", $"Gündüz {CY.Veri.Tr.SayiBicim((decimal)dil.Gunduz, 0)} · Puant {CY.Veri.Tr.SayiBicim((decimal)dil.Puant, 0)} · Gece {CY.Veri.Tr.SayiBicim((decimal)dil.Gece, 0)}"),
+            C.Istatistik("Enerji", CY.Veri.Tr.SayiBicim(p["enerji_kwh"], 0) + " kWh", "simsek", "turuncu", $"Gündüz {CY.Veri.Tr.SayiBicim((decimal)dagilim.Gunduz, 0)} · Puant {CY.Veri.Tr.SayiBicim((decimal)dagilim.Puant, 0)} · Gece {CY.Veri.Tr.SayiBicim((decimal)dagilim.Gece, 0)}"),
             C.Istatistik("kWh / ton sıvı", p.Ondalik("kwh_ton") > 0 ? CY.Veri.Tr.SayiBicim(p["kwh_ton"], 0) : "—", "nabiz", p.Ondalik("kwh_ton") > hedef ? "kirmizi" : "yesil", "Hedef: " + CY.Veri.Tr.SayiBicim(hedef, 0)),
             C.Istatistik("Ergitme kaybı", "%" + Pb.Yuzde(p["ergitme_kaybi_yuzde"], 1), "alev", "sari", "Cüruf " + Pb.Kg(p["curuf_kg"], 0)),
             C.Istatistik("Karbon göstergesi", CY.Veri.Tr.SayiBicim(p["karbon_kg"], 0) + " kg CO₂", "yaprak", "gri", "Elektrikten; gösterge niteliğinde"),
         };
         var g = C.Izgara(parcalar, 2);
         var panel = C.Dikey(10, g);
-        var istler = new List<string>();
+        var uyarilar = new List<string>();
         // A warning is raised when the melt's start hour falls in the peak tariff period. A start
         // time that cannot be read as a date skips this check.
-        if (CY.Veri.Cevir.Tarih(p["baslangic_saati"]) is DateTime bz && Pb.Dilim(app, bz.Hour) == "puant") istler.Add("Ergitme puant diliminde başlamış; enerji maliyeti yüksek.");
+        if (CY.Veri.Cevir.Tarih(p["baslangic_saati"]) is DateTime baslangic && Pb.Dilim(app, baslangic.Hour) == "puant") uyarilar.Add("Ergitme puant diliminde başlamış; enerji maliyeti yüksek.");
         // This warns when more than a quarter of the energy was used at peak. Example: 300 of 1
         // 000 kWh is 30 %, so it warns. Parties with zero energy are skipped.
-        if (kwh > 0 && dil.Puant / Math.Max(1, kwh) > 0.25) istler.Add("Enerjinin %" + Pb.Yuzde(dil.Puant / kwh * 100, 0) + "'i puant diliminde harcandı.");
-        string ad = p.Metin("analiz_durumu");
-        if (ad == "uygun_degil" || ad == "duzeltmede") istler.Add("Son analiz alaşım aralığı dışında; döküm için üretim şefi onayı gerekir.");
+        if (kwh > 0 && dagilim.Puant / Math.Max(1, kwh) > 0.25) uyarilar.Add("Enerjinin %" + Pb.Yuzde(dagilim.Puant / kwh * 100, 0) + "'i puant diliminde harcandı.");
+        string analizDurumu = p.Metin("analiz_durumu");
+        if (analizDurumu == "uygun_degil" || analizDurumu == "duzeltmede") uyarilar.Add("Son analiz alaşım aralığı dışında; döküm için üretim şefi onayı gerekir.");
         var firin = Pb.Bul(app, "ekipman_takip", p["firin_id"]);
         if (firin != null && firin.Tam("astar_parti_limiti") > 0)
         {
-            int s = Pb.AstarSayaci(app, firin);
+            int sayac = Pb.AstarSayaci(app, firin);
             // The lining warning starts at 90 % of the furnace's party limit. Example: with a
             // limit of 50 it starts from 45 parties.
-            if (s >= firin.Tam("astar_parti_limiti") * 0.9m) istler.Add($"Fırın astarı {s} / {firin.Tam("astar_parti_limiti")} partiye ulaştı; astar değişimini planlayın.");
+            if (sayac >= firin.Tam("astar_parti_limiti") * 0.9m) uyarilar.Add($"Fırın astarı {sayac} / {firin.Tam("astar_parti_limiti")} partiye ulaştı; astar değişimini planlayın.");
         }
-        foreach (var u in istler) panel.Children.Add(C.Uyari(u));
+        foreach (var u in uyarilar) panel.Children.Add(C.Uyari(u));
         if (Pb.MaliyetGorur(app)) panel.Children.Add(C.TanimListesi(
             ("Metal maliyeti", CY.Veri.Tr.ParaBicim(p["metal_maliyeti"], "₺")), ("Enerji maliyeti", CY.Veri.Tr.ParaBicim(p["enerji_maliyeti"], "₺")),
             ("Sıvı metal kg maliyeti", C.Kalin(CY.Veri.Tr.ParaBicim(p["sivi_maliyet_kg"], "₺"))),
@@ -441,18 +441,18 @@ public static class PbArayuz
     {
         var ay = CY.Veri.Tr.AyBasi();
         var e = app.Db.Satir("SELECT COALESCE(SUM(`enerji_kwh`),0) AS `kwh`, COALESCE(SUM(`puant_kwh`),0) AS `puant`, COALESCE(SUM(`sivi_metal_kg`),0) AS `sivi`, COALESCE(SUM(`karbon_kg`),0) AS `co2`, COUNT(*) AS `n` FROM `ergitme_parti` WHERE `durum` = 'kapandi' AND `tarih` >= ?", ay);
-        var fire = app.Db.Satir("SELECT COALESCE(SUM(`kontrol_edilen_adet`),0) AS `kontrol`, COALESCE(SUM(`hurda_adet`),0) AS `hurda`, COALESCE(SUM(`kullanilan_sivi_kg`),0) AS `sivi`, COALESCE(SUM(`saglam_adet` * `birim_kg`),0) AS `skg` FROM `dokum_kayit` WHERE `kontrol_edilen_adet` > 0 AND `tarih` >= ?", ay);
+        var dokum = app.Db.Satir("SELECT COALESCE(SUM(`kontrol_edilen_adet`),0) AS `kontrol`, COALESCE(SUM(`hurda_adet`),0) AS `hurda`, COALESCE(SUM(`kullanilan_sivi_kg`),0) AS `sivi`, COALESCE(SUM(`saglam_adet` * `birim_kg`),0) AS `skg` FROM `dokum_kayit` WHERE `kontrol_edilen_adet` > 0 AND `tarih` >= ?", ay);
         // Energy per tonne is total kWh over liquid kg / 1000. Example: 62 000 kWh over 100 000 kg
         // gives 620. It is 0 and shown as a dash when no liquid metal was recorded this month.
         decimal kwhTon = e.Ondalik("sivi") > 0 ? e.Ondalik("kwh") / (e.Ondalik("sivi") / 1000) : 0;
         decimal hedef = app.SektorAyarOndalik("hedef_kwh_ton", 620);
-        decimal skg = fire.Ondalik("skg");
+        decimal skg = dokum.Ondalik("skg");
         return C.Izgara(new[]
         {
             C.Istatistik("kWh / ton (bu ay)", kwhTon > 0 ? CY.Veri.Tr.SayiBicim(kwhTon, 0) : "—", "simsek", kwhTon > hedef ? "kirmizi" : "yesil", "Hedef " + CY.Veri.Tr.SayiBicim(hedef, 0)),
             C.Istatistik("Puant payı", e.Ondalik("kwh") > 0 ? "%" + Pb.Yuzde(e.Ondalik("puant") / e.Ondalik("kwh") * 100, 1) : "—", "saat", "turuncu", e.Tam("n") + " parti"),
-            C.Istatistik("Döküm randımanı", fire.Ondalik("sivi") > 0 ? "%" + Pb.Yuzde(skg / fire.Ondalik("sivi") * 100, 1) : "—", "hedef", "mor", "Sağlam / sıvı"),
-            C.Istatistik("İç fire", fire.Tam("kontrol") > 0 ? "%" + Pb.Yuzde(fire.Ondalik("hurda") / fire.Ondalik("kontrol") * 100, 1) : "—", "uyari", "sari", CY.Veri.Tr.SayiBicim(fire["hurda"], 0) + " / " + CY.Veri.Tr.SayiBicim(fire["kontrol"], 0) + " parça"),
+            C.Istatistik("Döküm randımanı", dokum.Ondalik("sivi") > 0 ? "%" + Pb.Yuzde(skg / dokum.Ondalik("sivi") * 100, 1) : "—", "hedef", "mor", "Sağlam / sıvı"),
+            C.Istatistik("İç fire", dokum.Tam("kontrol") > 0 ? "%" + Pb.Yuzde(dokum.Ondalik("hurda") / dokum.Ondalik("kontrol") * 100, 1) : "—", "uyari", "sari", CY.Veri.Tr.SayiBicim(dokum["hurda"], 0) + " / " + CY.Veri.Tr.SayiBicim(dokum["kontrol"], 0) + " parça"),
             C.Istatistik("kg CO₂ / kg döküm", skg > 0 ? Pb.Yuzde(e.Ondalik("co2") / skg, 2) : "—", "yaprak", "gri", "Gösterge"),
         }, 5, 12, 170);
     }
@@ -506,12 +506,12 @@ public static class PbArayuz
         string bugun = CY.Veri.Tr.Bugun();
         // "Near" means a due date from today through three days later, inclusive. "Late" means
         // strictly before today, with pieces remaining.
-        var bu3 = CY.Veri.Tr.TarihEkle(bugun, 3);
+        var ucGunSonra = CY.Veri.Tr.TarihEkle(bugun, 3);
         var s = app.Db.Satir(
             "SELECT COALESCE(SUM(k.`kalan` * k.`net_agirlik_kg`),0) AS `kg`, "
             + "COALESCE(SUM(CASE WHEN k.`termin` < ? AND k.`kalan` > 0 THEN 1 ELSE 0 END),0) AS `gec`, "
             + "COALESCE(SUM(CASE WHEN k.`termin` >= ? AND k.`termin` <= ? AND k.`kalan` > 0 THEN 1 ELSE 0 END),0) AS `yakin` "
-            + "FROM `siparis_kalem` k JOIN `siparis` s ON s.`id` = k.`siparis_id` WHERE s.`durum` IN ('acik','uretimde','kismi_sevk')", bugun, bugun, bu3);
+            + "FROM `siparis_kalem` k JOIN `siparis` s ON s.`id` = k.`siparis_id` WHERE s.`durum` IN ('acik','uretimde','kismi_sevk')", bugun, bugun, ucGunSonra);
         return C.Izgara(new[]
         {
             C.Istatistik("Açık sipariş", CY.Veri.Tr.SayiBicim(s.Ondalik("kg") / 1000, 1) + " ton", "sepet", "mavi", null, () => Gezgin.Rapor("siparis-termin")),
@@ -593,24 +593,24 @@ public static class PbArayuz
             long limit = f.Tam("astar_parti_limiti");
             // Furnaces without a lining limit are skipped.
             if (limit <= 0) continue;
-            int s = Pb.AstarSayaci(app, f);
+            int sayac = Pb.AstarSayaci(app, f);
             // A lining row appears from 90 % of the limit. It is orange until the count reaches
             // the limit, then red.
-            if (s >= limit * 0.9m) satirlar.Add(new object[] { C.Rozet("Astar", s >= limit ? "kirmizi" : "turuncu"), f.Metin("ad"), s + " / " + limit + " parti" });
+            if (sayac >= limit * 0.9m) satirlar.Add(new object[] { C.Rozet("Astar", sayac >= limit ? "kirmizi" : "turuncu"), f.Metin("ad"), sayac + " / " + limit + " parti" });
         }
         // Customer-owned patterns count as long unused when their last use is over 730 days ago.
         // Dates are compared as text, the same way as termin above.
-        string bas = Pb.GunOnce(730);
+        string ikiYilOnce = Pb.GunOnce(730);
         foreach (CY.Veri.Kayit p in app.Listele("parca", new() { ["aktif"] = 1 }))
         {
-            string u = p.Metin("parca_no") + " · " + (p.MetinVeyaNull("model_no") ?? "model");
+            string etiket = p.Metin("parca_no") + " · " + (p.MetinVeyaNull("model_no") ?? "model");
             long omur = p.Tam("kalip_omru");
-            if (omur > 0 && p.Tam("toplam_kalip") >= omur * 0.9m) satirlar.Add(new object[] { C.Rozet("Model ömrü", "turuncu"), u, CY.Veri.Tr.SayiBicim(p["toplam_kalip"], 0) + " / " + CY.Veri.Tr.SayiBicim(omur, 0) + " kalıp" });
-            if (p.Metin("model_durum") is "tamir_gerekli" or "tamirde") satirlar.Add(new object[] { C.Rozet("Model", "kirmizi"), u, app.Goster("parca", "model_durum", p["model_durum"]) });
+            if (omur > 0 && p.Tam("toplam_kalip") >= omur * 0.9m) satirlar.Add(new object[] { C.Rozet("Model ömrü", "turuncu"), etiket, CY.Veri.Tr.SayiBicim(p["toplam_kalip"], 0) + " / " + CY.Veri.Tr.SayiBicim(omur, 0) + " kalıp" });
+            if (p.Metin("model_durum") is "tamir_gerekli" or "tamirde") satirlar.Add(new object[] { C.Rozet("Model", "kirmizi"), etiket, app.Goster("parca", "model_durum", p["model_durum"]) });
             // Patterns already returned to the customer or scrapped are not flagged again.
-            if (p.Metin("model_sahiplik") == "musteri_mali" && !CY.Veri.Cevir.Bos(p["son_kullanim_tarihi"]) && string.CompareOrdinal(p.Metin("son_kullanim_tarihi"), bas) < 0
+            if (p.Metin("model_sahiplik") == "musteri_mali" && !CY.Veri.Cevir.Bos(p["son_kullanim_tarihi"]) && string.CompareOrdinal(p.Metin("son_kullanim_tarihi"), ikiYilOnce) < 0
                 && p.Metin("model_durum") is not ("musteriye_iade" or "hurda"))
-                satirlar.Add(new object[] { C.Rozet("Müşteriye sor", "mor"), u, "Son kullanım " + CY.Veri.Tr.TarihBicim(p["son_kullanim_tarihi"]) + " · raf " + p.Metin("raf_konumu") });
+                satirlar.Add(new object[] { C.Rozet("Müşteriye sor", "mor"), etiket, "Son kullanım " + CY.Veri.Tr.TarihBicim(p["son_kullanim_tarihi"]) + " · raf " + p.Metin("raf_konumu") });
         }
         return C.Tablo(new TabloSutunu[] { new("Uyarı", false, "Auto"), new("Kayıt", false, "*"), new("Durum", false, "*") }, satirlar, null, null,
             "Astar, model ömrü ya da model arşivi uyarısı yok.");
@@ -618,8 +618,8 @@ public static class PbArayuz
 
     public static object PanoHurda(CY.Veri.Uygulama app)
     {
-        var bugun = CY.Veri.Tr.AyBasi();
-        var bu = app.Db.Satir("SELECT COUNT(*) AS `n`, COALESCE(SUM(`odenecek_toplam_kg`),0) AS `kg`, COALESCE(SUM(`ara_toplam`),0) AS `tutar` FROM `hurda_alim` WHERE `durum` = 'onaylandi' AND `tarih` >= ?", bugun);
+        var ayBasi = CY.Veri.Tr.AyBasi();
+        var bu = app.Db.Satir("SELECT COUNT(*) AS `n`, COALESCE(SUM(`odenecek_toplam_kg`),0) AS `kg`, COALESCE(SUM(`ara_toplam`),0) AS `tutar` FROM `hurda_alim` WHERE `durum` = 'onaylandi' AND `tarih` >= ?", ayBasi);
         int bekleyen = app.Say("hurda_alim", new() { ["durum"] = "taslak" });
         // The average price per kg is the approved subtotal over the approved payable kg,
         // excluding VAT. It is 0 when nothing was bought this month.

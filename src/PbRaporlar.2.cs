@@ -30,9 +30,9 @@ namespace PotaBasi
 				satirlar.Add(satir);
 				excel.Add(new object[] { p.Metin("parti_no"), Tr.TarihBicim(p["tarih"]), app.GorunumAdi("ekipman_takip", p.Tam("firin_id")), app.GorunumAdi("alasim", p.Tam("alasim_id")), p.Metin("vardiya"), sarj, p.Ondalik("sivi_metal_kg"), p.Ondalik("ergitme_kaybi_yuzde"), kwh, p.Ondalik("kwh_ton"), p.Ondalik("puant_kwh"), sarj > 0 ? Pb.Yuvarla(donus / sarj * 100m, 1) : 0m,
 					maliyet ? (object)p.Ondalik("enerji_maliyeti") : null, maliyet ? (object)p.Ondalik("metal_maliyeti") : null, maliyet ? (object)p.Ondalik("sivi_maliyet_kg") : null });
-				var firin = p.Tam("firin_id");
-				var t = firinlar.TryGetValue(firin, out var onceki) ? onceki : default;
-				firinlar[firin] = (t.Parti + 1, t.Sarj + sarj, t.Sivi + p.Ondalik("sivi_metal_kg"), t.Kwh + kwh, t.Puant + p.Ondalik("puant_kwh"), t.Enerji + p.Ondalik("enerji_maliyeti"), t.Metal + p.Ondalik("metal_maliyeti"));
+				var firinId = p.Tam("firin_id");
+				var t = firinlar.TryGetValue(firinId, out var onceki) ? onceki : default;
+				firinlar[firinId] = (t.Parti + 1, t.Sarj + sarj, t.Sivi + p.Ondalik("sivi_metal_kg"), t.Kwh + kwh, t.Puant + p.Ondalik("puant_kwh"), t.Enerji + p.Ondalik("enerji_maliyeti"), t.Metal + p.Ondalik("metal_maliyeti"));
 			}
 			var partiSutunlari = new List<TabloSutunu> { new TabloSutunu("Parti"), new TabloSutunu("Fırın", false, "*"), new TabloSutunu("Alaşım", false, "*"), new TabloSutunu("Vrd."), new TabloSutunu("Şarj kg", true), new TabloSutunu("Sıvı kg", true), new TabloSutunu("Kayıp", true), new TabloSutunu("kWh", true), new TabloSutunu("kWh/t", true), new TabloSutunu("Puant", true), new TabloSutunu("Dönüş", true) };
 			if (maliyet) partiSutunlari.AddRange(new[] { new TabloSutunu("Enerji ₺", true), new TabloSutunu("Metal ₺", true), new TabloSutunu("Sıvı ₺/kg", true) });
@@ -74,9 +74,9 @@ namespace PotaBasi
 					if (app.Db.DegerTam("SELECT COUNT(*) FROM `ergitme_parti_kalem` WHERE `ergitme_parti_id` = ? AND `ilave_turu` IN ('duzeltme','seyreltme')", p.Id) > 0) duzeltmeli++;
 					foreach (var s in sonuclar)
 					{
-						foreach (var parca in s.Metin("sapan_elementler").Split(';'))
+						foreach (var bolum in s.Metin("sapan_elementler").Split(';'))
 						{
-							var oge = parca.Trim();
+							var oge = bolum.Trim();
 							if (oge.Length == 0 || oge.Contains("(uyarı)", StringComparison.Ordinal)) continue;
 							var element = oge.Split(' ')[0];
 							sapanlar[element] = (sapanlar.TryGetValue(element, out var n) ? n : 0) + 1;

@@ -10,10 +10,10 @@ namespace PotaBasi
 {
 	public static partial class PbRaporlar
 	{
-		internal static TabloSutunu[] ha() => new[] { new TabloSutunu("Model / parça", false, "2*"), new TabloSutunu("Müşteri", false, "1.5*"), new TabloSutunu("Raf"), new TabloSutunu("Sahiplik"), new TabloSutunu("Durum"), new TabloSutunu("Kalıp / ömür", true), new TabloSutunu("Son kullanım") };
+		internal static TabloSutunu[] ModelArsiviSutunlari() => new[] { new TabloSutunu("Model / parça", false, "2*"), new TabloSutunu("Müşteri", false, "1.5*"), new TabloSutunu("Raf"), new TabloSutunu("Sahiplik"), new TabloSutunu("Durum"), new TabloSutunu("Kalıp / ömür", true), new TabloSutunu("Son kullanım") };
 		public static object RandimanFire(Uygulama app, SayfaBaglami b)
 		{
-			var (bas, bit) = PbRaporlar.Donem(b, 90);
+			var (bas, bit) = Donem(b, 90);
 			var satirlar = app.Db.Satirlar("SELECT `parca_id`, COUNT(*) AS `lot`, SUM(`kalip_adedi`) AS `kalip`, SUM(`dokulen_parca`) AS `dokulen`, SUM(`kontrol_edilen_adet`) AS `kontrol`, SUM(`hurda_adet`) AS `hurda`, SUM(`saglam_adet`) AS `saglam`, "
 				+ "SUM(`kullanilan_sivi_kg`) AS `sivi`, SUM(`saglam_adet` * `birim_kg`) AS `skg` FROM `dokum_kayit` WHERE `kontrol_edilen_adet` > 0 AND `tarih` >= ? AND `tarih` <= ? GROUP BY `parca_id`", bas, bit + " 23:59:59");
 			var liste = new List<IEnumerable<object>>();
@@ -31,24 +31,24 @@ namespace PotaBasi
 				toplamSaglam += s.Ondalik("saglam");
 				toplamSivi += s.Ondalik("sivi");
 				toplamSaglamKg += s.Ondalik("skg");
-				var fonk = s.Ondalik("kontrol") > 0 ? s.Ondalik("hurda") / s.Ondalik("kontrol") * 100m : 0m;
-				var rand = s.Ondalik("sivi") > 0 ? s.Ondalik("skg") / s.Ondalik("sivi") * 100m : 0m;
-				var uyari = fonk > parca.Ondalik("hedef_fire_yuzde");
+				var icFire = s.Ondalik("kontrol") > 0 ? s.Ondalik("hurda") / s.Ondalik("kontrol") * 100m : 0m;
+				var randiman = s.Ondalik("sivi") > 0 ? s.Ondalik("skg") / s.Ondalik("sivi") * 100m : 0m;
+				var hedefAsildi = icFire > parca.Ondalik("hedef_fire_yuzde");
 				parcalar.Add(parca.Id);
-				liste.Add(new object[] { Ui.IkiSatir(parca.Metin("parca_no"), parca.Metin("ad")), app.GorunumAdi("alasim", parca.Tam("alasim_id")), Tr.SayiBicim(s["lot"], 0), Tr.SayiBicim(s["kalip"], 0), Tr.SayiBicim(s["dokulen"], 0), Tr.SayiBicim(s["saglam"], 0), Tr.SayiBicim(s["sivi"], 0), Ui.Rozet("%" + Pb.Yuzde(fonk, 1) + " / hedef %" + Pb.Yuzde(parca["hedef_fire_yuzde"], 1), uyari ? "kirmizi" : "yesil"), "%" + Pb.Yuzde(rand, 1) + " (beklenen %" + Pb.Yuzde(parca["beklenen_randiman_yuzde"], 1) + ")" });
-				excel.Add(new object[] { parca.Metin("parca_no"), parca.Metin("ad"), app.GorunumAdi("alasim", parca.Tam("alasim_id")), s.Tam("lot"), s.Tam("kalip"), s.Tam("dokulen"), s.Tam("saglam"), s.Ondalik("sivi"), Pb.Yuvarla(fonk, 2), Pb.Yuvarla(rand, 2), parca.Ondalik("beklenen_randiman_yuzde") });
+				liste.Add(new object[] { Ui.IkiSatir(parca.Metin("parca_no"), parca.Metin("ad")), app.GorunumAdi("alasim", parca.Tam("alasim_id")), Tr.SayiBicim(s["lot"], 0), Tr.SayiBicim(s["kalip"], 0), Tr.SayiBicim(s["dokulen"], 0), Tr.SayiBicim(s["saglam"], 0), Tr.SayiBicim(s["sivi"], 0), Ui.Rozet("%" + Pb.Yuzde(icFire, 1) + " / hedef %" + Pb.Yuzde(parca["hedef_fire_yuzde"], 1), hedefAsildi ? "kirmizi" : "yesil"), "%" + Pb.Yuzde(randiman, 1) + " (beklenen %" + Pb.Yuzde(parca["beklenen_randiman_yuzde"], 1) + ")" });
+				excel.Add(new object[] { parca.Metin("parca_no"), parca.Metin("ad"), app.GorunumAdi("alasim", parca.Tam("alasim_id")), s.Tam("lot"), s.Tam("kalip"), s.Tam("dokulen"), s.Tam("saglam"), s.Ondalik("sivi"), Pb.Yuvarla(icFire, 2), Pb.Yuvarla(randiman, 2), parca.Ondalik("beklenen_randiman_yuzde") });
 			}
 			var basliklar = new[] { "Parça no", "Parça", "Alaşım", "Lot", "Kalıp", "Dökülen", "Sağlam", "Sıvı kg", "İç fire %", "Randıman %", "Beklenen randıman %" };
 			var toplam = new object[] { "Toplam", null, null, Tr.SayiBicim(toplamKalip, 0), Tr.SayiBicim(toplamDokulen, 0), Tr.SayiBicim(toplamSaglam, 0), Tr.SayiBicim(toplamSivi, 0), Yuzde(toplamHurda, toplamKontrol), Yuzde(toplamSaglamKg, toplamSivi) };
 			return Ui.Dikey(16, Filtre(b, bas, bit, Excel(app, "randiman-fire", "Randıman ve fire", basliklar, excel)),
-				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Parça", false, "2*"), new TabloSutunu("Alaşım", false, "1.4*"), new TabloSutunu("Lot", true), new TabloSutunu("Kalıp", true), new TabloSutunu("Dökülen", true), new TabloSutunu("Sağlam", true), new TabloSutunu("Sıvı kg", true), new TabloSutunu("İç fire", false), new TabloSutunu("Randıman", false, "1.6*") }, liste, (IReadOnlyList<object>)toplam, i => Gezgin.Ac("parca", parcalar[i]), "Dönemde kontrol edilmiş döküm yok.", false, null, true), null),
+				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Parça", false, "2*"), new TabloSutunu("Alaşım", false, "1.4*"), new TabloSutunu("Lot", true), new TabloSutunu("Kalıp", true), new TabloSutunu("Dökülen", true), new TabloSutunu("Sağlam", true), new TabloSutunu("Sıvı kg", true), new TabloSutunu("İç fire", false), new TabloSutunu("Randıman", false, "1.6*") }, liste, toplam, i => Gezgin.Ac("parca", parcalar[i]), "Dönemde kontrol edilmiş döküm yok.", false, null, true), null),
 				Ui.Ipucu("İç fire = hurda / kontrol edilen. Döküm randımanı = sağlam adet × net ağırlık / kullanılan sıvı metal. Beklenen randıman parça kartındaki göz sayısı ve kalıp döküm ağırlığından gelir."));
 		}
 
-		/// <summary>Hata kodu Pareto (kısım 34.2): hurda kayıtları hata koduna göre adet/kg/pay; kaynağa göre özet.</summary>
+		/// <summary>Hata kodu Pareto: hurda kayıtları hata koduna göre adet/kg/pay; kaynağa göre özet.</summary>
 		public static object HataPareto(Uygulama app, SayfaBaglami b)
 		{
-			var (bas, bit) = PbRaporlar.Donem(b, 90);
+			var (bas, bit) = Donem(b, 90);
 			var satirlar = PbArayuz.ParetoVeri(app, bas, bit);
 			var toplam = satirlar.Sum(v => v.Adet);
 			long kumulatif = 0;
@@ -68,7 +68,7 @@ namespace PotaBasi
 			return govde;
 		}
 
-		/// <summary>Enerji ve karbon göstergesi (kısım 34.11): son 12 ayın kapanan partilerinden; CBAM beyanı yerine geçmez, gösterge niteliği vardır.</summary>
+		/// <summary>Enerji ve karbon göstergesi: son 12 ayın kapanan partilerinden; CBAM beyanı yerine geçmez, gösterge niteliği vardır.</summary>
 		public static object EnerjiKarbon(Uygulama app, SayfaBaglami b)
 		{
 			var bugun = Saat.Bugun;

@@ -14,7 +14,7 @@ namespace PotaBasi
 		//  ÜRETİM
 		// =====================================================================
 
-		/// <summary>Parça bazında gerçek maliyet, kâr ve kâr marjı (kısım 34). Sevkiyat kalemlerinden (irsaliyede fiyatlanmışlar).</summary>
+		/// <summary>Parça bazında gerçek maliyet, kâr ve kâr marjı. Sevkiyat kalemlerinden (irsaliyede fiyatlanmışlar).</summary>
 		public static object ParcaKarlilik(Uygulama app, SayfaBaglami b)
 		{
 			var (bas, bit) = Donem(b, 90);
@@ -43,12 +43,12 @@ namespace PotaBasi
 					Tr.ParaBicim(satisKg, "₺"), "%" + Pb.Yuzde(m.Randiman, 1), Tr.ParaBicim(m.MaliyetKg, "₺"),
 					Ui.Rozet(Tr.ParaBicim(karKg, "₺"), karKg < 0 ? "kirmizi" : "yesil"), Tr.ParaBicim(karKg * parca.Ondalik("net_agirlik_kg"), "₺"), Ui.Kalin(Tr.ParaBicim(karToplam, "₺")) });
 				excel.Add(new object[] { parca.Metin("parca_no"), app.GorunumAdi("cari", parca.Tam("cari_id")), s.Tam("adet"), s.Ondalik("kg"), Pb.Yuvarla(satisKg, 2), m.Randiman, m.MaliyetKg, Pb.Yuvarla(karKg, 2), Pb.Yuvarla(karToplam, 2) });
-				var mid = parca.Tam("cari_id");
-				var es = musToplam.TryGetValue(mid, out var x) ? x : (0m, 0m);
-				musToplam[mid] = (es.Item1 + s.Ondalik("tutar"), es.Item2 + karToplam);
+				var cariId = parca.Tam("cari_id");
+				var es = musToplam.TryGetValue(cariId, out var x) ? x : default;
+				musToplam[cariId] = (es.Ciro + s.Ondalik("tutar"), es.Kar + karToplam);
 			}
 			var basliklar = new[] { "Parça", "Müşteri", "Sevk adet", "Sevk kg", "Satış ₺/kg", "Gerçek randıman %", "Maliyet ₺/kg", "Kâr ₺/kg", "Toplam kâr ₺" };
-			var ozet = musToplam.OrderByDescending(kv => kv.Value.Item1).Select(kv => (IEnumerable<object>)new object[] { app.GorunumAdi("cari", kv.Key), Tr.ParaBicim(kv.Value.Item1, "₺"), Tr.ParaBicim(kv.Value.Item2, "₺"), Yuzde(kv.Value.Item2, kv.Value.Item1) }).ToList();
+			var ozet = musToplam.OrderByDescending(kv => kv.Value.Ciro).Select(kv => (IEnumerable<object>)new object[] { app.GorunumAdi("cari", kv.Key), Tr.ParaBicim(kv.Value.Ciro, "₺"), Tr.ParaBicim(kv.Value.Kar, "₺"), Yuzde(kv.Value.Kar, kv.Value.Ciro) }).ToList();
 
 			return Ui.Dikey(16, Filtre(b, bas, bit, Excel(app, "parca-karlilik", "Parça kârlılık", basliklar, excel)),
 				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Parça / müşteri", false, "2*"), new TabloSutunu("Adet", true), new TabloSutunu("Kg", true), new TabloSutunu("Satış ₺/kg", true), new TabloSutunu("Randıman", true), new TabloSutunu("Maliyet ₺/kg", true), new TabloSutunu("Kâr ₺/kg", false), new TabloSutunu("Kâr / parça", true), new TabloSutunu("Toplam kâr", true) }, satirlar, null, i => Gezgin.Ac("parca", parcalar[i]), "Dönemde sevkiyat yok.", false, null, true), "Parça bazında"),
@@ -62,25 +62,25 @@ namespace PotaBasi
 			var d = app.Db.Satir("SELECT COALESCE(SUM(`kullanilan_sivi_kg`),0) AS `sivi`, COALESCE(SUM(`saglam_adet` * `birim_kg`),0) AS `skg`, COALESCE(SUM(`kontrol_edilen_adet`),0) AS `k`, COALESCE(SUM(`hurda_adet`),0) AS `h` "
 				+ "FROM `dokum_kayit` WHERE `parca_id` = ? AND `kontrol_edilen_adet` > 0", p.Id);
 			var randimanOrani = d.Ondalik("sivi") > 0 ? d.Ondalik("skg") / d.Ondalik("sivi") : p.Ondalik("beklenen_randiman_yuzde") / 100m;
-			var firenOrani = d.Ondalik("k") > 0 ? d.Ondalik("h") / d.Ondalik("k") : p.Ondalik("hedef_fire_yuzde") / 100m;
+			var fireOrani = d.Ondalik("k") > 0 ? d.Ondalik("h") / d.Ondalik("k") : p.Ondalik("hedef_fire_yuzde") / 100m;
 			var pa = app.Db.Satir("SELECT COALESCE(SUM(`metal_maliyeti` + `enerji_maliyeti`),0) AS `m`, COALESCE(SUM(`sivi_metal_kg`),0) AS `s` "
 				+ "FROM `ergitme_parti` WHERE `alasim_id` = ? AND `durum` = 'kapandi' AND `tarih` >= ? AND `tarih` <= ?", p.Tam("alasim_id"), bas, bit);
 			var sivi = pa.Ondalik("s") > 0 ? pa.Ondalik("m") / pa.Ondalik("s") : Pb.AlasimSiviMaliyeti(app, p.Tam("alasim_id"));
-			var yr = Pb.YenidenErgitmeKg(app, p.Tam("alasim_id"), sivi);
-			var metalKg = randimanOrani > 0 ? sivi + (1m / randimanOrani - 1m) * yr : sivi;
-			var tk = app.Db.Satir("SELECT `kaliplama_maliyet_kalip`, `maca_maliyet_parca`, `temizleme_maliyet_kg`, `isil_islem_kg`, `genel_gider_kg`, `goz_sayisi` FROM `teklif_kalem` "
+			var yenidenErgitme = Pb.YenidenErgitmeKg(app, p.Tam("alasim_id"), sivi);
+			var metalKg = randimanOrani > 0 ? sivi + (1m / randimanOrani - 1m) * yenidenErgitme : sivi;
+			var teklifKalem = app.Db.Satir("SELECT `kaliplama_maliyet_kalip`, `maca_maliyet_parca`, `temizleme_maliyet_kg`, `isil_islem_kg`, `genel_gider_kg`, `goz_sayisi` FROM `teklif_kalem` "
 				+ "WHERE `parca_id` = ? ORDER BY `id` DESC LIMIT 1", p.Id);
 			var netKg = p.Ondalik("net_agirlik_kg");
 			decimal digerKg;
-			if (tk != null && netKg > 0)
+			if (teklifKalem != null && netKg > 0)
 			{
-				var goz = Math.Max(1, tk.Tam("goz_sayisi"));
-				digerKg = tk.Ondalik("kaliplama_maliyet_kalip") / (netKg * goz) + tk.Ondalik("maca_maliyet_parca") / netKg
-					+ tk.Ondalik("temizleme_maliyet_kg") + tk.Ondalik("isil_islem_kg") + tk.Ondalik("genel_gider_kg");
+				var goz = Math.Max(1, teklifKalem.Tam("goz_sayisi"));
+				digerKg = teklifKalem.Ondalik("kaliplama_maliyet_kalip") / (netKg * goz) + teklifKalem.Ondalik("maca_maliyet_parca") / netKg
+					+ teklifKalem.Ondalik("temizleme_maliyet_kg") + teklifKalem.Ondalik("isil_islem_kg") + teklifKalem.Ondalik("genel_gider_kg");
 			}
 			else digerKg = app.SektorAyarOndalik("genel_gider_kg", 6);
-			var maliyetKg = (metalKg + digerKg) / (1m - Math.Min(0.9m, firenOrani));
-			return new GercekMaliyet(Pb.Yuvarla(randimanOrani * 100, 1), Pb.Yuvarla(firenOrani * 100, 1), Pb.Yuvarla(maliyetKg, 2));
+			var maliyetKg = (metalKg + digerKg) / (1m - Math.Min(0.9m, fireOrani));
+			return new GercekMaliyet(Pb.Yuvarla(randimanOrani * 100, 1), Pb.Yuvarla(fireOrani * 100, 1), Pb.Yuvarla(maliyetKg, 2));
 		}
 
 		public sealed record GercekMaliyet(decimal Randiman, decimal Fire, decimal MaliyetKg);
@@ -89,7 +89,7 @@ namespace PotaBasi
 		//  MALZEMELER VE ŞARJ
 		// =====================================================================
 
-		/// <summary>Malzeme stok durumu (kısım 35): firma malı hareketleriyle devir + giriş − çıkış; sahipli (müşteri) stoğu ayrı.</summary>
+		/// <summary>Malzeme stok durumu: firma malı hareketleriyle devir + giriş − çıkış; sahipli (müşteri) stoğu ayrı.</summary>
 		public static object MalzemeStok(Uygulama app, SayfaBaglami b)
 		{
 			var (bas, bit) = Donem(b, 30);
@@ -110,11 +110,11 @@ namespace PotaBasi
 				satirlar.Add(satir);
 				excel.Add(new object[] { m.Metin("kod"), m.Metin("ad"), app.Goster("malzeme", "sinif", m["sinif"]), devir, giris, cikis, kalan, fiyatGorur ? (object)m.Ondalik("ortalama_maliyet_kg") : null });
 			}
-			var basliklar = new List<TabloSutunu> { new TabloSutunu("Malzeme", false, "2*"), new TabloSutunu("Sınıf"), new TabloSutunu("Devir kg", true), new TabloSutunu("Giriş kg", true), new TabloSutunu("Çıkış kg", true), new TabloSutunu("Kalan kg", true) };
-			if (fiyatGorur) basliklar.Add(new TabloSutunu("Ort. ₺/kg", true));
+			var sutunlar = new List<TabloSutunu> { new TabloSutunu("Malzeme", false, "2*"), new TabloSutunu("Sınıf"), new TabloSutunu("Devir kg", true), new TabloSutunu("Giriş kg", true), new TabloSutunu("Çıkış kg", true), new TabloSutunu("Kalan kg", true) };
+			if (fiyatGorur) sutunlar.Add(new TabloSutunu("Ort. ₺/kg", true));
 
-			// Alaşım bazında şarj karışımı (kısım 36): kapanmış partilerin kalem kırılımı, kilogram olarak.
-			var charj = new List<IEnumerable<object>>();
+			// Alaşım bazında şarj karışımı: kapanmış partilerin kalem kırılımı, kilogram olarak.
+			var sarjSatirlari = new List<IEnumerable<object>>();
 			foreach (var al in app.Listele("alasim", new(), "kod ASC"))
 			{
 				var kirilim = app.Db.Satirlar("SELECT m.`tip` AS `tip`, COALESCE(SUM(k.`gercek_kg`),0) AS `kg` FROM `ergitme_parti_kalem` k JOIN `ergitme_parti` p ON p.`id` = k.`ergitme_parti_id` JOIN `malzeme` m ON m.`id` = k.`malzeme_id` WHERE p.`alasim_id` = ? AND p.`durum` = 'kapandi' AND p.`tarih` >= ? AND p.`tarih` <= ? GROUP BY m.`tip`", al.Id, bas, bit);
@@ -123,19 +123,19 @@ namespace PotaBasi
 				if (toplamKg <= 0) continue;
 				var sivi = app.Db.DegerOndalik("SELECT COALESCE(SUM(`sivi_metal_kg`),0) FROM `ergitme_parti` WHERE `alasim_id` = ? AND `durum` = 'kapandi' AND `tarih` >= ? AND `tarih` <= ?", al.Id, bas, bit);
 				var ilave = Pay(new[] { "ferroalyaj", "karburizor", "asilayici", "kuresellestirici" });
-				charj.Add(new object[] { al.Metin("kod"), Tr.SayiBicim(toplamKg, 0), Yuzde(Pay(new[] { "donus_yolluk" }), toplamKg), Yuzde(Pay(new[] { "pik_demir" }), toplamKg), Yuzde(Pay(new[] { "celik_hurda", "dokum_hurdasi" }), toplamKg), Yuzde(Pay(new[] { "ingot", "saf_metal" }), toplamKg), Yuzde(ilave, toplamKg), sivi > 0 ? Tr.SayiBicim(ilave / (sivi / 1000m), 1) : "—" });
+				sarjSatirlari.Add(new object[] { al.Metin("kod"), Tr.SayiBicim(toplamKg, 0), Yuzde(Pay(new[] { "donus_yolluk" }), toplamKg), Yuzde(Pay(new[] { "pik_demir" }), toplamKg), Yuzde(Pay(new[] { "celik_hurda", "dokum_hurdasi" }), toplamKg), Yuzde(Pay(new[] { "ingot", "saf_metal" }), toplamKg), Yuzde(ilave, toplamKg), sivi > 0 ? Tr.SayiBicim(ilave / (sivi / 1000m), 1) : "—" });
 			}
 			var excelBasliklar = new[] { "Kod", "Malzeme", "Sınıf", "Devir kg", "Giriş kg", "Çıkış kg", "Kalan kg", "Ortalama ₺/kg" };
 			return Ui.Dikey(16, Filtre(b, bas, bit, Excel(app, "malzeme-stok", "Malzeme stok", excelBasliklar, excel)),
-				Ui.Kart(Ui.Tablo(basliklar, satirlar, null, null, "Dönemde hareket yok.", true, null, true), "Malzeme stok hareketi (firma malı)"),
-				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Alaşım", false, "1.4*"), new TabloSutunu("Şarj kg", true), new TabloSutunu("Dönüş", true), new TabloSutunu("Pik", true), new TabloSutunu("Hurda", true), new TabloSutunu("İngot / saf", true), new TabloSutunu("Ferro / ilave", true), new TabloSutunu("İlave kg / t sıvı", true) }, charj, null, null, "Dönemde kapanan parti yok.", true, null, true), "Alaşım bazında şarj karışımı"));
+				Ui.Kart(Ui.Tablo(sutunlar, satirlar, null, null, "Dönemde hareket yok.", true, null, true), "Malzeme stok hareketi (firma malı)"),
+				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Alaşım", false, "1.4*"), new TabloSutunu("Şarj kg", true), new TabloSutunu("Dönüş", true), new TabloSutunu("Pik", true), new TabloSutunu("Hurda", true), new TabloSutunu("İngot / saf", true), new TabloSutunu("Ferro / ilave", true), new TabloSutunu("İlave kg / t sıvı", true) }, sarjSatirlari, null, null, "Dönemde kapanan parti yok.", true, null, true), "Alaşım bazında şarj karışımı"));
 		}
 
 		// =====================================================================
-		//  OPERASYONEL GÖSTERGE EKRANLARI (kısım 34: teslimat, model arşivi, fason, kalite, atık)
+		//  OPERASYONEL GÖSTERGE EKRANLARI (teslimat, model arşivi, fason, kalite, atık)
 		// =====================================================================
 
-		/// <summary>Teslimat performansı (kısım 34.10): açık sipariş kalemleri termin sırasıyla; müşteri bazında aylık sevk tonajı.</summary>
+		/// <summary>Teslimat performansı: açık sipariş kalemleri termin sırasıyla; müşteri bazında aylık sevk tonajı.</summary>
 		public static object SiparisTermin(Uygulama app, SayfaBaglami b)
 		{
 			var satirlar = app.Db.Satirlar("SELECT k.*, s.`siparis_no`, s.`cari_id`, s.`id` AS `sid` FROM `siparis_kalem` k JOIN `siparis` s ON s.`id` = k.`siparis_id` "
@@ -149,8 +149,8 @@ namespace PotaBasi
 				var agirlikTon = kalan * k.Ondalik("net_agirlik_kg") / 1000m;
 				ton += agirlikTon;
 				var gecikme = !Cevir.Bos(k["termin"]) && string.CompareOrdinal(k.Metin("termin"), bugun) < 0 ? Tr.GunFarki(k["termin"], bugun) : 0;
-				object termin = gecikme > 0 ? Ui.Rozet(gecikme + " gün", "kirmizi", true) : (!Cevir.Bos(k["termin"]) && string.CompareOrdinal(k.Metin("termin"), sinir) <= 0 ? Ui.Rozet("3 gün içinde", "sari", true) : null);
-				return (IEnumerable<object>)new object[] { k.Metin("siparis_no"), app.GorunumAdi("cari", k.Tam("cari_id")), app.GorunumAdi("parca", k.Tam("parca_id")), Tr.SayiBicim(k["adet"], 0), Tr.SayiBicim(k["uretilen_saglam"], 0), Tr.SayiBicim(k["sevk_edilen"], 0), Ui.Kalin(Tr.SayiBicim(kalan, 0)), Tr.SayiBicim(agirlikTon, 2), Tr.TarihBicim(k["termin"]), termin };
+				object terminRozeti = gecikme > 0 ? Ui.Rozet(gecikme + " gün", "kirmizi", true) : (!Cevir.Bos(k["termin"]) && string.CompareOrdinal(k.Metin("termin"), sinir) <= 0 ? Ui.Rozet("3 gün içinde", "sari", true) : null);
+				return (IEnumerable<object>)new object[] { k.Metin("siparis_no"), app.GorunumAdi("cari", k.Tam("cari_id")), app.GorunumAdi("parca", k.Tam("parca_id")), Tr.SayiBicim(k["adet"], 0), Tr.SayiBicim(k["uretilen_saglam"], 0), Tr.SayiBicim(k["sevk_edilen"], 0), Ui.Kalin(Tr.SayiBicim(kalan, 0)), Tr.SayiBicim(agirlikTon, 2), Tr.TarihBicim(k["termin"]), terminRozeti };
 			}).ToList();
 			var (bas, bit) = Donem(b, 180);
 			var aylik = app.Db.Satirlar("SELECT sv.`cari_id`, " + app.Db.AyIfadesi("sv.`tarih`") + " AS `ay`, COALESCE(SUM(sv.`toplam_kg`),0) AS `kg`, COALESCE(SUM(sv.`toplam_tutar`),0) AS `tutar` FROM `sevkiyat` sv WHERE sv.`tur` = 'sevk' AND COALESCE(sv.`durum`, '') != 'iptal' AND sv.`tarih` >= ? AND sv.`tarih` <= ? GROUP BY sv.`cari_id`, `ay` ORDER BY `ay` ASC", bas, bit + " 23:59:59");
@@ -159,26 +159,26 @@ namespace PotaBasi
 			return Ui.Dikey(16,
 				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Sipariş"), new TabloSutunu("Müşteri", false, "1.5*"), new TabloSutunu("Parça", false, "2*"),
 					new TabloSutunu("Adet", true), new TabloSutunu("Sağlam", true), new TabloSutunu("Sevk", true), new TabloSutunu("Kalan", true), new TabloSutunu("Kalan t", true),
-					new TabloSutunu("Termin"), new TabloSutunu("Gecikme") }, liste, (IReadOnlyList<object>)new object[] { "Toplam", null, null, null, null, null, null, Tr.SayiBicim(ton, 2), null, null }, i => Gezgin.Ac("siparis", satirlar[i].Tam("sid")), "Açık sipariş kalemi yok.", false, null, true), "Açık sipariş kalemleri (termin sırasıyla)"),
+					new TabloSutunu("Termin"), new TabloSutunu("Gecikme") }, liste, new object[] { "Toplam", null, null, null, null, null, null, Tr.SayiBicim(ton, 2), null, null }, i => Gezgin.Ac("siparis", satirlar[i].Tam("sid")), "Açık sipariş kalemi yok.", false, null, true), "Açık sipariş kalemleri (termin sırasıyla)"),
 				Filtre(b, bas, bit),
 				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Ay"), new TabloSutunu("Müşteri", false, "*"), new TabloSutunu("Ton", true), new TabloSutunu("Tutar", true) }, satirAylik, null, null, "Dönemde sevkiyat yok.", true, null, false), "Müşteri bazında aylık sevk"));
 		}
 
-		/// <summary>Dış ret (kısım 34.8): müşteri iadesinin sevk edilen adede oranı (ppm) ve iadelerin parti bağlantısı.</summary>
+		/// <summary>Dış ret: müşteri iadesinin sevk edilen adede oranı (ppm) ve iadelerin parti bağlantısı.</summary>
 		public static object DisRet(Uygulama app, SayfaBaglami b)
 		{
 			var (bas, bit) = Donem(b, 365);
 			var cari = Cevir.SayisalMi(Pb.Metin(b.Al("cari"))) ? Cevir.Tam(b.Al("cari")) : 0L;
-			var p = new List<object?> { bas, bit + " 23:59:59" };
-			var donemT = " AND sv.`tarih` >= ? AND sv.`tarih` <= ?";
-			var cariT = "";
+			var parametreler = new List<object?> { bas, bit + " 23:59:59" };
+			var donemKosulu = " AND sv.`tarih` >= ? AND sv.`tarih` <= ?";
+			var cariKosulu = "";
 			if (cari > 0)
 			{
-				cariT = " AND sv.`cari_id` = ?";
-				p.Add(cari);
+				cariKosulu = " AND sv.`cari_id` = ?";
+				parametreler.Add(cari);
 			}
 			var satirlar = app.Db.Satirlar("SELECT sv.`cari_id`, sk.`parca_id`, SUM(CASE WHEN sv.`tur` = 'sevk' THEN sk.`adet` ELSE 0 END) AS `sevk`, SUM(CASE WHEN sv.`tur` = 'musteri_iadesi' THEN sk.`adet` ELSE 0 END) AS `iade` "
-				+ "FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` WHERE COALESCE(sv.`durum`, '') != 'iptal'" + donemT + cariT + " GROUP BY sv.`cari_id`, sk.`parca_id` ORDER BY sv.`cari_id`", [.. p]);
+				+ "FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` WHERE COALESCE(sv.`durum`, '') != 'iptal'" + donemKosulu + cariKosulu + " GROUP BY sv.`cari_id`, sk.`parca_id` ORDER BY sv.`cari_id`", [.. parametreler]);
 			var liste = satirlar.Select(s =>
 			{
 				var ppm = s.Tam("sevk") > 0 ? Math.Round(s.Tam("iade") * 1000000m / s.Tam("sevk"), MidpointRounding.AwayFromZero) : 0m;
@@ -186,7 +186,7 @@ namespace PotaBasi
 			}).ToList();
 
 			// Alınan iadelerin hangi partiden geldiğine iniliyor.
-			var iadeler = app.Db.Satirlar("SELECT sk.`hata_kodu`, sk.`dokum_kayit_id`, sk.`adet`, sk.`iade_nedeni`, sv.`irsaliye_no`, sv.`tarih`, sv.`cari_id`, sv.`id` AS `sid` FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` WHERE sv.`tur` = 'musteri_iadesi' AND COALESCE(sv.`durum`, '') != 'iptal'" + donemT + cariT + " ORDER BY sv.`tarih` DESC", [.. p]);
+			var iadeler = app.Db.Satirlar("SELECT sk.`hata_kodu`, sk.`dokum_kayit_id`, sk.`adet`, sk.`iade_nedeni`, sv.`irsaliye_no`, sv.`tarih`, sv.`cari_id`, sv.`id` AS `sid` FROM `sevkiyat_kalem` sk JOIN `sevkiyat` sv ON sv.`id` = sk.`sevkiyat_id` WHERE sv.`tur` = 'musteri_iadesi' AND COALESCE(sv.`durum`, '') != 'iptal'" + donemKosulu + cariKosulu + " ORDER BY sv.`tarih` DESC", [.. parametreler]);
 			var satirIade = iadeler.Select(i =>
 			{
 				var dokum = Pb.Bul(app, "dokum_kayit", i["dokum_kayit_id"]);
@@ -205,24 +205,24 @@ namespace PotaBasi
 				Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("İrsaliye"), new TabloSutunu("Tarih"), new TabloSutunu("Müşteri", false, "*"), new TabloSutunu("Hata", false, "*"), new TabloSutunu("Adet", true), new TabloSutunu("Lot"), new TabloSutunu("Parti / analiz", false, "*") }, satirIade, null, i => Gezgin.Ac("sevkiyat", iadeler[i].Tam("sid")), "Dönemde iade yok.", true, null, true), "İadeler ve parti bağlantısı"));
 		}
 
-		/// <summary>Model arşivi (kısım 34.7): model durumu ve 2 yıl+ kullanılmayan müşteri malı modelleri (iade/imha onay listesi).</summary>
+		/// <summary>Model arşivi: model durumu ve 2 yıl+ kullanılmayan müşteri malı modelleri (iade/imha onay listesi).</summary>
 		public static object ModelArsivi(Uygulama app, SayfaBaglami b)
 		{
 			var parcalar = app.Listele("parca", new Kosul { ["model_no !="] = null }, "raf_konumu ASC");
 			var ikiYil = Pb.GunOnce(730);
-			object[] Uz(Kayit p) => new object[] { Ui.IkiSatir(p.Metin("model_no"), p.Metin("parca_no") + " · " + p.Metin("ad")), app.GorunumAdi("cari", p.Tam("cari_id")), p.Metin("raf_konumu"), app.Goster("parca", "model_sahiplik", p["model_sahiplik"]), Ui.SecimRozeti(app, "parca", "model_durum", p["model_durum"]), p.Tam("kalip_omru") > 0 ? Tr.SayiBicim(p["toplam_kalip"], 0) + " / " + Tr.SayiBicim(p["kalip_omru"], 0) : Tr.SayiBicim(p["toplam_kalip"], 0), Tr.TarihBicim(p["son_kullanim_tarihi"]) };
-			TabloGorunumu Tablo(List<Kayit> liste, string bos) => Ui.Tablo(ha(), liste.Select(p => (IEnumerable<object>)Uz(p)).ToList(), null, i => Gezgin.Ac("parca", liste[i].Id), bos, true, null, true);
+			object[] ModelHucreleri(Kayit p) => new object[] { Ui.IkiSatir(p.Metin("model_no"), p.Metin("parca_no") + " · " + p.Metin("ad")), app.GorunumAdi("cari", p.Tam("cari_id")), p.Metin("raf_konumu"), app.Goster("parca", "model_sahiplik", p["model_sahiplik"]), Ui.SecimRozeti(app, "parca", "model_durum", p["model_durum"]), p.Tam("kalip_omru") > 0 ? Tr.SayiBicim(p["toplam_kalip"], 0) + " / " + Tr.SayiBicim(p["kalip_omru"], 0) : Tr.SayiBicim(p["toplam_kalip"], 0), Tr.TarihBicim(p["son_kullanim_tarihi"]) };
+			TabloGorunumu Tablo(List<Kayit> liste, string bos) => Ui.Tablo(ModelArsiviSutunlari(), liste.Select(p => (IEnumerable<object>)ModelHucreleri(p)).ToList(), null, i => Gezgin.Ac("parca", liste[i].Id), bos, true, null, true);
 			var sorulacak = parcalar.Where(p => p.Metin("model_sahiplik") == "musteri_mali" && !Cevir.Bos(p["son_kullanim_tarihi"]) && string.CompareOrdinal(p.Metin("son_kullanim_tarihi"), ikiYil) < 0 && p.Metin("model_durum") != "musteriye_iade" && p.Metin("model_durum") != "hurda").ToList();
 			var tamirde = parcalar.Where(p => p.Metin("model_durum") == "tamir_gerekli" || p.Metin("model_durum") == "tamirde").ToList();
-			var omrundeYakin = parcalar.Where(p => p.Tam("kalip_omru") > 0 && p.Tam("toplam_kalip") >= p.Tam("kalip_omru") * 0.9m && p.Metin("model_durum") != "hurda" && p.Metin("model_durum") != "musteriye_iade").ToList();
+			var omruneYakin = parcalar.Where(p => p.Tam("kalip_omru") > 0 && p.Tam("toplam_kalip") >= p.Tam("kalip_omru") * 0.9m && p.Metin("model_durum") != "hurda" && p.Metin("model_durum") != "musteriye_iade").ToList();
 			return Ui.Dikey(16,
 				Ui.DengeliIzgara(new UIElement[] { Ui.Istatistik("Arşivdeki model", parcalar.Count(p => p.Metin("model_durum") != "hurda" && p.Metin("model_durum") != "musteriye_iade").ToString(Pb.Inv), "arsiv", "mavi"), Ui.Istatistik("Müşteri malı", parcalar.Count(p => p.Metin("model_sahiplik") == "musteri_mali" && p.Metin("model_durum") != "hurda" && p.Metin("model_durum") != "musteriye_iade").ToString(Pb.Inv), "kullanicilar", "mor"), Ui.Istatistik("Tamir gereken", tamirde.Count.ToString(Pb.Inv), "alet", tamirde.Count > 0 ? "kirmizi" : "yesil"), Ui.Istatistik("Müşteriye sorulacak", sorulacak.Count.ToString(Pb.Inv), "soru", sorulacak.Count > 0 ? "turuncu" : "yesil", "2 yıldır kullanılmayan") }, 4, 16, 200),
 				Ui.Kart(Tablo(sorulacak, ""), "İade / imha onay listesi (2 yıldır kullanılmayan müşteri modelleri)"),
-				Ui.Kart(Tablo(tamirde.Concat(omrundeYakin).Distinct().ToList(), "Tamir gereken ya da ömrüne yaklaşan model yok."), "Tamir gereken ve kalıp ömrüne yaklaşan modeller"),
+				Ui.Kart(Tablo(tamirde.Concat(omruneYakin).Distinct().ToList(), "Tamir gereken ya da ömrüne yaklaşan model yok."), "Tamir gereken ve kalıp ömrüne yaklaşan modeller"),
 				Ui.Kart(Tablo(parcalar, ""), "Tüm modeller (raf sırasıyla)"));
 		}
 
-		/// <summary>Atık beyanı desteği (kısım 34.12): atık malzemesi hareketleri kodlarıyla özetlenir; EÇBS/MoTAT'a bağlanılmaz, beyanlar bu dökümle doldurulur.</summary>
+		/// <summary>Atık beyanı desteği: atık malzemesi hareketleri kodlarıyla özetlenir; EÇBS/MoTAT'a bağlanılmaz, beyanlar bu dökümle doldurulur.</summary>
 		public static object Atik(Uygulama app, SayfaBaglami b)
 		{
 			var (bas, bit) = Donem(b, 365);
@@ -248,7 +248,7 @@ namespace PotaBasi
 				Ui.Ipucu("Program EÇBS / MoTAT'a bağlanmaz; bu döküm beyan ve taşıma formlarını doldurmak için hazırlanır."));
 		}
 
-		/// <summary>Fason metal mutabakatı (kısım 34): müşteriden getirilen kg − geri verilen kg − sevk edilen ağırlık.</summary>
+		/// <summary>Fason metal mutabakatı: müşteriden getirilen kg − geri verilen kg − sevk edilen ağırlık.</summary>
 		public static object FasonBakiye(Uygulama app, SayfaBaglami b)
 		{
 			var satirlar = new List<IEnumerable<object>>();
