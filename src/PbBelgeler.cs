@@ -111,19 +111,19 @@ namespace PotaBasi
         // ================== Şarj föyü (PDF) ==================
         public static void SarjFoyu(BelgeYazici b, Kayit p, Uygulama app)
         {
-            var tanim = Pb.Bul(app, "alasim", p["alasim_id"]);
+            var alasim = Pb.Bul(app, "alasim", p["alasim_id"]);
             b.Kutular(
                 new KutuIcerigi("Parti", new[] { "Parti no: **" + K(p.Metin("parti_no")) + "**", "Tarih / vardiya: " + Tr.TarihBicim(p["tarih"]) + " · " + app.Goster("ergitme_parti", "vardiya", p["vardiya"]),
                     "Fırın: " + K(app.GorunumAdi("ekipman_takip", p.Tam("firin_id"))), "Ocakçı: " + Bos(p.Metin("ocakci")) }),
-                new KutuIcerigi("Alaşım", new[] { "**" + K(tanim == null ? "—" : tanim.Metin("kod") + " " + tanim.Metin("ad")) + "**", "Standart: " + K(tanim?.Metin("standart")),
-                    "Hedef sıvı metal: " + Pb.Kg(p["hedef_sivi_kg"], 0), "Döküm sıcaklığı: " + (tanim == null ? "—" : Tr.SayiBicim(tanim["dokum_sicakligi_min"], 0) + " – " + Tr.SayiBicim(tanim["dokum_sicakligi_max"], 0) + " °C") }));
+                new KutuIcerigi("Alaşım", new[] { "**" + K(alasim == null ? "—" : alasim.Metin("kod") + " " + alasim.Metin("ad")) + "**", "Standart: " + K(alasim?.Metin("standart")),
+                    "Hedef sıvı metal: " + Pb.Kg(p["hedef_sivi_kg"], 0), "Döküm sıcaklığı: " + (alasim == null ? "—" : Tr.SayiBicim(alasim["dokum_sicakligi_min"], 0) + " – " + Tr.SayiBicim(alasim["dokum_sicakligi_max"], 0) + " °C") }));
             // Without an alloy definition there are no element limits, so the target analysis
             // table is left out entirely.
-            if (tanim != null)
+            if (alasim != null)
             {
                 b.Bolum("Hedef analiz (%)");
                 b.Tablo(new[] { "Element", "Min", "Hedef", "Maks", "Ön analiz", "Son analiz" },
-                    Pb.AlasimTanim(app, tanim.Id).Select(kv => new[] { Pb.Sembol[kv.Key] + (kv.Value.Bool("kalan_mi") ? " (kalan)" : ""), Pb.Yuzde(kv.Value["min_yuzde"], 3), "**" + Pb.Yuzde(Pb.Hedef(kv.Value), 3) + "**",
+                    Pb.AlasimTanim(app, alasim.Id).Select(kv => new[] { Pb.Sembol[kv.Key] + (kv.Value.Bool("kalan_mi") ? " (kalan)" : ""), Pb.Yuzde(kv.Value["min_yuzde"], 3), "**" + Pb.Yuzde(Pb.Hedef(kv.Value), 3) + "**",
                         Pb.Yuzde(kv.Value["max_yuzde"], 3), " ", " " }),
                     new[] { 1, 2, 3 }, null, null, 16f);
             }
@@ -135,7 +135,7 @@ namespace PotaBasi
                     Tr.SayiBicim(k["planlanan_kg"], 1), k.Ondalik("gercek_kg") > 0 ? Tr.SayiBicim(k["gercek_kg"], 1) : " ", " " })
                     .Concat(Enumerable.Range(0, 3).Select(_ => new[] { " ", " ", " ", " ", " ", " " })),
                 new[] { 0, 3, 4 },
-                new[] { null, "Toplam", null, Tr.SayiBicim(p["planlanan_toplam_kg"], 1), p.Ondalik("sarj_toplam_kg") > 0 ? Tr.SayiBicim(p["sarj_toplam_kg"], 1) : null, null as string }, null, 18f);
+                new[] { null, "Toplam", null, Tr.SayiBicim(p["planlanan_toplam_kg"], 1), p.Ondalik("sarj_toplam_kg") > 0 ? Tr.SayiBicim(p["sarj_toplam_kg"], 1) : null, null }, null, 18f);
             b.Bolum("Ocak başı kayıtları");
             b.TanimTablosu(new[] {
                 ("Başlangıç saati / kWh sayaç ilk", Bos(Cevir.Bos(p["baslangic_saati"]) ? null : Tr.TarihSaatBicim(p["baslangic_saati"]), "………") + " · " + Bos(Cevir.Bos(p["kwh_sayac_ilk"]) ? null : Tr.SayiBicim(p["kwh_sayac_ilk"], 0), "………")),

@@ -43,23 +43,22 @@ public static class TeklifDonusturSayfasi
 
         bool siparisYaz = app.Kimlik.Izin("siparis", "yaz");
         var kalemler = app.Kalemler("teklif", teklif.Id);
-        var girdiler = new List<(Kayit k, SayiAlani adet, TarihAlani termin, ParaAlani kg)>();
+        var girdiler = new List<(Kayit k, SayiAlani adet, TarihAlani termin, ParaAlani kgFiyati)>();
         var satirlar = kalemler.Select(k =>
         {
             bool parcaVar = !Cevir.Bos(k["parca_id"]);
-            int kalan = 1;
-            var adet = Ui.Sayi(null, k.Tam("siparis_adet"), birim: "adet", enAz: 0, varsayilan: kalan);
+            var adet = Ui.Sayi(null, k.Tam("siparis_adet"), birim: "adet", enAz: 0, varsayilan: 1);
             adet.Width = 120;
             var termin = Ui.Tarih(varsayilan: Saat.Bugun.AddDays(30));
             termin.Width = 150;
-            var kg = Ui.Para(null, k.Ondalik("kg_fiyat"));
-            kg.Width = 130;
+            var kgFiyati = Ui.Para(null, k.Ondalik("kg_fiyat"));
+            kgFiyati.Width = 130;
             // Only lines with a part card are added to the inputs. Lines without one stay visible
             // but are never sent to the order.
-            if (parcaVar) girdiler.Add((k, adet, termin, kg));
+            if (parcaVar) girdiler.Add((k, adet, termin, kgFiyati));
             return (IEnumerable<object>)new object[] { parcaVar ? Ui.IkiSatir(app.GorunumAdi("parca", k.Tam("parca_id")), k.Metin("parca_adi"))
                                                             : Ui.IkiSatir(k.Metin("parca_adi"), "Parça kartı yok — aktarılamaz", renk: "DangerBrush"),
-                                                       parcaVar ? adet : "—", parcaVar ? termin : "—", parcaVar ? kg : "—",
+                                                       parcaVar ? adet : "—", parcaVar ? termin : "—", parcaVar ? kgFiyati : "—",
                                                        Tr.ParaBicim(k["birim_fiyat"]), Tr.ParaBicim(k["model_bedeli"]) };
         }).ToList();
 
@@ -111,13 +110,13 @@ public static class TeklifDonusturSayfasi
             Gezgin.Ac("siparis", yeni);
         }
 
-        Kayit KalemOlustur((Kayit k, SayiAlani adet, TarihAlani termin, ParaAlani kg) g)
+        Kayit KalemOlustur((Kayit k, SayiAlani adet, TarihAlani termin, ParaAlani kgFiyati) g)
         {
             var parca = app.Bul("parca", g.k.Tam("parca_id"));
             // Net weight is read from the part card as it is now, not from the quote line. This
             // value is stored on the order line together with the price it produced.
             decimal netKg = parca.Ondalik("net_agirlik_kg");
-            decimal kgFiyat = g.kg.Deger.GetValueOrDefault();
+            decimal kgFiyat = g.kgFiyati.Deger.GetValueOrDefault();
             return new Kayit
             {
                 ["parca_id"] = parca.Id,

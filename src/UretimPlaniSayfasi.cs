@@ -36,7 +36,7 @@ public static class UretimPlaniSayfasi
             // Kalem kalanı planlı miktarı da kapsar (üretilip sevk edilen daha planda sayılırdı); sevk edilmiş kısım plandan düşülür.
             long plandanKalan = Math.Max(0, kalanAdet - Math.Max(0, planli - kalem.Tam("sevk_edilen")));
             long kalip = Pb.GerekliKalip(plandanKalan, parca.Ondalik("hedef_fire_yuzde"), parca.Tam("goz_sayisi"));
-            plansizSatirlar.Add(new PlanSatiri(kalem, siparis, parca, planli, plandanKalan, kalip, kalip * (decimal)parca.Ondalik("kalip_dokum_agirligi_kg")));
+            plansizSatirlar.Add(new PlanSatiri(kalem, siparis, parca, planli, plandanKalan, kalip, kalip * parca.Ondalik("kalip_dokum_agirligi_kg")));
         }
 
         var bugun = Tr.Bugun();
@@ -135,7 +135,7 @@ public static class UretimPlaniSayfasi
 
         // Alaşım bazında sıvı metal ihtiyacı.
         var firinlar = app.Listele("ekipman_takip", new Kosul { ["tur"] = "firin", ["aktif"] = 1 });
-        var buyukFirin = firinlar.OrderByDescending(f => f.Ondalik("kapasite_kg")).ToList();
+        var kapasiteyeGoreFirinlar = firinlar.OrderByDescending(f => f.Ondalik("kapasite_kg")).ToList();
         var alasimTablosu = acikIe.Where(ie => ie.Metin("durum") is "planlandi" or "kaliplamada")
             .GroupBy(ie => ie.Tam("alasim_id"))
             .Select(g =>
@@ -146,7 +146,7 @@ public static class UretimPlaniSayfasi
                     var parca = Pb.Bul(app, "parca", ie["parca_id"]);
                     return Math.Max(0, ie.Tam("gerekli_kalip") - ie.Tam("dokulen_kalip")) * (parca?.Ondalik("kalip_dokum_agirligi_kg") ?? 0);
                 }) * (1 + (alasim?.Ondalik("pota_kaybi_yuzde") ?? 0) / 100m);
-                return new { alasim, sivi = Pb.Yuvarla(sivi, 0), parti = g.Count() };
+                return new { alasim, sivi = Pb.Yuvarla(sivi, 0), isEmriSayisi = g.Count() };
             })
             .Where(x => x.alasim != null && x.sivi > 0)
             .Select(x =>
@@ -156,16 +156,16 @@ public static class UretimPlaniSayfasi
                 // other group goes to the remaining types. The list is sorted by capacity, so the
                 // largest matching furnace wins, and with no match the largest active furnace of
                 // any type is used.
-                var firin = buyukFirin.FirstOrDefault(f => (grup is "aluminyum" or "pirinc" or "bronz" && f.Metin("firin_tipi") is "pota_gazli" or "direncli") || (grup is not ("aluminyum" or "pirinc" or "bronz") && f.Metin("firin_tipi") is not ("pota_gazli" or "direncli"))) ?? buyukFirin.FirstOrDefault();
-                decimal fKap = firin?.Ondalik("kapasite_kg") ?? 0;
+                var firin = kapasiteyeGoreFirinlar.FirstOrDefault(f => (grup is "aluminyum" or "pirinc" or "bronz" && f.Metin("firin_tipi") is "pota_gazli" or "direncli") || (grup is not ("aluminyum" or "pirinc" or "bronz") && f.Metin("firin_tipi") is not ("pota_gazli" or "direncli"))) ?? kapasiteyeGoreFirinlar.FirstOrDefault();
+                decimal firinKapasitesi = firin?.Ondalik("kapasite_kg") ?? 0;
                 // Batches are ceil(demand / capacity), so 2,500 kg in a 1,000 kg furnace gives 3.
                 // With no furnace or zero capacity it falls back to 1 batch so that division by
                 // zero cannot occur.
-                int parti = fKap > 0 ? (int)Math.Ceiling(x.sivi / fKap) : 1;
+                int parti = firinKapasitesi > 0 ? (int)Math.Ceiling(x.sivi / firinKapasitesi) : 1;
                 // Only one furnace load is handed to the charge calculation: Min(demand,
                 // capacity). With the 2,500 kg example, 1,000 kg is passed on.
-                long alasimId = x.alasim!.Id; long firinId = firin?.Id ?? 0; decimal sivi = fKap > 0 ? Math.Min(x.sivi, fKap) : x.sivi;
-                return (IEnumerable<object?>)[x.alasim.Metin("kod"), x.parti.ToString(Pb.Inv), Pb.Kg(x.sivi, 0), firin?.Metin("ad") ?? "—", parti.ToString(Pb.Inv),
+                long alasimId = x.alasim!.Id; long firinId = firin?.Id ?? 0; decimal sivi = firinKapasitesi > 0 ? Math.Min(x.sivi, firinKapasitesi) : x.sivi;
+                return (IEnumerable<object?>)[x.alasim.Metin("kod"), x.isEmriSayisi.ToString(Pb.Inv), Pb.Kg(x.sivi, 0), firin?.Metin("ad") ?? "—", parti.ToString(Pb.Inv),
                     app.Kimlik.RolIzinli(new[] { "uretim_sefi" }) ? Ui.Buton("Şarj hesabına aktar", "ikincil", "hesap", () => Gezgin.Sayfa("sarj-hesabi", new { alasim = alasimId, firin = firinId, sivi = sivi.ToString("0", Pb.Inv) })) : null];
             }).ToList();
         dikey.Children.Add(Ui.Kart(Ui.Tablo(
