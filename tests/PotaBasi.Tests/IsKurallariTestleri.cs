@@ -6,7 +6,7 @@ using Xunit;
 namespace PotaBasi.Tests;
 
 /// <summary>
-/// The business rules of Pb.cs–Pb.5.cs through a real Uygulama: batch numbering and save checks,
+/// The business rules of the Pb files through a real Uygulama: batch numbering and save checks,
 /// tariff split, scrap purchase tax and approval, shipment lot balance and returns, stock and
 /// average cost, index price, quote pricing, the charge calculation and the correction.
 /// </summary>
