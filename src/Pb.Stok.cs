@@ -220,37 +220,37 @@ namespace PotaBasi
 		public static string AtikDepolamaSonu(Uygulama app, Kayit malzeme)
 		{
 			// en eski bekleyen atık girişinin tarihine depolama limiti (gün) eklenir
-			var (son, miktar) = AtikBekleyen(app, malzeme.Id);
+			var (enEski, miktar) = AtikBekleyen(app, malzeme.Id);
 			long limit = malzeme.Tam("depolama_limit_gun");
 			// No date is returned when nothing is pending, no entry is open, or the material has
 			// no positive storage limit in days.
-			if (son == null || miktar <= 0 || limit <= 0) { return null; }
-			return Tr.TarihEkle(son, (int)limit, "day");
+			if (enEski == null || miktar <= 0 || limit <= 0) { return null; }
+			return Tr.TarihEkle(enEski, (int)limit, "day");
 		}
 
 		/// <summary>
 		/// Walks entries oldest first, using up total waste deliveries against them; the first
-		/// entry not fully covered gives SonTarih. Example: deliveries 150 with entries 100, 80, 50
+		/// entry not fully covered gives EnEskiTarih. Example: deliveries 150 with entries 100, 80, 50
 		/// leaves 50 of the second entry open, so its date is returned. If all entries are covered,
-		/// SonTarih is null.
+		/// EnEskiTarih is null.
 		/// </summary>
-		public static (string SonTarih, decimal Miktar) AtikBekleyen(Uygulama app, long malzemeId)
+		public static (string EnEskiTarih, decimal Miktar) AtikBekleyen(Uygulama app, long malzemeId)
 		{
 			decimal teslim = app.Db.DegerOndalik("SELECT COALESCE(SUM(`miktar_kg`),0) FROM `stok_hareket` WHERE `malzeme_id` = ? AND `hareket_turu` = 'cikis_atik_teslim'", malzemeId);
 			List<Kayit> girisler = app.Db.Satirlar("SELECT `tarih`, `miktar_kg` FROM `stok_hareket` WHERE `malzeme_id` = ? AND `hareket_turu` IN ('giris_atik','giris_devir') ORDER BY `tarih` ASC, `id` ASC", malzemeId);
 			decimal girisToplam = girisler.Sum(g => g.Ondalik("miktar_kg"));
 			decimal kalan = teslim;
-			string sonTarih = null;
+			string enEskiTarih = null;
 			foreach (Kayit g in girisler)
 			{
 				decimal mk = g.Ondalik("miktar_kg");
 				if (kalan >= mk) { kalan -= mk; continue; }
-				sonTarih = g.Metin("tarih");
+				enEskiTarih = g.Metin("tarih");
 				break;
 			}
 			// The pending amount is total entries minus deliveries, floored at zero so
 			// over-delivery never gives a negative quantity.
-			return (sonTarih, Math.Max(0M, girisToplam - teslim));
+			return (enEskiTarih, Math.Max(0M, girisToplam - teslim));
 		}
 
 		public static void HareketYaz(Uygulama app, Kayit h)
