@@ -121,7 +121,7 @@ public static class PbDemo
 		}
 
 		// ---- ekipman, araç-gereç, basınçlı kap, izin/belge
-		foreach (var (kod, ad, tur, islem, datum, periyot, duzenleyen, belgeNo) in new[] {
+		foreach (var (kod, ad, tur, islem, islemGunu, periyot, duzenleyen, belgeNo) in new[] {
 			("KNT1", "Araç kantarı 60 t", "kantar", "periyodik_muayene", -345, 12L, "Konya Ticaret İl Müdürlüğü", "MUA-2025/1182"),
 			("TRZ1", "Laboratuvar terazisi", "kantar", "periyodik_muayene", -200, 12L, "Konya Ticaret İl Müdürlüğü", "MUA-2026/0311"),
 			("SPK1", "Optik emisyon spektrometresi", "spektrometre", "kalibrasyon", -171, 6L, "Akredite kalibrasyon laboratuvarı", "KAL-26-0457"),
@@ -139,7 +139,7 @@ public static class PbDemo
 		{
 			app.Kaydet("ekipman_takip", new Kayit {
 				["kod"] = kod, ["ad"] = ad, ["tur"] = tur, ["islem_turu"] = islem,
-				["son_islem_tarihi"] = Gun(datum), ["periyot_ay"] = periyot,
+				["son_islem_tarihi"] = Gun(islemGunu), ["periyot_ay"] = periyot,
 				["duzenleyen"] = duzenleyen, ["belge_no"] = belgeNo, ["aktif"] = 1,
 			});
 		}
@@ -148,7 +148,7 @@ public static class PbDemo
 	private static void Malzemeler(Uygulama app, Veri v)
 	{
 		// şarj ve sarf malzemeleri: kod, ad, sınıf, tip, metal grubu, verim %, maliyet/kg, kritik stok, bileşim
-		foreach (var (kod, ad, sinif, tip, metalGrubu, verim, fiyat, kritik, oge) in new[] {
+		foreach (var (kod, ad, sinif, tip, metalGrubu, verim, fiyat, kritik, bilesim) in new[] {
 			("PIK", "Pik demir (Ereğli)", "sarj", "pik_demir", "gri,sfero,celik", 97.0m, 19.50m, 8000m, "c=4.2;si=0.9;mn=0.3;p=0.08;s=0.02;fe=94.5"),
 			("CHUR", "Çelik hurda HMS 1/2", "sarj", "celik_hurda", "gri,sfero,celik", 94.0m, 14.20m, 10000m, "c=0.15;si=0.25;mn=0.6;p=0.02;s=0.02;cr=0.08;ni=0.05;cu=0.15;fe=98.6"),
 			("DHUR", "Dökme demir hurdası", "sarj", "dokum_hurdasi", "gri", 95.0m, 13.80m, 4000m, "c=3.3;si=2.0;mn=0.5;p=0.06;s=0.06;cu=0.2;fe=93.8"),
@@ -183,14 +183,14 @@ public static class PbDemo
 		{
 			var kayit = new Kayit {
 				["kod"] = kod, ["ad"] = ad, ["sinif"] = sinif, ["tip"] = tip,
-				["metal_grubu"] = metalGrubu.Length == 0 ? null : metalGrubu, ["birim"] = (tip == "recine" ? "kg" : "kg"),
+				["metal_grubu"] = metalGrubu.Length == 0 ? null : metalGrubu, ["birim"] = "kg",
 				["metal_verimi_yuzde"] = verim, ["ortalama_maliyet_kg"] = fiyat, ["son_alis_fiyati_kg"] = fiyat,
 				["kritik_stok_kg"] = kritik, ["aktif"] = 1,
 			};
 			// The composition is a list of el=value pairs, and each one becomes a column on the
 			// material. An empty string adds no elements. Values are parsed with the invariant
 			// culture, so the decimal point must be a dot.
-			foreach (var oz in oge.Split(';', StringSplitOptions.RemoveEmptyEntries))
+			foreach (var oz in bilesim.Split(';', StringSplitOptions.RemoveEmptyEntries))
 			{
 				var p = oz.Split('=');
 				kayit[p[0]] = decimal.Parse(p[1], Inv);
@@ -212,12 +212,12 @@ public static class PbDemo
 
 	private static void Cariler(Uygulama app, Veri v)
 	{
-		void Cari(string anahtar, string unvan, string caritipi, string tip, string kdv, string sertifika,
+		void Cari(string anahtar, string unvan, string caritipi, string kisiTuru, string kdv, string sertifika,
 			string il, (string Ilce, string Ulke, decimal Fire) d)
 		{
-			var bires = tip == "bireysel";
+			var bires = kisiTuru == "bireysel";
 			var k = new Kayit {
-				["unvan"] = unvan, ["cari_turu"] = caritipi, ["kisi_turu"] = tip,
+				["unvan"] = unvan, ["cari_turu"] = caritipi, ["kisi_turu"] = kisiTuru,
 				["vkn_tckn"] = bires ? Demo.Tckn() : Demo.Vkn(), ["vergi_dairesi"] = bires ? null : il == "Konya" ? "Selçuk" : il,
 				["efatura_mukellefi"] = bires ? 0 : 1, ["kdv_uygulamasi"] = kdv,
 				["yetkili"] = bires ? null : Demo.AdSoyad(), ["telefon"] = Demo.Telefon(), ["il"] = il, ["ilce"] = d.Ilce, ["ulke"] = d.Ulke,
@@ -473,7 +473,7 @@ public static class PbDemo
 	// =======================================================================
 	private static void HurdaAlimlari(Uygulama app, Veri v)
 	{
-		(int gun, string alici, (string Kod, decimal Kg, decimal Kes, decimal Fiyat)[] Kalem, string odeme, string durum)[] alim = [
+		(int gun, string satici, (string Kod, decimal Kg, decimal Kes, decimal Fiyat)[] Kalem, string odeme, string durum)[] alim = [
 			(-38, "karatay_hurda", [("CHUR", 8420m, 2m, 14.10m), ("DHUR", 3180m, 3m, 13.60m)], "banka", "onaylandi"),
 			(-33, "bursa_metal", [("CHUR", 12650m, 1.5m, 14.35m)], "banka", "onaylandi"),
 			(-29, "mehmet_toplar", [("CHUR", 1180m, 4m, 13.40m), ("PIRHUR", 86m, 2m, 212.00m)], "nakit", "onaylandi"),
@@ -485,7 +485,7 @@ public static class PbDemo
 			(-2, "bursa_metal", [("CHUR", 11380m, 1.5m, 14.50m)], "banka", "taslak"),
 			(-1, "yusuf_kara", [("CHUR", 2350m, 4m, 13.50m)], "nakit", "taslak"),
 		];
-		foreach (var (gun, alici, kalem, odeme, durum) in alim)
+		foreach (var (gun, satici, kalem, odeme, durum) in alim)
 		{
 			// The net weight differs from the sum of the lines by up to ±0.2%. For example, 11 600
 			// kg allows ±23.2 kg. Gross is tare plus that net weight.
@@ -493,12 +493,12 @@ public static class PbDemo
 			var dara = Demo.Sayi(9800, 14200);
 			var net = toplam + Demo.Ondalik(-0.002m * toplam, 0.002m * toplam, 0);
 			app.Kaydet("hurda_alim", new Kayit {
-				["tarih"] = Zaman(gun, 9 + Demo.Sayi(0, 6)), ["satici_id"] = v.Cari[alici],
+				["tarih"] = Zaman(gun, 9 + Demo.Sayi(0, 6)), ["satici_id"] = v.Cari[satici],
 				["arac_plaka"] = Demo.Plaka("42"), ["sofor"] = Demo.AdSoyad(),
 				["kantar_brut_kg"] = dara + net,
 				["kantar_dara_kg"] = dara, ["odeme_sekli"] = odeme,
 				["kimlik_dosyada"] = 1,
-				["satici_belge_no"] = alici is "mehmet_toplar" or "yusuf_kara" ? null : "GIB" + Demo.Sayi(2026000001L, 2026099999L),
+				["satici_belge_no"] = satici is "mehmet_toplar" or "yusuf_kara" ? null : "GIB" + Demo.Sayi(2026000001L, 2026099999L),
 				["durum"] = durum, ["fatura_no"] = durum == "onaylandi" ? "MHS-" + Demo.Sayi(1000, 9999) : null,
 			}, null, kalem.Select(k => new Kayit {
 				["malzeme_id"] = v.Malzeme[k.Kod], ["tartilan_kg"] = k.Kg, ["kesinti_yuzde"] = k.Kes, ["birim_fiyat_kg"] = k.Fiyat,
@@ -512,7 +512,7 @@ public static class PbDemo
 	private static void Siparisler(Uygulama app, Veri v)
 	{
 		// (cari, sipariş günü, fason, müşteri sipariş no, kalemler: parça/adet/termin günü)
-		var liste = new (string Cari, int Gun, bool Fason, string Musteri, (string Parca, long Adet, int Gun)[] Kal)[] {
+		var liste = new (string Cari, int Gun, bool Fason, string MusteriSiparisNo, (string Parca, long Adet, int Gun)[] Kal)[] {
 			("konya_tarim", -26, false, "KTM-PO-26118", [("P-1001", 300, 10), ("P-1002", 1200, -2)]),
 			("anadolu_pompa", -22, false, "APV-4512", [("P-2001", 120, 5), ("P-2002", 300, 28)]),
 			("selcuk_fren", -21, false, "SF-2026-0871", [("P-3001", 250, 2), ("P-3002", 700, 16)]),
@@ -532,7 +532,7 @@ public static class PbDemo
 			}).ToList();
 			var cari = app.Bul("cari", v.Cari[s.Cari])!;
 			var id = app.Kaydet("siparis", new Kayit {
-				["tarih"] = Gun(s.Gun), ["cari_id"] = cari.Id, ["musteri_siparis_no"] = s.Musteri,
+				["tarih"] = Gun(s.Gun), ["cari_id"] = cari.Id, ["musteri_siparis_no"] = s.MusteriSiparisNo,
 				["fason_mi"] = s.Fason ? 1 : 0, ["sertifika_tipi"] = cari["varsayilan_sertifika"],
 			}, null, kalemler, KaydetSecenek.SessizSecenek);
 			// Order ids are kept in creation order. Sevkiyatlar walks them, and the first one is
@@ -557,7 +557,7 @@ public static class PbDemo
 	/// <summary>Dün gelen, henüz iş emri açılmamış siparişler.</summary>
 	private static void YeniSiparisler(Uygulama app, Veri v)
 	{
-		foreach (var (cariAnahtar, musteriNo, kalem) in new (string Cari, string Musteri, (string Parca, long Adet, int Gun)[] Kal)[] {
+		foreach (var (cariAnahtar, musteriNo, kalem) in new (string Cari, string MusteriSiparisNo, (string Parca, long Adet, int Gun)[] Kal)[] {
 			("selcuk_fren", "SF-2026-0934", [("P-3002", 500, 35), ("P-3001", 120, 28)]),
 			("konya_tarim", "KTM-PO-26177", [("P-1002", 800, 24)]),
 		})
@@ -621,7 +621,7 @@ public static class PbDemo
 		var al = v.Alasim[alasimAnahtar];
 		var tanim = Tarifler[alasimAnahtar];
 		var hedef = tanim.Hedef;
-		var firin = v.Firin[firinKod];
+		var firinId = v.Firin[firinKod];
 		var sarj = Pb.SarjHesapla(app, al, tanim.Sarj.ToDictionary(t => v.Malzeme[t.Kod], t => t.Oran), (double)hedef);
 		var basZaman = Zaman(gun, basSaat);
 		// Start hours below 8 fall in shift 3, below 16 in shift 1, and the rest in shift 2.
@@ -632,7 +632,7 @@ public static class PbDemo
 			["birim_maliyet"] = app.Bul("malzeme", kv.Key)!["ortalama_maliyet_kg"],
 		}).ToList();
 		var partiId = app.Kaydet("ergitme_parti", new Kayit {
-			["tarih"] = Gun(gun), ["vardiya"] = vardiya, ["firin_id"] = firin, ["alasim_id"] = al, ["hedef_sivi_kg"] = hedef,
+			["tarih"] = Gun(gun), ["vardiya"] = vardiya, ["firin_id"] = firinId, ["alasim_id"] = al, ["hedef_sivi_kg"] = hedef,
 			["ocakci"] = Demo.Sec("Hasan Ateş", "Mustafa Er", "Ali Yıldırım"), ["durum"] = "planlandi",
 		}, null, planKalemleri, KaydetSecenek.DenetimsizSecenek);
 
@@ -649,7 +649,7 @@ public static class PbDemo
 		}, partiId, gercekKalemler, KaydetSecenek.DenetimsizSecenek);
 
 		var tahmin = Pb.TahminiAnaliz(app, al, gercekKalemler.ToDictionary(k => k.Tam("malzeme_id"), k => (double)k.Ondalik("gercek_kg")));
-		var tanimB = Pb.AlasimTanim(app, al);
+		var alasimTanimi = Pb.AlasimTanim(app, al);
 		// Each estimated element is varied by ±3% to look like a measured value.
 		var deger = tahmin.Analiz.ToDictionary(x => x.Key, x => x.Value * (double)Demo.Ondalik(0.97m, 1.03m, 3));
 		// Carbon is cut to 86% for the batch still melting and for the IND1 batch seven days ago.
@@ -658,7 +658,7 @@ public static class PbDemo
 		if ((sonDurum == "ergitiliyor" || (gun == -7 && firinKod == "IND1")) && deger.ContainsKey("c"))
 			deger["c"] *= 0.86;
 		// kalan element: diğerlerinin toplamından tamamlanır
-		var kalanEl = Pb.KalanElement(tanimB);
+		var kalanEl = Pb.KalanElement(alasimTanimi);
 		// The balance element is recomputed as 100 minus all the others, with a floor of zero, so
 		// the randomised values still add up to 100%.
 		if (kalanEl is not null && deger.ContainsKey(kalanEl))
@@ -667,15 +667,15 @@ public static class PbDemo
 		// The sequence is ocak önü analysis one hour after start, the post-correction sample 0.4 h
 		// later, and the first pour 1.9 h after start, with each following pour 0.3 h apart.
 		var analizSaati = basSaat + 1.0;
-		var anId = AnalizYaz(app, partiId, "ocak_on", Zaman(gun, analizSaati), deger);
-		var an = app.Bul("spektro_analiz", anId)!;
+		var analizId = AnalizYaz(app, partiId, "ocak_on", Zaman(gun, analizSaati), deger);
+		var analiz = app.Bul("spektro_analiz", analizId)!;
 		var sapma = false;
-		if (an.Metin("sonuc") == "uygun_degil")
+		if (analiz.Metin("sonuc") == "uygun_degil")
 		{
-			var duz = Pb.AnalizDuzeltmesi(app, an);
+			var duzeltme = Pb.AnalizDuzeltmesi(app, analiz);
 			// A batch that is still melting keeps its failing analysis and gets no correction. A
 			// closed batch only gets one when the correction offers at least one suggestion.
-			if (duz is not null && duz.Oneriler.Count > 0 && sonDurum != "ergitiliyor")
+			if (duzeltme is not null && duzeltme.Oneriler.Count > 0 && sonDurum != "ergitiliyor")
 			{
 				// The existing charge lines are copied with only the listed fields and the
 				// correction additions are appended. The whole list is then saved again against
@@ -683,36 +683,36 @@ public static class PbDemo
 				var yeni = app.Kalemler("ergitme_parti", partiId)
 					.Select(k => k.Sec(new[] { "malzeme_id", "ilave_turu", "planlanan_kg", "gercek_kg", "birim_maliyet", "sahip_cari_id" }))
 					.ToList();
-				foreach (var o in duz.Oneriler)
+				foreach (var o in duzeltme.Oneriler)
 					yeni.Add(new Kayit {
 						["malzeme_id"] = o.MalzemeId, ["ilave_turu"] = o.Tur,
 						["planlanan_kg"] = (decimal)o.Kg, ["gercek_kg"] = (decimal)o.Kg, ["birim_maliyet"] = o.BirimMaliyet,
 					});
 				app.Kaydet("ergitme_parti", new Kayit(), partiId, yeni, KaydetSecenek.DenetimsizSecenek);
 				// düzeltme sonrası analiz: elementler hedef çevresinde, sınırlar içinde
-				var duzeltildi = new Dictionary<string, double>(StringComparer.Ordinal);
+				var duzeltilmis = new Dictionary<string, double>(StringComparer.Ordinal);
 				var sinirDisi = gun == -7 && firinKod == "IND1";
-				foreach (var (el, satir) in tanimB)
+				foreach (var (el, satir) in alasimTanimi)
 				{
 					if (satir.Bool("kalan_mi")) continue;
 					// Each non-balance element lands within ±3% of its target, or 0 when no target
 					// exists.
-					duzeltildi[el] = (Pb.Hedef(satir) ?? 0) * (double)Demo.Ondalik(0.97m, 1.03m, 3);
+					duzeltilmis[el] = (Pb.Hedef(satir) ?? 0) * (double)Demo.Ondalik(0.97m, 1.03m, 3);
 					var min = Pb.Sayi(satir["min_yuzde"]);
 					// Values outside a limit are moved 1% inside it. For example, a minimum of 3.2
 					// becomes 3.232.
-					if (min is not null && duzeltildi[el] < min) duzeltildi[el] = min.Value * 1.01;
+					if (min is not null && duzeltilmis[el] < min) duzeltilmis[el] = min.Value * 1.01;
 					var max = Pb.Sayi(satir["max_yuzde"]);
-					if (max is not null && duzeltildi[el] > max) duzeltildi[el] = max.Value * 0.99;
+					if (max is not null && duzeltilmis[el] > max) duzeltilmis[el] = max.Value * 0.99;
 				}
 				if (sinirDisi)
 				{
 					// ilk element üst sınırın üzerinde kalır: döküm sapma onayıyla yapılır
-					var ilkEl = tanimB.Keys.First(k => tanimB[k].Tam("kalan_mi") == 0);
-					duzeltildi[ilkEl] = Pb.Sayi(tanimB[ilkEl]["max_yuzde"]).Value * 1.06;
+					var ilkEl = alasimTanimi.Keys.First(k => alasimTanimi[k].Tam("kalan_mi") == 0);
+					duzeltilmis[ilkEl] = Pb.Sayi(alasimTanimi[ilkEl]["max_yuzde"]).Value * 1.06;
 					sapma = true;
 				}
-				AnalizYaz(app, partiId, "duzeltme_sonrasi", Zaman(gun, analizSaati + 0.4), duzeltildi);
+				AnalizYaz(app, partiId, "duzeltme_sonrasi", Zaman(gun, analizSaati + 0.4), duzeltilmis);
 			}
 		}
 
@@ -783,11 +783,11 @@ public static class PbDemo
 			v.Sayac[firinKod] = ilkSayac + kwh;
 			// Slag is 1.2% of the charge for the aluminium and copper alloys and 2.8% for the iron
 			// and steel alloys.
-			var curuf = (alasimAnahtar is "ALSI7" or "CUZN39" or "CUSN10" ? 0.012m : 0.028m);
+			var curufOrani = (alasimAnahtar is "ALSI7" or "CUZN39" or "CUSN10" ? 0.012m : 0.028m);
 			app.Kaydet("ergitme_parti", new Kayit {
 				["durum"] = "kapandi", ["bitis_saati"] = Zaman(gun, basSaat + sure + 0.7),
 				["kwh_sayac_son"] = ilkSayac + kwh, ["sivi_metal_kg"] = cekilenSivi,
-				["curuf_kg"] = Math.Round(parti.Ondalik("sarj_toplam_kg") * curuf, 0),
+				["curuf_kg"] = Math.Round(parti.Ondalik("sarj_toplam_kg") * curufOrani, 0),
 			}, partiId, null, KaydetSecenek.DenetimsizSecenek);
 			// mekanik test (sfero, çelik, alüminyum)
 			if ((alasimAnahtar is "GJS400" or "GSC25" or "ALSI7") && Demo.Olasilik(60))
@@ -853,15 +853,15 @@ public static class PbDemo
 	private static void Sevkiyatlar(Uygulama app, Veri v)
 	{
 		// sipariş kalemleri, kontrol edilmiş döküm kayıtlarından eskiden yeniye sevk edilir
-		var sayac = 0;
+		var sevkSayisi = 0;
 		foreach (var siparisId in v.Siparis)
 		{
-			if (sayac >= 16) break;
+			if (sevkSayisi >= 16) break;
 			var sip = app.Bul("siparis", siparisId)!;
 			var cari = app.Bul("cari", sip.Tam("cari_id"))!;
 			foreach (var k in app.Kalemler("siparis", siparisId))
 			{
-				if (sayac >= 16) break;
+				if (sevkSayisi >= 16) break;
 				var dokumler = app.Listele("dokum_kayit", new Kosul { ["parca_id"] = k.Tam("parca_id"), ["durum"] = "kontrol_edildi", ["kalan_saglam >"] = 0 }, "tarih ASC");
 				// her sevkiyat en fazla iki döküm kaydından kalem alır
 				var kalanAdet = k.Tam("adet");
@@ -892,11 +892,11 @@ public static class PbDemo
 					var gunFarki = Math.Min(0, Tr.GunFarki(Tr.Bugun(), kontrolTarihi) + 1);
 					// Shipments older than four days are shown as accepted and invoiced.
 					var gecmis = gunFarki < -4;
-					sayac++;
+					sevkSayisi++;
 					var tckn = Demo.Tckn();
 					// Every fourth recent shipment leaves out the plate and driver ID, so its
 					// e-waybill stays unprepared.
-					var eksikBilgi = !gecmis && sayac % 4 == 0;
+					var eksikBilgi = !gecmis && sevkSayisi % 4 == 0;
 					app.Kaydet("sevkiyat", new Kayit {
 						["tur"] = "sevk", ["tarih"] = Zaman(gunFarki, gunFarki == 0 ? Math.Min(15.5, Math.Max(0.2, Saat.Simdi.Hour - 0.5)) : 15.5), ["cari_id"] = cari.Id, ["siparis_id"] = siparisId,
 						["arac_plaka"] = eksikBilgi ? null : Demo.Plaka("42"),
@@ -910,7 +910,7 @@ public static class PbDemo
 						["fatura_no"] = gecmis ? "SDS2026" + Demo.Sayi(100000000L, 999999999L) : null,
 						["durum"] = "sevk_edildi",
 					}, null, kalemler, KaydetSecenek.DenetimsizSecenek);
-					if (sayac >= 16) break;
+					if (sevkSayisi >= 16) break;
 				}
 			}
 		}
