@@ -304,8 +304,8 @@ public class AnaPencere : Window, IGezgin
         var aks = new List<UIElement>();
         if (t.Islemler.Count > 0 && _app.Davranis.IslemUygun(tablo, 0, k, _app))
             aks.Add(Ui.Buton(t.Islemler[0].Ad, "ana", "ileri", () => Sayfa(t.Islemler[0].Sayfa, new() { ["v"] = tablo, ["id"] = id.ToString(Inv) })));
-        foreach (var (kod, (baslik, btablo)) in _app.Sema.Belgeler)
-            if (btablo == tablo && _app.Davranis.Belgeler.ContainsKey(kod) && _app.Davranis.BelgeUygun(kod, k, _app))
+        foreach (var (kod, (baslik, belgeTablosu)) in _app.Sema.Belgeler)
+            if (belgeTablosu == tablo && _app.Davranis.Belgeler.ContainsKey(kod) && _app.Davranis.BelgeUygun(kod, k, _app))
                 aks.Add(Ui.Buton(baslik, "ikincil", "yazdir", () => Yazdir(tablo, id, kod)));
         aks.Add(Ui.Buton("Düzenle", "ikincil", "duzenle", () => Duzenle(tablo, id)));
         aks.Add(Ui.Buton("Sil", "ikincil", "kapat", () => KayitSil(tablo, id)));
@@ -317,11 +317,11 @@ public class AnaPencere : Window, IGezgin
             Ui.Kart(Ui.Izgara(new[] { Ui.TanimListesi(satirlar[..yari]), Ui.TanimListesi(satirlar[yari..]) }, 2, 32, 340)));
         if (t.KalemTablosu is { } kt)
         {
-            var kv = _app.Varlik(kt);
+            var kalemVarligi = _app.Varlik(kt);
             var kalemler = _app.Kalemler(tablo, id);
-            var tablo2 = Ui.Tablo(kv.Alanlar.Values.Select(a => new TabloSutunu(a.Baslik, a.Tur is "tam" or "ondalik")),
-                kalemler.Select(s => kv.Alanlar.Values.Select(a => (object)_app.Goster(kt, a.Ad, s[a.Ad]))), null, null, "Kalem yok.", true, null, true);
-            p.Children.Add(Ui.Kart(new ScrollViewer { Content = tablo2, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled }, kv.Baslik));
+            var kalemGorunumu = Ui.Tablo(kalemVarligi.Alanlar.Values.Select(a => new TabloSutunu(a.Baslik, a.Tur is "tam" or "ondalik")),
+                kalemler.Select(s => kalemVarligi.Alanlar.Values.Select(a => (object)_app.Goster(kt, a.Ad, s[a.Ad]))), null, null, "Kalem yok.", true, null, true);
+            p.Children.Add(Ui.Kart(new ScrollViewer { Content = kalemGorunumu, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled }, kalemVarligi.Baslik));
         }
         if (_app.Davranis.Detaylar.TryGetValue(tablo, out var detay) && Guvenli(() => detay(k, _app), "Ayrıntı paneli") is { } u)
             p.Children.Add(u);

@@ -62,14 +62,14 @@ public static class Baslat
     public static int Calistir(ArayuzSektoru sektor, string[] args)
     {
         var app = Hazirla(sektor, args);
-        var uygulama = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose };
+        var wpfUygulamasi = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose };
         // An error no screen caught becomes a message instead of closing the program.
-        uygulama.DispatcherUnhandledException += (_, e) =>
+        wpfUygulamasi.DispatcherUnhandledException += (_, e) =>
         {
             app.Bildir("hata", e.Exception.Message);
             e.Handled = true;
         };
-        uygulama.Run(new AnaPencere(sektor, app));
+        wpfUygulamasi.Run(new AnaPencere(sektor, app));
         app.Dispose();
         return 0;
     }

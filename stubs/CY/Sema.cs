@@ -134,12 +134,7 @@ internal sealed class Formul
 
     private Formul(string s, Kayit k) { _s = s; _k = k; }
 
-    public static decimal? Hesapla(string ifade, Kayit k)
-    {
-        var f = new Formul(ifade, k);
-        var v = f.Toplam();
-        return v;
-    }
+    public static decimal? Hesapla(string ifade, Kayit k) => new Formul(ifade, k).Toplam();
 
     private decimal? Toplam()
     {

@@ -47,8 +47,8 @@ public class Uygulama : IDisposable
             kolonlar.AddRange(t.Alanlar.Values.Select(a => (a.Ad, a.SqlTuru)));
             Db.Sorgu("CREATE TABLE IF NOT EXISTS `" + t.Ad + "` (`id` INTEGER PRIMARY KEY AUTOINCREMENT" + string.Concat(kolonlar.Select(k => ", `" + k.Ad + "` " + k.Tur)) + ")");
             // Columns added to the schema later are added to an existing database.
-            var var = Db.Kolonlar(t.Ad);
-            foreach (var k in kolonlar.Where(k => !var.Contains(k.Ad)))
+            var mevcutKolonlar = Db.Kolonlar(t.Ad);
+            foreach (var k in kolonlar.Where(k => !mevcutKolonlar.Contains(k.Ad)))
                 Db.Sorgu("ALTER TABLE `" + t.Ad + "` ADD COLUMN `" + k.Ad + "` " + k.Tur);
         }
     }
