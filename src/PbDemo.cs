@@ -856,12 +856,10 @@ public static class PbDemo
 		var sevkSayisi = 0;
 		foreach (var siparisId in v.Siparis)
 		{
-			if (sevkSayisi >= 16) break;
 			var sip = app.Bul("siparis", siparisId)!;
 			var cari = app.Bul("cari", sip.Tam("cari_id"))!;
 			foreach (var k in app.Kalemler("siparis", siparisId))
 			{
-				if (sevkSayisi >= 16) break;
 				var dokumler = app.Listele("dokum_kayit", new Kosul { ["parca_id"] = k.Tam("parca_id"), ["durum"] = "kontrol_edildi", ["kalan_saglam >"] = 0 }, "tarih ASC");
 				// her sevkiyat en fazla iki döküm kaydından kalem alır
 				var kalanAdet = k.Tam("adet");

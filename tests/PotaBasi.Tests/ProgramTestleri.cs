@@ -211,6 +211,9 @@ public class ProgramTestleri : IClassFixture<ProgramTestleri.DemoVerisi>
         // Lots and order lines carry what was shipped.
         foreach (var l in app.Listele("dokum_kayit", new Kosul()))
             Assert.Equal(app.Db.DegerTam("SELECT COALESCE(SUM(k.`adet`),0) FROM `sevkiyat_kalem` k JOIN `sevkiyat` s ON s.`id` = k.`sevkiyat_id` WHERE k.`dokum_kayit_id` = ? AND s.`tur` = 'sevk' AND s.`durum` != 'iptal'", l.Id), l.Tam("sevk_edilen"));
+        // Each of the two customers with a faulty first shipment sent a return.
+        foreach (var unvan in new[] { "Selçuk Fren Sistemleri A.Ş.", "Mevlana Otomotiv Yan Sanayi A.Ş." })
+            Assert.Equal(1, app.Db.DegerTam("SELECT COUNT(*) FROM `sevkiyat` s JOIN `cari` c ON c.`id` = s.`cari_id` WHERE s.`tur` = 'musteri_iadesi' AND c.`unvan` = ?", unvan));
         Assert.All(app.Db.Satirlar("SELECT * FROM `siparis_kalem`"), k => Assert.Equal(Math.Max(0, k.Tam("adet") - k.Tam("sevk_edilen")), k.Tam("kalan")));
         // The first quote became the first order, and the approved price proposal reached its part.
         var teklif = app.Db.Satir("SELECT * FROM `teklif` ORDER BY `id` LIMIT 1")!;
